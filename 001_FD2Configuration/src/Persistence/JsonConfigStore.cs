@@ -1,0 +1,5 @@
+namespace FD2Configuration.Persistence;
+
+public sealed class JsonConfigStore
+{
+}

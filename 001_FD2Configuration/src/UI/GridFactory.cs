@@ -1,0 +1,126 @@
+using System.Linq;
+using System.Windows.Forms;
+
+namespace FD2Configuration.UI
+{
+    public static class GridFactory
+    {
+        public static DataGridViewColumn Make(FieldDefinition f)
+        {
+            switch (f.Kind)
+            {
+                case FieldKind.Text:
+                    return new DataGridViewTextBoxColumn { Name = f.Name, HeaderText = f.Label };
+
+                case FieldKind.Check:
+                    return new DataGridViewCheckBoxColumn { Name = f.Name, HeaderText = f.Label };
+
+                case FieldKind.Combo:
+                    if (f.Pairs != null && f.Pairs.Count > 0)
+                    {
+                        var c = new DataGridViewComboBoxColumn
+                        {
+                            Name = f.Name,
+                            HeaderText = f.Label,
+                            DataSource = f.Pairs.ToList(),
+                            FlatStyle = FlatStyle.Flat
+                        };
+                        c.DisplayMember = "Label";
+                        c.ValueMember = "Value";
+                        return c;
+                    }
+                    else
+                    {
+                        var c = new DataGridViewComboBoxColumn
+                        {
+                            Name = f.Name,
+                            HeaderText = f.Label,
+                            DataSource = f.Options?.ToArray() ?? [],
+                            FlatStyle = FlatStyle.Flat
+                        };
+                        return c;
+                    }
+
+                default:
+                    return new DataGridViewTextBoxColumn { Name = f.Name, HeaderText = f.Label };
+            }
+        }
+        public static DataGridViewColumn MakeBound(FieldDefinition field)
+        {
+            switch (field.Kind)
+            {
+                case FieldKind.Text:
+                    return new DataGridViewTextBoxColumn
+                    {
+                        Name = field.Name,
+                        HeaderText = field.Name,
+                        DataPropertyName = field.Name
+                    };
+
+                case FieldKind.Combo:
+                    // Prefer Pairs (value/label). Fall back to Options (values only) if no pairs.
+                    if (field.Pairs != null && field.Pairs.Count > 0)
+                    {
+                        var c = new DataGridViewComboBoxColumn
+                        {
+                            Name = field.Name,
+                            HeaderText = field.Label,
+                            DataPropertyName = field.Name,
+                            DataSource = field.Pairs.ToList(),
+                            DisplayMember = "Label",
+                            ValueMember = "Value",  // <-- returns *value*, not the label
+                            FlatStyle = FlatStyle.Flat
+                        };
+                        return c;
+                    }
+                    else
+                    {
+                        var options = field.Options?.ToArray() ?? [];
+                        var c = new DataGridViewComboBoxColumn
+                        {
+                            Name = field.Name,
+                            HeaderText = field.Label,
+                            DataPropertyName = field.Name, // value saved back into the dictionary
+                            DataSource = options,
+                            FlatStyle = FlatStyle.Flat
+                        };
+                        return c;
+                    }
+
+                case FieldKind.Check:
+                    // Map checkbox to 1/0
+                    var chk = new DataGridViewCheckBoxColumn
+                    {
+                        Name = field.Name,
+                        HeaderText = field.Name,
+                        DataPropertyName = field.Name,
+                        TrueValue = "1",
+                        FalseValue = "0",
+                        ThreeState = false
+                    };
+                    return chk;
+                
+                default:
+                    return new DataGridViewTextBoxColumn
+                    {
+                        Name = field.Name,
+                        HeaderText = field.Name,
+                        DataPropertyName = field.Name
+                    };
+            }
+        }
+        public static DataGridViewComboBoxColumn MakeDpCombo(string name, string header)
+        {
+            var col = new DataGridViewComboBoxColumn
+            {
+                Name = name,
+                HeaderText = header,
+                DataPropertyName = name
+            };
+            col.DataSource = new[] { "0", "1", "2", "3" };
+            col.FlatStyle = FlatStyle.Flat;
+            return col;
+        }
+
+    }
+}

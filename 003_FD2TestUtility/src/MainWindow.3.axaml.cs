@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace FD2TestUtility;
+
+public partial class MainWindow : Window
+{
+}

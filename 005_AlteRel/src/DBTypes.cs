@@ -1,0 +1,9 @@
+/// <summary>
+/// Supported database kinds; the numeric values may be persisted, so existing ones should not be
+/// renumbered.
+/// </summary>
+public enum DBTypes
+{
+    MariaDB = 0,
+    SQLite = 1,
+}

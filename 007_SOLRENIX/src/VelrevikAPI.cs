@@ -1,0 +1,122 @@
+/// <remarks/>
+[System.SerializableAttribute()]
+[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+public enum ErrorCode {
+    ERRCD_OK = 0,
+    ERRCD_NO = 1,
+    ERRCD_CTRLERR = 2,
+    ERRCD_COMMERR = 3,
+    ERRCD_NOTSUP = 4,
+    ERRCD_READERR = 5,
+    ERRCD_WRITEERR = 6,
+    ERRCD_NOTPOSSIBLE = 7,
+    ERRCD_NOTALLOWED = 8,
+    ERRCD_INOP = 9,
+    ERRCD_DEVLOCK = 10,
+    ERRCD_DEVOFFL = 11,
+    ERRCD_BADVAL = 12,
+    ERRCD_NOPERM = 13,
+    ERRCD_LIMITERR = 14,
+    ERRCD_NOZZLELOCK = 15,
+    ERRCD_TANKLOCK = 16,
+    ERRCD_PREPAYERR = 17,
+    ERRCD_BADCONF = 18,
+    ERRCD_NOTRANS = 19,
+    ERRCD_NORESTRANS = 20,
+    ERRCD_TRANSLOCKED = 21,
+    ERRCD_INVTRANS = 22,
+    ERRCD_DISPHWERR = 23,
+    ERRCD_TIMEOUT = 24,
+    ERRCD_UPDFAILED = 25,
+    ERRCD_NOMONEYPRES = 26,
+    ERRCD_NOVOLUMEPRES = 27,
+    ERRCD_GENAUTHLIMIT = 28,
+    ERRCD_POSAUTHLIMIT = 29,
+    ERRCD_OTHER = 30,
+    ERRCD_MAXSTACKLIMIT = 31,
+    ERRCD_FPLOCK = 32,
+    ERRCD_RESUMEFUEL = 33,
+    ERRCD_NODATA = 34,
+    ERRCD_BADDEVID = 35,
+    ERRCD_BADTYPE = 36,
+    ERRCD_DEVICEUNAVAILABLE = 37,
+    ERRCD_DEVICEDISABLED = 38,
+    ERRCD_WRONGDEVICENO = 39,
+}
+
+/// <remarks/>
+[System.SerializableAttribute()]
+[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+public enum OverallResult {
+    Success = 0,
+    PartialFailure = 1,
+    Failure = 2,
+    TimedOut = 3,
+    FormatError = 4,
+    ParsingError = 5,
+    ValidationError = 6,
+    MissingMandatoryData = 7,
+    WrongConfiguration = 8,
+    NoLogon = 9,
+    AuthentificationError = 10,
+    MandatoryConfigurationDataMissing = 11,
+}
+
+/// <remarks/>
+[System.SerializableAttribute()]
+[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+public enum RequestType {
+    LogOn = 0,
+    LogOff = 1,
+    VersionInfo = 2,
+    GetCountrySettings = 3,
+    GetProductTable = 4,
+    GetModeTable = 5,
+    GetDSPConfiguration = 6,
+    GetTLGConfiguration = 7,
+    GetPPConfiguration = 8,
+    GetDSPLimits = 9,
+    ChangeDSPLimits = 10,
+    ChangeFuelPrice = 11,
+    GetFPFuelMode = 12,
+    GetPPPFuelMode = 13,
+    ChangeFPFuelMode = 14,
+    ChangePPPFuelMode = 15,
+    LockFuelSaleTrx = 16,
+    UnlockFuelSaleTrx = 17,
+    ClearFuelSaleTrx = 18,
+    GetAvailableFuelSaleTrxs = 19,
+    GetFuelSalesTrxDetails = 20,
+    SuspendFuelling = 21,
+    ResumeFuelling = 22,
+    TerminateFuelling = 23,
+    GetCurrentFuellingStatus = 24,
+    AuthoriseFuelPoint = 25,
+    StopForecourt = 26,
+    StartForecourt = 27,
+    LockNozzle = 28,
+    UnlockNozzle = 29,
+    LockTank = 30,
+    UnlockTank = 31,
+    GetTankData = 32,
+    ReserveFuelPoint = 33,
+    FreeFuelPoint = 34,
+    GetFPState = 35,
+    GetTPState = 36,
+    GetPPState = 37,
+    GetTotals = 38,
+    OpenDevice = 39,
+    CloseDevice = 40,
+}
+
+/// <remarks/>
+[System.SerializableAttribute()]
+[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "4.8.3928.0")]
+public enum Type {
+    DSP = 0,
+    FP = 1,
+    TP = 2,
+    TLG = 3,
+    PP = 4,
+    PPP = 5,
+}
