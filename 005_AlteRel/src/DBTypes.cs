@@ -5,5 +5,6 @@
 public enum DBTypes
 {
     MariaDB = 0,
+    MySQL = MariaDB,
     SQLite = 1,
 }

@@ -75,7 +75,7 @@ namespace AlteRel
                     List<string> ignoreit=new List<string>();
                     if(ignoredcolumns!=null)
                     {
-                        ignoreit = ignoredcolumns.Where(stringToCheck => stringToCheck.Contains(dc.ColumnName)).ToList();
+                        ignoreit = ignoredcolumns.Where(stringToCheck => stringToCheck.Equals(dc.ColumnName)).ToList();
                     }
                     if (ignoreit.Count == 0)
                     {
@@ -218,7 +218,7 @@ namespace AlteRel
                 return string.Empty;
             }
 
-            string[] parts = insertQuery.Split(new[] { "INSERT INTO", "SET" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] parts = System.Text.RegularExpressions.Regex.Split(insertQuery, @"\bINSERT INTO\b|\bSET\b", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Where(p => p.Trim().Length > 0).ToArray();
             if (parts.Length < 2)
             {
                 return string.Empty;
