@@ -648,17 +648,16 @@ namespace SOLRENIX.PumpSides
                 return;
             }
 
-            // This check runs outside the try block, so an empty version throws out of GetTotals.
-            if( d.MechanicalVersion[0] == EMR3_BOARD_TEST || d.MechanicalVersion[0] == MECHANICAL_BOARD_TEST)
-            {
-                // these boards do not have get totals
-                d.dispenserTotalType = DispenserTotalType.NOTAVAILABLE;
-                WriteLog("Mechanical - Pump Totals not Available");
-                return;
-            }
-
             try
             {
+                if( d.MechanicalVersion[0] == EMR3_BOARD_TEST || d.MechanicalVersion[0] == MECHANICAL_BOARD_TEST)
+                {
+                    // these boards do not have get totals
+                    d.dispenserTotalType = DispenserTotalType.NOTAVAILABLE;
+                    WriteLog("Mechanical - Pump Totals not Available");
+                    return;
+                }
+
                 if(d.LoggedOn == false)
                 {
                     return;
@@ -708,13 +707,14 @@ namespace SOLRENIX.PumpSides
 
         /// <summary>
         /// The ack is ignored, so a failed query leaves the version empty and it is asked for again
-        /// on the next pass.
+        /// on the next pass. The reply text starts with the command echo, which is not part of the
+        /// version whose first character names the board.
         /// </summary>
         private void GetVersion(Dispenser d)
         {
             string dispVer = sendMessage("V", out _, out _, d);
 
-            d.MechanicalVersion = dispVer;
+            d.MechanicalVersion = dispVer.Length > 1 ? dispVer.Substring(1) : "";
         }
 
         /// <summary>

@@ -1,0 +1,78 @@
+using System.IO.Ports;
+using System.Runtime.InteropServices;
+using System.Xml;
+using AlteRel;
+
+namespace SOLRENIX
+{
+    /// <summary>
+    /// The controller's start: loads the configuration (001's config.xml, or the file named by the
+    /// first argument), starts each manager and the GUI port, and runs until Ctrl+C or SIGTERM
+    /// clears active, which ends every side's loop.
+    /// </summary>
+    public static class Program
+    {
+        public static volatile bool active;
+        public static string logfile = "SOLRENIX.log";
+        public static string[] availableSerialPorts = Array.Empty<string>();
+        public static string JSON_DIRECTORY_NAME = Path.Combine(AppContext.BaseDirectory, "json");
+
+        public static GeneralDispenserManager GDM;
+
+        public static int Main(string[] args)
+        {
+            string configFile = args.Length > 0 ? args[0]
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "FuelDirect2", "config.xml");
+
+            using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, Shutdown);
+            using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Shutdown);
+
+            active = true;
+            Utils.LogAndPrintMsg($"SOLRENIX {General.version} starting with {configFile}", logfile);
+            try
+            {
+                General.configuration = new XmlDocument();
+                General.configuration.Load(configFile);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogAndPrintMsg("Cannot load the configuration " + configFile, logfile, ex);
+                active = false;
+                return 1;
+            }
+            availableSerialPorts = SerialPort.GetPortNames();
+            Directory.CreateDirectory(JSON_DIRECTORY_NAME);
+
+            GUIChannel gui = null;
+            int exitCode = 0;
+            try
+            {
+                GDM = new GeneralDispenserManager();
+                XmlNode guiNode = General.configuration.DocumentElement?.SelectSingleNode("GUI");
+                if (guiNode != null) gui = new GUIChannel(guiNode);
+            }
+            catch (Exception ex)
+            {
+                Utils.LogAndPrintMsg("SOLRENIX failed to start", logfile, ex);
+                active = false;
+                exitCode = 1;
+            }
+
+            while (active)
+            {
+                Thread.Sleep(100);
+            }
+
+            gui?.Close();
+            GDM?.Close();
+            Utils.LogAndPrintMsg("SOLRENIX stopped", logfile);
+            return exitCode;
+        }
+
+        private static void Shutdown(PosixSignalContext context)
+        {
+            context.Cancel = true;
+            active = false;
+        }
+    }
+}
