@@ -4,7 +4,7 @@
 // framing that Mechanical.cs builds and parses:
 //   request  STX, two-digit pump id, message, ETX, check byte (two's complement of the byte sum)
 //   query    (I status, V version, T<hose> totals) -> ACK, STX, id, command echo + data, ETX, check byte
-//   action   (P price, A authorize, S stop/deauthorize, R resume, C clear sale) -> ACK
+//   action   (P price, A authorize, S stop (also an authorised pump), R resume, C clear sale) -> ACK
 // A user or a test lifts a nozzle, dispenses and hangs up (Lift/Flow/HangUp, or stdin commands).
 using System.Net;
 using System.Net.Sockets;
@@ -44,7 +44,14 @@ public class Board
         new Thread(Accept) { IsBackground = true }.Start();
     }
 
-    public void Stop() => listener.Stop();
+    private readonly List<TcpClient> clients = new();
+
+    /// <summary>Stops listening and drops the connected hosts, as a board that is switched off.</summary>
+    public void Stop()
+    {
+        listener.Stop();
+        lock (clients) clients.ForEach(c => c.Dispose());
+    }
 
     public void Lift(int id, int hose) => Change(id, p =>
     {
@@ -96,6 +103,7 @@ public class Board
             TcpClient client;
             try { client = listener.AcceptTcpClient(); }
             catch { return; }
+            lock (clients) clients.Add(client);
             new Thread(() => Serve(client)) { IsBackground = true }.Start();
         }
     }
@@ -127,7 +135,7 @@ public class Board
             while ((n = stream.Read(buffer, 0, buffer.Length)) > 0)
                 for (int i = 0; i < n; i++) engine.FeedByte(buffer[i]);
         }
-        catch (IOException) { }
+        catch (Exception) { }
         client.Dispose();
     }
 
@@ -169,11 +177,10 @@ public class Board
                     }
                     break;
                 case 'S':
-                    if (p.State == 'F') p.State = 'S';
-                    else if (p.State == 'A') p.State = 'H';
+                    if (p.State == 'F' || p.State == 'A') p.State = 'S';
                     break;
                 case 'R':
-                    if (p.State == 'S') p.State = 'F';
+                    if (p.State == 'S') p.State = p.Volume > 0 ? 'F' : 'A';
                     break;
                 case 'C':
                     if (p.State == 'C') p.State = 'I';
