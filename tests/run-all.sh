@@ -3,7 +3,7 @@
 set -u
 cd "$(dirname "$0")/.."
 fail=0
-for p in 0*/*.csproj stubs/*/*.csproj; do
+for p in 0*/*.csproj 0*/example/*.csproj stubs/*/*.csproj; do
   [ -f "$p" ] || continue
   dotnet build "$p" -nologo -v q -clp:ErrorsOnly || fail=1
 done
