@@ -39,6 +39,42 @@ public partial class MainWindow : Window
         await PrepareBundledPackageAsync();
     }
 
+    private async Task PrepareBundledPackageAsync()
+    {
+        // Only operationInProgress is set, so closing the window during startup cancels the
+        // unpacking rather than a rollback.
+        operationInProgress = true;
+        cancellationTokenSource = new CancellationTokenSource();
+
+        try
+        {
+            var packageDirectory = await InstallPaths.PreparePackageAsync(new Progress<InstallProgress>(OnPackageProgress), cancellationTokenSource.Token);
+            packageReady = true;
+            AppendLog($"Installer package ready in {packageDirectory}");
+            HideActivityPopup();
+            RefreshStatus();
+        }
+        catch (OperationCanceledException)
+        {
+            AppendLog("Opening the installer package was canceled");
+        }
+        catch (Exception ex)
+        {
+            SetupDiagnostics.WriteException(ex, "prepare-package");
+            ProgressText.Text = "Setup package could not be opened";
+            ShowActivityPopup("Setup package failed", ex.Message, 0);
+            AppendLog(ex.Message);
+        }
+        finally
+        {
+            cancellationTokenSource?.Dispose();
+            cancellationTokenSource = null;
+            operationInProgress = false;
+            SetBusy(false);
+            CloseAfterOperationIfRequested();
+        }
+    }
+
     private void ShowPackageStartupState()
     {
         HeaderStatusText.Text = "Preparing bundled installer package.";
