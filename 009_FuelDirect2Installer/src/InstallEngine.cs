@@ -48,103 +48,93 @@ public sealed class InstallEngine
         OleBridgeArchitecture oleBridgeArchitecture,
         CancellationToken token)
     {
-        return Task.Run(() => InstallOrUpdate(installDirectory, components, preserveData, startMenuShortcuts, desktopShortcuts, backupExisting, oleBridgeArchitecture, token), token);
+        return Task.Run(() =>
+        {
+            // A legacy folder is not installed over: setup installs to Program Files, carries the legacy
+            // files over when data is kept, and renames the legacy folder once the install succeeded.
+            var legacy = IsLegacyInstallDirectory(installDirectory) && ExistingInstallFound(installDirectory);
+            var targetDirectory = NormalizeDirectory(legacy ? InstallPaths.DefaultInstallDirectory : installDirectory);
+            var selected = components.Where(component => component.IsSelected || component.IsRequired).ToList();
+            log($"Installing {string.Join(", ", selected.Select(component => component.Id))} to {targetDirectory}");
+
+            if (OperatingSystem.IsWindows())
+            {
+                InstallMissingRuntimes(selected, oleBridgeArchitecture, token);
+            }
+
+            token.ThrowIfCancellationRequested();
+            var existed = Directory.Exists(targetDirectory);
+            string? restoreDirectory = null;
+
+            if (existed && Directory.EnumerateFileSystemEntries(targetDirectory).Any())
+            {
+                // The copy is the rollback source; a requested backup is kept after success as well.
+                restoreDirectory = backupExisting ? $"{targetDirectory}.backup-{DateTime.Now:yyyyMMdd-HHmmss}" : $"{targetDirectory}.rollback";
+                progress.Report(new InstallProgress(backupExisting ? $"Backing up {targetDirectory}" : $"Preparing rollback copy of {targetDirectory}", 15));
+                DeleteDirectory(restoreDirectory);
+                CopyDirectory(targetDirectory, restoreDirectory, CancellationToken.None);
+                log($"Copied the existing install to {restoreDirectory}");
+            }
+
+            try
+            {
+                if (!preserveData)
+                {
+                    // Without kept data the folder starts empty, so only the selected components remain.
+                    DeleteDirectory(targetDirectory);
+                }
+                else if (legacy)
+                {
+                    progress.Report(new InstallProgress($"Migrating data from {installDirectory}", 20));
+                    CopyDirectory(installDirectory, targetDirectory, token);
+                }
+
+                Directory.CreateDirectory(targetDirectory);
+                var installedPaths = preserveData ? ReadInstalledPaths(targetDirectory) : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
+                for (var index = 0; index < selected.Count; index++)
+                {
+                    CopyComponent(selected[index], targetDirectory, installedPaths, 25 + (index * 60.0 / selected.Count), 60.0 / selected.Count, token);
+                }
+
+                token.ThrowIfCancellationRequested();
+
+                if (OperatingSystem.IsWindows())
+                {
+                    FinishWindowsInstall(targetDirectory, selected, startMenuShortcuts, desktopShortcuts, oleBridgeArchitecture, installedPaths);
+                }
+                else
+                {
+                    log("COM registration, shortcuts, setup cache and registry entries are Windows-only; skipped");
+                }
+
+                if (legacy)
+                {
+                    progress.Report(new InstallProgress($"Renaming the legacy folder to {InstallPaths.MigratedLegacyInstallDirectory}", 98));
+                    DeleteDirectory(InstallPaths.MigratedLegacyInstallDirectory);
+                    Directory.Move(InstallPaths.LegacyInstallDirectory, InstallPaths.MigratedLegacyInstallDirectory);
+                }
+
+                File.WriteAllLines(Path.Combine(targetDirectory, InstalledFilesListName), installedPaths.Order());
+            }
+            catch
+            {
+                RollBack(targetDirectory, restoreDirectory, existed, keepRestoreCopy: backupExisting);
+                throw;
+            }
+
+            if (restoreDirectory is not null && !backupExisting)
+            {
+                DeleteDirectory(restoreDirectory);
+            }
+
+            log($"Installed FuelDirect2 {General.version} to {targetDirectory}");
+        }, token);
     }
 
     public Task RemoveAsync(string installDirectory, bool preserveData, CancellationToken token)
     {
         return Task.Run(() => Remove(installDirectory, preserveData), token);
-    }
-
-    private void InstallOrUpdate(
-        string installDirectory,
-        IReadOnlyCollection<InstallerComponent> components,
-        bool preserveData,
-        bool startMenuShortcuts,
-        bool desktopShortcuts,
-        bool backupExisting,
-        OleBridgeArchitecture oleBridgeArchitecture,
-        CancellationToken token)
-    {
-        // A legacy folder is not installed over: setup installs to Program Files, carries the legacy
-        // files over when data is kept, and renames the legacy folder once the install succeeded.
-        var legacy = IsLegacyInstallDirectory(installDirectory) && ExistingInstallFound(installDirectory);
-        var targetDirectory = NormalizeDirectory(legacy ? InstallPaths.DefaultInstallDirectory : installDirectory);
-        var selected = components.Where(component => component.IsSelected || component.IsRequired).ToList();
-        log($"Installing {string.Join(", ", selected.Select(component => component.Id))} to {targetDirectory}");
-
-        if (OperatingSystem.IsWindows())
-        {
-            InstallMissingRuntimes(selected, oleBridgeArchitecture, token);
-        }
-
-        token.ThrowIfCancellationRequested();
-        var existed = Directory.Exists(targetDirectory);
-        string? restoreDirectory = null;
-
-        if (existed && Directory.EnumerateFileSystemEntries(targetDirectory).Any())
-        {
-            // The copy is the rollback source; a requested backup is kept after success as well.
-            restoreDirectory = backupExisting ? $"{targetDirectory}.backup-{DateTime.Now:yyyyMMdd-HHmmss}" : $"{targetDirectory}.rollback";
-            progress.Report(new InstallProgress(backupExisting ? $"Backing up {targetDirectory}" : $"Preparing rollback copy of {targetDirectory}", 15));
-            DeleteDirectory(restoreDirectory);
-            CopyDirectory(targetDirectory, restoreDirectory, CancellationToken.None);
-            log($"Copied the existing install to {restoreDirectory}");
-        }
-
-        try
-        {
-            if (!preserveData)
-            {
-                // Without kept data the folder starts empty, so only the selected components remain.
-                DeleteDirectory(targetDirectory);
-            }
-            else if (legacy)
-            {
-                progress.Report(new InstallProgress($"Migrating data from {installDirectory}", 20));
-                CopyDirectory(installDirectory, targetDirectory, token);
-            }
-
-            Directory.CreateDirectory(targetDirectory);
-            var installedPaths = preserveData ? ReadInstalledPaths(targetDirectory) : new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-
-            for (var index = 0; index < selected.Count; index++)
-            {
-                CopyComponent(selected[index], targetDirectory, installedPaths, 25 + (index * 60.0 / selected.Count), 60.0 / selected.Count, token);
-            }
-
-            token.ThrowIfCancellationRequested();
-
-            if (OperatingSystem.IsWindows())
-            {
-                FinishWindowsInstall(targetDirectory, selected, startMenuShortcuts, desktopShortcuts, oleBridgeArchitecture, installedPaths);
-            }
-            else
-            {
-                log("COM registration, shortcuts, setup cache and registry entries are Windows-only; skipped");
-            }
-
-            if (legacy)
-            {
-                progress.Report(new InstallProgress($"Writing the legacy folder as {InstallPaths.MigratedLegacyInstallDirectory}", 98));
-                DeleteDirectory(InstallPaths.MigratedLegacyInstallDirectory);
-                Directory.Move(installDirectory, InstallPaths.MigratedLegacyInstallDirectory);
-            }
-
-            File.WriteAllLines(Path.Combine(targetDirectory, InstalledFilesListName), installedPaths.Order());
-        }
-        catch
-        {
-            RollBack(targetDirectory, restoreDirectory, existed, keepRestoreCopy: backupExisting);
-            throw;
-        }
-
-        if (restoreDirectory is not null && !backupExisting)
-        {
-            DeleteDirectory(restoreDirectory);
-        }
-
-        log($"Installed FuelDirect2 {General.version} to {targetDirectory}");
     }
 
     private void CopyComponent(InstallerComponent component, string targetDirectory, ISet<string> installedPaths, double startPercent, double percentSpan, CancellationToken token)
