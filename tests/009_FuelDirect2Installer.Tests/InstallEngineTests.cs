@@ -22,6 +22,7 @@ public sealed class InstallEngineTests : IDisposable
     public void Dispose()
     {
         Directory.Delete(root, recursive: true);
+        InstallPaths.CleanupTemporaryPackages();
     }
 
     [Fact]
