@@ -21,12 +21,10 @@ namespace FuelDirectUpdater
                     proc.Kill();
                 }
             }
-            // The constructor does all the work and its async calls return early, so Main has to
-            // keep the process alive.
-            _ = new Updater();
-            // Busy wait that never returns; the process ends through Environment.Exit once the
-            // update is installed or declined.
-            while (true) { }
+            // The constructor starts the work; Main waits until the check, and a download the user
+            // accepted, have finished. Installing or declining the update ends the process earlier
+            // through Environment.Exit.
+            new Updater().Completion.Wait();
         }
     }
 }

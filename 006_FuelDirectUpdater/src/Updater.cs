@@ -22,26 +22,30 @@ namespace FuelDirectUpdater
         public string UpdateDirPath { get; private set; } = string.Empty;
         public string DirPath { get; private set; } = string.Empty;
         public string OLDDirPath { get; private set; } = string.Empty;
-        private string UpdateUrl = "https://update-server.example/prisma/update/solrenix/" ;
+        private string UpdateUrl = General.ReadSetting("SOLRENIX_UPDATER_URL", "https://update-server.example/prisma/update/solrenix/");
         private string LOGFILE = "manualupdatedownload.txt";
         string currentversion = string.Empty;
         string latestversion = string.Empty;
         string checksum = string.Empty;
+        /// <summary>
+        /// Finishes once the check, and a download the user accepted, have run.
+        /// </summary>
+        public Task Completion { get; } = Task.CompletedTask;
         public Updater()
         {
             // Versions are checked only once the Update folder has been cleared and recreated.
             if (GetSoftwareDirectories())
             {
-                CheckVersions();
+                Completion = CheckVersions();
             }
             
         }
 
         /// <summary>
-        /// async void, so the constructor does not wait for it and errors only reach the catch
-        /// below.
+        /// The constructor does not wait for it but keeps its task in Completion; errors only reach
+        /// the catch below.
         /// </summary>
-        private async void CheckVersions()
+        private async Task CheckVersions()
         {
             try
             {
@@ -109,11 +113,11 @@ namespace FuelDirectUpdater
                     }
                     if (pressedKey.Key == ConsoleKey.Y)
                     {
-                        Download();
+                        await Download();
                     }
                     else if (pressedKey.Key == ConsoleKey.N)
                     {
-                        // Declining quits straight away, since Main would otherwise spin forever.
+                        // Declining quits straight away.
                         Environment.Exit(0);
                     }
                 }
@@ -162,9 +166,10 @@ namespace FuelDirectUpdater
         }
 
         /// <summary>
-        /// The completion event, not the await, goes on to verify and install the release.
+        /// The completion event goes on to verify and install the release; it runs before the
+        /// await returns.
         /// </summary>
-        async void Download()
+        async Task Download()
         {
             try
             {
