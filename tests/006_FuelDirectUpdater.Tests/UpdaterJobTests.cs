@@ -71,7 +71,7 @@ public class UpdaterJobTests : IClassFixture<UpdateHosts>
     public void ReleaseMissingOnTheServerEndsTheProgramWithTheError()
     {
         string output = RunUpdater("1.2.3", "01.02.05", hosts.ZipSha2, "y");
-        Assert.Contains("404", output);
+        Assert.Contains("(404) File not found", output);
         AssertNothingSwapped(output);
     }
 
