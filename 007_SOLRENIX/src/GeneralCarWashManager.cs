@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using SOLRENIX.Models;
+using SOLRENIX.Models.CarWash;
 
 namespace SOLRENIX
 {

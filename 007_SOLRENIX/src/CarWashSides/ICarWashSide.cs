@@ -1,4 +1,6 @@
+using SOLRENIX.Enums;
 using SOLRENIX.Models;
+using SOLRENIX.Models.CarWash;
 using System.Collections.Generic;
 
 namespace SOLRENIX.CarWashSides
@@ -9,6 +11,8 @@ namespace SOLRENIX.CarWashSides
     /// </summary>
     public interface ICarWashSide
     {
+        CarWashCapabilities Capabilities { get; }
+
         bool Start();
 
         CarWashStatusResult GetStatus();

@@ -9,5 +9,6 @@ namespace SOLRENIX.Enums
         Online = 1,
         Offline = 2,
         OutOfService = 3,
+        Fault = 4,
     }
 }

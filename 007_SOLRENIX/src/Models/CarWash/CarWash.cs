@@ -260,12 +260,11 @@ public class CarWash
             _ => new DefaultSerialTransportBehavior()
         };
 
-        if (CommType == CommType.SERIAL)
+        if (CommType == CommType.Serial)
             Transport = transportFactory?.Invoke(this, behavior) ?? new SerialPortTransport(this, behavior);
 
-        if (Protocol == CarWashProtocol.RYKO && Transport != null)
-            Side = new Ryko(this, Transport, ParseRykoProfile(Variant));
-        else if (Protocol == CarWashProtocol.UNITEC && Transport != null)
+        // RYKO and EXACT1 get no side: no file of the project describes their protocols.
+        if (Protocol == CarWashProtocol.UNITEC && Transport != null)
             Side = BuildUnitecSide(Transport);
     }
 
@@ -286,11 +285,6 @@ public class CarWash
         CarWashProtocol.UNITECPOS4000 or CarWashProtocol.UNITECE3000 or CarWashProtocol.UNITECE4000 or CarWashProtocol.UNITECENTERLINK => CarWashProtocol.UNITEC,
         _ => protocol
     };
-
-    private static RykoProfile ParseRykoProfile(string value)
-    {
-        return Ryko.ParseProfile(value);
-    }
 
     private static Parity ParseParity(string value)
     {

@@ -1,4 +1,5 @@
 using SOLRENIX.Models;
+using SOLRENIX.Models.CarWash;
 using SOLRENIX.Transports.Serial.Models;
 
 namespace SOLRENIX.Transports.Serial.Behaviors

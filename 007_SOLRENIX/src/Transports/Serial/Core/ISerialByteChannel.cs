@@ -1,5 +1,4 @@
 using System;
-using SOLRENIX.Transports.Serial.Devices;
 using SOLRENIX.Transports.Serial.Models;
 
 namespace SOLRENIX.Transports.Serial.Core
