@@ -44,12 +44,14 @@ namespace SOLRENIX
             Directory.CreateDirectory(JSON_DIRECTORY_NAME);
 
             GUIChannel gui = null;
+            var posChannels = new List<POSChannel>();
             int exitCode = 0;
             try
             {
                 GDM = new GeneralDispenserManager();
                 XmlNode guiNode = General.configuration.DocumentElement?.SelectSingleNode("GUI");
                 if (guiNode != null) gui = new GUIChannel(guiNode);
+                foreach (XmlNode posNode in General.configuration.DocumentElement.SelectNodes("POS")) posChannels.Add(new POSChannel(posNode));
             }
             catch (Exception ex)
             {
@@ -64,6 +66,7 @@ namespace SOLRENIX
             }
 
             gui?.Close();
+            posChannels.ForEach(p => p.Close());
             GDM?.Close();
             Utils.LogAndPrintMsg("SOLRENIX stopped", logfile);
             return exitCode;

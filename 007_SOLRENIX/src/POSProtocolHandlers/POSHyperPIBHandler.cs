@@ -785,9 +785,11 @@ namespace SOLRENIX.POSProtocolHandlers
                 if (string.IsNullOrEmpty(message))
                     return string.Empty;
 
-                string cleaned = message.Trim(new[] { '\0', '\r', '\n' });
+                // Only what precedes STX is trimmed: the check byte after ETX may itself be NUL,
+                // CR or LF.
+                string cleaned = message.TrimStart(new[] { '\0', '\r', '\n' });
                 if (!IsFramedMessage(cleaned))
-                    return cleaned;
+                    return cleaned.TrimEnd(new[] { '\0', '\r', '\n' });
 
                 // Locates the frame: the body runs from the first STX up to the first ETX after
                 // it, and exactly one checksum character must follow that ETX. A frame with
