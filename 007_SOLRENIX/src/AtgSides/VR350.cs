@@ -1,5 +1,5 @@
 using SOLRENIX.Enums;
-using SOLRENIX.Models.ATG;
+using SOLRENIX.Models;
 using AlteRel;
 using Newtonsoft.Json;
 using System;
@@ -16,9 +16,9 @@ namespace SOLRENIX.AtgSides
     /// </summary>
     public class VR350
     {
-        private SOLRENIX.Models.ATG.ATG ATG { get; set; }
+        private SOLRENIX.Models.ATG ATG { get; set; }
 
-        public VR350(SOLRENIX.Models.ATG.ATG atg)
+        public VR350(SOLRENIX.Models.ATG atg)
         {
             ATG = atg;
             // DoProcess is started here without being awaited, so the constructor returns at the
@@ -853,7 +853,7 @@ namespace SOLRENIX.AtgSides
             {
                 // Any exception from the ATG is turned into an empty string. Callers then fail the
                 // empty-reply check and return false instead of throwing.
-                return await ATG.SendMessageAsync(cmd);
+                return await ATG.sendMessage(cmd);
             }
             catch (Exception ex)
             {

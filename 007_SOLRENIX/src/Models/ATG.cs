@@ -134,7 +134,7 @@ namespace SOLRENIX.Models
 						new VR350(this);
 						break;
 					case ATGProtocol.VR250:
-						new VR250(this);
+						AlteRel.Utils.LogAndPrintMsg("ATG VR250: no side is written for this protocol, the console is not polled", Program.logfile);
 						break;
 					case ATGProtocol.INCON:
 						break;
@@ -221,6 +221,21 @@ namespace SOLRENIX.Models
 
 				if (commType == CommType.Serial)
 				{
+					if (spATG != null)
+					{
+						if (!spATG.IsOpen)
+						{
+							channelInitialized = false;
+							spATG = null;
+							return string.Empty;
+						}
+
+						spATG.Write(message);
+
+						await Task.Delay(2000);
+
+						response = spATG.ReadExisting();
+					}
 				}
 				else if (commType == CommType.Ethernet)
 				{
@@ -253,6 +268,32 @@ namespace SOLRENIX.Models
 			{
 				AlteRel.Utils.LogMsg("sendMessage", logfile, ex, 0, null, true, true, 25, General.version);
 				return String.Empty;
+			}
+		}
+
+		private static int reportTank = 0;	// tank named by TANKMONITORSTARTREPORT, 0 = every tank
+
+		/// <summary>
+		/// Answers the FD tank verbs from the tanks the ATG sides keep: TANKMONITORSTARTREPORT (Data = tank id, empty or 0 = all)
+		/// picks the tanks, TANKMONITORREPORTSTATUS tells whether they have been polled, TANKMONITORREPORT gives one line per tank.
+		/// </summary>
+		public static List<string> AnswerTankVerb(string verb, Dictionary<string, string> data)
+		{
+			List<ATGTank> reported = Program.ATGs.SelectMany(a => a.tanks).Where(t => reportTank == 0 || t.Id == reportTank).ToList();
+			switch (verb.ToUpper())
+			{
+				case "TANKMONITORSTARTREPORT":
+					int tankId = AlteRel.Utils.ParseInt(data.GetValueOrDefault("Data"));
+					if (tankId != 0 && !Program.ATGs.Any(a => a.getATGTank(tankId) != null))
+						return new List<string> { "Error=SYSTEM_INVALID_DATA", "Code=2", "Message=Unknown tank " + tankId };
+					reportTank = tankId;
+					return new List<string> { "Result=OK" };
+				case "TANKMONITORREPORTSTATUS":
+					return new List<string> { "Status=" + (reported.Count > 0 && reported.All(t => t.lastpoll != null) ? "READY" : "PENDING"), "Tanks=" + reported.Count };
+				case "TANKMONITORREPORT":
+					return reported.Select(t => "Tank" + t.Id.ToString("00") + "=" + Newtonsoft.Json.JsonConvert.SerializeObject(t)).ToList();
+				default:
+					return new List<string> { "Error=SYSTEM_INVALID_FUNC", "Code=1", "Message=Unknown command" };
 			}
 		}
 
