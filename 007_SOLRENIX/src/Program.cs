@@ -18,6 +18,7 @@ namespace SOLRENIX
         public static string JSON_DIRECTORY_NAME = Path.Combine(AppContext.BaseDirectory, "json");
 
         public static GeneralDispenserManager GDM;
+        public static List<Models.ATG> ATGs = new List<Models.ATG>();
 
         public static int Main(string[] args)
         {
@@ -40,7 +41,7 @@ namespace SOLRENIX
                 active = false;
                 return 1;
             }
-            availableSerialPorts = SerialPort.GetPortNames();
+            availableSerialPorts = SerialPort.GetPortNames().Concat(Directory.Exists("/dev/pts") ? Directory.GetFiles("/dev/pts") : Array.Empty<string>()).ToArray();
             Directory.CreateDirectory(JSON_DIRECTORY_NAME);
 
             GUIChannel gui = null;
@@ -48,6 +49,7 @@ namespace SOLRENIX
             try
             {
                 GDM = new GeneralDispenserManager();
+                foreach (XmlNode atgNode in General.configuration.DocumentElement.SelectNodes("ATG")) ATGs.Add(new Models.ATG(atgNode));
                 XmlNode guiNode = General.configuration.DocumentElement?.SelectSingleNode("GUI");
                 if (guiNode != null) gui = new GUIChannel(guiNode);
             }

@@ -1,0 +1,125 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using SOLRENIX.Enums;
+using SOLRENIX.Models;
+using Xunit;
+
+namespace SOLRENIX.Atg.Tests;
+
+/// <summary>
+/// A site with two tank consoles: the VR350 stand-in on TCP and a second one on one end of a socat pty pair,
+/// and SOLRENIX's own Main running in this process on a config with one &lt;ATG&gt; for each.
+/// </summary>
+public sealed class Site : IDisposable
+{
+    private readonly List<Process> processes = new();
+    private readonly Thread main;
+
+    public Site()
+    {
+        Process socat = Start("socat", "-d -d pty,raw,echo=0 pty,raw,echo=0");
+        string[] ptys = { Pty(socat), Pty(socat) };
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        Start("dotnet", $"VR350Console.dll --tcp {port}").StandardOutput.ReadLine();
+        Start("dotnet", $"VR350Console.dll --serial {ptys[1]} --tank 3,900,15000,0,15").StandardOutput.ReadLine();
+
+        string config = Path.GetTempFileName();
+        File.WriteAllText(config, "<Config>" +
+            $"<ATG><Protocol>VR350</Protocol><CommType>Ethernet</CommType><IPAddress>127.0.0.1</IPAddress><Port>{port}</Port><TANKS><tank ID=\"1\"/><tank ID=\"2\"/></TANKS></ATG>" +
+            $"<ATG><Protocol>VR350</Protocol><CommType>Serial</CommType><Port>{ptys[0]}</Port><Baud>9600</Baud><DataBits>8</DataBits><StopBits>1</StopBits><Parity>None</Parity><ID>2</ID><TANKS><tank ID=\"3\"/></TANKS></ATG>" +
+            "</Config>");
+        main = new Thread(() => Program.Main(new[] { config }));
+        main.Start();
+    }
+
+    private Process Start(string file, string arguments)
+    {
+        var process = Process.Start(new ProcessStartInfo(file, arguments)
+        { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = AppContext.BaseDirectory })!;
+        processes.Add(process);
+        return process;
+    }
+
+    private static string Pty(Process socat)
+    {
+        string line;
+        while (!(line = socat.StandardError.ReadLine()!).Contains("PTY is ")) { }
+        return line.Substring(line.IndexOf("PTY is ") + 7).Trim();
+    }
+
+    public ATGTank Tank(int atg, int id) => Program.ATGs[atg].getATGTank(id)!;
+
+    public static void Until(Func<bool> condition, int timeoutSeconds)
+    {
+        var deadline = DateTime.Now.AddSeconds(timeoutSeconds);
+        while (!condition())
+        {
+            Assert.True(DateTime.Now < deadline, "condition not reached in time");
+            Thread.Sleep(200);
+        }
+    }
+
+    public void Dispose()
+    {
+        Program.active = false;
+        main.Join(10000);
+        foreach (Process process in processes) { process.Kill(); process.Dispose(); }
+    }
+}
+
+public class AtgTests : IClassFixture<Site>
+{
+    private readonly Site site;
+
+    public AtgTests(Site site) => this.site = site;
+
+    [Fact]
+    public void Job1_TcpConsoleIsReadIntoTheTanks()
+    {
+        // CSLD is the last request of a pass: once it is read, every report of the pass is in.
+        Site.Until(() => Program.ATGs.Count == 2 && site.Tank(0, 2).clsdresult != null, 180);
+        ATGTank full = site.Tank(0, 1), low = site.Tank(0, 2);
+        Assert.Equal((12000m, 8000m, 16.5m), (full.inventory, full.ullage, full.temp));
+        Assert.Equal(12000m, Assert.Single(full.deliveries).endingVolume);
+        Assert.Equal(7000m, full.deliveries[0].startingVolume);
+        Assert.Equal(12000m, full.leakDetectReport.startingVolume);
+        Assert.Equal((TankAlarmStatus.NORMAL, TankAlarmStatus.ALARM), (full.alarmStatus.Value, low.alarmStatus.Value));
+        Assert.Empty(full.alarms);
+        Assert.Equal(AlarmTypes.TankLowProductAlarm, Assert.Single(low.alarms).alarm);
+        Assert.Equal(7.5m, Assert.Single(low.leakTestHistoryReports).percentageOfFullVolume);
+        Assert.Equal((TankProfiles.Linear, CLSDResultStatus.Pass), (low.profile.Value, low.clsdresult.Value));
+    }
+
+    [Fact]
+    public void Job2_SerialConsoleIsReadIntoTheTanks()
+    {
+        Site.Until(() => Program.ATGs.Count == 2 && site.Tank(1, 3).clsdresult != null, 180);
+        ATGTank tank = site.Tank(1, 3);
+        Assert.Equal((900m, 14100m), (tank.inventory, tank.ullage));
+        Assert.Equal(900m, Assert.Single(tank.deliveries).endingVolume);
+        Assert.Equal(TankAlarmStatus.ALARM, tank.alarmStatus);
+        Assert.Equal(AlarmTypes.TankLowProductAlarm, Assert.Single(tank.alarms).alarm);
+        Assert.Equal((TankProfiles.Linear, CLSDResultStatus.Pass), (tank.profile.Value, tank.clsdresult.Value));
+    }
+
+    [Fact]
+    public void Job3_TankVerbsAnswerFromTheTanks()
+    {
+        Site.Until(() => Program.ATGs.Count == 2 && Program.ATGs.All(a => a.tanks.All(t => t.lastpoll != null)), 60);
+        var none = new Dictionary<string, string>();
+        Assert.Equal(new[] { "Status=READY", "Tanks=3" }, ATG.AnswerTankVerb("TANKMONITORREPORTSTATUS", none));
+
+        Assert.StartsWith("Error=", ATG.AnswerTankVerb("TANKMONITORSTARTREPORT", new() { ["Data"] = "9" })[0]);
+        Assert.Equal(new[] { "Result=OK" }, ATG.AnswerTankVerb("TANKMONITORSTARTREPORT", new() { ["Data"] = "3" }));
+        string line = Assert.Single(ATG.AnswerTankVerb("TANKMONITORREPORT", none));
+        Assert.StartsWith("Tank03={", line);
+        Assert.Contains("\"inventory\":900.0", line);
+
+        Assert.Equal(new[] { "Result=OK" }, ATG.AnswerTankVerb("TANKMONITORSTARTREPORT", new() { ["Data"] = "" }));
+        Assert.Equal(3, ATG.AnswerTankVerb("TANKMONITORREPORT", none).Count);
+    }
+}
