@@ -1,7 +1,7 @@
 // Stand-in for a Veeder-Root tank console (VR350 commands), for tests and local runs of SOLRENIX's ATG side.
 // It keeps a few tanks and answers the requests AtgSides/VR350.cs sends (i201, i202TT, i203, i205, i206, i207,
 // i217, i251) in the framing that file parses: SOH, echoed command, YYMMDDhhmm, records, "&&", 4 hex checksum, ETX.
-// Start: dotnet run --project stubs/VR350Console -- --tcp 10001 | --serial /dev/pts/N   [--tank ID,volume,capacity,water,temp]...
+// Start: dotnet run --project stubs/VR350Console -- --tcp 10002 | --serial /dev/pts/N   [--tank ID,volume,capacity,water,temp]...
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
@@ -9,7 +9,7 @@ using System.Text;
 
 var tanks = new List<ConsoleTank>();
 string? serial = null;
-int tcpPort = 10001;
+int tcpPort = 10002;
 for (int i = 0; i + 1 < args.Length; i += 2)
 {
     if (args[i] == "--tcp") tcpPort = int.Parse(args[i + 1]);

@@ -115,11 +115,12 @@ public class AtgTests : IClassFixture<Site>
 
         Assert.StartsWith("Error=", ATG.AnswerTankVerb("TANKMONITORSTARTREPORT", new() { ["Data"] = "9" })[0]);
         Assert.Equal(new[] { "Result=OK" }, ATG.AnswerTankVerb("TANKMONITORSTARTREPORT", new() { ["Data"] = "3" }));
-        string line = Assert.Single(ATG.AnswerTankVerb("TANKMONITORREPORT", none));
-        Assert.StartsWith("Tank03={", line);
-        Assert.Contains("\"inventory\":900.0", line);
+        List<string> report = ATG.AnswerTankVerb("TANKMONITORREPORT", none);
+        Assert.Equal(new[] { "Tanks=1" }, report.Take(1));
+        Assert.StartsWith("Tank03={", report[1]);
+        Assert.Contains("\"inventory\":900.0", report[1]);
 
         Assert.Equal(new[] { "Result=OK" }, ATG.AnswerTankVerb("TANKMONITORSTARTREPORT", new() { ["Data"] = "" }));
-        Assert.Equal(3, ATG.AnswerTankVerb("TANKMONITORREPORT", none).Count);
+        Assert.Equal("Tanks=3", ATG.AnswerTankVerb("TANKMONITORREPORT", none)[0]);
     }
 }

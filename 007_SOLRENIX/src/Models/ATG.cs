@@ -275,7 +275,7 @@ namespace SOLRENIX.Models
 
 		/// <summary>
 		/// Answers the FD tank verbs from the tanks the ATG sides keep: TANKMONITORSTARTREPORT (Data = tank id, empty or 0 = all)
-		/// picks the tanks, TANKMONITORREPORTSTATUS tells whether they have been polled, TANKMONITORREPORT gives one line per tank.
+		/// picks the tanks, TANKMONITORREPORTSTATUS tells whether they have been polled, TANKMONITORREPORT gives their count, then one line per tank.
 		/// </summary>
 		public static List<string> AnswerTankVerb(string verb, Dictionary<string, string> data)
 		{
@@ -291,7 +291,7 @@ namespace SOLRENIX.Models
 				case "TANKMONITORREPORTSTATUS":
 					return new List<string> { "Status=" + (reported.Count > 0 && reported.All(t => t.lastpoll != null) ? "READY" : "PENDING"), "Tanks=" + reported.Count };
 				case "TANKMONITORREPORT":
-					return reported.Select(t => "Tank" + t.Id.ToString("00") + "=" + Newtonsoft.Json.JsonConvert.SerializeObject(t)).ToList();
+					return reported.Select(t => "Tank" + t.Id.ToString("00") + "=" + Newtonsoft.Json.JsonConvert.SerializeObject(t)).Prepend("Tanks=" + reported.Count).ToList();
 				default:
 					return new List<string> { "Error=SYSTEM_INVALID_FUNC", "Code=1", "Message=Unknown command" };
 			}
