@@ -1,0 +1,99 @@
+using PumpBoard;
+using SOLRENIX.Enums;
+using SOLRENIX.Models;
+
+namespace SOLRENIX.Tests;
+
+/// <summary>
+/// Rules and error paths the jobs rest on, through the running controller.
+/// </summary>
+public class RuleTests
+{
+    [Fact]
+    public void LostBoardLinkLogsPositionsOffAndTheyLogOnAgainWhenItReturns()
+    {
+        var board = new Board(0, new[] { 1 });
+        int port = board.Port;
+        using (var controller = new Controller(Controller.Channel(1, "Mechanical", port, 1)))
+        {
+            Controller.Until(() => controller.Ask("GETPOSITIONSTATUS").StartsWith("16"));
+            board.Stop();
+            Controller.Until(() => controller.Ask("GETPOSITIONSTATUS").StartsWith("06"));
+            board = new Board(port, new[] { 1 });
+            Controller.Until(() => controller.Ask("GETPOSITIONSTATUS").StartsWith("16"));
+        }
+        board.Stop();
+    }
+
+    [Fact]
+    public void AuthorisationWithoutFlowIsDroppedWhenTheHandleGoesDown()
+    {
+        var board = new Board(0, new[] { 1 });
+        using (new Controller(Controller.Channel(1, "Mechanical", board.Port, 1)))
+        {
+            Dispenser d = Program.GDM.getDispenser(1);
+            Controller.Until(() => d.LoggedOn);
+            board.Lift(1, 1);
+            Controller.Until(() => d.OffHook);
+            Assert.True(Program.GDM.Authorize(1, MOPType.Credit, null, null, null, null, null));
+            Controller.Until(() => board.StateOf(1) == 'A');
+            board.HangUp(1);
+            Controller.Until(() => !d.OffHook && !d.Authorization_Enabled);
+            board.Lift(1, 1);
+            Controller.Until(() => d.OffHook);
+            Thread.Sleep(500);
+            Assert.Equal('H', board.StateOf(1));
+        }
+        board.Stop();
+    }
+
+    [Fact]
+    public void VolumePresetIsSentAsAnAmountAtTheCashPrice()
+    {
+        var board = new Board(0, new[] { 1 });
+        using (new Controller(Controller.Channel(1, "Mechanical", board.Port, 1)))
+        {
+            var gdm = Program.GDM;
+            Dispenser d = gdm.getDispenser(1);
+            Controller.Until(() => d.LoggedOn);
+            // the board runs at the tier of the position; cash is chosen before the cash price is set
+            Assert.True(gdm.SetOperatingTier(1, MOPType.Cash));
+            gdm.SetGradeMap(1, '2', 1);
+            gdm.SetPrice('2', 1.5m, 1, 0);
+            Controller.Until(() => board.Pumps[1].Prices[1] == 1.5m);
+            board.Lift(1, 1);
+            Controller.Until(() => d.OffHook);
+            Assert.True(gdm.Authorize(1, MOPType.Cash, null, 2m, null, 1, null));
+            Controller.Until(() => board.StateOf(1) == 'A');
+            Assert.Equal(3.00m, board.Pumps[1].Limit);
+        }
+        board.Stop();
+    }
+
+    [Fact]
+    public void ManagerRefusesCommandsForUnknownOrLoggedOffPositions()
+    {
+        // position 2 is configured but its pump does not answer, so it stays logged off
+        var board = new Board(0, new[] { 1 });
+        using (var controller = new Controller(Controller.Channel(1, "Mechanical", board.Port, 1, 2)))
+        {
+            var gdm = Program.GDM;
+            Controller.Until(() => controller.Ask("GETPOSITIONSTATUS").StartsWith("10"));
+            Assert.False(gdm.Authorize(2, MOPType.Credit, 10m, null, null, null, null));
+            Assert.False(gdm.Authorize(5, MOPType.Credit, 10m, null, null, null, null));
+            Assert.False(gdm.Stop(5));
+            Assert.False(gdm.RemoveDispenser(5));
+            Assert.False(gdm.AddDispenser(17));
+            Assert.False(gdm.SetGradeMap(1, '1', General.MAX_HOSES + 1));
+            Assert.False(gdm.SetPrice('1', 1m, 1, 4));
+        }
+        board.Stop();
+    }
+
+    [Fact]
+    public void StartWithoutItsConfigurationEndsWithAnError()
+    {
+        Assert.Equal(1, Program.Main(new[] { Path.Combine(Path.GetTempPath(), "no-such-config.xml") }));
+        Assert.False(Program.active);
+    }
+}
