@@ -182,10 +182,7 @@ namespace SOLRENIX
                 case POSProtocol.PCC:
                     return POSPCCHandler.ProcessMessage(message, this, client);
                 case POSProtocol.FuelDirectSocketSerial:
-                    // FD text (issue 5): becomes `return POSFDHandler.ProcessMessage(message, this);`
-                    // once that handler exists.
-                    Utils.LogMsg("POSChannel: FuelDirectSocketSerial handler not available", Program.logfile);
-                    return "";
+                    return POSFDHandler.ProcessMessage(message, this);
                 default:
                     Utils.LogMsg($"POSChannel: no handler for protocol {protocol}", Program.logfile);
                     return "";

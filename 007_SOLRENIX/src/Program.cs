@@ -2,6 +2,7 @@ using System.IO.Ports;
 using System.Runtime.InteropServices;
 using System.Xml;
 using AlteRel;
+using SOLRENIX.POSProtocolHandlers;
 
 namespace SOLRENIX
 {
@@ -19,6 +20,11 @@ namespace SOLRENIX
 
         public static GeneralDispenserManager GDM;
         public static List<Models.ATG> ATGs = new List<Models.ATG>();
+        internal static GeneralCarWashManager GCWM;
+        /// <summary>
+        /// The car-wash requests of the POS protocols, each for the car wash of its id.
+        /// </summary>
+        internal static PccCarWashCommandService CarWashCommands = new PccCarWashCommandService(id => GCWM?.GetCarWash(id) is { } carWash ? new PccCarWashTarget(carWash) : null);
 
         public static int Main(string[] args)
         {
@@ -50,6 +56,7 @@ namespace SOLRENIX
             try
             {
                 GDM = new GeneralDispenserManager();
+                GCWM = new GeneralCarWashManager();
                 foreach (XmlNode atgNode in General.configuration.DocumentElement.SelectNodes("ATG")) ATGs.Add(new Models.ATG(atgNode));
                 XmlNode guiNode = General.configuration.DocumentElement?.SelectSingleNode("GUI");
                 if (guiNode != null) gui = new GUIChannel(guiNode);
