@@ -334,10 +334,9 @@ public sealed class FuelDirectApplication : IFuelDirectApplication, IDisposable
 
     private void SendLegacyPut(string command, string data, LegacyDataMode mode)
     {
-        // Puts send without waiting for a reply, so the response here is always empty and
-        // LooksLikeError never fires on this path; the server's reply, if any, is left unread on
-        // the socket.
-        var response = SendBlock(command, NormalizeLegacyData(data, mode), expectResponse: false);
+        // Puts read the server's reply like gets, so it is never left on the socket for the next
+        // call to read; an error reply is raised as a COMException.
+        var response = SendBlock(command, NormalizeLegacyData(data, mode));
         if (LooksLikeError(response))
         {
             throw new COMException(response, unchecked((int)0x80004005));
