@@ -857,7 +857,7 @@ namespace SOLRENIX.POSProtocolHandlers
                             retVal += "1";
                         }
 
-                        retVal += disp.OffHook.ToString(); //Nozzle status
+                        retVal += disp.OffHook ? "1" : "0"; //Nozzle status
                         retVal += disp.CustomerMadeSelection.ToString(); //Has preselected fuel grade
                         retVal += (disp.SaleHose).ToString(); //Selected fuel grade
 

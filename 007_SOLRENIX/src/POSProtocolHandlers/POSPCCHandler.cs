@@ -50,6 +50,7 @@ namespace SOLRENIX.POSProtocolHandlers
                 if (body.StartsWith("!A")) return MultiHoseAuthorize(body, pc);
                 if (body.StartsWith("!B")) return SaleInfo(body, Digits(body, 2, 4), body.Substring(6), pc);
 
+                if ("CDNBIJA".IndexOf(body[0]) < 0) return Error(0, 1);
                 int id = Digits(body, 1, 2);
                 switch (body[0])
                 {
