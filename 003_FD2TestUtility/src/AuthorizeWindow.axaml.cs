@@ -14,6 +14,36 @@ using Avalonia.Interactivity;
 
 namespace FD2TestUtility
 {
+    /// <summary>
+    /// The preset chosen in the dialog. The FD path names the dollar preset Amount, so both names
+    /// stand for one value.
+    /// </summary>
+    public enum AuthorizePresetType
+    {
+        Dollar,
+        Amount = Dollar,
+        Volume,
+        Fillup,
+        FillupCash,
+        FillupCredit
+    }
+
+    /// <summary>
+    /// What OK hands back: Tier 1 is credit and 2 is cash; the hose fields are filled only when a
+    /// hose lock is chosen.
+    /// </summary>
+    public sealed class AuthorizeWindowResult
+    {
+        public int DispenserId;
+        public decimal AmountOrVolume;
+        public int Tier;
+        public AuthorizePresetType PresetType;
+        public bool HoseLockEnabled;
+        public bool IsMultiHose;
+        public int? SingleHose;
+        public int[] MultiHoses = Array.Empty<int>();
+    }
+
     public partial class AuthorizeWindow : Window
     {
         private readonly int dispenserId;

@@ -4,7 +4,7 @@
  * fdService when protocol equals the FD value, and through pccService otherwise. Price and
  * authorize payloads are fixed-width digit strings built with invariant culture, and their values
  * are clamped so each field keeps its width. Every exchange ends up in LastSentTextBox and
- * LastResponseTextBox, with the reply always passed through pccService.RenderPccControls. Child
+ * LastResponseTextBox, with PCC replies passed through pccService.RenderPccControls. Child
  * windows receive delegates back into this class, so their traffic also appears in the main
  * window's last-exchange boxes.
  */
@@ -414,9 +414,9 @@ private int GetPriceDecimals()
                 return;
             }
 
-            // The rendered reply goes to pccService.GetPccVersion, and the parsed result is stored
-            // in protocolV. The FD branch returns earlier and leaves protocolV unchanged.
-            string resp = SendPccAndShow("K");
+            // The raw reply goes to pccService.GetPccVersion, and the parsed result is stored in
+            // protocolV. The FD branch returns earlier and leaves protocolV unchanged.
+            string resp = SendPccAndShow("K", true);
             protocolV = Utils.ParseDecimal(pccService.GetPccVersion(resp));
         }
 
@@ -880,25 +880,24 @@ private int GetPriceDecimals()
         private string SendPccAndShow(string payload, bool getRaw = false)
         {
             // Records the payload, sends it through pccService.SendPcc with true as the second
-            // argument, and renders the reply. The rendered text fills the response box and is
-            // also what callers get back, so the version button parses rendered text rather than
-            // the raw reply.
+            // argument, and renders the reply into the response box. Callers get the raw reply
+            // when getRaw is set (the version button parses it), else the rendered text.
             LastSentTextBox.Text = payload;
 
             var resp = pccService.SendPcc(payload, true);
             var displayResp = pccService.RenderPccControls(resp);
             LastResponseTextBox.Text = displayResp;
-            return displayResp;
+            return getRaw ? resp : displayResp;
         }
 
         /// <summary>
         /// Display-only counterpart for exchanges already made elsewhere, mostly on the FD socket
-        /// path; the reply is still passed through RenderPccControls.
+        /// path. FD text replies are shown as they are; others pass through RenderPccControls.
         /// </summary>
         private void ShowTxRx(string tx, string rx)
         {
             LastSentTextBox.Text = tx;
-            var displayResp = pccService.RenderPccControls(rx);
+            var displayResp = protocol == (int)CommunicationProtocol.FD ? rx : pccService.RenderPccControls(rx);
             LastResponseTextBox.Text = displayResp;
         }
 

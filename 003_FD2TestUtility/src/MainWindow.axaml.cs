@@ -123,8 +123,9 @@ public partial class MainWindow : Window
 
     private void Protocol_Checked(object? sender, RoutedEventArgs e)
     {
-        // Tags that are missing or not numeric leave the protocol unchanged.
-        if (sender is RadioButton rb && int.TryParse(rb.Tag?.ToString(), out int p))
+        // IsCheckedChanged also fires for the radio being unchecked, which is skipped. Tags that
+        // are missing or not numeric leave the protocol unchanged.
+        if (sender is RadioButton rb && rb.IsChecked == true && int.TryParse(rb.Tag?.ToString(), out int p))
         {
             protocol = p;
         }
@@ -134,7 +135,8 @@ public partial class MainWindow : Window
     {
         // The same two text boxes serve both transports: the IP box holds the COM port name and
         // the port box holds the baud rate when serial is chosen. Each toggle overwrites them with
-        // defaults.
+        // defaults. The radio being unchecked also raises this event and is skipped.
+        if (sender is RadioButton rb && rb.IsChecked != true) return;
         isSerial = sender == RbSerial;
         SerialPanel.IsVisible = isSerial;
         if (isSerial)

@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace FD2TestUtility;
-
-public partial class MainWindow : Window
-{
-}
