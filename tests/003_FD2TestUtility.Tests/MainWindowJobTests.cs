@@ -86,33 +86,25 @@ public class MainWindowJobTests
             Click(w, b);
     }
 
-    [AvaloniaFact]
-    public void ConnectAndDisconnect_OverTcp()
+    [AvaloniaTheory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void ConnectAndDisconnect_OverTcpOrSerialPty(bool serial)
     {
-        using var peer = PosPeer.StartTcp();
-        var w = Open(peer);
-
-        Assert.True(C<TextBlock>(w, "ConnectedLabel").IsVisible);
-        Assert.Equal(["K"], Drain(peer));
-        Assert.Contains("PCC 8.00", C<TextBox>(w, "LastResponseTextBox").Text);
-
-        Click(w, "DisconnectButton");
-        Assert.False(C<TextBlock>(w, "ConnectedLabel").IsVisible);
-        w.Close();
-    }
-
-    [AvaloniaFact]
-    public void ConnectAndDisconnect_OverSerialPty()
-    {
-        using var peer = PosPeer.StartSerial();
+        using var peer = serial ? PosPeer.StartSerial() : PosPeer.StartTcp();
         var w = new MainWindow();
         w.Show();
-        C<RadioButton>(w, "RbSerial").IsChecked = true;
-        // The serial choice sticks (the unchecked TCP radio no longer resets it).
-        Assert.True(C<StackPanel>(w, "SerialPanel").IsVisible);
-        Assert.Equal("COM1", C<TextBox>(w, "IpTextBox").Text);
+        if (serial)
+        {
+            C<RadioButton>(w, "RbSerial").IsChecked = true;
+            // The serial choice sticks (the unchecked TCP radio no longer resets it).
+            Assert.True(C<StackPanel>(w, "SerialPanel").IsVisible);
+            Assert.Equal("COM1", C<TextBox>(w, "IpTextBox").Text);
+            C<TextBox>(w, "IpTextBox").Text = peer.ToolPty;
+        }
+        else
+            C<TextBox>(w, "PortTextBox").Text = peer.Port.ToString();
 
-        C<TextBox>(w, "IpTextBox").Text = peer.ToolPty;
         Click(w, "ConnectButton");
         Assert.True(C<TextBlock>(w, "ConnectedLabel").IsVisible);
         Assert.Equal(["K"], Drain(peer));
