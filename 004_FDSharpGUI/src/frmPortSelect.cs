@@ -538,14 +538,12 @@ namespace FDSharpGUI {
                     break;
                 case DispenserBrands.BENNETT:
                 case DispenserBrands.BENNETT485:
-                    string model = ModelTypeXMLToDisplay[dispenser.modelType];
-                    cbCfg1.SelectedIndex = GetDropdownIndex(ConfigType.BEN_MODEL, ref model);
+                    cbCfg1.SelectedIndex = GetDropdownIndex(ConfigType.BEN_MODEL, ref dispenser.modelType);
                     cbCfg2.SelectedIndex = GetDropdownIndex(ConfigType.NUM_OF_DISPLAYS, ref dispenser.numOfDisplays);
                     break;
                 case DispenserBrands.TOKHEIM:
-                    string tokmodel = ModelTypeXMLToDisplay[dispenser.modelType];
                     cbCfg1.SelectedIndex = GetDropdownIndex(ConfigType.GALLONS_LITRES, ref dispenser.IsGallons);
-                    cbCfg2.SelectedIndex = GetDropdownIndex(ConfigType.TOK_MODEL, ref tokmodel);
+                    cbCfg2.SelectedIndex = GetDropdownIndex(ConfigType.TOK_MODEL, ref dispenser.modelType);
                     break;
                 case DispenserBrands.KRAUS:
                     cbCfg1.SelectedIndex = GetDropdownIndex(ConfigType.KRAUS_MTI, ref dispenser.modelType);
@@ -747,6 +745,7 @@ namespace FDSharpGUI {
         }
         private int GetDropdownIndex(ConfigType type, ref string val)
         {
+            val = val ?? "";
             switch (type)
             {
                 case ConfigType.GB_MODEL:
@@ -840,7 +839,7 @@ namespace FDSharpGUI {
         }
         private int GetDropdownIndex_Reader(ConfigTypeReader type, ref string val)
         {
-            string realVal = val.Trim().ToUpper();
+            string realVal = (val ?? "").Trim().ToUpper();
             switch (type)
             {
                 case ConfigTypeReader.CON_MODEL:
