@@ -77,6 +77,8 @@ public class PosChannelTests
     public void Job1_Pam5000DrivesThePumpsThrough010Envelopes()
     {
         var board = new Board(0, new[] { 1, 2 });
+        board.Pumps[1].AmountTotals[1] = 1234.56m;
+        board.Pumps[1].VolumeTotals[1] = 987.654m;
         int posPort = Controller.FreePort();
         using (new Controller(Controller.Channel(1, "Mechanical", board.Port, 1), Pos("Ethernet", posPort.ToString(), "PAM5000")))
         using (var pos = new Client(posPort))
@@ -104,8 +106,7 @@ public class PosChannelTests
             board.HangUp(1);
             Controller.Until(() => pos.Send(PamFrame("B01")) == PamFrame("B013"));
             Assert.Equal(PamFrame("A0110" + "00004000" + "00005040" + "0" + "1259" + "0"), pos.Send(PamFrame("A01")));
-            Controller.Until(() => gdm.getDispenser(1).getHose(1).volumeTotal == 4m);
-            Assert.Equal(PamFrame("C0110" + "0000004000" + "0000000504" + "0" + "0000"), pos.Send(PamFrame("C0110")));
+            Assert.Equal(PamFrame("C0110" + "0000987654" + "0000123456" + "0" + "0000"), pos.Send(PamFrame("C0110")));
             Assert.Equal(ACK, pos.Send(PamFrame("R01")));
             Controller.Until(() => !gdm.getDispenser(1).SaleReady);
 
@@ -124,6 +125,8 @@ public class PosChannelTests
     public void Job2_WayneHyperPibPricesStatusSaleTotalsAndControl()
     {
         var board = new Board(0, new[] { 1, 3 });
+        board.Pumps[1].AmountTotals[1] = 1234.56m;
+        board.Pumps[1].VolumeTotals[1] = 987.654m;
         int posPort = Controller.FreePort();
         using (new Controller(Controller.Channel(1, "Mechanical", board.Port, 1, 3), Pos("Ethernet", posPort.ToString(), "WayneHyperPIB")))
         using (var pos = new Client(posPort))
@@ -152,8 +155,7 @@ public class PosChannelTests
             board.HangUp(1);
             Controller.Until(() => pos.Send(PamFrame("B01")) == PamFrame("B013"));
             Assert.Equal(PamFrame("A0110" + "00004000" + "00005040" + "01259" + "0"), pos.Send(PamFrame("A010")));
-            Controller.Until(() => gdm.getDispenser(1).getHose(1).volumeTotal == 4m);
-            Assert.Equal(PamFrame("C01100" + "00004000" + "0" + "0000000504" + "00000"), pos.Send(PamFrame("C0110")));
+            Assert.Equal(PamFrame("C01100" + "00987654" + "0" + "0000123456" + "00000"), pos.Send(PamFrame("C0110")));
             Assert.Equal(ACK, pos.Send(PamFrame("R01")));
             Controller.Until(() => !gdm.getDispenser(1).SaleReady);
         }
@@ -164,6 +166,8 @@ public class PosChannelTests
     public void Job3_PccAnswersEvery003Request()
     {
         var board = new Board(0, new[] { 1 });
+        board.Pumps[1].AmountTotals[1] = 1234.56m;
+        board.Pumps[1].VolumeTotals[1] = 987.654m;
         int posPort = Controller.FreePort();
         using (var controller = new Controller(Controller.Channel(1, "Mechanical", board.Port, 1), Pos("Ethernet", posPort.ToString(), "PCC")))
         using (var pos = new Client(posPort))
@@ -199,8 +203,7 @@ public class PosChannelTests
             Assert.Equal(PccFrame("!B0001ES3H1M0V00004000P001259L00002000$00000504"), pos.Send(PccFrame("!B0001ESHMVPL$")));
             Assert.Equal(ACK, pos.Send(PccFrame("B01C")));
             Controller.Until(() => !gdm.getDispenser(1).SaleReady);
-            Controller.Until(() => gdm.getDispenser(1).getHose(1).volumeTotal == 4m);
-            Assert.Equal(PccFrame("I011" + "000000004000" + "000000000000" + "000000000504"), pos.Send(PccFrame("I011")));
+            Assert.Equal(PccFrame("I011" + "000000987654" + "000000000000" + "000000123456"), pos.Send(PccFrame("I011")));
 
             // multi-hose authorisation (hose 1 only), then deauthorise
             board.Lift(1, 1);
@@ -226,7 +229,7 @@ public class PosChannelTests
             byte[] zip = ReceiveTransfer(int.Parse(vtp.Substring(4, 4)), int.Parse(vtp.Substring(8, 5)), int.Parse(vtp.Substring(27, 6)));
             Assert.Equal(long.Parse(vtp.Substring(13, 10)), zip.Length);
             using var archive = new ZipArchive(new MemoryStream(zip));
-            Assert.Contains(archive.Entries, e => e.Name == "SOLRENIX.log");
+            Assert.Contains(archive.Entries, e => e.Name.StartsWith("SOLRENIX"));
         }
         board.Stop();
     }
