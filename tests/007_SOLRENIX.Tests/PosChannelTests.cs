@@ -92,19 +92,7 @@ public class PosChannelTests
             Controller.Until(() => board.Pumps[1].Prices[1] == 1.259m);
             Assert.Equal(PamFrame("B011"), pos.Send(PamFrame("B01")));
 
-            board.Lift(1, 1);
-            Controller.Until(() => pos.Send(PamFrame("B01")) == PamFrame("B015"));
-            Assert.Equal(PamFrame("@03001001101"), pos.Send(PamFrame("@03001")));
-            Assert.Equal(ACK, pos.Send(PamFrame("P011000002000")));
-            Controller.Until(() => board.StateOf(1) == 'A');
-            board.Flow(1, 4m);
-            Controller.Until(() => gdm.GetSaleVolume(1) == 4m);
-            Assert.Equal(ACK, pos.Send(PamFrame("E01")));
-            Controller.Until(() => board.StateOf(1) == 'S');
-            Assert.Equal(ACK, pos.Send(PamFrame("G01")));
-            Controller.Until(() => board.StateOf(1) == 'F');
-            board.HangUp(1);
-            Controller.Until(() => pos.Send(PamFrame("B01")) == PamFrame("B013"));
+            PresetSaleStoppedAndResumed(pos, board, "P011000002000");
             Assert.Equal(PamFrame("A0110" + "00004000" + "00005040" + "0" + "1259" + "0"), pos.Send(PamFrame("A01")));
             Assert.Equal(PamFrame("C0110" + "0000987654" + "0000123456" + "0" + "0000"), pos.Send(PamFrame("C0110")));
             Assert.Equal(ACK, pos.Send(PamFrame("R01")));
@@ -113,12 +101,33 @@ public class PosChannelTests
             // authorise by grade, then the stop of an authorised pump deauthorises it
             board.Lift(1, 1);
             Controller.Until(() => gdm.getDispenser(1).OffHook);
+            Assert.Equal(PamFrame("@03001001101"), pos.Send(PamFrame("@03001")));
             Assert.Equal(ACK, pos.Send(PamFrame("S0101")));
             Controller.Until(() => board.StateOf(1) == 'A' && pos.Send(PamFrame("B01")) == PamFrame("B019"));
             Assert.Equal(ACK, pos.Send(PamFrame("E01")));
             Controller.Until(() => board.StateOf(1) == 'S' && !gdm.getDispenser(1).Authorization_Enabled);
         }
         board.Stop();
+    }
+
+    /// <summary>
+    /// The sale PAM and HyperPIB carry alike: lift hose 1 of pump 1, the $20 preset, 4 litres,
+    /// stop (E) and resume (G), hang up; status B follows it.
+    /// </summary>
+    private static void PresetSaleStoppedAndResumed(Client pos, Board board, string preset)
+    {
+        board.Lift(1, 1);
+        Controller.Until(() => pos.Send(PamFrame("B01")) == PamFrame("B015"));
+        Assert.Equal(ACK, pos.Send(PamFrame(preset)));
+        Controller.Until(() => board.StateOf(1) == 'A' && board.Pumps[1].Limit == 20m);
+        board.Flow(1, 4m);
+        Controller.Until(() => Program.GDM.GetSaleVolume(1) == 4m);
+        Assert.Equal(ACK, pos.Send(PamFrame("E01")));
+        Controller.Until(() => board.StateOf(1) == 'S');
+        Assert.Equal(ACK, pos.Send(PamFrame("G01")));
+        Controller.Until(() => board.StateOf(1) == 'F');
+        board.HangUp(1);
+        Controller.Until(() => pos.Send(PamFrame("B01")) == PamFrame("B013"));
     }
 
     [Fact]
@@ -142,18 +151,7 @@ public class PosChannelTests
             Controller.Until(() => board.Pumps[1].Prices[1] == 1.259m);
             Assert.Equal(PamFrame("B011"), pos.Send(PamFrame("B01")));
 
-            board.Lift(1, 1);
-            Controller.Until(() => pos.Send(PamFrame("B01")) == PamFrame("B015"));
-            Assert.Equal(ACK, pos.Send(PamFrame("P0100000020001")));
-            Controller.Until(() => board.StateOf(1) == 'A');
-            board.Flow(1, 4m);
-            Controller.Until(() => gdm.GetSaleVolume(1) == 4m);
-            Assert.Equal(ACK, pos.Send(PamFrame("E01")));
-            Controller.Until(() => board.StateOf(1) == 'S');
-            Assert.Equal(ACK, pos.Send(PamFrame("G01")));
-            Controller.Until(() => board.StateOf(1) == 'F');
-            board.HangUp(1);
-            Controller.Until(() => pos.Send(PamFrame("B01")) == PamFrame("B013"));
+            PresetSaleStoppedAndResumed(pos, board, "P0100000020001");
             Assert.Equal(PamFrame("A0110" + "00004000" + "00005040" + "01259" + "0"), pos.Send(PamFrame("A010")));
             Assert.Equal(PamFrame("C01100" + "00987654" + "0" + "0000123456" + "00000"), pos.Send(PamFrame("C0110")));
             Assert.Equal(ACK, pos.Send(PamFrame("R01")));

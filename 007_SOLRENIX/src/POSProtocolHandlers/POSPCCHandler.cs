@@ -271,7 +271,7 @@ namespace SOLRENIX.POSProtocolHandlers
             }
             var transfer = new PendingBinaryTransfer
             {
-                TransferId = Interlocked.Increment(ref lastTransferId) % 9999 + 1,
+                TransferId = (Interlocked.Increment(ref lastTransferId) - 1) % 9999 + 1,
                 FilePath = zip,
                 AllowedIp = (client?.client.Client.RemoteEndPoint as IPEndPoint)?.Address.ToString() ?? "",
                 ChunkSize = TransferChunkSize,
