@@ -30,6 +30,7 @@ namespace SOLRENIX
         private readonly TcpListener listener;
         private readonly SerialPort serialPort;
         private int lastTid;
+        private volatile bool closed;
 
         public POSChannel(XmlNode posConfiguration)
         {
@@ -75,6 +76,7 @@ namespace SOLRENIX
 
         public void Close()
         {
+            closed = true;
             listener?.Stop();
             serialPort?.Close();
         }
@@ -90,7 +92,8 @@ namespace SOLRENIX
                 }
                 catch (Exception ex)
                 {
-                    if (Program.active) Utils.LogMsg("POSChannel-AcceptClients", Program.logfile, ex);
+                    if (closed) return;
+                    Utils.LogMsg("POSChannel-AcceptClients", Program.logfile, ex);
                 }
             }
         }
@@ -125,7 +128,7 @@ namespace SOLRENIX
                 }
                 catch (Exception ex)
                 {
-                    if (Program.active && serialPort != null) Utils.LogMsg("POSChannel-Serve", Program.logfile, ex);
+                    if (!closed && serialPort != null) Utils.LogMsg("POSChannel-Serve", Program.logfile, ex);
                     return;
                 }
                 if (n == 0) return;
