@@ -47,9 +47,13 @@ namespace SOLRENIX
             int exitCode = 0;
             try
             {
+                // each manager reads its own elements of General.configuration; the others join
+                // here, one line each, as their issues land
                 GDM = new GeneralDispenserManager();
-                XmlNode guiNode = General.configuration.DocumentElement?.SelectSingleNode("GUI");
-                if (guiNode != null) gui = new GUIChannel(guiNode);
+                foreach (XmlNode node in General.configuration.DocumentElement.ChildNodes)
+                {
+                    if (node.Name.Trim().ToUpper() == "GUI") gui = new GUIChannel(node);
+                }
             }
             catch (Exception ex)
             {

@@ -26,6 +26,24 @@ public class RuleTests
     }
 
     [Fact]
+    public void SerialChannelReachesTheBoardThroughItsPort()
+    {
+        // a socat pty pair stands in for the serial line: one end is the port, the other goes to the board
+        var board = new Board(0, new[] { 1 });
+        string tty = Path.Combine(Path.GetTempPath(), $"solrenix-tty-{board.Port}");
+        using var socat = System.Diagnostics.Process.Start("socat", $"pty,link={tty},raw,echo=0 tcp:127.0.0.1:{board.Port}")!;
+        Controller.Until(() => File.Exists(tty));
+        string channel = Controller.Channel(1, "Mechanical", 0, 1)
+            .Replace("<CommType>Ethernet</CommType>", "<CommType>Serial</CommType>").Replace("<Port>0</Port>", $"<Port>{tty}</Port>");
+        using (var controller = new Controller(channel))
+        {
+            Controller.Until(() => controller.Ask("GETPOSITIONSTATUS").StartsWith("16"));
+        }
+        socat.Kill();
+        board.Stop();
+    }
+
+    [Fact]
     public void AuthorisationWithoutFlowIsDroppedWhenTheHandleGoesDown()
     {
         var board = new Board(0, new[] { 1 });
