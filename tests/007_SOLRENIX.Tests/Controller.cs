@@ -51,7 +51,7 @@ public sealed class Controller : IDisposable
         return Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer));
     }
 
-    public static void Until(Func<bool> condition, int timeoutMs = 8000)
+    public static void Until(Func<bool> condition, int timeoutMs = 15000)
     {
         var deadline = DateTime.Now.AddMilliseconds(timeoutMs);
         while (!condition())

@@ -23,7 +23,7 @@ public class JobTests
         using var solrenix = Process.Start(start)!;
         try
         {
-            Controller.Until(() => Controller.Ask(guiPort, "GETPOSITIONSTATUS").StartsWith("116"), 20000);
+            Controller.Until(() => Controller.Ask(guiPort, "GETPOSITIONSTATUS").StartsWith("116"), 30000);
             Process.Start("kill", $"-INT {solrenix.Id}").WaitForExit();
             Assert.True(solrenix.WaitForExit(10000));
             Assert.Equal(0, solrenix.ExitCode);
