@@ -1,39 +1,29 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using SOLRENIX.Enums;
 using SOLRENIX.Models;
-using Xunit;
+using SOLRENIX.Tests;
 
 namespace SOLRENIX.Atg.Tests;
 
 /// <summary>
 /// A site with two tank consoles: the VR350 stand-in on TCP and a second one on one end of a socat pty pair,
-/// and SOLRENIX's own Main running in this process on a config with one &lt;ATG&gt; for each.
+/// and SOLRENIX's own Main running in this process (Controller) on a config with one &lt;ATG&gt; for each.
 /// </summary>
 public sealed class Site : IDisposable
 {
     private readonly List<Process> processes = new();
-    private readonly Thread main;
+    private readonly Controller controller;
 
     public Site()
     {
         Process socat = Start("socat", "-d -d pty,raw,echo=0 pty,raw,echo=0");
         string[] ptys = { Pty(socat), Pty(socat) };
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = Controller.FreePort();
         Start("dotnet", $"VR350Console.dll --tcp {port}").StandardOutput.ReadLine();
         Start("dotnet", $"VR350Console.dll --serial {ptys[1]} --tank 3,900,15000,0,15").StandardOutput.ReadLine();
-
-        string config = Path.GetTempFileName();
-        File.WriteAllText(config, "<Config>" +
-            $"<ATG><Protocol>VR350</Protocol><CommType>Ethernet</CommType><IPAddress>127.0.0.1</IPAddress><Port>{port}</Port><TANKS><tank ID=\"1\"/><tank ID=\"2\"/></TANKS></ATG>" +
-            $"<ATG><Protocol>VR350</Protocol><CommType>Serial</CommType><Port>{ptys[0]}</Port><Baud>9600</Baud><DataBits>8</DataBits><StopBits>1</StopBits><Parity>None</Parity><ID>2</ID><TANKS><tank ID=\"3\"/></TANKS></ATG>" +
-            "</Config>");
-        main = new Thread(() => Program.Main(new[] { config }));
-        main.Start();
+        controller = new Controller(
+            $"<ATG><Protocol>VR350</Protocol><CommType>Ethernet</CommType><IPAddress>127.0.0.1</IPAddress><Port>{port}</Port><TANKS><tank ID=\"1\"/><tank ID=\"2\"/></TANKS></ATG>",
+            $"<ATG><Protocol>VR350</Protocol><CommType>Serial</CommType><Port>{ptys[0]}</Port><Baud>9600</Baud><DataBits>8</DataBits><StopBits>1</StopBits><Parity>None</Parity><ID>2</ID><TANKS><tank ID=\"3\"/></TANKS></ATG>");
     }
 
     private Process Start(string file, string arguments)
@@ -53,20 +43,9 @@ public sealed class Site : IDisposable
 
     public ATGTank Tank(int atg, int id) => Program.ATGs[atg].getATGTank(id)!;
 
-    public static void Until(Func<bool> condition, int timeoutSeconds)
-    {
-        var deadline = DateTime.Now.AddSeconds(timeoutSeconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.Now < deadline, "condition not reached in time");
-            Thread.Sleep(200);
-        }
-    }
-
     public void Dispose()
     {
-        Program.active = false;
-        main.Join(10000);
+        controller.Dispose();
         foreach (Process process in processes) { process.Kill(); process.Dispose(); }
     }
 }
@@ -81,7 +60,7 @@ public class AtgTests : IClassFixture<Site>
     public void Job1_TcpConsoleIsReadIntoTheTanks()
     {
         // CSLD is the last request of a pass: once it is read, every report of the pass is in.
-        Site.Until(() => Program.ATGs.Count == 2 && site.Tank(0, 2).clsdresult != null, 180);
+        Controller.Until(() => Program.ATGs.Count == 2 && site.Tank(0, 2).clsdresult != null, 180000);
         ATGTank full = site.Tank(0, 1), low = site.Tank(0, 2);
         Assert.Equal((12000m, 8000m, 16.5m), (full.inventory, full.ullage, full.temp));
         Assert.Equal(12000m, Assert.Single(full.deliveries).endingVolume);
@@ -97,7 +76,7 @@ public class AtgTests : IClassFixture<Site>
     [Fact]
     public void Job2_SerialConsoleIsReadIntoTheTanks()
     {
-        Site.Until(() => Program.ATGs.Count == 2 && site.Tank(1, 3).clsdresult != null, 180);
+        Controller.Until(() => Program.ATGs.Count == 2 && site.Tank(1, 3).clsdresult != null, 180000);
         ATGTank tank = site.Tank(1, 3);
         Assert.Equal((900m, 14100m), (tank.inventory, tank.ullage));
         Assert.Equal(900m, Assert.Single(tank.deliveries).endingVolume);
@@ -109,7 +88,7 @@ public class AtgTests : IClassFixture<Site>
     [Fact]
     public void Job3_TankVerbsAnswerFromTheTanks()
     {
-        Site.Until(() => Program.ATGs.Count == 2 && Program.ATGs.All(a => a.tanks.All(t => t.lastpoll != null)), 60);
+        Controller.Until(() => Program.ATGs.Count == 2 && Program.ATGs.All(a => a.tanks.All(t => t.lastpoll != null)), 60000);
         var none = new Dictionary<string, string>();
         Assert.Equal(new[] { "Status=READY", "Tanks=3" }, ATG.AnswerTankVerb("TANKMONITORREPORTSTATUS", none));
 
