@@ -60,7 +60,7 @@ void Serve(Stream stream)
                 text = text.Substring(ix + 6);
                 Console.WriteLine("<- " + cmd);
                 byte[] reply = Encoding.ASCII.GetBytes(Frame(cmd, Answer(cmd)));
-                lock (tanks) stream.Write(reply, 0, reply.Length);
+                stream.Write(reply, 0, reply.Length);
             }
             pending.Clear().Append(text);
         }
