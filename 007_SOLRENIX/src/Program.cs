@@ -45,6 +45,7 @@ namespace SOLRENIX
             Directory.CreateDirectory(JSON_DIRECTORY_NAME);
 
             GUIChannel gui = null;
+            var posChannels = new List<POSChannel>();
             int exitCode = 0;
             try
             {
@@ -55,6 +56,7 @@ namespace SOLRENIX
                 foreach (XmlNode node in General.configuration.DocumentElement.ChildNodes)
                 {
                     if (node.Name.Trim().ToUpper() == "GUI") gui = new GUIChannel(node);
+                    if (node.Name.Trim().ToUpper() == "POS") posChannels.Add(new POSChannel(node));
                 }
             }
             catch (Exception ex)
@@ -70,6 +72,7 @@ namespace SOLRENIX
             }
 
             gui?.Close();
+            posChannels.ForEach(p => p.Close());
             GDM?.Close();
             Utils.LogAndPrintMsg("SOLRENIX stopped", logfile);
             return exitCode;
