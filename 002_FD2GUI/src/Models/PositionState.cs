@@ -7,6 +7,11 @@ using Avalonia.Media;
 
 namespace FD2GUI.Models
 {
+    /// <summary>
+    /// The state of one pump position as the status string reports it; new tiles start Hidden.
+    /// </summary>
+    public enum PositionState { Hidden, LoggedOff, Idle, Dispensing, EndOfTxn, Calling, Stopped, Authorized }
+
     public static class PositionStateBrushes
     {
         /// <summary>

@@ -104,8 +104,9 @@ namespace FD2GUI.ViewModels
             }
 
             // A non-numeric Port makes Convert.ToInt32 throw, and a failed connect rethrows from
-            // the client, so in either case StatusText keeps its previous value.
-            await client.ConnectAsync(ip, Convert.ToInt32(port, CultureInfo.InvariantCulture), ct).ConfigureAwait(false);
+            // the client; either error is shown in StatusText.
+            try { await client.ConnectAsync(ip, Convert.ToInt32(port, CultureInfo.InvariantCulture), ct).ConfigureAwait(false); }
+            catch (Exception ex) { StatusText = "Connect failed: " + ex.Message; return; }
             StatusText = "Connected";
 
             // The hub and its event subscription are made only once, so repeated connects add no
@@ -163,7 +164,7 @@ namespace FD2GUI.ViewModels
 
             // StartIfNeededAsync reports success as a bool; on failure its LastError text is
             // appended to the status.
-            var ok = await fd2Svc.StartIfNeededAsync(path, detached: true, ct: CancellationToken.None);
+            var ok = await fd2Svc.StartIfNeededAsync(path, requireAdminWindows: false, ct: CancellationToken.None);
             StatusText = ok ? "SOLRENIX running" : "SOLRENIX failed: " + fd2Svc.LastError;
         }
 
@@ -197,7 +198,7 @@ namespace FD2GUI.ViewModels
                 settings.Save();
             }
 
-            var ok = await cfgSvc.StartIfNeededAsync(path, detached: true, ct: CancellationToken.None);
+            var ok = await cfgSvc.StartIfNeededAsync(path, requireAdminWindows: false, ct: CancellationToken.None);
             StatusText = ok ? "Config Tool running" : "Config Tool failed to start";
         }
 
