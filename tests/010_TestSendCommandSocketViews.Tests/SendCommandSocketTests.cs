@@ -70,45 +70,40 @@ namespace TestSendCommandSocket.Tests
             w.Close();
         }
 
-        [AvaloniaFact]
-        public void Send_raw_text_and_see_the_reply()
+        /// <summary>Opens a socket to a new peer, sends "B00" with the given button and returns
+        /// the bytes the peer got and the response shown.</summary>
+        private static (string Sent, string Shown) Send(string button)
         {
             using var peer = new PosPortPeer();
             var w = Open(peer.Port);
             Click(w, "btnOpenSocket");
-            Click(w, "btnSendMessage");
-            Assert.Equal("42-30-30", BitConverter.ToString(peer.Received.Single()));
-            Assert.Equal("ECHO:B00", Response(w));
+            Click(w, button);
+            var shown = Response(w);
             Click(w, "btnCloseSocket");
             w.Close();
+            return (BitConverter.ToString(peer.Received.Single()), shown);
         }
+
+        [AvaloniaFact]
+        public void Send_raw_text_and_see_the_reply() =>
+            Assert.Equal(("42-30-30", "ECHO:B00"), Send("btnSendMessage"));
 
         [AvaloniaFact]
         public void Send_with_the_PCC_envelope_and_see_the_framed_reply_with_its_control_characters()
         {
-            using var peer = new PosPortPeer();
-            var w = Open(peer.Port);
-            Click(w, "btnOpenSocket");
-            Click(w, "btnPCCSend");
+            var (sent, shown) = Send("btnPCCSend");
             // STX B 0 0 ETX, then minus the sum of those bytes (0xA7), low seven bits: 0x59.
-            Assert.Equal("02-42-30-30-03-59", BitConverter.ToString(peer.Received.Single()));
-            Assert.StartsWith("[02](STX)PCC:B00[03](ETX)", Response(w));
-            Click(w, "btnCloseSocket");
-            w.Close();
+            Assert.Equal("02-42-30-30-03-59", sent);
+            Assert.StartsWith("[02](STX)PCC:B00[03](ETX)", shown);
         }
 
         [AvaloniaFact]
         public void Send_with_the_PAM_PIB_envelope_and_see_the_acknowledged_reply()
         {
-            using var peer = new PosPortPeer();
-            var w = Open(peer.Port);
-            Click(w, "btnOpenSocket");
-            Click(w, "btnPAMPIBSend");
+            var (sent, shown) = Send("btnPAMPIBSend");
             // STX B 0 0 ETX, then the XOR of B 0 0 ETX (STX left out): 0x41.
-            Assert.Equal("02-42-30-30-03-41", BitConverter.ToString(peer.Received.Single()));
-            Assert.StartsWith("[06](ACK)[02](STX)OK:B00[03](ETX)", Response(w));
-            Click(w, "btnCloseSocket");
-            w.Close();
+            Assert.Equal("02-42-30-30-03-41", sent);
+            Assert.StartsWith("[06](ACK)[02](STX)OK:B00[03](ETX)", shown);
         }
 
         [AvaloniaFact]
