@@ -1,6 +1,6 @@
 /*
  * Sets process-wide Windows Forms defaults before any window is created: visual styles, GDI text
- * rendering and system-aware DPI scaling.
+ * rendering and, where the framework has it (not .NET Framework 4.8), system-aware DPI scaling.
  */
 using System.Windows.Forms;
 
@@ -12,7 +12,9 @@ namespace FD2Configuration
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
+#if !NETFRAMEWORK
             Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         }
     }
 }

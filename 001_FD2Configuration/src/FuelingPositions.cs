@@ -1,5 +1,6 @@
 /*
- * Shows a caller-supplied table of dispenser positions in a grid and hands the same table back on
+ * Shows a caller-supplied table of dispenser positions (or of a reader channel's readers, keyed by
+ * ReaderNo, without decimal places) in a grid and hands the same table back on
  * confirm. The constructor stores the field list, builds explicit columns, then binds the grid, so
  * the columns exist before data arrives. OK commits the pending edit and closes.
  */
@@ -36,18 +37,23 @@ namespace FD2Configuration
             positionsGrid.AllowUserToDeleteRows = false;
             positionsGrid.Columns.Clear();
 
+            // A reader table is keyed by ReaderNo and has no decimal places.
+            var keyColumn = ModifiedData.Columns.Contains("ReaderNo") ? "ReaderNo" : "DispNo";
             positionsGrid.Columns.Add(new DataGridViewTextBoxColumn
             {
-                Name = "DispNo",
+                Name = keyColumn,
                 HeaderText = "No",
-                DataPropertyName = "DispNo",
+                DataPropertyName = keyColumn,
                 ReadOnly = true,
                 Width = 60
             });
 
-            positionsGrid.Columns.Add(GridFactory.MakeDpCombo("VolumeDP", "Volume DP"));
-            positionsGrid.Columns.Add(GridFactory.MakeDpCombo("DollarDP", "Dollar DP"));
-            positionsGrid.Columns.Add(GridFactory.MakeDpCombo("PPUDP", "PPU DP"));
+            if (keyColumn == "DispNo")
+            {
+                positionsGrid.Columns.Add(GridFactory.MakeDpCombo("VolumeDP", "Volume DP"));
+                positionsGrid.Columns.Add(GridFactory.MakeDpCombo("DollarDP", "Dollar DP"));
+                positionsGrid.Columns.Add(GridFactory.MakeDpCombo("PPUDP", "PPU DP"));
+            }
 
             foreach (var f in protocolFields.OrderBy(f => f.Order))
             {

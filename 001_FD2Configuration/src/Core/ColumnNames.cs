@@ -16,5 +16,10 @@ namespace FD2Configuration.Core
         public const string Model = "MODEL";
         public const string QuickChip = "QUICKCHIP";
         public const string NUMOFDISPLAYS = "# of PPU Displays";
+        public const string Id = "ID";
+        public const string Baud = "Baud";
+        public const string DataBits = "DataBits";
+        public const string StopBits = "StopBits";
+        public const string Parity = "Parity";
     }
 }

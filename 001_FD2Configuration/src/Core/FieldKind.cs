@@ -5,5 +5,6 @@ namespace FD2Configuration.Core
         Text = 0,
         Combo = 1,
         Check = 2,
+        Integer = 3,
     }
 }

@@ -1,6 +1,7 @@
 using System.Data;
 using System.Xml.Linq;
 using FD2Configuration.Core;
+using FD2Configuration.UI;
 
 namespace FD2Configuration.Persistence;
 
@@ -12,7 +13,8 @@ public sealed class XmlConfigStore
         TabControl dispenserTabs,
         TabControl readerTabs,
         Dictionary<int, DataTable> dispenserPositions,
-        Dictionary<int, DataTable> readerPositions)
+        Dictionary<int, DataTable> readerPositions,
+        DataGridView atgGrid = null)
     {
         var document = new XDocument(new XDeclaration("1.0", "utf-8", null));
         var config = new XElement("Config");
@@ -56,6 +58,7 @@ public sealed class XmlConfigStore
                 new XElement("CommType", commType),
                 new XElement("Protocol", protocol),
                 new XElement("IPAddress", Cell(row, "IPAddress", "192.168.0.250")),
+                commType == "Serial" ? new XElement("Port", Cell(row, "Port", "COM1")) : null,
                 new XElement("VolumeDP", Cell(row, "VolumeDP", "3")),
                 new XElement("DollarDP", Cell(row, "DollarDP", "2")),
                 new XElement("PPUDP", Cell(row, "PPUDP", "3")));
@@ -78,7 +81,8 @@ public sealed class XmlConfigStore
                 }
             }
 
-            var positionIndex = tab.TabIndex + 1;
+            // Positions are kept under the channel id, as Load stores them.
+            var positionIndex = int.Parse(ExtractChannelId(tab));
             if (dispenserPositions.TryGetValue(positionIndex, out var table))
             {
                 foreach (DataRow posRow in table.Rows)
@@ -126,7 +130,8 @@ public sealed class XmlConfigStore
                 new XElement("Port", Cell(row, "Port", "9700")));
 
             var settings = new XElement("ReaderSettings", new XAttribute("Brand", protocol));
-            var positionIndex = tab.TabIndex + 1;
+            // Positions are kept under the channel id, as Load stores them.
+            var positionIndex = int.Parse(ExtractChannelId(tab));
             if (readerPositions.TryGetValue(positionIndex, out var table))
             {
                 foreach (DataRow posRow in table.Rows)
@@ -148,6 +153,27 @@ public sealed class XmlConfigStore
             config.Add(channel);
         }
 
+        if (atgGrid != null && atgGrid.Rows.Count > 0)
+        {
+            var row = atgGrid.Rows[0];
+            var protocol = Cell(row, "Protocol", "");
+            var atg = new XElement(
+                "ATG",
+                new XElement("Protocol", protocol),
+                new XElement("CommType", Cell(row, "CommType", "Ethernet")),
+                new XElement("IPAddress", Cell(row, "IPAddress", "")),
+                new XElement("Port", Cell(row, "Port", "10001")));
+            if (ProtocolRegistry.TryGetAtg(protocol, out var atgImpl))
+            {
+                foreach (var field in atgImpl.Fields().OrderBy(f => f.Order))
+                {
+                    AddIfPresent(atg, row, field);
+                }
+            }
+
+            config.Add(atg);
+        }
+
         document.Save(filePath);
     }
 
@@ -159,7 +185,8 @@ public sealed class XmlConfigStore
         Func<string, DataGridView> createDispenserGrid,
         Func<string, DataGridView> createReaderGrid,
         Dictionary<int, DataTable> dispenserPositions,
-        Dictionary<int, DataTable> readerPositions)
+        Dictionary<int, DataTable> readerPositions,
+        DataGridView atgGrid = null)
     {
         var document = XDocument.Load(filePath);
         var root = document.Root ?? throw new InvalidOperationException("Invalid configuration file.");
@@ -182,11 +209,11 @@ public sealed class XmlConfigStore
                 }
 
                 cell.Value = portValue.StartsWith("COM", StringComparison.OrdinalIgnoreCase) ? portValue : "COM1";
-                row.Cells["Port"] = cell;
+                GridFactory.ReplaceCell(row, "Port", cell);
             }
             else
             {
-                row.Cells["Port"] = new DataGridViewTextBoxCell { Value = string.IsNullOrWhiteSpace(portValue) ? "9200" : portValue };
+                GridFactory.ReplaceCell(row, "Port", new DataGridViewTextBoxCell { Value = string.IsNullOrWhiteSpace(portValue) ? "9200" : portValue });
             }
 
             row.Cells["Protocol"].Value = prn.Element("Protocol")?.Value ?? "PCC";
@@ -214,6 +241,11 @@ public sealed class XmlConfigStore
             var row = grid.Rows[0];
 
             row.Cells["CommType"].Value = channel.Element("CommType")?.Value ?? Defaults.CommType;
+            if (channel.Element("Port") is { } port)
+            {
+                row.Cells["Port"].Value = port.Value;
+            }
+
             var ipValue = channel.Element("IPAddress")?.Value;
             var ipDefault = string.Equals(protocol, Defaults.DispenserProtocol, StringComparison.OrdinalIgnoreCase)
                 ? Defaults.IpGeneric
@@ -349,6 +381,18 @@ public sealed class XmlConfigStore
                 }
 
                 readerPositions[channelId] = positionTable;
+            }
+        }
+
+        var atgNode = root.Element("ATG");
+        if (atgGrid != null && atgNode != null && atgGrid.Rows.Count > 0)
+        {
+            // CommType first: its change handler swaps the Port cell before the port is set.
+            var row = atgGrid.Rows[0];
+            SetCell(row, "CommType", atgNode.Element("CommType")?.Value ?? "Ethernet");
+            foreach (var element in atgNode.Elements())
+            {
+                SetCell(row, element.Name.LocalName, element.Value);
             }
         }
     }

@@ -135,11 +135,11 @@ namespace FD2Configuration.UI
                         var combo = new DataGridViewComboBoxCell();
                         for (int r = 1; r <= 25; r++) combo.Items.Add("COM" + r);
                         combo.Value = "COM1";
-                        grid.Rows[0].Cells["Port"] = combo;
+                        GridFactory.ReplaceCell(grid.Rows[0], "Port", combo);
                     }
                     else
                     {
-                        grid.Rows[0].Cells["Port"] = new DataGridViewTextBoxCell { Value = "10001" };
+                        GridFactory.ReplaceCell(grid.Rows[0], "Port", new DataGridViewTextBoxCell { Value = "10001" });
                     }
                 }
 
@@ -154,7 +154,7 @@ namespace FD2Configuration.UI
                     }
 
                     // An unknown protocol skips the defaults, but the values are still written
-                    // back below through Normalize.
+                    // back below, check-box cells through Normalize.
                     if (ProtocolRegistry.TryGetAtg(map["Protocol"], out var p)) p.ApplyDefaults(map);
                     foreach (var kv in map)
                     {
@@ -162,16 +162,15 @@ namespace FD2Configuration.UI
                         // not rebuilt on a protocol change, so defaults for fields this grid lacks
                         // are dropped.
                         if (grid.Columns.Contains(kv.Key))
-                            grid.Rows[0].Cells[kv.Key].Value = Normalize(kv.Value);
+                            grid.Rows[0].Cells[kv.Key].Value = grid.Columns[kv.Key] is DataGridViewCheckBoxColumn ? Normalize(kv.Value) : kv.Value;
                     }
                 }
             };
         }
 
         /// <summary>
-        /// Turns string values into cell values: "1" or any case of "true" becomes true, "0" or
-        /// "false" becomes false, and anything else stays text. This applies to every column, so a
-        /// text cell holding "0" comes back as false.
+        /// Turns check-box string values into cell values: "1" or any case of "true" becomes true,
+        /// "0" or "false" becomes false, and anything else stays text.
         /// </summary>
         private static object Normalize(string v)
         {

@@ -285,7 +285,7 @@ namespace FD2Configuration.UI
         /// Shows IP and hides Port for Ethernet and does the reverse for Serial; a null CommType
         /// counts as Ethernet. The Port cell is replaced only when its type is wrong, so a typed
         /// TCP port or a chosen COM port survives repeated calls. A real switch resets it to 9200
-        /// or COM1.
+        /// or COM1; a COM value already in a text cell (after a rebuild) stays.
         /// </summary>
         private static void EnsureCommVisibility(DataGridView grid)
         {
@@ -298,7 +298,7 @@ namespace FD2Configuration.UI
             {
                 // default a serial Port cell back to a TCP port
                 if (!(grid.Rows[0].Cells["Port"] is DataGridViewTextBoxCell))
-                    grid.Rows[0].Cells["Port"] = new DataGridViewTextBoxCell { Value = "9200" };
+                    GridFactory.ReplaceCell(grid.Rows[0], "Port", new DataGridViewTextBoxCell { Value = "9200" });
             }
             else
             {
@@ -306,8 +306,10 @@ namespace FD2Configuration.UI
                 {
                     var combo = new DataGridViewComboBoxCell();
                     for (int i = 1; i <= 25; i++) combo.Items.Add("COM" + i);
-                    combo.Value = "COM1";
-                    grid.Rows[0].Cells["Port"] = combo;
+                    // A COM port carried over by a rebuild or a load is kept.
+                    var current = grid.Rows[0].Cells["Port"]?.Value?.ToString() ?? "";
+                    combo.Value = current.StartsWith("COM", StringComparison.OrdinalIgnoreCase) ? current : "COM1";
+                    GridFactory.ReplaceCell(grid.Rows[0], "Port", combo);
                 }
             }
         }

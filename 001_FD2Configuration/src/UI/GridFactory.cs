@@ -122,5 +122,17 @@ namespace FD2Configuration.UI
             return col;
         }
 
+        /// <summary>
+        /// Puts a new cell in a row's column. Mono's Cells[name] setter inserts the cell instead of
+        /// replacing it, shifting every later value one column, so there the old cell is removed
+        /// and the new one inserted at its index.
+        /// </summary>
+        public static void ReplaceCell(DataGridViewRow row, string columnName, DataGridViewCell cell)
+        {
+            var index = row.DataGridView.Columns[columnName].Index;
+            if (Type.GetType("Mono.Runtime") == null) { row.Cells[index] = cell; return; }
+            row.Cells.RemoveAt(index);
+            row.Cells.Insert(index, cell);
+        }
     }
 }

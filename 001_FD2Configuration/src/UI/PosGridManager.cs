@@ -170,7 +170,9 @@ namespace FD2Configuration.UI
 
             if (commType == "Ethernet")
             {
-                row.Cells["Port"] = new DataGridViewTextBoxCell { Value = "9200" };
+                // A typed TCP port is kept; a COM port or a blank goes back to 9200.
+                var current = row.Cells["Port"]?.Value?.ToString();
+                GridFactory.ReplaceCell(row, "Port", new DataGridViewTextBoxCell { Value = int.TryParse(current, out _) ? current : "9200" });
             }
             else
             {
@@ -179,7 +181,7 @@ namespace FD2Configuration.UI
                 var current = row.Cells["Port"]?.Value?.ToString();
                 portCell.Value = (!string.IsNullOrWhiteSpace(current) && current.StartsWith("COM", StringComparison.OrdinalIgnoreCase))
                                  ? current : "COM1";
-                row.Cells["Port"] = portCell;
+                GridFactory.ReplaceCell(row, "Port", portCell);
             }
         }
         private static Dictionary<string, string> RowToDictionary(DataGridView grid, int rowIndex)
