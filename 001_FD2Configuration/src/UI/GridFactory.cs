@@ -96,7 +96,8 @@ namespace FD2Configuration.UI
                         DataPropertyName = field.Name,
                         TrueValue = "1",
                         FalseValue = "0",
-                        ThreeState = false
+                        ThreeState = false,
+                        CellTemplate = new TextCheckBoxCell()
                     };
                     return chk;
                 
@@ -120,6 +121,20 @@ namespace FD2Configuration.UI
             col.DataSource = new[] { "0", "1", "2", "3" };
             col.FlatStyle = FlatStyle.Flat;
             return col;
+        }
+
+        /// <summary>
+        /// A check box bound to "1"/"0" text. Mono reads a check box's state from the raw value
+        /// (text shows unchecked and a click can never clear it) and stores a click as
+        /// "True"/"False", so the text is read as a bool here; Save writes either form as 1/0.
+        /// </summary>
+        private sealed class TextCheckBoxCell : DataGridViewCheckBoxCell
+        {
+            protected override object GetValue(int rowIndex)
+            {
+                var value = base.GetValue(rowIndex);
+                return value is string text ? text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) : value;
+            }
         }
 
         /// <summary>
