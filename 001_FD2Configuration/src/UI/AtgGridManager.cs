@@ -103,6 +103,11 @@ namespace FD2Configuration.UI
             // to Ethernet.
             if (string.IsNullOrWhiteSpace(row.Cells["Port"]?.Value?.ToString()))
                 row.Cells["Port"].Value = "10001";
+            // Blank protocol fields (ID, Baud...) get the protocol's defaults too.
+            var defaults = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            proto?.ApplyDefaults(defaults);
+            foreach (var kv in defaults.Where(kv => grid.Columns.Contains(kv.Key) && string.IsNullOrWhiteSpace(row.Cells[kv.Key].Value?.ToString())))
+                row.Cells[kv.Key].Value = kv.Value;
 
             // A cell value missing from a combo's list raises DataError; the error is swallowed so
             // it does not throw.

@@ -38,12 +38,11 @@ namespace FD2Configuration.UI
                     return;
                 }
 
-                // Let Windows choose the default browser
-                Process.Start(new ProcessStartInfo
-                {
-                    FileName = helpPath,
-                    UseShellExecute = true
-                });
+                // Let Windows choose the default browser. Mono (6.6 on) no longer hands a document
+                // to the desktop's opener, so on Linux xdg-open is started by name.
+                Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+                    ? new ProcessStartInfo("xdg-open", "\"" + helpPath + "\"") { UseShellExecute = false }
+                    : new ProcessStartInfo { FileName = helpPath, UseShellExecute = true });
             }
             catch (Exception ex)
             {
