@@ -64,6 +64,8 @@ namespace FD2Configuration
                 positionsGrid.Columns.Add(GridFactory.MakeBound(f));
             }
 
+            GridFactory.KeepValueInComboEditor(positionsGrid);
+
             // Bad cell values are swallowed instead of raising an exception.
             positionsGrid.DataError += (s, e) => { e.ThrowException = false; };
         }

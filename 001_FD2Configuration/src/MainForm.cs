@@ -37,23 +37,28 @@ namespace FD2Configuration
             Text = "SOLRENIX Configuration Utility " + AppVersion.Current;
             Width = 1100;
             Height = 600;
+            // Mono creates the form's binding context when a grid first opens a combo editor, and
+            // the grids then rebind and commit the editor's not yet selected first item.
+            BindingContext = new BindingContext();
 
             new PosGridManager().Attach(posGrid);
             GridStyler.Beautify(posGrid);
             new AtgGridManager().Attach(atgGrid, "VR350");
+            GridFactory.KeepValueInComboEditor(posGrid);
+            GridFactory.KeepValueInComboEditor(atgGrid);
 
             var pages = new TabControl { Name = "mainTabs", Dock = DockStyle.Fill };
             pages.TabPages.Add(Page("POS", posGrid,
                 Button("addPosButton", "Add POS", (s, e) => AddPos()),
                 Button("removePosButton", "Remove POS", (s, e) => RemovePos())));
             pages.TabPages.Add(Page("Dispensers", dispenserTabs,
-                Button("addChannelButton", "Add Channel", (s, e) => AddChannel(dispenserTabs, DispenserPrefix, "Channel ", dispenserManager.CreateChannelGrid())),
+                Button("addChannelButton", "Add Channel", (s, e) => AddChannel(dispenserTabs, DispenserPrefix, "Channel ", GridFactory.KeepValueInComboEditor(dispenserManager.CreateChannelGrid()))),
                 Button("removeChannelButton", "Remove Channel", (s, e) => RemoveChannel(dispenserTabs, DispenserPrefix, dispenserPositions)),
                 new Label { Text = "Dispensers:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) },
                 dispenserCount,
                 Button("positionsButton", "Positions...", (s, e) => EditPositions())));
             pages.TabPages.Add(Page("Readers", readerTabs,
-                Button("addReaderChannelButton", "Add Reader Channel", (s, e) => AddChannel(readerTabs, ReaderPrefix, "Reader Channel ", readerManager.CreateChannelGrid())),
+                Button("addReaderChannelButton", "Add Reader Channel", (s, e) => AddChannel(readerTabs, ReaderPrefix, "Reader Channel ", GridFactory.KeepValueInComboEditor(readerManager.CreateChannelGrid()))),
                 Button("removeReaderChannelButton", "Remove Reader Channel", (s, e) => RemoveChannel(readerTabs, ReaderPrefix, readerPositions)),
                 new Label { Text = "Readers:", AutoSize = true, Padding = new Padding(0, 6, 0, 0) },
                 readerCount,
@@ -88,8 +93,8 @@ namespace FD2Configuration
             else
             {
                 AddPos();
-                AddChannel(dispenserTabs, DispenserPrefix, "Channel ", dispenserManager.CreateChannelGrid());
-                AddChannel(readerTabs, ReaderPrefix, "Reader Channel ", readerManager.CreateChannelGrid());
+                AddChannel(dispenserTabs, DispenserPrefix, "Channel ", GridFactory.KeepValueInComboEditor(dispenserManager.CreateChannelGrid()));
+                AddChannel(readerTabs, ReaderPrefix, "Reader Channel ", GridFactory.KeepValueInComboEditor(readerManager.CreateChannelGrid()));
                 status.Text = "New configuration: " + configPath;
             }
         }
@@ -287,8 +292,8 @@ namespace FD2Configuration
         private void OpenConfig()
         {
             store.Load(configPath, posGrid, dispenserTabs, readerTabs,
-                protocol => dispenserManager.CreateChannelGrid(protocol),
-                protocol => readerManager.CreateChannelGrid(protocol),
+                protocol => GridFactory.KeepValueInComboEditor(dispenserManager.CreateChannelGrid(protocol)),
+                protocol => GridFactory.KeepValueInComboEditor(readerManager.CreateChannelGrid(protocol)),
                 dispenserPositions, readerPositions, atgGrid);
             ShowCount(dispenserTabs, DispenserPrefix, dispenserPositions, dispenserCount);
             ShowCount(readerTabs, ReaderPrefix, readerPositions, readerCount);

@@ -133,6 +133,45 @@ namespace FD2Configuration.Tests
         }
 
         [Fact]
+        public void ComboPickedWithMouseAndKeysKeepsItsValueUnderMono()
+        {
+            Run(() =>
+            {
+                using (var form = Open(TempFile()))
+                {
+                    var grid = Grid(Tab(form, "dispenserTabs", "Tab_Channel_1"));
+                    // Click the Protocol cell twice (select, then open the editor): the editor
+                    // starts at the cell's value, so Down picks the next protocol.
+                    Xdotool("sleep 0.3");
+                    Mouse(grid, "Protocol");
+                    Mouse(grid, "Protocol");
+                    Assert.Equal("Generic", ((ComboBox)grid.EditingControl).SelectedItem);
+                    Xdotool("key Down");
+                    grid.EndEdit();
+                    Assert.Equal("Gilbarco", grid.Rows[0].Cells["Protocol"].Value);
+                    Assert.True(grid.Columns.Contains("SPEED"));
+                }
+            });
+        }
+
+        private static void Mouse(DataGridView grid, string column)
+        {
+            var cell = grid.GetCellDisplayRectangle(grid.Columns[column].Index, 0, false);
+            var point = grid.PointToScreen(new System.Drawing.Point(cell.X + 20, cell.Y + cell.Height / 2));
+            Xdotool($"mousemove {point.X} {point.Y} click 1");
+        }
+
+        private static void Xdotool(string arguments)
+        {
+            Process.Start("xdotool", arguments).WaitForExit();
+            for (var i = 0; i < 20; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(25);
+            }
+        }
+
+        [Fact]
         public void ReaderChannelsReadersAndAtgAreEdited()
         {
             var path = TempFile();

@@ -138,6 +138,24 @@ namespace FD2Configuration.UI
         }
 
         /// <summary>
+        /// Mono's combo editor binds its list only once it is shown, which selects the first item
+        /// instead of the cell's value (so merely opening a cell changed it). The editor is bound
+        /// at once here and then set to the cell's value.
+        /// </summary>
+        public static DataGridView KeepValueInComboEditor(DataGridView grid)
+        {
+            grid.EditingControlShowing += (s, e) =>
+            {
+                if (!(e.Control is ComboBox box) || box.DataSource == null) return;
+                box.BindingContext = grid.BindingContext;
+                var value = grid.CurrentCell.Value;
+                if (string.IsNullOrEmpty(box.ValueMember)) box.SelectedItem = value;
+                else box.SelectedValue = value;
+            };
+            return grid;
+        }
+
+        /// <summary>
         /// Puts a new cell in a row's column. Mono's Cells[name] setter inserts the cell instead of
         /// replacing it, shifting every later value one column, so there the old cell is removed
         /// and the new one inserted at its index.
