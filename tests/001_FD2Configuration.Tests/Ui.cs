@@ -23,13 +23,15 @@ namespace FD2Configuration.Tests
 
         static Ui()
         {
-            xvfb = Process.Start(new ProcessStartInfo("Xvfb", "-displayfd 1 -screen 0 1280x800x24 -nolisten tcp")
+            // The shell stops Xvfb once this test host is gone (the host is killed, not closed).
+            var watch = "Xvfb -displayfd 1 -screen 0 1280x800x24 -nolisten tcp & x=$!; "
+                + "while kill -0 " + Process.GetCurrentProcess().Id + " 2>/dev/null; do sleep 1; done; kill $x";
+            xvfb = Process.Start(new ProcessStartInfo("sh", "-c \"" + watch + "\"")
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
             Environment.SetEnvironmentVariable("DISPLAY", ":" + xvfb.StandardOutput.ReadLine());
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => xvfb.Kill();
             ProtocolRegistry.InitializeFromAssembly(typeof(MainForm).Assembly);
             var thread = new Thread(() => { foreach (var action in queue.GetConsumingEnumerable()) action(); }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
