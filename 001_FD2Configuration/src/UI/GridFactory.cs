@@ -96,7 +96,8 @@ namespace FD2Configuration.UI
                         DataPropertyName = field.Name,
                         TrueValue = "1",
                         FalseValue = "0",
-                        ThreeState = false
+                        ThreeState = false,
+                        CellTemplate = new TextCheckBoxCell()
                     };
                     return chk;
                 
@@ -122,5 +123,49 @@ namespace FD2Configuration.UI
             return col;
         }
 
+        /// <summary>
+        /// A check box bound to "1"/"0" text. Mono reads a check box's state from the raw value
+        /// (text shows unchecked and a click can never clear it) and stores a click as
+        /// "True"/"False", so the text is read as a bool here; Save writes either form as 1/0.
+        /// </summary>
+        private sealed class TextCheckBoxCell : DataGridViewCheckBoxCell
+        {
+            protected override object GetValue(int rowIndex)
+            {
+                var value = base.GetValue(rowIndex);
+                return value is string text ? text == "1" || text.Equals("true", StringComparison.OrdinalIgnoreCase) : value;
+            }
+        }
+
+        /// <summary>
+        /// Mono's combo editor binds its list only once it is shown, which selects the first item
+        /// instead of the cell's value (so merely opening a cell changed it). The editor is bound
+        /// at once here and then set to the cell's value.
+        /// </summary>
+        public static DataGridView KeepValueInComboEditor(DataGridView grid)
+        {
+            grid.EditingControlShowing += (s, e) =>
+            {
+                if (!(e.Control is ComboBox box) || box.DataSource == null) return;
+                box.BindingContext = grid.BindingContext;
+                var value = grid.CurrentCell.Value;
+                if (string.IsNullOrEmpty(box.ValueMember)) box.SelectedItem = value;
+                else box.SelectedValue = value;
+            };
+            return grid;
+        }
+
+        /// <summary>
+        /// Puts a new cell in a row's column. Mono's Cells[name] setter inserts the cell instead of
+        /// replacing it, shifting every later value one column, so there the old cell is removed
+        /// and the new one inserted at its index.
+        /// </summary>
+        public static void ReplaceCell(DataGridViewRow row, string columnName, DataGridViewCell cell)
+        {
+            var index = row.DataGridView.Columns[columnName].Index;
+            if (Type.GetType("Mono.Runtime") == null) { row.Cells[index] = cell; return; }
+            row.Cells.RemoveAt(index);
+            row.Cells.Insert(index, cell);
+        }
     }
 }
