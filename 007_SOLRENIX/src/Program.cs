@@ -2,6 +2,7 @@ using System.IO.Ports;
 using System.Runtime.InteropServices;
 using System.Xml;
 using AlteRel;
+using SOLRENIX.POSProtocolHandlers;
 
 namespace SOLRENIX
 {
@@ -18,6 +19,12 @@ namespace SOLRENIX
         public static string JSON_DIRECTORY_NAME = Path.Combine(AppContext.BaseDirectory, "json");
 
         public static GeneralDispenserManager GDM;
+        public static List<Models.ATG> ATGs = new List<Models.ATG>();
+        internal static GeneralCarWashManager GCWM;
+        /// <summary>
+        /// The car-wash requests of the POS protocols, each for the car wash of its id.
+        /// </summary>
+        internal static PccCarWashCommandService CarWashCommands = new PccCarWashCommandService(id => GCWM?.GetCarWash(id) is { } carWash ? new PccCarWashTarget(carWash) : null);
 
         public static int Main(string[] args)
         {
@@ -40,16 +47,20 @@ namespace SOLRENIX
                 active = false;
                 return 1;
             }
-            availableSerialPorts = SerialPort.GetPortNames();
+            availableSerialPorts = SerialPort.GetPortNames().Concat(Directory.Exists("/dev/pts") ? Directory.GetFiles("/dev/pts") : Array.Empty<string>()).ToArray();
             Directory.CreateDirectory(JSON_DIRECTORY_NAME);
 
             GUIChannel gui = null;
+            var posChannels = new List<POSChannel>();
             int exitCode = 0;
             try
             {
                 GDM = new GeneralDispenserManager();
+                GCWM = new GeneralCarWashManager();
+                foreach (XmlNode atgNode in General.configuration.DocumentElement.SelectNodes("ATG")) ATGs.Add(new Models.ATG(atgNode));
                 XmlNode guiNode = General.configuration.DocumentElement?.SelectSingleNode("GUI");
                 if (guiNode != null) gui = new GUIChannel(guiNode);
+                foreach (XmlNode posNode in General.configuration.DocumentElement.SelectNodes("POS")) posChannels.Add(new POSChannel(posNode));
             }
             catch (Exception ex)
             {
@@ -64,6 +75,7 @@ namespace SOLRENIX
             }
 
             gui?.Close();
+            posChannels.ForEach(p => p.Close());
             GDM?.Close();
             Utils.LogAndPrintMsg("SOLRENIX stopped", logfile);
             return exitCode;
