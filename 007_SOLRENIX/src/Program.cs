@@ -19,6 +19,7 @@ namespace SOLRENIX
         public static string JSON_DIRECTORY_NAME = Path.Combine(AppContext.BaseDirectory, "json");
 
         public static GeneralDispenserManager GDM;
+        public static GeneralReaderManager GRM;
         public static List<Models.ATG> ATGs = new List<Models.ATG>();
         internal static GeneralCarWashManager GCWM;
         /// <summary>
@@ -57,6 +58,7 @@ namespace SOLRENIX
             {
                 GDM = new GeneralDispenserManager();
                 GCWM = new GeneralCarWashManager();
+                GRM = new GeneralReaderManager();
                 foreach (XmlNode atgNode in General.configuration.DocumentElement.SelectNodes("ATG")) ATGs.Add(new Models.ATG(atgNode));
                 XmlNode guiNode = General.configuration.DocumentElement?.SelectSingleNode("GUI");
                 if (guiNode != null) gui = new GUIChannel(guiNode);
@@ -77,6 +79,7 @@ namespace SOLRENIX
             gui?.Close();
             posChannels.ForEach(p => p.Close());
             GDM?.Close();
+            GRM?.Close();
             Utils.LogAndPrintMsg("SOLRENIX stopped", logfile);
             return exitCode;
         }

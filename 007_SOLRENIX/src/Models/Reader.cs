@@ -63,10 +63,10 @@ namespace SOLRENIX.Models
 
 		public List<EMVApplications> EMVAPPPApplications { get; set; } = new List<EMVApplications>();// List of available EMV applications
 
-		public List<EMVPublicKeys> EMVVPublicKeys { get; set; } = new List<EMVPublicKeys>(); // List of EMV public keys
-		public List<RemoteAIDFilter> RemoteAIDFilter { get; set; } = new List<RemoteAIDFilter>(); // List of remote AID filters
+		public List<Readers.EMVPublicKeys> EMVVPublicKeys { get; set; } = new List<Readers.EMVPublicKeys>(); // List of EMV public keys
+		public List<Readers.RemoteAIDFilter> RemoteAIDFilter { get; set; } = new List<Readers.RemoteAIDFilter>(); // List of remote AID filters
 
-		public List<SupportedKeyHierarchies> hierarchies { get; set; } = new List<SupportedKeyHierarchies>(); // List of supported keys
+		public List<Readers.SupportedKeyHierarchies> hierarchies { get; set; } = new List<Readers.SupportedKeyHierarchies>(); // List of supported keys
 
 		public bool StartMessageSent { get; set; } = false; // Flag to indicate if the start message has been sent to the POS system
 		public bool BootMessageSent { get; set; } = false; // Flag to indicate if the boot message has been sent to the POS system
@@ -77,7 +77,7 @@ namespace SOLRENIX.Models
 		public bool EMVCOMPLETE { get; set; } = false; // Flag to indicate if the reader has completed the EMV process
 		public bool AppsCleared { get; set; } = false; // Flag to indicate if the applications have been cleared
 		public ConcurrentQueue<GeneralReaderCommand> Commands { get; set; } = new ConcurrentQueue<GeneralReaderCommand>();
-		public List<APDUDataQueueEntry> APDUCommands { get; set; } = new List<APDUDataQueueEntry>();
+		public List<Readers.APDUDataQueueEntry> APDUCommands { get; set; } = new List<Readers.APDUDataQueueEntry>();
 		
 		public bool quickChip { get; set; } = true;     // Flag to indicate if quick chip is enabled, default is true
 		public bool barcode { get; set; } = false;      // Flag to indicate if barcode scanner is present
@@ -96,7 +96,7 @@ namespace SOLRENIX.Models
 		
 		public KeyEntryType KeyEntryType { get; set; } = KeyEntryType.Unknown;
 		public bool KeyEntryEcho { get; set; } = false;
-		public ReaderStartupFlags Flags { get; set; } = new ReaderStartupFlags();
+		public Readers.ReaderStartupFlags Flags { get; set; } = new Readers.ReaderStartupFlags();
 
 		public string PrintBody { get; set; }
 		public string PrintHeader { get; set; }

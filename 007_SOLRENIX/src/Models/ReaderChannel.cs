@@ -31,6 +31,11 @@ public class ReaderChannel
 
 	public List<ReaderDevice> ReaderDevices { get; set; } = new List<ReaderDevice>();
 
+	// the TLS server certificate (PKCS#12) of the reader port and its password
+	public string certificateFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "conexxus.pfx");
+	public string certificatePassword { get; set; } = string.Empty;
+	public SOLRENIX.ReaderSides.Conexxus? readerSide { get; private set; }
+
 	private ReaderChannel()
 	{
 
@@ -100,6 +105,12 @@ public class ReaderChannel
 					case "DATABITS":
 						dataBits = AlteRel.Utils.ParseInt(node.InnerText);
 						break;
+					case "CERTIFICATE":
+						certificateFile = node.InnerText;
+						break;
+					case "CERTIFICATEPASSWORD":
+						certificatePassword = node.InnerText;
+						break;
 					case "PARITY":
 						if (Enum.TryParse<Parity>(node.InnerText, true, out var pm))
 							parity = pm;
@@ -121,7 +132,7 @@ public class ReaderChannel
 		switch (readerProtocol)
 		{
 			case ReaderProtocol.CONEXXUS:
-				new SOLRENIX.ReaderSides.Conexxus(this);
+				readerSide = new SOLRENIX.ReaderSides.Conexxus(this);
 				break;
 		}
 	}

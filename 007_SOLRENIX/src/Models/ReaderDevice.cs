@@ -19,6 +19,7 @@ public class ReaderDevice
     public bool EMV_Pending = true;
     public bool waitOnResponse = false;
     public string ip = "";
+    public string logfile = "";
     public bool setfirst = false;
     public List<Reader> logicalReaders = [];
     public ReaderDevice()

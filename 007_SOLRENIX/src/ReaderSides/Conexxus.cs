@@ -8,12 +8,15 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using SOLRENIX.Enums;
-using SOLRENIX.Models.Readers;
+using SOLRENIX.Models;
 using AlteRel;
 using Newtonsoft.Json.Linq;
 
 namespace SOLRENIX.ReaderSides
 {
+    // inside the namespace, so that the queue entries of the Readers set come before their copies in SOLRENIX.Models
+    using SOLRENIX.Models.Readers;
+
     public class Conexxus
     {
         private const string logfile = "conexxus-reader.log";
@@ -50,6 +53,20 @@ namespace SOLRENIX.ReaderSides
         // track per-client cancellation to allow canceling client handlers
         private readonly ConcurrentDictionary<TcpClient, CancellationTokenSource> _clientCts;
 
+        /// <summary>
+        /// Serves the payment terminals of the channel on its port, with the channel's server
+        /// certificate, the prompts and the EMV keys and applications of the JSON folder.
+        /// </summary>
+        public Conexxus(ReaderChannel channel)
+        {
+            this.channel = channel;
+            _clientCts = new();
+            keeplistening = true;
+            Prompts = Path.Combine(Program.JSON_DIRECTORY_NAME, "prompts.json");
+            EMVpublickeysFile = Path.Combine(Program.JSON_DIRECTORY_NAME, "emvpublickeys.json");
+            StartServer(channel.certificateFile);
+        }
+
         public void StartServer(string certificate)
         {
             try
@@ -66,7 +83,7 @@ namespace SOLRENIX.ReaderSides
                 // Keep the original behavior of loading the certificate
                 serverCertificate = new X509Certificate2(
                     certificate,
-                    "<certificate-password>",
+                    channel.certificatePassword,
                     X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet
                 );
 
@@ -792,10 +809,7 @@ namespace SOLRENIX.ReaderSides
                         if (bytesRead > 0)
                         {
                             totalReadLength += bytesRead;
-                            if (bytesRead > 5 || cnt != 0)
-                            {
-                                ms.Write(buffer, 0, bytesRead);
-                            }
+                            ms.Write(buffer, 0, bytesRead);
                             cnt++;
                         }
                     } while (bytesRead != 0);
@@ -1617,6 +1631,7 @@ namespace SOLRENIX.ReaderSides
                                                                         if (node3.Attributes!["Symbology"] != null) { k.BarcodeType = GetBarcodeSymbologyEnum(node3.Attributes["Symbology"]!.Value); }
                                                                         if (k.BarcodeData is not null && k.BarcodeData.Length > 0)
                                                                         {
+                                                                            Program.GRM.BarcodeEnqueue(k);
                                                                         }
                                                                     }
                                                                 }
@@ -3236,6 +3251,8 @@ namespace SOLRENIX.ReaderSides
                                     {
                                         int tot_ms = c.settings.beepCnt;
                                         int rdn = r.readerId;
+                                        reader.s.Increase();
+                                        xmlOut.Enqueue(ConexxusCommands.BuildBeepCommand(rdn, reader.s.CurValue, tot_ms, 500, 1));
                                         break;
                                     }
 

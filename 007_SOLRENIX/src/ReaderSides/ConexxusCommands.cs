@@ -8,10 +8,12 @@
  * to the caller. The only shared state is the log file name, and the EMV transaction builders have
  * no try block.
  */
-using SOLRENIX.Models.Readers;
+using SOLRENIX.Models;
 using AlteRel;
 
 namespace SOLRENIX.ReaderSides;
+
+using SOLRENIX.Models.Readers;
 
 public static class ConexxusCommands
 {
