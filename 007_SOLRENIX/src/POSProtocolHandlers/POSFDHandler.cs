@@ -111,10 +111,19 @@ namespace SOLRENIX.POSProtocolHandlers
                     return CarWash(Program.CarWashCommands.HandleInformationRequest, data);
                 case "CARWASHREADDATA":
                     return CarWash(Program.CarWashCommands.HandleReadData, data);
-                // Reader verbs (issue 6): CARDQUE, KEYQUE, CLEARTOPCARDQUE, CLEARTOPKEYQUE, QUECOUNTQUERY,
-                // READERINFORMATION, KEYPADCONFIGURATION, KEYENTRYTYPE, DISPLAYDATA, PRINTEROUTPUT,
-                // BEEPERCONTROL, PRELOADDISPLAYMESSAGE are answered here once the readers join the build;
-                // until then they fall to the invalid function below.
+                case "CARDQUE":
+                case "KEYQUE":
+                case "CLEARTOPCARDQUE":
+                case "CLEARTOPKEYQUE":
+                case "QUECOUNTQUERY":
+                case "READERINFORMATION":
+                case "KEYPADCONFIGURATION":
+                case "KEYENTRYTYPE":
+                case "DISPLAYDATA":
+                case "PRINTEROUTPUT":
+                case "BEEPERCONTROL":
+                case "PRELOADDISPLAYMESSAGE":
+                    return Program.GRM.AnswerReaderVerb(verb, data);
                 // No code of the project keeps a cash acceptor (CASHQUE, CASHOUTPUT, CLEARTOPCASHQUE) or a
                 // packet queue (PACKETINDATA, PACKETQUEOUTPUT, CLEARPACKETENTRY): invalid function as well.
                 default:
