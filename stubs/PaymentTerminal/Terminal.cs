@@ -16,8 +16,10 @@ public sealed class Terminal : IDisposable
 {
     public readonly int TerminalId;
     public readonly string Manufacturer;
-    /// <summary>Every command received, as its innermost element (the one with the SequenceID).</summary>
+    /// <summary>Every command received, as its innermost element (the one with the sequence).</summary>
     public readonly List<XElement> Received = new();
+    /// <summary>Writes the length and the payload of a frame in two writes, as some terminals do.</summary>
+    public bool SplitFrames;
     private readonly Dictionary<string, XElement> prompts = new();
     private readonly TcpClient client;
     private readonly SslStream ssl;
@@ -59,10 +61,11 @@ public sealed class Terminal : IDisposable
 
     private void Answer(XElement root)
     {
-        XElement command = root.Descendants().FirstOrDefault(e => e.Attribute("SequenceID") != null) ?? root.Descendants().Last();
+        // an application download carries its sequence as emvIndex
+        XElement command = root.Descendants().FirstOrDefault(e => e.Attribute("SequenceID") != null || e.Attribute("emvIndex") != null) ?? root.Descendants().Last();
         lock (Received) Received.Add(command);
         Console.WriteLine("<- " + command.Name.LocalName + string.Concat(command.Attributes().Select(a => $" {a.Name.LocalName}={a.Value}")));
-        string seq = (string)command.Attribute("SequenceID");
+        string seq = (string)command.Attribute("SequenceID") ?? (string)command.Attribute("emvIndex");
         if (seq == null) return; // the heartbeat needs no answer
 
         string name = command.Name.LocalName;
@@ -125,7 +128,17 @@ public sealed class Terminal : IDisposable
         byte[] frame = new byte[4 + payload.Length];
         BinaryPrimitives.WriteInt32BigEndian(frame, payload.Length);
         payload.CopyTo(frame, 4);
-        lock (writeLock) ssl.Write(frame);
+        lock (writeLock)
+        {
+            if (!SplitFrames) ssl.Write(frame);
+            else
+            {
+                ssl.Write(frame, 0, 4);
+                ssl.Flush();
+                Thread.Sleep(50);
+                ssl.Write(frame, 4, payload.Length);
+            }
+        }
     }
 
     private void Event(params XElement[] events) => Send(new XElement("TerminalEvent", new XAttribute("TerminalId", TerminalId), events));
@@ -152,6 +165,9 @@ public sealed class Terminal : IDisposable
 
     public void TransactionResult(string status, string reason, string tags) => Event(new XElement("EMVModuleEvent", new XElement("TransactionResult",
         new XAttribute("TransactionCompletionStatus", status), new XAttribute("FailureReasonCode", reason), Tags(tags))));
+
+    public void Scan(string barcode, string symbology) => Event(new XElement("BarcodeReaderEvent",
+        new XElement("BarcodeData", new XAttribute("Barcode", barcode), new XAttribute("Symbology", symbology))));
 
     public void Heartbeat() => Send(new XElement("TerminalEvent", new XElement("Heartbeat")));
 

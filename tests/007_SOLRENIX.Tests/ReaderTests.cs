@@ -1,0 +1,214 @@
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Xml.Linq;
+using PaymentTerminal;
+using SOLRENIX.Enums;
+using SOLRENIX.Models;
+
+namespace SOLRENIX.Tests;
+
+/// <summary>
+/// A site with one payment terminal: SOLRENIX's own Main in this process on a config with a Conexxus
+/// READERCHANNEL (a server certificate made here, its password a setting) and an FD text POS port,
+/// the shipped prompts, an EMV file with one key and one application, and the payment terminal
+/// stand-in connected to the reader port through the start-up sequence.
+/// </summary>
+public sealed class ReaderSite : IDisposable
+{
+    public readonly int PosPort = Controller.FreePort();
+    public readonly Terminal Terminal;
+    private readonly Controller controller;
+    private readonly string folder = Directory.CreateTempSubdirectory("readers").FullName;
+    private readonly string jsonFolder = Program.JSON_DIRECTORY_NAME;
+
+    public ReaderSite()
+    {
+        int readerPort = Controller.FreePort();
+        using (var rsa = RSA.Create(2048))
+        using (var certificate = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
+            File.WriteAllBytes(Path.Combine(folder, "server.pfx"), certificate.Export(X509ContentType.Pfx, "test-password"));
+        Program.JSON_DIRECTORY_NAME = Directory.CreateDirectory(Path.Combine(folder, "json")).FullName;
+        File.Copy(Path.Combine(AppContext.BaseDirectory, "json", "prompts.json"), Path.Combine(Program.JSON_DIRECTORY_NAME, "prompts.json"));
+        File.WriteAllText(Path.Combine(Program.JSON_DIRECTORY_NAME, "emvpublickeys.json"), """
+            {"PublicKeys":[{"Rid":"A000000003","KeyDefinitions":[{"SignAlgorithm":"RSA","Exponent":"03","Modulus":"C696034213D7D8546984579D1D0F0EA519CFF8DEFFC429354CF3A871A6F7183F","Number":"92","HashAlgorithm":"SHA-1","HashValue":"429C954A3859CEF91295F663C963E582ED6EB253"}]}],
+             "APPLICATION_DATA":[{"Name":"VISA CREDIT","Rid":"A000000003","Pix":"1010","Version":"008C","TACDefault":"DC4000A800","TACDenial":"0010000000","TACOnline":"DC4004F800","SelectionIndicator":"1","DDOL":"9F3704","TDOL":"","FloorLimit":"0","ThresholdValue":"0","TargetPercentage":"0","MaxPercentage":"0","PinBypass":false,"TermCap":"E0F8C8"}],
+             "RemoteAIDData":[{"AID":"A0000000031010","SoftkeyLabel":"VISA"}]}
+            """);
+        Program.GRM = null;
+        controller = new Controller(
+            $"<READERCHANNEL><ChannelID>1</ChannelID><Protocol>CONEXXUS</Protocol><CommType>Ethernet</CommType><Port>{readerPort}</Port>" +
+            $"<Certificate>{Path.Combine(folder, "server.pfx")}</Certificate><CertificatePassword>test-password</CertificatePassword></READERCHANNEL>",
+            $"<POS><Protocol>FuelDirectSocketSerial</Protocol><CommType>Ethernet</CommType><Port>{PosPort}</Port></POS>");
+        Controller.Until(() => Program.GRM != null);
+        Terminal = new Terminal(readerPort);
+        Controller.Until(() => Program.GRM.channels[0].ReaderDevices.Count == 1 && !Program.GRM.channels[0].ReaderDevices[0].isStartingUp, 60000);
+    }
+
+    /// <summary>One FD text request as 008 and 003 send it; the reply is read until the link is idle.</summary>
+    public string Fd(params string[] lines)
+    {
+        using var client = new TcpClient("127.0.0.1", PosPort);
+        var stream = client.GetStream();
+        stream.Write(Encoding.UTF8.GetBytes(string.Concat(lines.Select(l => l + "\r\n"))));
+        var reply = new StringBuilder();
+        byte[] buffer = new byte[4096];
+        stream.ReadTimeout = 2000;
+        do reply.Append(Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer)));
+        while (WaitForData(stream));
+        return reply.ToString();
+    }
+
+    private static bool WaitForData(NetworkStream stream)
+    {
+        Thread.Sleep(150);
+        return stream.DataAvailable;
+    }
+
+    /// <summary>One count of QUECOUNTQUERY's reply.</summary>
+    public int Count(string name) =>
+        int.Parse(Fd("QUECOUNTQUERY").Split("\r\n").Single(l => l.StartsWith(name + "=")).Substring(name.Length + 1));
+
+    public XElement WaitForCommand(string name, Func<XElement, bool> match)
+    {
+        Controller.Until(() => Terminal.Commands(name).Any(match), 15000);
+        return Terminal.Commands(name).Last(match);
+    }
+
+    public void Dispose()
+    {
+        Terminal.Dispose();
+        controller.Dispose();
+        Program.JSON_DIRECTORY_NAME = jsonFolder;
+        Directory.Delete(folder, true);
+    }
+}
+
+/// <summary>
+/// The four jobs of the card readers, each through SOLRENIX's own Main with the payment terminal
+/// stand-in and the FD reader verbs, then the mended slips and the verbs' error paths.
+/// </summary>
+public class ReaderTests : IClassFixture<ReaderSite>
+{
+    private readonly ReaderSite site;
+
+    public ReaderTests(ReaderSite site) => this.site = site;
+
+    [Fact]
+    public void Job1_TerminalConnectsOverTlsAndCompletesStartUpWithPromptsAndEmvData()
+    {
+        Terminal t = site.Terminal;
+        foreach (string step in new[] { "EFTGetSupportedTerminalIDCommand", "GetDeviceManufacturerCommand", "DeleteAllPromptsCommand",
+            "GetOperationalStateCommand", "GetSupportedKeyHierarchiesCommand", "ChipCardOpenCommand" })
+            Assert.NotEmpty(t.Commands(step));
+        Assert.Equal(new[] { "1", "100", "101", "102", "103", "104", "105", "106" },
+            t.Commands("SetPromptDetailsCommand").Take(8).Select(c => (string)c.Elements().Single(e => e.Name.LocalName == "Prompt").Attribute("ID")).Order());
+        Assert.Equal("A000000003", (string)t.Commands("DownloadPublicKeyCommand").Single().Attribute("rid"));
+        Assert.Equal("VISA CREDIT", (string)t.Commands("DownloadApplicationCommand").Single().Attribute("Name"));
+        Assert.Contains(t.Commands("DisplayPromptCommand"), c => (string)c.Attribute("PromptID") == "1");
+        Reader r = Program.GRM.GetReader(1);
+        Assert.True(r.EMVVPublicKeys.Single().DataSent && r.EMVAPPPApplications.Single().DataSent);
+
+        string info = site.Fd("READERINFORMATION", "ReaderPosition=1");
+        Assert.Contains("Exists=1\r\nLoggedOn=1\r\n", info);
+        Assert.Contains("Manufacturer=Stand-in Terminal\r\nOperationalState=Ready\r\nTerminalState=Idle\r\n", info);
+
+        int beats = t.Commands("HeartBeatCommand").Count;
+        t.Heartbeat();
+        Controller.Until(() => t.Commands("HeartBeatCommand").Count == beats + 1);
+    }
+
+    [Fact]
+    public void Job2_SwipeKeysAndPinReachTheirQueuesAndTheFdVerbsReadAndClearThem()
+    {
+        int pins = site.Count("PinBlockEntryCount");
+        site.Terminal.Swipe("%B4111111111111111^TEST/CARD^2512101?", ";4111111111111111=2512101?");
+        site.Terminal.Keys("1234");
+        site.Terminal.Pin("0123456789ABCDEF", "FFFF9876543210E00001");
+        Controller.Until(() => site.Count("PinBlockEntryCount") == pins + 1);
+        Assert.Equal(1, site.Count("TrackEntryCount"));
+        Assert.Equal(1, site.Count("KeyEntryCount"));
+
+        Assert.Equal("Count=1\r\nReaderPosition=1\r\nTrack1=%B4111111111111111^TEST/CARD^2512101?\r\nTrack2=;4111111111111111=2512101?\r\nTrack3=\r\n", site.Fd("CARDQUE"));
+        Assert.Equal("Count=1\r\nReaderPosition=1\r\nKeys=1234E\r\n", site.Fd("KEYQUE"));
+        Assert.Equal("Result=OK\r\n", site.Fd("CLEARTOPCARDQUE"));
+        Assert.Equal("Result=OK\r\n", site.Fd("CLEARTOPKEYQUE"));
+        Assert.Equal("Count=0\r\n", site.Fd("CARDQUE"));
+        Assert.Equal("Count=0\r\n", site.Fd("KEYQUE"));
+        PINBlockDataQueueEntryMatches(Program.GRM.pinQueue.Last());
+    }
+
+    private static void PINBlockDataQueueEntryMatches(SOLRENIX.Models.Readers.PINBlockDataQueueEntry pin)
+    {
+        Assert.Equal((1, "0123456789ABCDEF", "FFFF9876543210E00001", false), (pin.TerminalID, pin.PINBlock, pin.KSN, pin.Cancelled));
+    }
+
+    [Fact]
+    public void Job3_DisplayKeyEntryPrintAndBeepFromThePosReachTheTerminal()
+    {
+        Assert.Equal("Result=OK\r\n", site.Fd("DISPLAYDATA", "ReaderPosition=1", "Data=Lift nozzle"));
+        XElement prompt = site.WaitForCommand("SetPromptDetailsCommand", c => c.Elements().Any(p => (string)p.Attribute("Template") == "Lift nozzle"));
+        string id = (string)prompt.Elements().Single().Attribute("ID");
+        site.WaitForCommand("DisplayPromptCommand", c => (string)c.Attribute("PromptID") == id);
+
+        site.Fd("KEYENTRYTYPE", "ReaderPosition=1", "KeyEntryType=7", "MinLength=4", "MaxLength=6");
+        XElement entry = site.WaitForCommand("DisplaySecurePromptCommand", c => true);
+        Assert.Equal(("Unencrypted", "Numeric", "4", "6"), ((string)entry.Attribute("SecurityLevel"), (string)entry.Attribute("EntryType"), (string)entry.Attribute("MinLength"), (string)entry.Attribute("MaxLength")));
+
+        site.Fd("PRINTEROUTPUT", "ReaderPosition=1", "Data=Thank you");
+        Assert.Contains("Thank you", site.WaitForCommand("PrinterPrintCommand", c => true).Value);
+
+        site.Fd("BEEPERCONTROL", "ReaderPosition=1", "Data=300");
+        site.WaitForCommand("BeepCommand", c => (string)c.Attribute("ontime") == "300");
+    }
+
+    [Fact]
+    public void Job4_ChipFlowAtrApplicationOnlineRequestAndResultEachReachTheirQueue()
+    {
+        int selected = site.Count("EMVAppSelectedCount"), online = site.Count("EMVOnlineApprRequestCount"), results = site.Count("EMVTransactionResultCount");
+        site.Terminal.InsertChip("3B6800000073C84013009000");
+        XElement initiate = site.WaitForCommand("InitiateTransactionCommand", c => true);
+        Assert.Contains("9F0206000000015000", initiate.Elements().Select(e => e.Value));
+
+        site.Terminal.ApplicationSelected("4F07A0000000031010 500456495341");
+        Controller.Until(() => site.Count("EMVAppSelectedCount") == selected + 1);
+        site.Terminal.OnlineApprovalRequest("9F0206000000001500 9F2608AABBCCDDEEFF0011");
+        Controller.Until(() => site.Count("EMVOnlineApprRequestCount") == online + 1);
+        site.Terminal.TransactionResult("Denied", "Declined", "9F2608AABBCCDDEEFF0011 8A023035");
+        Controller.Until(() => site.Count("EMVTransactionResultCount") == results + 1);
+        site.WaitForCommand("CloseChipReaderCommand", c => true);
+
+        var result = Program.GRM.emvTransactionResultQueue.Last();
+        Assert.Equal((1, "3B6800000073C84013009000", "9F2608AABBCCDDEEFF00118A023035"), (result.TerminalID, result.AtrData, result.EMVTags));
+        Assert.Equal((EMVTransactionApprovalEnum.Denied, EMVTransactionFailReasonEnum.Declined), (result.Approval, result.FailReason));
+        Assert.Equal("4F07A0000000031010500456495341", Program.GRM.emvAppSelectedQueue.Last().EMVTags);
+    }
+
+    [Fact]
+    public void MendedSlips_FrameWithItsLengthWrittenAloneAndScannedBarcodeReachTheirQueues()
+    {
+        site.Terminal.SplitFrames = true;
+        try
+        {
+            site.Terminal.Swipe("", ";6011000000000004=2512?");
+            Controller.Until(() => site.Fd("CARDQUE").Contains("Track2=;6011000000000004=2512?"));
+            site.Fd("CLEARTOPCARDQUE");
+        }
+        finally { site.Terminal.SplitFrames = false; }
+
+        int barcodes = site.Count("BarcodeEntryCount");
+        site.Terminal.Scan("4006381333931", "EAN_13");
+        Controller.Until(() => site.Count("BarcodeEntryCount") == barcodes + 1);
+        Assert.Equal(("4006381333931", BarcodeType.EAN_13), (Program.GRM.barcodeQueue.Last().BarcodeData, Program.GRM.barcodeQueue.Last().BarcodeType));
+    }
+
+    [Fact]
+    public void ReaderVerbsRefuseAnUnknownReaderAndMissingData()
+    {
+        Assert.Equal("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\nMessage=Unknown reader 7\r\n", site.Fd("READERINFORMATION", "ReaderPosition=7"));
+        Assert.StartsWith("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\n", site.Fd("DISPLAYDATA", "ReaderPosition=1"));
+        Assert.StartsWith("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\n", site.Fd("BEEPERCONTROL"));
+    }
+}
