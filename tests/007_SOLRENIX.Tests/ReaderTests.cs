@@ -1,8 +1,8 @@
-using System.Net.Sockets;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Text;
 using System.Xml.Linq;
+using FuelDirectOleBridge;
 using PaymentTerminal;
 using SOLRENIX.Enums;
 using SOLRENIX.Models;
@@ -13,12 +13,14 @@ namespace SOLRENIX.Tests;
 /// A site with one payment terminal: SOLRENIX's own Main in this process on a config with a Conexxus
 /// READERCHANNEL (a server certificate made here, its password a setting) and an FD text POS port,
 /// the shipped prompts, an EMV file with one key and one application, and the payment terminal
-/// stand-in connected to the reader port through the start-up sequence.
+/// stand-in connected to the reader port through the start-up sequence. The POS side is 008's
+/// FuelDirectApplication on the FD text port.
 /// </summary>
 public sealed class ReaderSite : IDisposable
 {
     public readonly int PosPort = Controller.FreePort();
     public readonly Terminal Terminal;
+    public readonly FuelDirectApplication Fd;
     private readonly Controller controller;
     private readonly string folder = Directory.CreateTempSubdirectory("readers").FullName;
     private readonly string jsonFolder = Program.JSON_DIRECTORY_NAME;
@@ -45,31 +47,14 @@ public sealed class ReaderSite : IDisposable
         Controller.Until(() => Program.GRM != null);
         Terminal = new Terminal(readerPort);
         Controller.Until(() => Program.GRM.channels[0].ReaderDevices.Count == 1 && !Program.GRM.channels[0].ReaderDevices[0].isStartingUp, 60000);
-    }
-
-    /// <summary>One FD text request as 008 and 003 send it; the reply is read until the link is idle.</summary>
-    public string Fd(params string[] lines)
-    {
-        using var client = new TcpClient("127.0.0.1", PosPort);
-        var stream = client.GetStream();
-        stream.Write(Encoding.UTF8.GetBytes(string.Concat(lines.Select(l => l + "\r\n"))));
-        var reply = new StringBuilder();
-        byte[] buffer = new byte[4096];
-        stream.ReadTimeout = 2000;
-        do reply.Append(Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer)));
-        while (WaitForData(stream));
-        return reply.ToString();
-    }
-
-    private static bool WaitForData(NetworkStream stream)
-    {
-        Thread.Sleep(150);
-        return stream.DataAvailable;
+        foreach (var (name, value) in new[] { ("HOST", "127.0.0.1"), ("PORT", PosPort.ToString()), ("TIMEOUT_MS", "10000") })
+            Environment.SetEnvironmentVariable("SOLRENIX_OLE_BRIDGE_" + name, value);
+        Fd = new FuelDirectApplication();
     }
 
     /// <summary>One count of QUECOUNTQUERY's reply.</summary>
     public int Count(string name) =>
-        int.Parse(Fd("QUECOUNTQUERY").Split("\r\n").Single(l => l.StartsWith(name + "=")).Substring(name.Length + 1));
+        int.Parse(Fd.QueCountQuery.Split("\r\n").Single(l => l.StartsWith(name + "=")).Substring(name.Length + 1));
 
     public XElement WaitForCommand(string name, Func<XElement, bool> match)
     {
@@ -79,6 +64,8 @@ public sealed class ReaderSite : IDisposable
 
     public void Dispose()
     {
+        Fd.Dispose();
+        foreach (string name in new[] { "HOST", "PORT", "TIMEOUT_MS" }) Environment.SetEnvironmentVariable("SOLRENIX_OLE_BRIDGE_" + name, null);
         Terminal.Dispose();
         controller.Dispose();
         Program.JSON_DIRECTORY_NAME = jsonFolder;
@@ -111,7 +98,7 @@ public class ReaderTests : IClassFixture<ReaderSite>
         Reader r = Program.GRM.GetReader(1);
         Assert.True(r.EMVVPublicKeys.Single().DataSent && r.EMVAPPPApplications.Single().DataSent);
 
-        string info = site.Fd("READERINFORMATION", "ReaderPosition=1");
+        string info = site.Fd.ReaderInformation("1");
         Assert.Contains("Exists=1\r\nLoggedOn=1\r\n", info);
         Assert.Contains("Manufacturer=Stand-in Terminal\r\nOperationalState=Ready\r\nTerminalState=Idle\r\n", info);
 
@@ -131,12 +118,12 @@ public class ReaderTests : IClassFixture<ReaderSite>
         Assert.Equal(1, site.Count("TrackEntryCount"));
         Assert.Equal(1, site.Count("KeyEntryCount"));
 
-        Assert.Equal("Count=1\r\nReaderPosition=1\r\nTrack1=%B4111111111111111^TEST/CARD^2512101?\r\nTrack2=;4111111111111111=2512101?\r\nTrack3=\r\n", site.Fd("CARDQUE"));
-        Assert.Equal("Count=1\r\nReaderPosition=1\r\nKeys=1234E\r\n", site.Fd("KEYQUE"));
-        Assert.Equal("Result=OK\r\n", site.Fd("CLEARTOPCARDQUE"));
-        Assert.Equal("Result=OK\r\n", site.Fd("CLEARTOPKEYQUE"));
-        Assert.Equal("Count=0\r\n", site.Fd("CARDQUE"));
-        Assert.Equal("Count=0\r\n", site.Fd("KEYQUE"));
+        Assert.Equal("Count=1\r\nReaderPosition=1\r\nTrack1=%B4111111111111111^TEST/CARD^2512101?\r\nTrack2=;4111111111111111=2512101?\r\nTrack3=\r\n", site.Fd.CardQue);
+        Assert.Equal("Count=1\r\nReaderPosition=1\r\nKeys=1234E\r\n", site.Fd.KeyQue);
+        Assert.Equal("Result=OK\r\n", site.Fd.ClearTopCardQue);
+        Assert.Equal("Result=OK\r\n", site.Fd.ClearTopKeyQue);
+        Assert.Equal("Count=0\r\n", site.Fd.CardQue);
+        Assert.Equal("Count=0\r\n", site.Fd.KeyQue);
         PINBlockDataQueueEntryMatches(Program.GRM.pinQueue.Last());
     }
 
@@ -148,19 +135,19 @@ public class ReaderTests : IClassFixture<ReaderSite>
     [Fact]
     public void Job3_DisplayKeyEntryPrintAndBeepFromThePosReachTheTerminal()
     {
-        Assert.Equal("Result=OK\r\n", site.Fd("DISPLAYDATA", "ReaderPosition=1", "Data=Lift nozzle"));
+        site.Fd.DisplayData = "ReaderPosition=1\nData=Lift nozzle";
         XElement prompt = site.WaitForCommand("SetPromptDetailsCommand", c => c.Elements().Any(p => (string)p.Attribute("Template") == "Lift nozzle"));
         string id = (string)prompt.Elements().Single().Attribute("ID");
         site.WaitForCommand("DisplayPromptCommand", c => (string)c.Attribute("PromptID") == id);
 
-        site.Fd("KEYENTRYTYPE", "ReaderPosition=1", "KeyEntryType=7", "MinLength=4", "MaxLength=6");
+        site.Fd.KeyEntryType = "ReaderPosition=1\nKeyEntryType=7\nMinLength=4\nMaxLength=6";
         XElement entry = site.WaitForCommand("DisplaySecurePromptCommand", c => true);
         Assert.Equal(("Unencrypted", "Numeric", "4", "6"), ((string)entry.Attribute("SecurityLevel"), (string)entry.Attribute("EntryType"), (string)entry.Attribute("MinLength"), (string)entry.Attribute("MaxLength")));
 
-        site.Fd("PRINTEROUTPUT", "ReaderPosition=1", "Data=Thank you");
+        site.Fd.PrintOutput = "ReaderPosition=1\nData=Thank you";
         Assert.Contains("Thank you", site.WaitForCommand("PrinterPrintCommand", c => true).Value);
 
-        site.Fd("BEEPERCONTROL", "ReaderPosition=1", "Data=300");
+        site.Fd.BeeperControl = "ReaderPosition=1\nData=300";
         site.WaitForCommand("BeepCommand", c => (string)c.Attribute("ontime") == "300");
     }
 
@@ -193,8 +180,8 @@ public class ReaderTests : IClassFixture<ReaderSite>
         try
         {
             site.Terminal.Swipe("", ";6011000000000004=2512?");
-            Controller.Until(() => site.Fd("CARDQUE").Contains("Track2=;6011000000000004=2512?"));
-            site.Fd("CLEARTOPCARDQUE");
+            Controller.Until(() => site.Fd.CardQue.Contains("Track2=;6011000000000004=2512?"));
+            Assert.Equal("Result=OK\r\n", site.Fd.ClearTopCardQue);
         }
         finally { site.Terminal.SplitFrames = false; }
 
@@ -207,8 +194,9 @@ public class ReaderTests : IClassFixture<ReaderSite>
     [Fact]
     public void ReaderVerbsRefuseAnUnknownReaderAndMissingData()
     {
-        Assert.Equal("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\nMessage=Unknown reader 7\r\n", site.Fd("READERINFORMATION", "ReaderPosition=7"));
-        Assert.StartsWith("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\n", site.Fd("DISPLAYDATA", "ReaderPosition=1"));
-        Assert.StartsWith("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\n", site.Fd("BEEPERCONTROL"));
+        Assert.Equal("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\nMessage=Unknown reader 7\r\n", site.Fd.ReaderInformation("7"));
+        // a put without its text, and one without its reader
+        Assert.StartsWith("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\n", Assert.Throws<COMException>(() => site.Fd.DisplayData = "ReaderPosition=1").Message);
+        Assert.StartsWith("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\n", Assert.Throws<COMException>(() => site.Fd.BeeperControl = "Data=300").Message);
     }
 }
