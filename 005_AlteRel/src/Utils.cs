@@ -68,7 +68,7 @@ namespace AlteRel
         public static string HexStringToBinaryString(string hex) =>
             string.Concat(hex.Select(c => Convert.ToString(Convert.ToInt32(c.ToString(), 16), 2).PadLeft(4, '0')));
 
-        public static string ByteArrayToHexString(byte[] bytes) => Convert.ToHexString(bytes);
+        public static string ByteArrayToHexString(byte[]? bytes) => bytes == null ? "" : Convert.ToHexString(bytes);
 
         public static byte[] ConvertHexStringToByteArray(string hex) => Convert.FromHexString(hex);
 
