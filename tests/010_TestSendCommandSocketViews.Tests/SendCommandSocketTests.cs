@@ -18,7 +18,7 @@ namespace TestSendCommandSocket.Tests
     {
         private static readonly string Log = Path.Combine(AppContext.BaseDirectory, "Logs", "sendcommands_0.log");
 
-        private static MainWindow Open(int port, string message = "B00", string address = "127.0.0.1")
+        internal static MainWindow Open(int port, string message = "B00", string address = "127.0.0.1")
         {
             var w = new MainWindow();
             w.Show();
@@ -30,7 +30,7 @@ namespace TestSendCommandSocket.Tests
         }
 
         /// <summary>Clicks the named button with the mouse, in the middle of it.</summary>
-        private static void Click(Window w, string name)
+        internal static void Click(Window w, string name)
         {
             var b = w.FindControl<Button>(name)!;
             var p = b.TranslatePoint(new Point(b.Bounds.Width / 2, b.Bounds.Height / 2), w)!.Value;
@@ -39,7 +39,7 @@ namespace TestSendCommandSocket.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
-        private static string Response(Window w) => w.FindControl<TextBlock>("blkResponse")!.Text ?? "";
+        internal static string Response(Window w) => w.FindControl<TextBlock>("blkResponse")!.Text ?? "";
         private static bool Connected(Window w) => w.FindControl<TextBlock>("lblConnected")!.IsVisible;
 
         private static async Task<bool> Until(Func<bool> cond, int ms = 5000)
