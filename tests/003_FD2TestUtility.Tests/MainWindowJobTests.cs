@@ -33,12 +33,14 @@ public class MainWindowJobTests
         Assert.True(done());
     }
 
-    private static MainWindow Open(PosPeer peer, bool fd = false)
+    private static MainWindow Open(PosPeer peer, bool fd = false) => Open(peer.Port, fd);
+
+    private static MainWindow Open(int port, bool fd = false)
     {
         var w = new MainWindow();
         w.Show();
         if (fd) C<RadioButton>(w, "RbFd").IsChecked = true;
-        C<TextBox>(w, "PortTextBox").Text = peer.Port.ToString();
+        C<TextBox>(w, "PortTextBox").Text = port.ToString();
         Click(w, "ConnectButton");
         return w;
     }
@@ -131,6 +133,42 @@ public class MainWindowJobTests
             "C01", "D01", "N01", "B01C", "I013", "!B0001ESHMVPL$", "F1", "FE", "!FE", "*T", "K",
         ], Drain(peer));
         w.Close();
+    }
+
+    [AvaloniaFact]
+    public void PccPricesAndAuthorize_ReachTheBoardThroughAStartedSolrenix()
+    {
+        // SOLRENIX's own Main in this process, its PCC POS port and one Mechanical channel to the board stand-in
+        var board = new PumpBoard.Board(0, new[] { 1 });
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int pos = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        string config = Path.GetTempFileName();
+        File.WriteAllText(config, $"<Config><POS><CommType>Ethernet</CommType><Port>{pos}</Port><Protocol>PCC</Protocol></POS>" +
+            $"<DISPENSERCHANNEL><ChannelID>1</ChannelID><CommType>Ethernet</CommType><Protocol>Mechanical</Protocol><IPAddress>127.0.0.1</IPAddress>" +
+            $"<Port>{board.Port}</Port><VolumeDP>3</VolumeDP><DollarDP>2</DollarDP><PPUDP>3</PPUDP><PumpSettings Brand=\"Mechanical\"><Dispenser No=\"1\"/></PumpSettings></DISPENSERCHANNEL></Config>");
+        var main = new Thread(() => SOLRENIX.Program.Main(new[] { config }));
+        main.Start();
+        try
+        {
+            WaitFor(() => SOLRENIX.Program.GDM?.getDispenser(1).LoggedOn == true);
+            board.Lift(1, 1);
+            WaitFor(() => SOLRENIX.Program.GDM!.getDispenser(1).OffHook);
+            var w = Open(pos);
+            Assert.Contains("PCC " + SOLRENIX.General.version, C<TextBox>(w, "LastResponseTextBox").Text);
+            PricesAndAuthorize(w);
+            Assert.Contains("0x06", C<TextBox>(w, "LastResponseTextBox").Text);
+            WaitFor(() => board.Pumps[1].Prices[1] == 0m && board.Pumps[1].Prices[3] == 3.499m && board.StateOf(1) == 'A');
+            w.Close();
+        }
+        finally
+        {
+            SOLRENIX.Program.active = false;
+            main.Join(5000);
+            board.Stop();
+            File.Delete(config);
+        }
     }
 
     [AvaloniaFact]
