@@ -18,9 +18,12 @@ public class AlteRelTests
         Utils.LogMsg("hello", file, new InvalidOperationException("boom"), 0, null, true, true, LogLevel.ERROR, "1.2.3");
         Utils.LogMsg("not written", null);
         string path = Path.Combine(dir, "unit_0.log");
-        for (int i = 0; i < 50 && !File.Exists(path); i++) await Task.Delay(50);
-        await Task.Delay(100);
-        string text = File.ReadAllText(path);
+        string text = "";
+        for (int i = 0; i < 100 && !text.Contains("Exception -> boom"); i++)
+        {
+            await Task.Delay(50);
+            if (File.Exists(path)) text = File.ReadAllText(path);
+        }
         Assert.Contains("[1.2.3] ERROR hello", text);
         Assert.Contains("Exception -> boom", text);
     }
