@@ -71,6 +71,7 @@ public class JobTests
             Controller.Until(() => board.StateOf(1) == 'I' && d.SaleReady);
             Assert.Equal(6.30m, gdm.GetSaleAmount(1));
             Assert.Equal(1.259m, gdm.GetSalePrice(1));
+            Controller.Until(() => d.getHose(1).creditTotal == 1240.86m);
             Assert.True(gdm.Payout(1));
             Controller.Until(() => !d.SaleReady);
 

@@ -94,7 +94,9 @@ public class PosChannelTests
 
             PresetSaleStoppedAndResumed(pos, board, "P011000002000");
             Assert.Equal(PamFrame("A0110" + "00004000" + "00005040" + "0" + "1259" + "0"), pos.Send(PamFrame("A01")));
-            Assert.Equal(PamFrame("C0110" + "0000987654" + "0000123456" + "0" + "0000"), pos.Send(PamFrame("C0110")));
+            // the sale's totals are read again from the board
+            Controller.Until(() => gdm.getDispenser(1).getHose(1).volumeTotal == 991.654m);
+            Assert.Equal(PamFrame("C0110" + "0000991654" + "0000123960" + "0" + "0000"), pos.Send(PamFrame("C0110")));
             Assert.Equal(ACK, pos.Send(PamFrame("R01")));
             Controller.Until(() => !gdm.getDispenser(1).SaleReady);
 
@@ -153,7 +155,8 @@ public class PosChannelTests
 
             PresetSaleStoppedAndResumed(pos, board, "P0100000020001");
             Assert.Equal(PamFrame("A0110" + "00004000" + "00005040" + "01259" + "0"), pos.Send(PamFrame("A010")));
-            Assert.Equal(PamFrame("C01100" + "00987654" + "0" + "0000123456" + "00000"), pos.Send(PamFrame("C0110")));
+            Controller.Until(() => gdm.getDispenser(1).getHose(1).volumeTotal == 991.654m);
+            Assert.Equal(PamFrame("C01100" + "00991654" + "0" + "0000123960" + "00000"), pos.Send(PamFrame("C0110")));
             Assert.Equal(ACK, pos.Send(PamFrame("R01")));
             Controller.Until(() => !gdm.getDispenser(1).SaleReady);
         }
@@ -201,7 +204,8 @@ public class PosChannelTests
             Assert.Equal(PccFrame("!B0001ES3H1M0V00004000P001259L00002000$00000504"), pos.Send(PccFrame("!B0001ESHMVPL$")));
             Assert.Equal(ACK, pos.Send(PccFrame("B01C")));
             Controller.Until(() => !gdm.getDispenser(1).SaleReady);
-            Assert.Equal(PccFrame("I011" + "000000987654" + "000000000000" + "000000123456"), pos.Send(PccFrame("I011")));
+            Controller.Until(() => gdm.getDispenser(1).getHose(1).volumeTotal == 991.654m);
+            Assert.Equal(PccFrame("I011" + "000000991654" + "000000000000" + "000000123960"), pos.Send(PccFrame("I011")));
 
             // multi-hose authorisation (hose 1 only), then deauthorise
             board.Lift(1, 1);

@@ -215,6 +215,8 @@ namespace SOLRENIX.PumpSides
                     d.SaleReady = saleHasActivity;
                     d.ApplyEndOfTransactionAuthorizationPolicy(saleHasActivity);
                     d.Stopped_Enabled = false;
+                    // the sale moved the pump's totals, so they are read again
+                    if (saleHasActivity) d.hoses.ForEach(h => h.getTotals = true);
 
                     string status = sendMessage("C", out bool payoutAck, out string cmd, d);
                     if (!payoutAck)
