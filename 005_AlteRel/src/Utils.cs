@@ -137,7 +137,10 @@ namespace AlteRel
             }
         }
 
-        /// <summary>Moves every file and folder of src into dst, except the excluded full paths.</summary>
+        /// <summary>
+        /// Moves every file and folder of src into dst, except the excluded full paths; a folder
+        /// that dst already has receives the contents of its namesake.
+        /// </summary>
         public static bool MoveDirContents(string src, string dst, string logfile, params string[] excludedDirs)
         {
             try
@@ -147,7 +150,10 @@ namespace AlteRel
                 foreach (string dir in Directory.GetDirectories(src))
                 {
                     if (excluded.Contains(Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar))) { continue; }
-                    Directory.Move(dir, Path.Combine(dst, Path.GetFileName(dir)));
+                    string target = Path.Combine(dst, Path.GetFileName(dir));
+                    if (!Directory.Exists(target)) { Directory.Move(dir, target); }
+                    else if (MoveDirContents(dir, target, logfile)) { Directory.Delete(dir); }
+                    else { return false; }
                 }
                 foreach (string file in Directory.GetFiles(src))
                 {

@@ -77,7 +77,12 @@ public class AlteRelTests
         Directory.CreateDirectory(Path.Combine(src, "keep"));
         Directory.CreateDirectory(Path.Combine(src, "sub"));
         File.WriteAllText(Path.Combine(src, "a.txt"), "abc");
+        File.WriteAllText(Path.Combine(src, "sub", "new.txt"), "new");
+        Directory.CreateDirectory(Path.Combine(dst, "sub"));
+        File.WriteAllText(Path.Combine(dst, "sub", "old.txt"), "old");
         Assert.True(Utils.MoveDirContents(src, dst, null, Path.Combine(src, "keep")));
+        Assert.True(File.Exists(Path.Combine(dst, "sub", "new.txt")) && File.Exists(Path.Combine(dst, "sub", "old.txt")));
+        Assert.False(Directory.Exists(Path.Combine(src, "sub")));
         Assert.True(File.Exists(Path.Combine(dst, "a.txt")));
         Assert.True(Directory.Exists(Path.Combine(dst, "sub")));
         Assert.True(Directory.Exists(Path.Combine(src, "keep")));
