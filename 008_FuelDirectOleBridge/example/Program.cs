@@ -1,6 +1,7 @@
 // The COM client's part, as a script would do it with CreateObject("FuelDirect.Application"):
 // gets, puts and queries against a running SOLRENIX whose FuelDirectSocketSerial POS port has a
-// pump at position 1 (the pump board stand-in) and a car wash with id 01 (the UniTec stand-in).
+// pump at position 1 (the pump board stand-in), a car wash with id 01 (the UniTec stand-in) and,
+// where the config has an <ATG>, its tanks (the VR350 stand-in).
 // The bridge reads its settings from SOLRENIX_OLE_BRIDGE_HOST/PORT/TIMEOUT_MS; unset ones point
 // at this machine's port 9201.
 using System.Runtime.InteropServices;
@@ -39,3 +40,7 @@ do
 } while (status.StartsWith("Data=011"));
 Show("CarWashOperationStatus", status);
 Show("CarWashReadData", fd.CarWashReadData);
+
+fd.TankMonitorStartReport = "0";
+Show("TankMonitorReportStatus", fd.TankMonitorReportStatus);
+Show("TankMonitorReport", fd.TankMonitorReport);

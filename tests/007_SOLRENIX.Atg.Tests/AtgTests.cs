@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using FuelDirectOleBridge;
 using SOLRENIX.Enums;
 using SOLRENIX.Models;
 using SOLRENIX.Tests;
@@ -13,17 +15,23 @@ public sealed class Site : IDisposable
 {
     private readonly List<Process> processes = new();
     private readonly Controller controller;
+    public readonly FuelDirectApplication Fd;
 
     public Site()
     {
         Process socat = Start("socat", "-d -d pty,raw,echo=0 pty,raw,echo=0");
         string[] ptys = { Pty(socat), Pty(socat) };
-        int port = Controller.FreePort();
+        int port = Controller.FreePort(), fdPort = Controller.FreePort();
         Start("dotnet", $"VR350Console.dll --tcp {port}").StandardOutput.ReadLine();
         Start("dotnet", $"VR350Console.dll --serial {ptys[1]} --tank 3,900,15000,0,15").StandardOutput.ReadLine();
         controller = new Controller(
             $"<ATG><Protocol>VR350</Protocol><CommType>Ethernet</CommType><IPAddress>127.0.0.1</IPAddress><Port>{port}</Port><TANKS><tank ID=\"1\"/><tank ID=\"2\"/></TANKS></ATG>",
-            $"<ATG><Protocol>VR350</Protocol><CommType>Serial</CommType><Port>{ptys[0]}</Port><Baud>9600</Baud><DataBits>8</DataBits><StopBits>1</StopBits><Parity>None</Parity><ID>2</ID><TANKS><tank ID=\"3\"/></TANKS></ATG>");
+            $"<ATG><Protocol>VR350</Protocol><CommType>Serial</CommType><Port>{ptys[0]}</Port><Baud>9600</Baud><DataBits>8</DataBits><StopBits>1</StopBits><Parity>None</Parity><ID>2</ID><TANKS><tank ID=\"3\"/></TANKS></ATG>",
+            $"<POS><Protocol>FuelDirectSocketSerial</Protocol><CommType>Ethernet</CommType><Port>{fdPort}</Port></POS>");
+        // the bridge reads all three settings; on this machine there is no registry to fall back on
+        foreach (var (name, value) in new[] { ("HOST", "127.0.0.1"), ("PORT", fdPort.ToString()), ("TIMEOUT_MS", "10000") })
+            Environment.SetEnvironmentVariable("SOLRENIX_OLE_BRIDGE_" + name, value);
+        Fd = new FuelDirectApplication();
     }
 
     private Process Start(string file, string arguments)
@@ -45,6 +53,7 @@ public sealed class Site : IDisposable
 
     public void Dispose()
     {
+        Fd.Dispose();
         controller.Dispose();
         foreach (Process process in processes) { process.Kill(); process.Dispose(); }
     }
@@ -86,20 +95,18 @@ public class AtgTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void Job3_TankVerbsAnswerFromTheTanks()
+    public void Job3_TheBridgeReadsTheTankReportAndItsStatus()
     {
         Controller.Until(() => Program.ATGs.Count == 2 && Program.ATGs.All(a => a.tanks.All(t => t.lastpoll != null)), 60000);
-        var none = new Dictionary<string, string>();
-        Assert.Equal(new[] { "Status=READY", "Tanks=3" }, ATG.AnswerTankVerb("TANKMONITORREPORTSTATUS", none));
+        Assert.Equal("Status=READY\r\nTanks=3\r\n", site.Fd.TankMonitorReportStatus);
 
-        Assert.StartsWith("Error=", ATG.AnswerTankVerb("TANKMONITORSTARTREPORT", new() { ["Data"] = "9" })[0]);
-        Assert.Equal(new[] { "Result=OK" }, ATG.AnswerTankVerb("TANKMONITORSTARTREPORT", new() { ["Data"] = "3" }));
-        List<string> report = ATG.AnswerTankVerb("TANKMONITORREPORT", none);
-        Assert.Equal(new[] { "Tanks=1" }, report.Take(1));
-        Assert.StartsWith("Tank03={", report[1]);
-        Assert.Contains("\"inventory\":900.0", report[1]);
+        Assert.Throws<COMException>(() => site.Fd.TankMonitorStartReport = "9");
+        site.Fd.TankMonitorStartReport = "3";
+        string report = site.Fd.TankMonitorReport;
+        Assert.StartsWith("Tanks=1\r\nTank03={", report);
+        Assert.Contains("\"inventory\":900.0", report);
 
-        Assert.Equal(new[] { "Result=OK" }, ATG.AnswerTankVerb("TANKMONITORSTARTREPORT", new() { ["Data"] = "" }));
-        Assert.Equal("Tanks=3", ATG.AnswerTankVerb("TANKMONITORREPORT", none)[0]);
+        site.Fd.TankMonitorStartReport = "0";
+        Assert.StartsWith("Tanks=3\r\n", site.Fd.TankMonitorReport);
     }
 }
