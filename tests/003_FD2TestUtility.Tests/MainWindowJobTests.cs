@@ -235,11 +235,12 @@ public class MainWindowJobTests
         typeof(ReadFilesWindow).GetField("fixedSaveFolder", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(win, folder);
 
         Click(win, "BtnReadConfig");
-        WaitFor(() => Directory.GetFiles(folder, "solrenix-config-*.xml").Length == 1);
+        // the file appears before the window has written all of it
+        WaitFor(() => Directory.GetFiles(folder, "solrenix-config-*.xml") is [var xml] && File.ReadAllText(xml).TrimStart('\uFEFF').Length >= PosPeer.ConfigXml.Length);
         Assert.Equal(PosPeer.ConfigXml, File.ReadAllText(Directory.GetFiles(folder, "*.xml")[0]).TrimStart('\uFEFF'));
 
         Click(win, "BtnLogs");
-        WaitFor(() => Directory.GetFiles(folder, "solrenix-logs-*.zip").Length == 1);
+        WaitFor(() => Directory.GetFiles(folder, "solrenix-logs-*.zip") is [var zip] && new FileInfo(zip).Length >= PosPeer.LogZip.Length);
         Assert.Equal(PosPeer.LogZip, File.ReadAllBytes(Directory.GetFiles(folder, "*.zip")[0]));
         Assert.Equal(["K", "*CR", "*VL", "VBR0007"], Drain(peer));
         win.Close();
