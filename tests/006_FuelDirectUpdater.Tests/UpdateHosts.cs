@@ -5,28 +5,25 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using MySqlConnector;
+using TestSupport;
 
 namespace FuelDirectUpdater.Tests;
 
 /// <summary>
-/// The updater's two hosts for one test class: MariaDB in a temporary data folder and
+/// The updater's two hosts for one test class: MariaDB (<see cref="MariaDbServer"/>) and
 /// python3 -m http.server serving release 01.02.04's SOLRENIX.zip, both on 127.0.0.1.
 /// </summary>
 public sealed class UpdateHosts : IDisposable
 {
     public static readonly string Part = Metadata("UpdaterPart"), Build = Metadata("UpdaterBuild");
     public readonly string Root = Directory.CreateTempSubdirectory("fdupd").FullName;
-    public readonly int DbPort = FreePort(), WebPort = FreePort();
+    public readonly int WebPort = FreePort();
     public readonly string ZipSha2;
-    readonly Process mariadb, web;
+    readonly MariaDbServer db = new();
+    readonly Process web;
 
     public UpdateHosts()
     {
-        string data = Path.Combine(Root, "data"), user = "--user=" + Environment.UserName;
-        Run("mariadb-install-db", "--no-defaults", "--datadir=" + data, "--auth-root-authentication-method=normal", "--skip-test-db", user);
-        mariadb = Start("mariadbd", "--no-defaults", "--datadir=" + data, "--socket=" + Socket, "--port=" + DbPort,
-            "--bind-address=127.0.0.1", "--pid-file=" + Path.Combine(Root, "mariadb.pid"), user);
-
         string release = Path.Combine(Root, "web", "prisma", "update", "solrenix", "01.02.04");
         string staged = Path.Combine(Root, "release");
         Directory.CreateDirectory(release);
@@ -38,17 +35,14 @@ public sealed class UpdateHosts : IDisposable
         ZipSha2 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(zip))).ToLowerInvariant();
         web = Start("python3", "-m", "http.server", WebPort.ToString(), "--bind", "127.0.0.1", "--directory", Path.Combine(Root, "web"));
 
-        WaitForPort(DbPort);
         WaitForPort(WebPort);
         Admin(File.ReadAllText(Path.Combine(Part, "db", "releasedversions.sql")) +
               "CREATE USER updater@'127.0.0.1' IDENTIFIED BY 'updater-test'; GRANT SELECT ON ixbero.* TO updater@'127.0.0.1';");
     }
 
-    string Socket => Path.Combine(Root, "mariadb.sock");
-
     public Dictionary<string, string> Settings => new()
     {
-        ["SOLRENIX_UPDATER_CONNECTION_STRING"] = $"server=127.0.0.1;port={DbPort};uid=updater;password=updater-test;database=ixbero;SslMode=None",
+        ["SOLRENIX_UPDATER_CONNECTION_STRING"] = $"server=127.0.0.1;port={db.Port};uid=updater;password=updater-test;database=ixbero;SslMode=None",
         ["SOLRENIX_UPDATER_URL"] = $"http://127.0.0.1:{WebPort}/prisma/update/solrenix/",
     };
 
@@ -59,7 +53,7 @@ public sealed class UpdateHosts : IDisposable
 
     void Admin(string sql, params (string, object)[] parameters)
     {
-        using var connection = new MySqlConnection($"Server={Socket};Protocol=Unix;User ID=root");
+        using var connection = new MySqlConnection(db.ConnectionString);
         connection.Open();
         using var command = new MySqlCommand(sql, connection);
         foreach (var (name, value) in parameters)
@@ -102,21 +96,11 @@ public sealed class UpdateHosts : IDisposable
         return process;
     }
 
-    static void Run(string file, params string[] args)
-    {
-        using var process = Start(file, args);
-        process.WaitForExit();
-        if (process.ExitCode != 0)
-            throw new InvalidOperationException(file + " failed with " + process.ExitCode);
-    }
-
     public void Dispose()
     {
-        foreach (var process in new[] { web, mariadb })
-        {
-            process.Kill();
-            process.WaitForExit();
-        }
+        web.Kill();
+        web.WaitForExit();
+        db.Dispose();
         Directory.Delete(Root, true);
     }
 }
