@@ -3,12 +3,11 @@
  * a config with its GUI port and one Mechanical channel to the pump board stand-in, read through
  * the program's polling hub and the detail dialog's view model.
  */
-using System.Net;
-using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
 using FD2GUI.Services;
 using FD2GUI.ViewModels;
 using PumpBoard;
+using SOLRENIX.Tests;
 using Xunit;
 using static FD2GUI.Tests.TestAppBuilder;
 
@@ -20,22 +19,13 @@ namespace FD2GUI.Tests
         public async Task Hub_and_detail_follow_a_sale_on_a_started_SOLRENIX()
         {
             var board = new Board(0, new[] { 1 });
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int gui = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            string config = Path.GetTempFileName();
-            File.WriteAllText(config, $"<Config><GUI><Port>{gui}</Port></GUI><DISPENSERCHANNEL><ChannelID>1</ChannelID>" +
-                $"<CommType>Ethernet</CommType><Protocol>Mechanical</Protocol><IPAddress>127.0.0.1</IPAddress><Port>{board.Port}</Port>" +
-                "<VolumeDP>3</VolumeDP><DollarDP>2</DollarDP><PPUDP>3</PPUDP><PumpSettings Brand=\"Mechanical\"><Dispenser No=\"1\"/></PumpSettings></DISPENSERCHANNEL></Config>");
-            var main = new Thread(() => SOLRENIX.Program.Main(new[] { config }));
-            main.Start();
+            using var controller = new Controller(Controller.Channel(1, "Mechanical", board.Port, 1));
             var client = new Fd2Client();
             var hub = new Fd2PollingHub(client);
             try
             {
                 Assert.True(await Until(() => SOLRENIX.Program.GDM?.getDispenser(1).LoggedOn == true, 15000));
-                await client.ConnectAsync("127.0.0.1", gui, CancellationToken.None);
+                await client.ConnectAsync("127.0.0.1", controller.GuiPort, CancellationToken.None);
                 string status = "";
                 hub.PositionStatusStringUpdated += s => status = s;
                 var info = new PositionInfoViewModel(1);
@@ -56,10 +46,7 @@ namespace FD2GUI.Tests
             {
                 hub.Stop();
                 client.Disconnect();
-                SOLRENIX.Program.active = false;
-                main.Join(5000);
                 board.Stop();
-                File.Delete(config);
             }
         }
     }

@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using SOLRENIX.Tests;
 using Xunit;
 
 namespace FD2TestUtility.Tests;
@@ -140,19 +141,11 @@ public class MainWindowJobTests
     {
         // SOLRENIX's own Main in this process, its PCC POS port and one Mechanical channel to the board stand-in
         var board = new PumpBoard.Board(0, new[] { 1 });
-        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-        l.Start();
-        int pos = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        string config = Path.GetTempFileName();
-        File.WriteAllText(config, $"<Config><POS><CommType>Ethernet</CommType><Port>{pos}</Port><Protocol>PCC</Protocol></POS>" +
-            $"<DISPENSERCHANNEL><ChannelID>1</ChannelID><CommType>Ethernet</CommType><Protocol>Mechanical</Protocol><IPAddress>127.0.0.1</IPAddress>" +
-            $"<Port>{board.Port}</Port><VolumeDP>3</VolumeDP><DollarDP>2</DollarDP><PPUDP>3</PPUDP><PumpSettings Brand=\"Mechanical\"><Dispenser No=\"1\"/></PumpSettings></DISPENSERCHANNEL></Config>");
-        var main = new Thread(() => SOLRENIX.Program.Main(new[] { config }));
-        main.Start();
-        try
+        int pos = Controller.FreePort();
+        using (new Controller(Controller.Channel(1, "Mechanical", board.Port, 1),
+            $"<POS><CommType>Ethernet</CommType><Port>{pos}</Port><Protocol>PCC</Protocol></POS>"))
         {
-            WaitFor(() => SOLRENIX.Program.GDM?.getDispenser(1).LoggedOn == true);
+            WaitFor(() => SOLRENIX.Program.GDM!.getDispenser(1).LoggedOn);
             board.Lift(1, 1);
             WaitFor(() => SOLRENIX.Program.GDM!.getDispenser(1).OffHook);
             var w = Open(pos);
@@ -162,13 +155,7 @@ public class MainWindowJobTests
             WaitFor(() => board.Pumps[1].Prices[1] == 0m && board.Pumps[1].Prices[3] == 3.499m && board.StateOf(1) == 'A');
             w.Close();
         }
-        finally
-        {
-            SOLRENIX.Program.active = false;
-            main.Join(5000);
-            board.Stop();
-            File.Delete(config);
-        }
+        board.Stop();
     }
 
     [AvaloniaFact]

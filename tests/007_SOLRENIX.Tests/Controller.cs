@@ -1,10 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using PumpBoard;
 using SOLRENIX;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+using Xunit;
 
 namespace SOLRENIX.Tests;
 

@@ -3,6 +3,8 @@ using PumpBoard;
 using SOLRENIX.Enums;
 using SOLRENIX.Models;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SOLRENIX.Tests;
 
 /// <summary>
