@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using PumpBoard;
 using SOLRENIX.Enums;
 using SOLRENIX.Models;
@@ -23,6 +25,48 @@ public class RuleTests
             Controller.Until(() => controller.Ask("GETPOSITIONSTATUS").StartsWith("16"));
         }
         board.Stop();
+    }
+
+    [Fact]
+    public void LateReplyAndBytesAfterTheCheckByteAreDroppedAndTheNextStatusIsReadFromItsOwnReply()
+    {
+        var board = new Board(0, new[] { 1, 2 });
+        // the link to the board: it can add bytes after one reply, and hold one reply past the reply timeout
+        var link = new TcpListener(IPAddress.Loopback, 0);
+        link.Start();
+        int holdMs = 0;
+        byte[] extra = null;
+        new Thread(() =>
+        {
+            using var host = link.AcceptTcpClient();
+            using var box = new TcpClient("127.0.0.1", board.Port);
+            NetworkStream toHost = host.GetStream(), toBoard = box.GetStream();
+            new Thread(() => { try { toHost.CopyTo(toBoard); } catch (IOException) { } }) { IsBackground = true }.Start();
+            byte[] buffer = new byte[256];
+            try
+            {
+                for (int n; (n = toBoard.Read(buffer)) > 0;)
+                {
+                    Thread.Sleep(Interlocked.Exchange(ref holdMs, 0));
+                    toHost.Write([.. buffer[..n], .. Interlocked.Exchange(ref extra, null) ?? []]);
+                }
+            }
+            catch (IOException) { }
+        }) { IsBackground = true }.Start();
+        using (var controller = new Controller(Controller.Channel(1, "Mechanical", ((IPEndPoint)link.LocalEndpoint).Port, 1, 2)))
+        {
+            Controller.Until(() => controller.Ask("GETPOSITIONSTATUS").StartsWith("11"));
+            extra = "00I"u8.ToArray();
+            Controller.Until(() => Volatile.Read(ref extra) == null);
+            holdMs = 800;
+            Controller.Until(() => Volatile.Read(ref holdMs) == 0);
+            board.Lift(1, 1);
+            board.Lift(2, 2);
+            Controller.Until(() => controller.Ask("GETPOSITIONSTATUS").StartsWith("55"));
+            Assert.Equal(new[] { 1, 2 }, new[] { Program.GDM.getDispenser(1).SaleHose, Program.GDM.getDispenser(2).SaleHose });
+        }
+        board.Stop();
+        link.Stop();
     }
 
     [Fact]

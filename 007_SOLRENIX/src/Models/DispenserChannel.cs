@@ -201,6 +201,12 @@ public class DispenserChannel
 			if (!Connect()) return null;
 			try
 			{
+				// A reply that came after its request's timeout is dropped here, so the reply read
+				// below is this request's own.
+				while ((tcp != null ? tcp.Available : serial.BytesToRead) > 0)
+				{
+					Receive(0);
+				}
 				rx.Clear();
 				byte[] wire = engine.BuildTxFrame(cmd);
 				stream.Write(wire, 0, wire.Length);
@@ -234,7 +240,7 @@ public class DispenserChannel
 	}
 
 	/// <summary>
-	/// Returns the bytes that follow a reply (such as its check byte), waiting for the first one.
+	/// Returns the byte that follows a reply (its check byte), waiting for it.
 	/// </summary>
 	public byte[] TelnenoReadBytes(out int read, out bool valid)
 	{
@@ -250,11 +256,10 @@ public class DispenserChannel
 				{
 					Receive(20);
 				}
-				byte[] bytes = rx.ToArray();
-				rx.Clear();
-				read = bytes.Length;
-				valid = read > 0;
-				return bytes;
+				if (rx.Count == 0) return null;
+				read = 1;
+				valid = true;
+				return new[] { rx.Dequeue() };
 			}
 			catch (Exception ex)
 			{
