@@ -110,6 +110,8 @@ public class Board
 
     private void Serve(TcpClient client)
     {
+        // the box sends each reply as the board makes it, not held back until the host acknowledges the last one
+        client.NoDelay = true;
         var engine = new TelnenoProtocolEngine();
         engine.PrimeMode((byte)TelnenoMode.NonEncrypted);
         var frame = new List<byte>();

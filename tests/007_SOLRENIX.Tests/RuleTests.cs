@@ -31,7 +31,7 @@ public class RuleTests
     public void LateReplyAndBytesAfterTheCheckByteAreDroppedAndTheNextStatusIsReadFromItsOwnReply()
     {
         var board = new Board(0, new[] { 1, 2 });
-        // the link to the board: it can add bytes after one reply, and hold one reply past the reply timeout
+        // the link to the board, a busy one whose replies come 5 ms late: it can add bytes after one reply, and hold one past the reply timeout
         var link = new TcpListener(IPAddress.Loopback, 0);
         link.Start();
         int holdMs = 0;
@@ -39,6 +39,7 @@ public class RuleTests
         new Thread(() =>
         {
             using var host = link.AcceptTcpClient();
+            host.NoDelay = true;
             using var box = new TcpClient("127.0.0.1", board.Port);
             NetworkStream toHost = host.GetStream(), toBoard = box.GetStream();
             new Thread(() => { try { toHost.CopyTo(toBoard); } catch (IOException) { } }) { IsBackground = true }.Start();
@@ -47,7 +48,7 @@ public class RuleTests
             {
                 for (int n; (n = toBoard.Read(buffer)) > 0;)
                 {
-                    Thread.Sleep(Interlocked.Exchange(ref holdMs, 0));
+                    Thread.Sleep(5 + Interlocked.Exchange(ref holdMs, 0));
                     toHost.Write([.. buffer[..n], .. Interlocked.Exchange(ref extra, null) ?? []]);
                 }
             }

@@ -201,11 +201,11 @@ public class DispenserChannel
 			if (!Connect()) return null;
 			try
 			{
-				// A reply that came after its request's timeout is dropped here, so the reply read
-				// below is this request's own.
-				while ((tcp != null ? tcp.Available : serial.BytesToRead) > 0)
+				// A reply that came after its request's timeout, or is still on its way, is dropped
+				// here until the link has been quiet for a slice, so the reply read below is this
+				// request's own.
+				while (Receive(20))
 				{
-					Receive(0);
 				}
 				rx.Clear();
 				byte[] wire = engine.BuildTxFrame(cmd);
@@ -320,15 +320,15 @@ public class DispenserChannel
 	}
 
 	/// <summary>
-	/// Feeds what the link has received within sliceMs into the Telneno engine.
+	/// Feeds what the link has received within sliceMs into the Telneno engine; false when nothing came.
 	/// </summary>
-	private void Receive(int sliceMs)
+	private bool Receive(int sliceMs)
 	{
-		if (tcp != null && !tcp.Client.Poll(sliceMs * 1000, SelectMode.SelectRead)) return;
+		if (tcp != null && !tcp.Client.Poll(sliceMs * 1000, SelectMode.SelectRead)) return false;
 		if (serial != null && serial.BytesToRead == 0)
 		{
 			Thread.Sleep(sliceMs);
-			return;
+			return false;
 		}
 		byte[] buffer = new byte[256];
 		int n = stream.Read(buffer, 0, buffer.Length);
@@ -337,6 +337,7 @@ public class DispenserChannel
 		{
 			engine.FeedByte(buffer[i]);
 		}
+		return true;
 	}
 
 	private void Disconnect()
