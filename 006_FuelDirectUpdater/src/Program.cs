@@ -8,7 +8,7 @@ namespace FuelDirectUpdater
         [STAThread]
         static void Main(string[] args)
         {
-            Console.Write($"GIT: {GitInfo.CommitHash}");
+            Console.WriteLine($"GIT: {GitInfo.CommitHash}");
             Console.WriteLine("Checking For Updates...");
             Process[] processes = Process.GetProcesses();
             int currProcessId = Process.GetCurrentProcess().Id;

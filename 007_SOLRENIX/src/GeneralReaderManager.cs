@@ -5,6 +5,7 @@ using System.Xml;
 using AlteRel;
 using SOLRENIX.Enums;
 using SOLRENIX.Models;
+using SOLRENIX.POSProtocolHandlers;
 using static SOLRENIX.GeneralReaderCommand;
 
 namespace SOLRENIX
@@ -92,7 +93,8 @@ namespace SOLRENIX
                 EMVOnlineApprRequestCount = emvOnlineApprovalQueue.Count,
                 EMVTransactionResultCount = emvTransactionResultQueue.Count,
                 APDUEntryCount = apduQueue.Count,
-                PinBlockEntryCount = pinQueue.Count
+                PinBlockEntryCount = pinQueue.Count,
+                ErrorEntryCount = POSFDHandler.ErrorCount
             };
         }
 

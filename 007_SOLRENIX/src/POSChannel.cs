@@ -115,6 +115,10 @@ namespace SOLRENIX
         {
             var pending = new StringBuilder();
             byte[] buffer = new byte[8192];
+            // FD text is UTF-8, as its clients write it; the framed protocols are read byte for byte
+            Encoding encoding = protocol == POSProtocol.FuelDirectSocketSerial ? Encoding.UTF8 : Encoding.Latin1;
+            Decoder decoder = encoding.GetDecoder();
+            char[] chars = new char[buffer.Length];
             while (Program.active)
             {
                 int n;
@@ -132,13 +136,13 @@ namespace SOLRENIX
                     return;
                 }
                 if (n == 0) return;
-                pending.Append(Encoding.Latin1.GetString(buffer, 0, n));
+                pending.Append(chars, 0, decoder.GetChars(buffer, 0, n, chars, 0));
                 foreach (string message in CutMessages(pending))
                 {
                     string reply = ProcessMessage(message, client);
                     if (!string.IsNullOrEmpty(reply))
                     {
-                        byte[] bytes = Encoding.Latin1.GetBytes(reply);
+                        byte[] bytes = encoding.GetBytes(reply);
                         stream.Write(bytes, 0, bytes.Length);
                     }
                 }

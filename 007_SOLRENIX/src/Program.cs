@@ -56,8 +56,7 @@ namespace SOLRENIX
             int exitCode = 0;
             try
             {
-                // each manager reads its own elements of General.configuration; the others join
-                // here, one line each, as their issues land
+                // each manager reads its own elements of General.configuration
                 GDM = new GeneralDispenserManager();
                 GCWM = new GeneralCarWashManager();
                 GRM = new GeneralReaderManager();

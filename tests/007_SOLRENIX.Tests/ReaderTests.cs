@@ -75,7 +75,7 @@ public sealed class ReaderSite : IDisposable
 
 /// <summary>
 /// The four jobs of the card readers, each through SOLRENIX's own Main with the payment terminal
-/// stand-in and the FD reader verbs, then the mended slips and the verbs' error paths.
+/// stand-in and the FD reader verbs, then split frames, barcodes and the verbs' error paths.
 /// </summary>
 public class ReaderTests : IClassFixture<ReaderSite>
 {
@@ -144,8 +144,9 @@ public class ReaderTests : IClassFixture<ReaderSite>
         XElement entry = site.WaitForCommand("DisplaySecurePromptCommand", c => true);
         Assert.Equal(("Unencrypted", "Numeric", "4", "6"), ((string)entry.Attribute("SecurityLevel"), (string)entry.Attribute("EntryType"), (string)entry.Attribute("MinLength"), (string)entry.Attribute("MaxLength")));
 
-        site.Fd.PrintOutput = "ReaderPosition=1\nData=Thank you";
-        Assert.Contains("Thank you", site.WaitForCommand("PrinterPrintCommand", c => true).Value);
+        // the FD text port reads UTF-8, as 008 writes it
+        site.Fd.PrintOutput = "ReaderPosition=1\nData=Thank you, danke schön";
+        Assert.Contains("Thank you, danke schön", site.WaitForCommand("PrinterPrintCommand", c => true).Value);
 
         site.Fd.BeeperControl = "ReaderPosition=1\nData=300";
         site.WaitForCommand("BeepCommand", c => (string)c.Attribute("ontime") == "300");
@@ -174,7 +175,7 @@ public class ReaderTests : IClassFixture<ReaderSite>
     }
 
     [Fact]
-    public void MendedSlips_FrameWithItsLengthWrittenAloneAndScannedBarcodeReachTheirQueues()
+    public void FrameWithItsLengthWrittenAloneAndScannedBarcodeReachTheirQueues()
     {
         site.Terminal.SplitFrames = true;
         try
@@ -194,9 +195,12 @@ public class ReaderTests : IClassFixture<ReaderSite>
     [Fact]
     public void ReaderVerbsRefuseAnUnknownReaderAndMissingData()
     {
+        int errors = site.Count("ErrorEntryCount");
         Assert.Equal("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\nMessage=Unknown reader 7\r\n", site.Fd.ReaderInformation("7"));
         // a put without its text, and one without its reader
         Assert.StartsWith("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\n", Assert.Throws<COMException>(() => site.Fd.DisplayData = "ReaderPosition=1").Message);
         Assert.StartsWith("Error=SYSTEM_INVALID_DATA\r\nCode=2\r\n", Assert.Throws<COMException>(() => site.Fd.BeeperControl = "Data=300").Message);
+        // each error joins the FD error queue, which QUECOUNTQUERY counts
+        Assert.Equal(errors + 3, site.Count("ErrorEntryCount"));
     }
 }

@@ -133,6 +133,12 @@ namespace SOLRENIX.POSProtocolHandlers
 
         private static List<string> Ok() => new List<string> { "Result=OK" };
 
+        /// <summary>The number of errors waiting in the error queue (QUECOUNTQUERY's ErrorEntryCount).</summary>
+        public static int ErrorCount
+        {
+            get { lock (errorQueue) return errorQueue.Count; }
+        }
+
         private static List<string> Error(int position, int code, string message = null)
         {
             var item = new ErrorItem(position, code, 0, message);
