@@ -278,16 +278,13 @@ private int GetPriceDecimals()
 
     private void BtnPayout_Click(object? sender, RoutedEventArgs e)
     {
-        // On FD the payout is an AUTHORIZE text block with MOP=F and Limit=999999, using the
-        // combo's SelectedValue as the fueling position; a null SelectedValue concatenates as an
-        // empty string.
+        // On FD the payout is a PAYOUTSALE text block, using the combo's SelectedValue as the
+        // fueling position; a null SelectedValue concatenates as an empty string.
         if (protocol == (int)CommunicationProtocol.FD)
         {
             string fdCf =
-                "AUTHORIZE\r\n" +
-                "FuelingPosition=" + DispenserCombo.SelectedValue + "\r\n" +
-                "MOP=F\r\n" +
-                "Limit=999999\r\n";
+                "PAYOUTSALE\r\n" +
+                "FuelingPosition=" + DispenserCombo.SelectedValue + "\r\n";
 
             string fdResp = fdService.SendRawCfText(fdCf);
             ShowTxRx(fdCf, fdResp);
@@ -793,14 +790,24 @@ private int GetPriceDecimals()
         /// </summary>
         private void HandleFdAuthorize(AuthorizeWindowResult result)
         {
-            // Only plain Fillup and Amount have their own paths; every other preset, including the
-            // cash and credit fill-ups, is sent as a volume. Values are truncated, so an amount of
-            // 12.349 becomes 1234 cents.
+            // Fillup, Amount and the cash and credit fill-ups have their own paths; every other
+            // preset is sent as a volume. Values are truncated, so an amount of 12.349 becomes
+            // 1234 cents.
             int dispenserId = result.DispenserId;
 
             if (result.PresetType == AuthorizePresetType.Fillup)
             {
                 SendAuthorizeFillup(dispenserId);
+                return;
+            }
+
+            // The cash (mode 1) and credit (mode 0) fill-ups go out as an A command with no amount,
+            // which FdCfTextService sends as AUTHORIZE with MOP=1 or MOP=2 and Limit=000000.
+            if (result.PresetType == AuthorizePresetType.FillupCash || result.PresetType == AuthorizePresetType.FillupCredit)
+            {
+                string command = "A" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + "0" + (result.PresetType == AuthorizePresetType.FillupCash ? "1" : "0") + "000000";
+                string fdResp = fdService.SendPccLike(command);
+                ShowTxRx(command, fdResp);
                 return;
             }
 

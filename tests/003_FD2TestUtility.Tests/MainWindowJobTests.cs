@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using SOLRENIX.Enums;
 using SOLRENIX.Tests;
 using Xunit;
 
@@ -175,12 +176,67 @@ public class MainWindowJobTests
             Block("AUTHORIZEAMOUNT", "FuelingPosition=01", "AmountCents=1234"),
             Block("AUTHORIZEAMOUNT", "FuelingPosition=01", "AmountCents=2000"),
             Block("STOP", "FuelingPosition=01"), Block("RESUME", "FuelingPosition=01"), Block("DEAUTHORIZE", "FuelingPosition=01"),
-            Block("AUTHORIZE", "FuelingPosition=01", "MOP=F", "Limit=999999"),
+            Block("PAYOUTSALE", "FuelingPosition=01"),
             Block("GETTOTALS", "FuelingPosition=01"), Block("SALEINFO", "FuelingPosition=01"),
             Block("F1"), Block("FE"), Block("!FE"), Block("*T"), Block("K"),
         ], Drain(peer));
         Assert.Equal("Result=OK\r\nVerb=K\r\n", C<TextBox>(w, "LastResponseTextBox").Text);
         w.Close();
+    }
+
+    /// <summary>SOLRENIX's own Main with an FD text POS port and one Mechanical channel to the board stand-in, nozzle 1 lifted.</summary>
+    private static Controller FdSolrenix(PumpBoard.Board board, int pos)
+    {
+        var controller = new Controller(Controller.Channel(1, "Mechanical", board.Port, 1),
+            $"<POS><CommType>Ethernet</CommType><Port>{pos}</Port><Protocol>FuelDirectSocketSerial</Protocol></POS>");
+        WaitFor(() => SOLRENIX.Program.GDM!.getDispenser(1).LoggedOn);
+        board.Lift(1, 1);
+        WaitFor(() => SOLRENIX.Program.GDM!.getDispenser(1).OffHook);
+        return controller;
+    }
+
+    [AvaloniaFact]
+    public void FdPayout_ClearsTheSaleOnAStartedSolrenix()
+    {
+        var board = new PumpBoard.Board(0, new[] { 1 });
+        int pos = Controller.FreePort();
+        using (FdSolrenix(board, pos))
+        {
+            var d = SOLRENIX.Program.GDM!.getDispenser(1);
+            Assert.True(SOLRENIX.Program.GDM.Authorize(1, MOPType.Credit, null, null, null, null, null));
+            WaitFor(() => board.StateOf(1) == 'A');
+            board.Flow(1, 2m);
+            WaitFor(() => d.FuelFlowing);
+            board.HangUp(1);
+            WaitFor(() => d.SaleReady);
+            var w = Open(pos, fd: true);
+            Click(w, "BtnPayout");
+            Assert.Equal("Result=OK\r\n", C<TextBox>(w, "LastResponseTextBox").Text);
+            WaitFor(() => !d.SaleReady);
+            w.Close();
+        }
+        board.Stop();
+    }
+
+    [AvaloniaFact]
+    public void FdFillupCash_AuthorisesAtTheCashTierOnAStartedSolrenix()
+    {
+        var board = new PumpBoard.Board(0, new[] { 1 });
+        int pos = Controller.FreePort();
+        using (FdSolrenix(board, pos))
+        {
+            var w = Open(pos, fd: true);
+            Click(w, "BtnAuthorize");
+            var auth = Dialog<AuthorizeWindow>(w);
+            C<RadioButton>(auth, "FillupRadio").IsChecked = true;
+            C<RadioButton>(auth, "FillupCashRadio").IsChecked = true;
+            Click(auth, "OkButton");
+            // a fill-up: no preset reaches the board
+            WaitFor(() => board.StateOf(1) == 'A' && board.Pumps[1].Limit == 9999.99m);
+            Assert.Equal(MOPType.Cash, SOLRENIX.Program.GDM!.getDispenser(1).Authorization_MOPType);
+            w.Close();
+        }
+        board.Stop();
     }
 
     [AvaloniaFact]
