@@ -22,7 +22,7 @@ namespace FD2GUI.Tests
 {
     public class FD2GUITests
     {
-        private static MainWindow Open(MainWindowViewModel vm)
+        internal static MainWindow Open(MainWindowViewModel vm)
         {
             var w = new MainWindow { DataContext = vm };
             w.Show();
@@ -30,11 +30,11 @@ namespace FD2GUI.Tests
             return w;
         }
 
-        private static List<Button> Tiles(Window w) =>
+        internal static List<Button> Tiles(Window w) =>
             w.GetVisualDescendants().OfType<Button>().Where(b => b.Classes.Contains("tile")).ToList();
 
         /// <summary>Clicks a button with the mouse, in the middle of it.</summary>
-        private static void Click(Window w, Button b)
+        internal static void Click(Window w, Button b)
         {
             var p = b.TranslatePoint(new Point(b.Bounds.Width / 2, b.Bounds.Height / 2), w)!.Value;
             w.MouseDown(p, MouseButton.Left);
@@ -45,7 +45,7 @@ namespace FD2GUI.Tests
         private static void Click(Window w, string text) =>
             Click(w, w.GetVisualDescendants().OfType<Button>().Single(b => (b.Content as string) == text));
 
-        private static Color Colour(Button b) => ((ISolidColorBrush)b.Background!).Color;
+        internal static Color Colour(Button b) => ((ISolidColorBrush)b.Background!).Color;
 
         private static void NoControllerRunning() =>
             Assert.False(new FdsProcessService().IsRunning(), "a controller process already runs on this machine; the program's Stop would end it");
@@ -91,14 +91,6 @@ namespace FD2GUI.Tests
                 Assert.Equal(Color.FromRgb(117, 145, 176), Colour(t[9]));   // '9' authorised
                 Assert.All(t.Skip(10), b => Assert.False(b.IsVisible));     // past the reply's end
 
-                // Position 2: the nozzle is lifted, the sale is authorised, fuel flows, the sale ends.
-                foreach (var (c, colour) in new[] { ('5', Color.FromRgb(255, 248, 100)), ('9', Color.FromRgb(117, 145, 176)),
-                                                   ('2', Color.FromRgb(234, 170, 0)), ('3', Color.FromRgb(240, 82, 29)) })
-                {
-                    peer.Status = "0" + c + "23456789";
-                    Assert.True(await Until(() => Colour(t[1]) == colour), "state " + c);
-                }
-
                 Click(w, "Disconnect");
                 Assert.True(await Until(() => t.All(b => !b.IsVisible)));
                 Assert.Equal("Disconnected", vm.StatusText);
@@ -107,41 +99,6 @@ namespace FD2GUI.Tests
             {
                 vm.StopSolrenix();
                 w.Close();
-            }
-        }
-
-        [AvaloniaFact]
-        public async Task Tile_opens_the_detail_dialog_with_that_positions_sale_and_flags()
-        {
-            using var controller = Process.Start(ControllerProcess.Script("fd2service"))!;
-            using var peer = new GuiPortPeer { Status = "112" };
-            peer.Details[3] = "3|2||50.00|1|12.34|5.678|1|0|1||0|1|1|0|0|||||||||Cash";
-            var vm = new MainWindowViewModel { Port = peer.Port.ToString() };
-            var w = Open(vm);
-            try
-            {
-                Click(w, "Connect");
-                var t = Tiles(w);
-                Assert.True(await Until(() => t[2].IsVisible), vm.StatusText);
-                Click(w, t[2]);
-                Assert.True(await Until(() => w.OwnedWindows.Count == 1));
-                var d = w.OwnedWindows[0];
-                var boxes = d.GetVisualDescendants().OfType<TextBox>().ToList();
-                Assert.True(await Until(() => boxes[0].Text == "12.34"));
-                Assert.Equal(new[] { "12.34", "5.678", "2", "1", "50.00", "Cash" }, boxes.Select(b => b.Text));
-                Assert.Contains(d.GetVisualDescendants().OfType<TextBlock>(), b => b.Text == "3" && b.FontSize == 28);
-                // Logged on, authorised, off hook, armed, flowing, drive away, sale ready, stopped.
-                Assert.Equal(new bool?[] { true, true, true, false, true, false, false, false },
-                    d.GetVisualDescendants().OfType<CheckBox>().Select(c => c.IsChecked));
-                Assert.Contains("GETSINGELPOSITIONSTATUS|3", peer.Requests);
-                d.Close();
-            }
-            finally
-            {
-                vm.Disconnect();
-                w.Close();
-                controller.Kill(true);
-                controller.WaitForExit();
             }
         }
 

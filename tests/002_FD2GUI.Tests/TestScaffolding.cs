@@ -1,7 +1,6 @@
 /*
  * Test scaffolding, not product code:
- * - GuiPortPeer answers the controller's GUI-port requests (GETPOSITIONSTATUS and
- *   GETSINGELPOSITIONSTATUS|n) in the documented reply shapes, from values the test sets.
+ * - GuiPortPeer answers the controller's GUI-port GETPOSITIONSTATUS with the status string the test sets.
  * - FakePicker stands in for the user choosing a file in the storage provider's file picker.
  * - ControllerProcess writes a shell script under a name the program knows as the controller, so
  *   its process-name check finds it; the script only waits.
@@ -57,8 +56,6 @@ namespace FD2GUI.Tests
     {
         private readonly TcpListener listener = new(IPAddress.Loopback, 0);
         public volatile string Status = "";
-        public readonly Dictionary<int, string> Details = new();
-        public readonly List<string> Requests = new();
 
         public GuiPortPeer()
         {
@@ -91,10 +88,7 @@ namespace FD2GUI.Tests
                 while ((n = await s.ReadAsync(buf)) > 0)
                 {
                     var req = Encoding.ASCII.GetString(buf, 0, n).Trim();
-                    lock (Requests) Requests.Add(req);
                     string reply = req == "GETPOSITIONSTATUS" ? Status : "";
-                    if (req.StartsWith("GETSINGELPOSITIONSTATUS|"))
-                        lock (Details) Details.TryGetValue(int.Parse(req.Split('|')[1]), out reply);
                     if (!string.IsNullOrEmpty(reply)) await s.WriteAsync(Encoding.UTF8.GetBytes(reply));
                 }
             }

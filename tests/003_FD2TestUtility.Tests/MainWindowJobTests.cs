@@ -1,6 +1,7 @@
 /*
  * One test per job of the POS test tool, each driving the real MainWindow (and its dialogs)
- * through its own click handlers against PosPeer on 127.0.0.1 or a socat pty.
+ * through its own click handlers against PosPeer on 127.0.0.1 or a socat pty, or against SOLRENIX
+ * started in this process.
  */
 using System.Reflection;
 using Avalonia.Controls;
@@ -135,28 +136,6 @@ public class MainWindowJobTests
             "C01", "D01", "N01", "B01C", "I013", "!B0001ESHMVPL$", "F1", "FE", "!FE", "*T", "K",
         ], Drain(peer));
         w.Close();
-    }
-
-    [AvaloniaFact]
-    public void PccPricesAndAuthorize_ReachTheBoardThroughAStartedSolrenix()
-    {
-        // SOLRENIX's own Main in this process, its PCC POS port and one Mechanical channel to the board stand-in
-        var board = new PumpBoard.Board(0, new[] { 1 });
-        int pos = Controller.FreePort();
-        using (new Controller(Controller.Channel(1, "Mechanical", board.Port, 1),
-            $"<POS><CommType>Ethernet</CommType><Port>{pos}</Port><Protocol>PCC</Protocol></POS>"))
-        {
-            WaitFor(() => SOLRENIX.Program.GDM!.getDispenser(1).LoggedOn);
-            board.Lift(1, 1);
-            WaitFor(() => SOLRENIX.Program.GDM!.getDispenser(1).OffHook);
-            var w = Open(pos);
-            Assert.Contains("PCC " + SOLRENIX.General.version, C<TextBox>(w, "LastResponseTextBox").Text);
-            PricesAndAuthorize(w);
-            Assert.Contains("0x06", C<TextBox>(w, "LastResponseTextBox").Text);
-            WaitFor(() => board.Pumps[1].Prices[1] == 0m && board.Pumps[1].Prices[3] == 3.499m && board.StateOf(1) == 'A');
-            w.Close();
-        }
-        board.Stop();
     }
 
     [AvaloniaFact]

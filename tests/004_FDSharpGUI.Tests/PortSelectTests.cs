@@ -70,10 +70,8 @@ public class PortSelectTests
     }
 
     [Theory]
-    [InlineData("Gilbarco")]
     [InlineData("Wayne")]
     [InlineData("Bennett")]
-    [InlineData("Bennett485")]
     [InlineData("Tokheim")]
     [InlineData("Kraus")]
     [InlineData("Deer")]

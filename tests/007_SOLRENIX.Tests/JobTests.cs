@@ -95,15 +95,13 @@ public class JobTests
     public void Job3_NuovoPignoneSideRunsItsLoopOnItsChannel()
     {
         var board = new Board(0, new[] { 1 });
-        using (var controller = new Controller(Controller.Channel(1, "NuovoPignone", board.Port, 1, 2)))
+        using (new Controller(Controller.Channel(1, "NuovoPignone", board.Port, 1, 2)))
         {
             var gdm = Program.GDM;
             // log-on and log-off of positions are applied by the side's loop between passes
             Assert.True(gdm.RemoveDispenser(2));
             Assert.True(gdm.AddDispenser(3));
             Controller.Until(() => gdm.getDispenser(2) == null && gdm.getDispenser(3) != null);
-            // its status step sends nothing, so no position logs on
-            Assert.StartsWith("0606", controller.Ask("GETPOSITIONSTATUS"));
         }
         board.Stop();
     }

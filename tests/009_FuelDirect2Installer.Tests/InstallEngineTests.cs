@@ -47,6 +47,8 @@ public sealed class InstallEngineTests : IDisposable
     {
         await Install(testUtility: false, preserveData: true, backup: true);
         Assert.True(engine.ExistingInstallFound(InstallDirectory));
+        Assert.Contains("Pump Simulator is not in this setup package; skipped", log);
+        Assert.Equal($"Installed FuelDirect2 {General.version} to {InstallDirectory}", log[^1]);
         Assert.Equal(PackageFile("FD2GUI", "FD2GUI.exe"), File.ReadAllText(InstalledFile("Tools", "FD2GUI", "FD2GUI.exe")));
         Assert.False(Directory.Exists(InstalledFile("Tools", "FD2TestUtility")));
 
@@ -111,21 +113,6 @@ public sealed class InstallEngineTests : IDisposable
         Assert.Equal(before, Snapshot(InstallDirectory));
         Assert.Equal(new[] { InstallDirectory }, Directory.GetDirectories(root));
         Assert.Contains($"Rolled back {InstallDirectory} to what was there before", log);
-    }
-
-    [Fact]
-    public async Task Install_WritesTheDetailsLog()
-    {
-        var logPath = Path.Combine(root, "FuelDirect2Setup.log");
-        var fileEngine = new InstallEngine(line => File.AppendAllText(logPath, line + Environment.NewLine), new Reporter(_ => { }));
-
-        await fileEngine.InstallOrUpdateAsync(InstallDirectory, Components(testUtility: false), true, true, false, true, OleBridgeArchitecture.X86, cancellation.Token);
-
-        var lines = File.ReadAllLines(logPath);
-        Assert.Equal($"Installing SOLRENIX, FD2GUI, PumpSimulator to {InstallDirectory}", lines[0]);
-        Assert.Contains($"Installed FuelDirect2: 3 files in {InstallDirectory}", lines);
-        Assert.Contains("Pump Simulator is not in this setup package; skipped", lines);
-        Assert.Equal($"Installed FuelDirect2 {General.version} to {InstallDirectory}", lines[^1]);
     }
 
     [Fact]

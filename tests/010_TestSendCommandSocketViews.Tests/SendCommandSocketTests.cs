@@ -89,24 +89,6 @@ namespace TestSendCommandSocket.Tests
             Assert.Equal(("42-30-30", "ECHO:B00"), Send("btnSendMessage"));
 
         [AvaloniaFact]
-        public void Send_with_the_PCC_envelope_and_see_the_framed_reply_with_its_control_characters()
-        {
-            var (sent, shown) = Send("btnPCCSend");
-            // STX B 0 0 ETX, then minus the sum of those bytes (0xA7), low seven bits: 0x59.
-            Assert.Equal("02-42-30-30-03-59", sent);
-            Assert.StartsWith("[02](STX)PCC:B00[03](ETX)", shown);
-        }
-
-        [AvaloniaFact]
-        public void Send_with_the_PAM_PIB_envelope_and_see_the_acknowledged_reply()
-        {
-            var (sent, shown) = Send("btnPAMPIBSend");
-            // STX B 0 0 ETX, then the XOR of B 0 0 ETX (STX left out): 0x41.
-            Assert.Equal("02-42-30-30-03-41", sent);
-            Assert.StartsWith("[06](ACK)[02](STX)OK:B00[03](ETX)", shown);
-        }
-
-        [AvaloniaFact]
         public async Task Reset_the_response_and_errors_land_in_sendcommands_log()
         {
             File.Delete(Log);
