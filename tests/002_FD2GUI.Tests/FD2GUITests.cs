@@ -42,7 +42,7 @@ namespace FD2GUI.Tests
             Dispatcher.UIThread.RunJobs();
         }
 
-        private static void Click(Window w, string text) =>
+        internal static void Click(Window w, string text) =>
             Click(w, w.GetVisualDescendants().OfType<Button>().Single(b => (b.Content as string) == text));
 
         internal static Color Colour(Button b) => ((ISolidColorBrush)b.Background!).Color;

@@ -31,7 +31,7 @@ namespace FD2GUI.Tests
             try
             {
                 Assert.True(await Until(() => SOLRENIX.Program.GDM?.getDispenser(1).LoggedOn == true, 15000));
-                Click(w, w.GetVisualDescendants().OfType<Button>().Single(b => (b.Content as string) == "Connect"));
+                Click(w, "Connect");
                 var tile = Tiles(w)[0];
                 Assert.True(await Until(() => tile.IsVisible && Colour(tile) == Color.FromRgb(163, 161, 161)), vm.StatusText);   // idle
                 board.Lift(1, 1);
