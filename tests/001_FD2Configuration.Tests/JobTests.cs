@@ -74,7 +74,9 @@ namespace FD2Configuration.Tests
                     Click(form, "addPosButton");
                     var row = pos.Rows[1];
                     row.Cells["VolumeDP"].Value = "1";
+                    row.Cells["Port"].Value = "9300";
                     row.Cells["Protocol"].Value = "FuelDirectSocketSerial";
+                    Assert.Equal("9300", row.Cells["Port"].Value);
                     Assert.Equal(new object[] { "3", "2", "3" }, new[] { "VolumeDP", "DollarDP", "PPUDP" }.Select(c => row.Cells[c].Value));
                     Assert.True(row.Cells["VolumeDP"].ReadOnly);
 
@@ -106,8 +108,13 @@ namespace FD2Configuration.Tests
                     Assert.Equal(new[] { "Tab_Channel_1", "Tab_Channel_3" }, Find<TabControl>(form, "dispenserTabs").TabPages.Cast<TabPage>().Select(t => t.Name));
 
                     var grid = Grid(Tab(form, "dispenserTabs", "Tab_Channel_3"));
+                    grid.Rows[0].Cells["CommType"].Value = "Serial";
+                    grid.Rows[0].Cells["Port"].Value = "COM3";
                     grid.Rows[0].Cells["Protocol"].Value = "Gilbarco";
                     Assert.Equal("Modular", grid.Rows[0].Cells["SPEED"].Value);
+                    // The chosen COM port stays, and Generic's default IP gives way to Gilbarco's.
+                    Assert.Equal("COM3", grid.Rows[0].Cells["Port"].Value);
+                    Assert.Equal(Defaults.IpOther, grid.Rows[0].Cells["IPAddress"].Value);
 
                     Find<NumericUpDown>(form, "dispenserCount").Value = 2;
                     WhenDialogOpens(dialog =>
@@ -252,6 +259,30 @@ namespace FD2Configuration.Tests
                 Assert.Equal(first, File.ReadAllText(path));
                 var wayne = XDocument.Parse(first).Root.Elements("DISPENSERCHANNEL").Single(c => (string)c.Element("ChannelID") == "3");
                 Assert.Equal("2", (string)wayne.Element("PumpSettings").Elements("Dispenser").Last().Element("NUMOFDISPLAYS"));
+            });
+        }
+
+        [Fact]
+        public void ChannelsLoadedOutOfIdOrderKeepTheirPositionsOnSave()
+        {
+            var path = TempFile();
+            File.WriteAllText(path, "<Config>"
+                + "<DISPENSERCHANNEL><ChannelID>2</ChannelID><Protocol>Wayne</Protocol><PumpSettings><Dispenser No=\"1\"><NUMOFDISPLAYS>2</NUMOFDISPLAYS></Dispenser></PumpSettings></DISPENSERCHANNEL>"
+                + "<DISPENSERCHANNEL><ChannelID>1</ChannelID><Protocol>Generic</Protocol><PumpSettings><Dispenser No=\"1\" /><Dispenser No=\"2\" /></PumpSettings></DISPENSERCHANNEL>"
+                + "<READERCHANNEL><ChannelID>2</ChannelID><ReaderSettings><Reader No=\"1\"><MODEL>BENNETT</MODEL></Reader></ReaderSettings></READERCHANNEL>"
+                + "<READERCHANNEL><ChannelID>1</ChannelID><ReaderSettings><Reader No=\"1\" /><Reader No=\"2\" /></ReaderSettings></READERCHANNEL>"
+                + "</Config>");
+            Run(() =>
+            {
+                using (var form = Open(path))
+                {
+                    var root = Saved(form, path);
+                    XElement Channel(string name, string id) => root.Elements(name).Single(c => (string)c.Element("ChannelID") == id);
+                    Assert.Equal(new[] { "2" }, Channel("DISPENSERCHANNEL", "2").Element("PumpSettings").Elements("Dispenser").Select(d => (string)d.Element("NUMOFDISPLAYS")));
+                    Assert.Equal(2, Channel("DISPENSERCHANNEL", "1").Element("PumpSettings").Elements("Dispenser").Count());
+                    Assert.Equal(new[] { "BENNETT" }, Channel("READERCHANNEL", "2").Element("ReaderSettings").Elements("Reader").Select(r => (string)r.Element("MODEL")));
+                    Assert.Equal(2, Channel("READERCHANNEL", "1").Element("ReaderSettings").Elements("Reader").Count());
+                }
             });
         }
 

@@ -72,8 +72,10 @@ namespace FD2Configuration.UI
             // 1) snapshot the current row values. Capturing by column NAME
             // (not index) keeps it safe if columns shift.
             var snapshot = SnapshotRow(grid);
-            // The old protocol is kept only to recognise its default IP further down.
-            var oldProtocol = snapshot.TryGetValue("Protocol", out var op) ? op?.ToString() : null;
+            // The old protocol is kept only to recognise its default IP further down. It is the
+            // one the grid was last built for (its Tag): a Protocol edit has already stored the
+            // new key in the cell.
+            var oldProtocol = grid.Tag as string;
 
             // 2) suspend layout during the whole tear-down + rebuild + wire.
             grid.SuspendLayout();
@@ -135,9 +137,10 @@ namespace FD2Configuration.UI
                 if (grid.Rows.Count == 0) grid.Rows.Add();
                 // Values come back by column name, so a detail field shared by both protocols
                 // keeps its value and one the new protocol lacks is dropped. Protocol is then
-                // forced to the new key, because the snapshot still holds the old one.
+                // forced to the new key, because the snapshot may still hold the old one.
                 RestoreRow(grid, snapshot);
                 grid.Rows[0].Cells["Protocol"].Value = protocolKey;
+                grid.Tag = protocolKey;
 
                 // re-apply header styling after column creation
                 grid.EnableHeadersVisualStyles = false;

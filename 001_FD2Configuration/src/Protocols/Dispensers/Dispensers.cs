@@ -97,9 +97,9 @@ public sealed class Kraus : IDispenserProtocol
     }
     public void ApplyChannelDefaults(IDictionary<string, string> values)
     {
-        if (values.TryGetValue("VolumeDP", out var vdp) && string.IsNullOrWhiteSpace(vdp)) values["VolumeDP"] = "3";
-        if (values.TryGetValue("DollarDP", out var ddp) && string.IsNullOrWhiteSpace(ddp)) values["DollarDP"] = "2";
-        if (values.TryGetValue("PPUDP", out var pdp) && string.IsNullOrWhiteSpace(pdp)) values["PPUDP"] = "3";
+        if (string.IsNullOrWhiteSpace(values.GetOrEmpty("VolumeDP"))) values["VolumeDP"] = "3";
+        if (string.IsNullOrWhiteSpace(values.GetOrEmpty("DollarDP"))) values["DollarDP"] = "2";
+        if (string.IsNullOrWhiteSpace(values.GetOrEmpty("PPUDP"))) values["PPUDP"] = "3";
         if (!values.TryGetValue("MODEL", out var model) || string.IsNullOrWhiteSpace(model)) values["MODEL"] = "KRAUS";
     }
     public void ApplyPositionDefaults(IDictionary<string, string> values)
@@ -124,9 +124,9 @@ public sealed class Kraus4Channel : IDispenserProtocol
     }
     public void ApplyChannelDefaults(IDictionary<string, string> values)
     {
-        if (values.TryGetValue("VolumeDP", out var vdp) && string.IsNullOrWhiteSpace(vdp)) values["VolumeDP"] = "3";
-        if (values.TryGetValue("DollarDP", out var ddp) && string.IsNullOrWhiteSpace(ddp)) values["DollarDP"] = "2";
-        if (values.TryGetValue("PPUDP", out var pdp) && string.IsNullOrWhiteSpace(pdp)) values["PPUDP"] = "3";
+        if (string.IsNullOrWhiteSpace(values.GetOrEmpty("VolumeDP"))) values["VolumeDP"] = "3";
+        if (string.IsNullOrWhiteSpace(values.GetOrEmpty("DollarDP"))) values["DollarDP"] = "2";
+        if (string.IsNullOrWhiteSpace(values.GetOrEmpty("PPUDP"))) values["PPUDP"] = "3";
         if (!values.TryGetValue("MODEL", out var model) || string.IsNullOrWhiteSpace(model)) values["MODEL"] = "KRAUS";
     }
     public void ApplyPositionDefaults(IDictionary<string, string> values)
