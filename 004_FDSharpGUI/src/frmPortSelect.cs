@@ -458,6 +458,7 @@ namespace FDSharpGUI {
                 else
             {
                 cbDeviceID.SelectedIndex = cbDeviceID.Items.IndexOf(id);
+                lbl_defaultsNote.Visible = false;
             }
             }
             catch(Exception) { }
@@ -905,7 +906,7 @@ namespace FDSharpGUI {
                             }
                         default:
                             {
-                                val = "Single";
+                                val = "NO";
                                 return 1;
                             }
                     }
@@ -921,7 +922,7 @@ namespace FDSharpGUI {
                             }
                         default:
                             {
-                                val = "Single";
+                                val = "NO";
                                 return 1;
                             }
                     }
@@ -936,7 +937,7 @@ namespace FDSharpGUI {
                             }
                         default:
                             {
-                                val = "Single";
+                                val = "NO";
                                 return 1;
                             }
                     }
