@@ -77,8 +77,14 @@ public sealed class CookieAwareWebClient : IDisposable
     /// Asynchronously download the string at the location specified by the URI param.
     /// </summary>
     /// <param name="address">Target URI</param>
-    public Task<string> DownloadStringAsync(System.Uri address)
-        => this.client.GetStringAsync(address);
+    public async Task<string> DownloadStringAsync(System.Uri address)
+    {
+        using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, address);
+        this.ApplyRequestHeaders(request);
+        using var response = await this.client.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsStringAsync();
+    }
 
     /// <summary>
     /// Download the data stored at the location specified by the "address" param.
@@ -121,8 +127,14 @@ public sealed class CookieAwareWebClient : IDisposable
     /// Download the data stored at the location specified by the URI param.
     /// </summary>
     /// <param name="address">Target URI</param>
-    public Task<byte[]> DownloadDataAsync(System.Uri address)
-        => this.client.GetByteArrayAsync(address);
+    public async Task<byte[]> DownloadDataAsync(System.Uri address)
+    {
+        using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, address);
+        this.ApplyRequestHeaders(request);
+        using var response = await this.client.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+        return await response.Content.ReadAsByteArrayAsync();
+    }
 
     /// <summary>
     /// Post the data in the "data" param to the URI specified by the "address" 
@@ -263,12 +275,14 @@ public sealed class CookieAwareWebClient : IDisposable
 
     /// <summary>
     /// A missing or whitespace-only Content-Type adds nothing, leaving whatever the content object
-    /// set itself.
+    /// set itself; any other replaces it.
     /// </summary>
     private void ApplyContentHeaders(System.Net.Http.HttpContent content) {
         var contentType = this.Headers["Content-Type"];
-        if (!string.IsNullOrWhiteSpace(contentType))
+        if (!string.IsNullOrWhiteSpace(contentType)) {
+            content.Headers.Remove("Content-Type");
             content.Headers.TryAddWithoutValidation("Content-Type", contentType);
+        }
     }
 
     /// <summary>

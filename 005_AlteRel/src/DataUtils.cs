@@ -1,4 +1,5 @@
 using System.Data;
+using System.Globalization;
 using MySqlConnector;
 using static AlteRel.PasswordHasher;
 using static AlteRel.Utils;
@@ -11,7 +12,7 @@ namespace AlteRel
         {
             try
             {
-                return string.Format("{0:yyyy-MM-dd}", dt);
+                return string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd}", dt);
             }
             catch
             {
@@ -108,7 +109,7 @@ namespace AlteRel
                         }
                         else
                         {
-                            output += $"{dc.ColumnName}={input[fw]},";
+                            output += FormattableString.Invariant($"{dc.ColumnName}={input[fw]},");
                         }
                     }
 
@@ -170,15 +171,7 @@ namespace AlteRel
                         }
                         else if (Liststrengths[fw].Contains("DBNull"))
                         {
-                            if (passwordcolumns != null && passwordcolumns.Contains(dc.ColumnName))
-                            {
-                                string tex = input[fw].ToString() ?? string.Empty;
-                                output += $"`{dc.ColumnName}`='{PasswordHasher.HashPassword(tex)}',";
-                            }
-                            else
-                            {
-                                output += $"`{dc.ColumnName}`=null,";
-                            }
+                            output += $"`{dc.ColumnName}`=null,";
                         }
                         else if (Liststrengths[fw].Contains("DateTime"))
                         {
@@ -193,7 +186,7 @@ namespace AlteRel
                         }
                         else
                         {
-                            output += $"`{dc.ColumnName}`={input[fw]},";
+                            output += FormattableString.Invariant($"`{dc.ColumnName}`={input[fw]},");
                         }
                     }
                     fw++;
@@ -255,7 +248,7 @@ namespace AlteRel
         {
             try
             {
-                return string.Format("{0:HH:mm}", dt);
+                return string.Format(CultureInfo.InvariantCulture, "{0:HH:mm}", dt);
             }
             catch
             {
@@ -271,7 +264,7 @@ namespace AlteRel
                 {
                     return string.Empty;
                 }
-                return string.Format("{0:yyyy-MM-dd HH:mm:ss}", dt);
+                return string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss}", dt);
             }
             catch
             {
@@ -295,8 +288,8 @@ namespace AlteRel
             {
                 if (sql.Length > 0)
                 {
-                    int index = sql.IndexOf("set");
-                    var dupstr = sql + " ON DUPLICATE KEY UPDATE " + sql.Substring(index+3).Trim();
+                    int index = sql.IndexOf(" set ", StringComparison.Ordinal);
+                    var dupstr = sql + " ON DUPLICATE KEY UPDATE " + sql.Substring(index+5).Trim();
                     return dupstr;
                 }
             }

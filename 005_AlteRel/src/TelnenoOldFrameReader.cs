@@ -34,6 +34,7 @@ namespace AlteRel
                 else DataCount |= d;
                 GetDataCount++;
                 TotalCountToRecv--;
+                if (GetDataCount == 2 && DataCount == 0 && TotalCountToRecv == 0) Reset();
                 return false;
             }
 
@@ -47,7 +48,7 @@ namespace AlteRel
                 return true;
             }
 
-            if (TotalCountToRecv == 0) Reset();
+            if (--TotalCountToRecv <= 0) Reset();
             return false;
         }
 

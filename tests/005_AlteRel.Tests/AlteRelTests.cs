@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.Net;
 using System.Text;
 using AlteRel;
@@ -117,6 +118,33 @@ public class AlteRelTests
         string insert = DataUtils.BuildInsertQuery(row, "u", new List<string> { "userid" });
         Assert.Equal("insert into `u` set `id`=7,`name`='x'", insert);
         Assert.Equal("INSERT INTO `u` (`id`, `name`) VALUES (7, 'x');", DataUtils.ConvertInsertSetToValues(insert));
+        Assert.Equal("insert into `settings` set `id`=7,`name`='x' ON DUPLICATE KEY UPDATE `id`=7,`name`='x'",
+            DataUtils.AddOnDuplicateKey(DataUtils.BuildInsertQuery(row, "settings", new List<string> { "userid" })));
+    }
+
+    [Fact]
+    public void SqlBuilders_StoreNullPasswordsAndWriteValuesInvariantly()
+    {
+        var table = new DataTable();
+        table.Columns.Add("pw", typeof(string));
+        table.Columns.Add("ppu", typeof(decimal));
+        table.Columns.Add("at", typeof(DateTime));
+        DataRow row = table.Rows.Add(DBNull.Value, 1.5m, new DateTime(2024, 5, 6, 12, 30, 0));
+        var passwords = new List<string> { "pw" };
+        CultureInfo saved = CultureInfo.CurrentCulture;
+        try
+        {
+            foreach (string culture in new[] { "de-DE", "th-TH" })
+            {
+                CultureInfo.CurrentCulture = new CultureInfo(culture);
+                Assert.Equal("insert into `p` set `pw`=null,`ppu`=1.5,`at`='2024-05-06 12:30:00'", DataUtils.BuildInsertQuery(row, "p", null, passwords));
+                Assert.Equal("update `p` set pw=null,ppu=1.5,at='2024-05-06 12:30:00' where id=1", DataUtils.BuildUpdateQuery(row, "p", null, "id=1", passwords));
+            }
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = saved;
+        }
     }
 
     [Fact]
@@ -167,11 +195,23 @@ public class AlteRelTests
         var frames = new List<byte[]>();
         engine.OnFrame += frames.Add;
         byte[] reply = { 0x02, 0x10, 0x03 };
+        // In the framed mode an empty frame goes ahead of the reply.
         byte[] replyBody = mode == 0x06 ? reply : mode == 0x26 ? reply.Select(peer.EncryptByte).ToArray()
-            : new byte[] { 0xAA, 0xAA, 0x00, 0x05 }.Concat(new byte[] { 0x00, 0x03 }.Concat(reply).Select(peer.EncryptByte)).ToArray();
+            : new byte[] { 0xAA, 0xAA, 0x00, 0x02 }.Concat(new byte[] { 0x00, 0x00 }.Select(peer.EncryptByte))
+                .Concat(new byte[] { 0xAA, 0xAA, 0x00, 0x05 }).Concat(new byte[] { 0x00, 0x03 }.Concat(reply).Select(peer.EncryptByte)).ToArray();
         foreach (byte b in TelnenoUtils.Escape(replyBody)) engine.FeedByte(b);
         Assert.Equal(reply, received);
-        if (mode == 0x16) Assert.Equal(reply, Assert.Single(frames));
+        if (mode != 0x16) return;
+        Assert.Equal(new[] { Array.Empty<byte>(), reply }, frames);
+
+        // The old frame reader reads the same bytes to the same reply.
+        var reader = new TelnenoOldFrameReader();
+        var readerCipher = new TelnenoCipher();
+        readerCipher.Initialize(TelnenoCryptoConstants.LegacyRijndaelKey16);
+        readerCipher.Seed(raw.Take(16).ToArray());
+        var read = new List<byte>();
+        foreach (byte b in replyBody) if (reader.TryConsume(b, readerCipher, out byte p)) read.Add(p);
+        Assert.Equal(reply, read);
     }
 
     [Fact]
@@ -182,7 +222,7 @@ public class AlteRelTests
     }
 
     [Fact]
-    public async Task CookieAwareWebClient_KeepsCookiesBetweenRequests()
+    public async Task CookieAwareWebClient_SendsCookiesAndHeadersOnEveryRequest()
     {
         int port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0) is var l && Start(l) ? ((IPEndPoint)l.LocalEndpoint).Port : 0;
         l.Stop();
@@ -196,14 +236,16 @@ public class AlteRelTests
                 var ctx = await server.GetContextAsync();
                 string seen = ctx.Request.Cookies["session"]?.Value ?? "none";
                 ctx.Response.AppendCookie(new Cookie("session", "abc", "/"));
-                byte[] body = Encoding.UTF8.GetBytes(ctx.Request.HttpMethod + ":" + seen);
+                byte[] body = Encoding.UTF8.GetBytes($"{ctx.Request.HttpMethod}:{seen}:{ctx.Request.UserAgent}:{ctx.Request.ContentType}");
                 ctx.Response.OutputStream.Write(body);
                 ctx.Response.Close();
             }
         });
         using var client = new CookieAwareWebClient(5000);
-        Assert.Equal("GET:none", client.DownloadString($"http://127.0.0.1:{port}/"));
-        Assert.Equal("POST:abc", await client.UploadStringAsync($"http://127.0.0.1:{port}/", "x=1"));
+        client.Headers["User-Agent"] = "station-7";
+        client.Headers["Content-Type"] = "application/x-www-form-urlencoded";
+        Assert.Equal("GET:none:station-7:", client.DownloadString($"http://127.0.0.1:{port}/"));
+        Assert.Equal("POST:abc:station-7:application/x-www-form-urlencoded", await client.UploadStringAsync($"http://127.0.0.1:{port}/", "x=1"));
     }
 
     private static bool Start(System.Net.Sockets.TcpListener l) { l.Start(); return true; }

@@ -225,6 +225,12 @@ namespace AlteRel.Telneno
                     }
 
                     old.AllocPayload();
+                    // An empty payload is a whole frame; footer bytes left in the total go to Step E.
+                    if (old.DataCountRemaining == 0)
+                    {
+                        EmitFrame(old.GetPayloadCopy());
+                        if (old.TotalCountRemaining == 0) old.Reset();
+                    }
                 }
                 return;
             }
