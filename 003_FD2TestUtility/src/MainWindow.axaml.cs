@@ -214,19 +214,21 @@ public partial class MainWindow : Window
 
         string host = IpTextBox.Text?.Trim() ?? "127.0.0.1";
         int port2 = ParseIntSafe(PortTextBox.Text, 9200);
+        Socket? sock = null;
         try
         {
             // Resolution runs inside the try, so DNS failures are reported through ShowTxRx and
             // make this method return false.
             IPAddress addr = ResolveHost(host);
             var ep = new IPEndPoint(addr, port2);
-            var sock = new Socket(addr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+            sock = new Socket(addr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             // Disables Nagle buffering so short commands go out at once instead of waiting to be
             // combined.
             sock.NoDelay = true;
             sock.Connect(ep);
             // The field is assigned only after Connect succeeds, so a failed attempt leaves
-            // mainSocket as it was.
+            // mainSocket as it was; the socket it replaces is closed.
+            mainSocket?.Close();
             mainSocket = sock;
             isConnected = true;
             ConnectedLabel.IsVisible = true;
@@ -235,6 +237,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
+            if (sock != mainSocket) sock?.Close();
             isConnected = false;
             ConnectedLabel.IsVisible = false;
             ShowTxRx("connect " + host + ":" + port2.ToString(CultureInfo.InvariantCulture), ex.Message);

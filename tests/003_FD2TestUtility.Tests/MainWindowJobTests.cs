@@ -8,6 +8,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using FD2TestUtility.Services;
 using SOLRENIX.Enums;
 using SOLRENIX.Tests;
 using Xunit;
@@ -160,6 +161,18 @@ public class MainWindowJobTests
             Block("F1"), Block("FE"), Block("!FE"), Block("*T"), Block("K"),
         ], Drain(peer));
         Assert.Equal("Result=OK\r\nVerb=K\r\n", C<TextBox>(w, "LastResponseTextBox").Text);
+        w.Close();
+    }
+
+    [AvaloniaFact]
+    public void IfsfEnvelope_OverTheToolsTransport_KeepsBytesAbove0x7F()
+    {
+        using var peer = PosPeer.StartTcp();
+        var w = Open(peer);
+        var transport = (TransportHelper)typeof(MainWindow).GetField("transport", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(w)!;
+        // 132 characters (length byte 0x84), a digest with bytes of 0x80 and above, and an é in the body.
+        string xml = "<ServiceRequest RequestType=\"GetFPState\" ApplicationSender=\"Café\" WorkstationID=\"POS1\" RequestID=\"1\"><FP FPID=\"1\"/></ServiceRequest>";
+        Assert.Equal([xml], new IfsfFramedService(transport, () => "secret").SendIfsf(xml));
         w.Close();
     }
 

@@ -2,8 +2,9 @@
  * Test scaffolding: a POS-channel peer on 127.0.0.1 (TCP) or on one end of a socat pty pair that
  * answers in the shapes the tool parses. A read that starts with STX is a PCC frame: K gets
  * "PCC 8.00" with ETX right after the version, *CR the config payload, *VL a VTP redirect served
- * by a one-shot binary listener, anything else ACK and the body echoed in a frame. Any other read
- * is an FD text block and gets Result=OK and Verb=<first line>. Every request is recorded.
+ * by a one-shot binary listener, anything else ACK and the body echoed in a frame. A read that
+ * starts with NUL (the high byte of an IFSF envelope's length) comes back byte for byte. Any other
+ * read is an FD text block and gets Result=OK and Verb=<first line>. Every request is recorded.
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -107,6 +108,11 @@ public sealed class PosPeer : IDisposable
 
     private byte[] Answer(string request)
     {
+        if (request[0] == '\0')
+        {
+            Requests.Enqueue(request);
+            return Encoding.Latin1.GetBytes(request);
+        }
         if (request[0] != '\u0002')
         {
             Requests.Enqueue(request);

@@ -253,8 +253,9 @@ namespace FD2TestUtility.Services
             // MOP mapping for capped authorize
             int mop = (limitTypeChar == '0' || limitTypeChar == '2') ? 2 : 1;
             // E.g. A010F000025: type F maps to MOP 1 and the amount parses to 25, sending
-            // Limit=000025; the amount must be all digits for int.Parse to succeed.
-            int limitCents = int.Parse(TrimLeftZeros(amount));
+            // Limit=000025; an amount that does not parse gets the malformed-command block.
+            if (!int.TryParse(TrimLeftZeros(amount), out int limitCents))
+                return "Error=SYSTEM_INVALID_DATA\r\nCode=2\r\nMessage=Malformed A command\r\n";
             // Hose unspecified in PCC short form; use generic authorize without Hose.
             return SendFdAuthorizeMopLimit(fp, null, mop, limitCents);
         }

@@ -32,12 +32,12 @@ namespace FD2TestUtility.Services
             try
             {
                 var outBuf = BuildIfsfMessage(xml, 1);
-                var received = transport.SendReceive(outBuf);
+                var received = transport.SendReceive(outBuf, Encoding.Latin1);
                 if (string.IsNullOrEmpty(received))
                     return new Queue<string>();
-                // The reply arrives as UTF-8 text; the round trip through hex gives back that
-                // text's UTF-8 bytes, which the parser then reads as envelopes.
-                var raw = Utils.ConvertHexStringToByteArray(Utils.ByteArrayToHexString(Encoding.UTF8.GetBytes(received)));
+                // The reply is read one byte per character (Latin-1), so the round trip through
+                // hex gives back the bytes as they arrived, which the parser then reads as envelopes.
+                var raw = Utils.ConvertHexStringToByteArray(Utils.ByteArrayToHexString(Encoding.Latin1.GetBytes(received)));
                 return EnqueueReceivedData(raw);
             }
             catch

@@ -383,7 +383,7 @@ namespace FD2TestUtility.Services
                     var start = packet.IndexOf('\u0002');
                     if (start >= 0) packet = packet.Substring(start + 1);
                     var end = packet.LastIndexOf('\u0003');
-                    if (end > 0) packet = packet.Substring(0, end);
+                    if (end >= 0) packet = packet.Substring(0, end);
                 }
                 else
                 {

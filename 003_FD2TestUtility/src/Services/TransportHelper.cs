@@ -1,6 +1,7 @@
 /*
  * Performs one request and reply exchange over whichever serial port or TCP socket the delegates
- * currently point to, returning everything received as UTF-8 text. SendReceive picks the transport
+ * currently point to, returning everything received as UTF-8 text, or in the encoding a caller
+ * passes (one byte per character keeps binary replies as they are). SendReceive picks the transport
  * from getIsSerial on every call and passes the fixed timeouts. Both paths write the whole buffer,
  * then collect bytes until no new byte has arrived for the idle gap or the overall limit runs out.
  * Connection problems come back as Key=Value error blocks instead of exceptions, in the same text
@@ -55,15 +56,15 @@ namespace FD2TestUtility.Services
             this.getIsSerial = getIsSerial;
         }
 
-        public string SendReceive(byte[] outBuf)
+        public string SendReceive(byte[] outBuf, Encoding? encoding = null)
         {
             if (getIsSerial())
-                return SendReceiveSerial(outBuf, SERIAL_OVERALL_TIMEOUT_MS, SERIAL_IDLE_GAP_MS);
+                return SendReceiveSerial(outBuf, SERIAL_OVERALL_TIMEOUT_MS, SERIAL_IDLE_GAP_MS, encoding);
 
-            return SendReceiveSocket(outBuf, SOCKET_OVERALL_TIMEOUT_MS, SOCKET_IDLE_GAP_MS);
+            return SendReceiveSocket(outBuf, SOCKET_OVERALL_TIMEOUT_MS, SOCKET_IDLE_GAP_MS, encoding);
         }
 
-        public string SendReceiveSocket(byte[] outBuf, int overallTimeoutMs, int idleGapMs)
+        public string SendReceiveSocket(byte[] outBuf, int overallTimeoutMs, int idleGapMs, Encoding? encoding = null)
         {
             var socket = getSocket();
             // A missing or dead socket is replaced before sending; code 9000 reports a failed
@@ -89,10 +90,10 @@ namespace FD2TestUtility.Services
                 socket!.Send(outBuf, 0, outBuf.Length, SocketFlags.None);
             }
 
-            return ReceiveUntilIdleSocket(socket!, overallTimeoutMs, idleGapMs);
+            return ReceiveUntilIdleSocket(socket!, overallTimeoutMs, idleGapMs, encoding);
         }
 
-        public string ReceiveUntilIdleSocket(Socket socket, int overallTimeoutMs, int idleGapMs)
+        public string ReceiveUntilIdleSocket(Socket socket, int overallTimeoutMs, int idleGapMs, Encoding? encoding = null)
         {
             if (socket == null) return string.Empty;
 
@@ -135,23 +136,24 @@ namespace FD2TestUtility.Services
                 }
             }
 
-            // Decoding is UTF-8, so bytes that do not form valid sequences come back as the
-            // Unicode replacement character.
+            // Decoding is UTF-8 unless an encoding is passed, so bytes that do not form valid
+            // UTF-8 sequences come back as the Unicode replacement character.
             var bytes = buffer.ToArray();
             if (bytes.Length == 0) return string.Empty;
 
             // Do NOT map NUL->space. PCC frames require NUL in blank data regions to pass CHK.
-            return Encoding.UTF8.GetString(bytes);
+            return (encoding ?? Encoding.UTF8).GetString(bytes);
         }
 
-        public string SendReceiveSerial(byte[] outBuf, int overallTimeoutMs, int idleGapMs)
+        public string SendReceiveSerial(byte[] outBuf, int overallTimeoutMs, int idleGapMs, Encoding? encoding = null)
         {
             var serial = getSerial();
-            // Code 9003 reports a missing or closed port; no reconnect is tried on the serial
-            // path.
+            // Code 9003 reports a missing or closed port, or a failed write; no reconnect is tried
+            // on the serial path.
             if (serial == null || !serial.IsOpen) return "Error=CONNECT_FAILED\r\nCode=9003\r\nMessage=Serial port not open\r\n";
 
-            serial.Write(outBuf, 0, outBuf.Length);
+            try { serial.Write(outBuf, 0, outBuf.Length); }
+            catch { return "Error=CONNECT_FAILED\r\nCode=9003\r\nMessage=Serial write failed\r\n"; }
 
             var buffer = new MemoryStream(4096);
             var temp = new byte[4096];
@@ -192,7 +194,7 @@ namespace FD2TestUtility.Services
 
             var bytes = buffer.ToArray();
             if (bytes.Length == 0) return string.Empty;
-            return Encoding.UTF8.GetString(bytes);
+            return (encoding ?? Encoding.UTF8).GetString(bytes);
         }
 
         private bool IsSocketAlive(Socket socket)
