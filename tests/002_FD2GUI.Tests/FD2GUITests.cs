@@ -75,10 +75,13 @@ namespace FD2GUI.Tests
             {
                 Click(w, "Start SOLRENIX");
                 Assert.True(await Until(() => vm.StatusText == "SOLRENIX running"), vm.StatusText);
+                var offUiThread = new List<string?>();
+                vm.PropertyChanged += (_, e) => { if (!Dispatcher.UIThread.CheckAccess()) offUiThread.Add(e.PropertyName); };
                 Click(w, "Connect");
                 var t = Tiles(w);
                 Assert.True(await Until(() => t[0].IsVisible), vm.StatusText);
                 Assert.Equal("Connected", vm.StatusText);
+                Assert.Empty(offUiThread);   // the bound status changes on the UI thread
                 Assert.Equal(Color.FromRgb(255, 255, 192), Colour(t[0]));   // '0' logged off
                 Assert.Equal(Color.FromRgb(163, 161, 161), Colour(t[1]));   // '1' idle
                 Assert.Equal(Color.FromRgb(234, 170, 0), Colour(t[2]));     // '2' dispensing
@@ -100,6 +103,21 @@ namespace FD2GUI.Tests
                 vm.StopSolrenix();
                 w.Close();
             }
+        }
+
+        [Fact]
+        public async Task A_client_whose_send_failed_reconnects_when_the_peer_comes_back()
+        {
+            using var peer = new GuiPortPeer { Status = "01", HangUp = true };
+            var client = new Fd2Client();
+            await client.ConnectAsync("127.0.0.1", peer.Port, default);
+            string? reply = "";
+            for (int i = 0; i < 50 && reply != null; i++) reply = await client.SendAsync("GETPOSITIONSTATUS", default);
+            Assert.Null(reply);   // the send failed: later sends give null until a reconnect
+            peer.HangUp = false;
+            Assert.True(await client.TryReconnectAsync("127.0.0.1", peer.Port, default));
+            Assert.NotNull(await client.SendAsync("GETPOSITIONSTATUS", default));
+            client.Disconnect();
         }
 
         [AvaloniaFact]

@@ -1,6 +1,7 @@
 /*
  * Test scaffolding, not product code:
- * - GuiPortPeer answers the controller's GUI-port GETPOSITIONSTATUS with the status string the test sets.
+ * - GuiPortPeer answers the controller's GUI-port GETPOSITIONSTATUS with the status string the test sets;
+ *   while HangUp is set it resets each connection that sends it a request.
  * - FakePicker stands in for the user choosing a file in the storage provider's file picker.
  * - ControllerProcess writes a shell script under a name the program knows as the controller, so
  *   its process-name check finds it; the script only waits.
@@ -56,6 +57,7 @@ namespace FD2GUI.Tests
     {
         private readonly TcpListener listener = new(IPAddress.Loopback, 0);
         public volatile string Status = "";
+        public volatile bool HangUp;
 
         public GuiPortPeer()
         {
@@ -87,6 +89,7 @@ namespace FD2GUI.Tests
             {
                 while ((n = await s.ReadAsync(buf)) > 0)
                 {
+                    if (HangUp) { c.Client.LingerState = new LingerOption(true, 0); return; }
                     var req = Encoding.ASCII.GetString(buf, 0, n).Trim();
                     string reply = req == "GETPOSITIONSTATUS" ? Status : "";
                     if (!string.IsNullOrEmpty(reply)) await s.WriteAsync(Encoding.UTF8.GetBytes(reply));

@@ -26,7 +26,7 @@ namespace FD2GUI.Services
         private readonly SemaphoreSlim sendLock = new(1, 1);
         private readonly TimeSpan smallDelay = TimeSpan.FromMilliseconds(200);
         /// <summary>
-        /// Volatile because it is read outside the lock by SendAsync and TryReconnectAsync.
+        /// Volatile because it is read outside the lock by SendAsync.
         /// </summary>
         private volatile bool reconnecting;
 
@@ -34,9 +34,10 @@ namespace FD2GUI.Services
 
         public async Task ConnectAsync(string ip, int port, CancellationToken ct)
         {
+            TcpClient? newTcp = null;
             try
             { 
-                var newTcp = new TcpClient();
+                newTcp = new TcpClient();
 
                 // Only literal IP addresses are accepted; a host name makes IPAddress.Parse throw,
                 // and the catch rethrows it.
@@ -44,6 +45,7 @@ namespace FD2GUI.Services
 
                 await newTcp.ConnectAsync(address, port).ConfigureAwait(false);
                 
+                tcp?.Close();
                 tcp = newTcp;
                 stream = newTcp.GetStream();
 
@@ -51,6 +53,7 @@ namespace FD2GUI.Services
             }
             catch
             {
+                newTcp?.Dispose();
                 reconnecting = false;
                 throw;
             }
@@ -97,9 +100,8 @@ namespace FD2GUI.Services
 
         public async Task<bool> TryReconnectAsync(string ip, int port, CancellationToken ct)
         {
-            // Returns false without trying while the flag is set; the finally clears the flag
-            // whatever the outcome.
-            if (reconnecting) return false;
+            // The flag keeps sends off while connecting; the finally clears it whatever the
+            // outcome.
             reconnecting = true;
             try
             {

@@ -273,8 +273,8 @@ namespace FD2GUI.Services
                 await Task.Delay(1000, ct).ConfigureAwait(false);
                 try { launched.Refresh(); } catch { /* ignore */ }
                 // A process that ended within the first second is reported as a failed launch,
-                // even when its exit code is zero.
-                if (launched.HasExited)
+                // except /usr/bin/open for a macOS .app, which exits with zero once the app is open.
+                if (launched.HasExited && (launched.ExitCode != 0 || !(IsMac() && ext == ".app")))
                 {
                     LastError = "Process exited immediately with code " + launched.ExitCode + ".";
                     return false;

@@ -105,7 +105,7 @@ namespace FD2GUI.ViewModels
 
             // A non-numeric Port makes Convert.ToInt32 throw, and a failed connect rethrows from
             // the client; either error is shown in StatusText.
-            try { await client.ConnectAsync(ip, Convert.ToInt32(port, CultureInfo.InvariantCulture), ct).ConfigureAwait(false); }
+            try { await client.ConnectAsync(ip, Convert.ToInt32(port, CultureInfo.InvariantCulture), ct).ConfigureAwait(true); }
             catch (Exception ex) { StatusText = "Connect failed: " + ex.Message; return; }
             StatusText = "Connected";
 
