@@ -3,8 +3,9 @@
  * socket. The three send handlers write ASCII bytes to it and read one reply, and Close
  * disconnects it. The send handlers act only when s is non-null. They send the text raw, or framed
  * as 0x02, text, 0x03 plus a check byte that Utils computes. Each send waits 200 ms, then does one
- * blocking Receive of up to 8192 bytes, decoded as UTF-8 into blkResponse. Every exception is
- * caught and passed to Utils.LogMsg with the same log file.
+ * blocking Receive of up to 8192 bytes, decoded as UTF-8 into blkResponse; a peer that sends
+ * nothing for 5 s makes it throw. Every exception is caught and passed to Utils.LogMsg with the
+ * same log file.
  */
 using System;
 using System.IO;
@@ -39,7 +40,7 @@ namespace TestSendCommandSocket.Views
         }
 
 		/// <summary>
-		/// Null until the first Open click; each Open replaces it with a new socket.
+		/// Null until the first Open click; each Open closes it and replaces it with a new socket.
 		/// </summary>
 		Socket? s = null;
 
@@ -64,6 +65,7 @@ namespace TestSendCommandSocket.Views
             }
 			catch (Exception ex)
 			{
+                s?.Close();
                 Utils.LogMsg("btnCloseSocket_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
 
             }
@@ -75,8 +77,9 @@ namespace TestSendCommandSocket.Views
 			{
 				// The socket is created before the address and port are parsed, so a parse or
 				// Connect failure still leaves s pointing at this unconnected socket.
+				s?.Close();
 				s = new Socket(AddressFamily.InterNetwork, 
-                    SocketType.Stream, ProtocolType.Tcp);
+                    SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 };
                 IPAddress ipAddress = IPAddress.Parse(String.IsNullOrEmpty(txtIPAddress.Text)?string.Empty: txtIPAddress.Text);   
                 IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, int.Parse(String.IsNullOrEmpty(txtTCPPort.Text)?string.Empty:txtTCPPort.Text));
 				s.Connect(ipEndPoint);

@@ -1,6 +1,6 @@
 /*
  * Test scaffolding, not product code: a POS-port peer on 127.0.0.1 that records every packet it
- * receives and echoes it.
+ * receives and echoes it, or with SilentMs set answers nothing and hangs up after that long.
  */
 using System.Net;
 using System.Net.Sockets;
@@ -23,6 +23,7 @@ namespace TestSendCommandSocket.Tests
         private readonly TcpListener listener = new(IPAddress.Loopback, 0);
         public readonly List<byte[]> Received = new();
         public volatile int Connections, Closed;
+        public int SilentMs;
 
         public PosPortPeer()
         {
@@ -47,6 +48,7 @@ namespace TestSendCommandSocket.Tests
                 {
                     var d = buf[..n];
                     lock (Received) Received.Add(d);
+                    if (SilentMs > 0) { await Task.Delay(SilentMs); break; }
                     await s.WriteAsync(Encoding.ASCII.GetBytes("ECHO:").Concat(d).ToArray());
                 }
             }

@@ -110,6 +110,17 @@ namespace TestSendCommandSocket.Tests
             Assert.Contains("btnSendMessage_Click", log);
             Assert.Contains("An invalid IP address was specified.", log);
             Assert.Equal("", Response(w));
+
+            // A peer that never answers: the send gives up at the socket's receive timeout.
+            using var silent = new PosPortPeer { SilentMs = 30000 };
+            w.FindControl<TextBox>("txtIPAddress")!.Text = "127.0.0.1";
+            w.FindControl<TextBox>("txtTCPPort")!.Text = silent.Port.ToString();
+            Click(w, "btnOpenSocket");
+            var sw = Stopwatch.StartNew();
+            Click(w, "btnSendMessage");
+            Assert.InRange(sw.ElapsedMilliseconds, 5000, 20000);
+            Assert.True(await Until(() => File.ReadAllText(Log).Contains("timed out")), File.ReadAllText(Log));
+            Assert.Equal("", Response(w));
             w.Close();
         }
 
