@@ -174,12 +174,15 @@ public sealed class FuelDirectApplication : IFuelDirectApplication, IDisposable
         if (timeoutMs <= 0)
             throw new ArgumentOutOfRangeException(nameof(timeoutMs));
 
-        this.host = host.Trim();
-        this.port = port;
-        this.timeoutMs = timeoutMs;
-        // The open connection is closed so the next command connects to the new endpoint; settings
-        // take effect lazily.
-        DropConnection();
+        lock (socketLock)
+        {
+            this.host = host.Trim();
+            this.port = port;
+            this.timeoutMs = timeoutMs;
+            // The open connection is closed so the next command connects to the new endpoint;
+            // settings take effect lazily.
+            DropConnection();
+        }
         return string.Empty;
     }
 
@@ -239,7 +242,15 @@ public sealed class FuelDirectApplication : IFuelDirectApplication, IDisposable
 
         // EndConnect surfaces any connection error, such as a refused connection, as a
         // SocketException.
-        newClient.EndConnect(connect);
+        try
+        {
+            newClient.EndConnect(connect);
+        }
+        catch
+        {
+            newClient.Close();
+            throw;
+        }
         client = newClient;
         stream = newClient.GetStream();
     }
@@ -259,17 +270,19 @@ public sealed class FuelDirectApplication : IFuelDirectApplication, IDisposable
         }
 
         var buffer = new byte[8192];
-        // A single Read returns whatever has arrived so far, at most 8192 bytes; a longer or split
-        // reply is cut off here and its remainder stays in the stream to be read by the next
-        // command.
-        var read = stream.Read(buffer, 0, buffer.Length);
-        if (read <= 0)
+        var reply = new MemoryStream();
+        // Every line of a reply ends with CRLF, so reads go on until what has arrived ends with
+        // one and nothing more is waiting; a longer or split reply is read whole.
+        int read;
+        while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
         {
-            // Zero bytes means the server closed the connection; this returns an empty reply, and
-            // the next call's IsConnected check triggers a reconnect.
-            return string.Empty;
+            reply.Write(buffer, 0, read);
+            if (buffer[read - 1] == '\n' && !stream.DataAvailable)
+                break;
         }
-        return Encoding.UTF8.GetString(buffer, 0, read);
+        // Zero bytes means the server closed the connection; what arrived is returned, and the
+        // next call's IsConnected check triggers a reconnect.
+        return Encoding.UTF8.GetString(reply.ToArray());
     }
 
     private static bool IsConnected(TcpClient tcpClient)

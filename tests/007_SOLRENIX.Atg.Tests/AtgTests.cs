@@ -108,5 +108,12 @@ public class AtgTests : IClassFixture<Site>
 
         site.Fd.TankMonitorStartReport = "0";
         Assert.StartsWith("Tanks=3\r\n", site.Fd.TankMonitorReport);
+
+        // a reply longer than one 8192-byte read (the error queue after 200 failed puts) is read whole
+        Assert.Equal("Result=OK\r\n", site.Fd.ClearErrorQue);
+        for (int i = 0; i < 200; i++)
+            Assert.Throws<COMException>(() => site.Fd.Stop = "9");
+        Assert.EndsWith("\r\nItem200=095F,SYSTEM_PUMP_NOT_FOUND,Pump not found\r\n", site.Fd.ReadErrorQue);
+        Assert.Equal("Status=READY\r\nTanks=3\r\n", site.Fd.TankMonitorReportStatus);
     }
 }
