@@ -248,20 +248,26 @@ namespace FuelDirectUpdater
                         if (Directory.Exists(OLDDirPath))
                         {
                             // Only one backup is kept; the one from the previous update is
-                            // removed.
-                            Utils.DeleteDirectory(OLDDirPath, LOGFILE);
+                            // removed, and the install stops if it cannot be.
+                            if (!Utils.DeleteDirectory(OLDDirPath, LOGFILE))
+                                return;
                         }
                         Directory.CreateDirectory(OLDDirPath);
                     }
                     catch (Exception ae0)
                     {
                         Utils.LogMsg("Deleting .OLD", LOGFILE, ae0);
+                        return;
                     }
 
                     // Moves the installed files into OLD, leaving OLD, Update and PIE_Data where
-                    // they are; if this fails, the new files are not moved in.
+                    // they are; if this fails, what was moved goes back and the new files are not
+                    // moved in.
                     if (!Utils.MoveDirContents(DirPath, OLDDirPath, LOGFILE, OLDDirPath, UpdateDirPath, DirPath + Path.DirectorySeparatorChar + "PIE_Data"))
+                    {
+                        Utils.MoveDirContents(OLDDirPath, DirPath, LOGFILE, OLDDirPath, UpdateDirPath);
                         return;
+                    }
 
                     //move all new files out (if something goes wrong move back)
                     if (!Utils.MoveDirContents(UpdateDirPath, DirPath, LOGFILE, OLDDirPath, UpdateDirPath))

@@ -75,6 +75,28 @@ public class UpdaterJobTests : IClassFixture<UpdateHosts>
         AssertNothingSwapped(output);
     }
 
+    [Fact]
+    public void MissingVersionFileEndsTheProgramWithTheError()
+    {
+        string output = RunUpdater(null, "01.02.04", hosts.ZipSha2, null);
+        Assert.Contains("CurrentVersion.json", output);
+        AssertNothingSwapped(output);
+    }
+
+    [Fact]
+    public void FailedMoveIntoOldPutsTheMovedFilesBack()
+    {
+        // folders move first, so Reports is in OLD when the file held by a bind mount fails to move
+        Directory.CreateDirectory(Path.Combine(app, "Reports"));
+        File.WriteAllText(Path.Combine(app, "Reports", "day.txt"), "kept");
+        File.WriteAllText(Path.Combine(app, "busy"), "");
+        string output = RunUpdater("1.2.3", "01.02.04", hosts.ZipSha2, "y", "mount --bind busy busy; ");
+        Assert.Contains("Files extracted successfully", output);
+        Assert.Equal("kept", File.ReadAllText(Path.Combine(app, "Reports", "day.txt")));
+        Assert.Equal("old", File.ReadAllText(Path.Combine(app, "SOLRENIX.txt")));
+        Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(app, "OLD")));
+    }
+
     void AssertNothingSwapped(string output)
     {
         Assert.Contains("SOLRENIX exit 143", output); // still running until the test stopped it
@@ -86,14 +108,16 @@ public class UpdaterJobTests : IClassFixture<UpdateHosts>
     /// <summary>
     /// Starts the updater beside a running SOLRENIX, types <paramref name="key"/> at the prompt
     /// (none: no prompt is expected) and returns the terminal's text once the updater has ended
-    /// by itself.
+    /// by itself. No <paramref name="installed"/> leaves out CurrentVersion.json; <paramref name="setup"/>
+    /// runs first in the updater's namespaces.
     /// </summary>
-    string RunUpdater(string installed, string newest, string sha2, string? key)
+    string RunUpdater(string? installed, string newest, string sha2, string? key, string setup = "")
     {
-        File.WriteAllText(Path.Combine(app, "CurrentVersion.json"), "{\"Version\":\"" + installed + "\"}");
+        if (installed != null)
+            File.WriteAllText(Path.Combine(app, "CurrentVersion.json"), "{\"Version\":\"" + installed + "\"}");
         hosts.Release(newest, sha2);
         var info = new ProcessStartInfo("script") { WorkingDirectory = app, RedirectStandardInput = true, RedirectStandardOutput = true };
-        foreach (string arg in new[] { "-qfec", "unshare --pid --fork --mount-proc sh -c './SOLRENIX 600 & p=$!; ./FuelDirectUpdater; " +
+        foreach (string arg in new[] { "-qfec", "unshare --pid --fork --mount-proc sh -c '" + setup + "./SOLRENIX 600 & p=$!; ./FuelDirectUpdater; " +
                  "kill $p 2>/dev/null; wait $p; echo \"SOLRENIX exit $?\"'", "/dev/null" })
             info.ArgumentList.Add(arg);
         foreach (var (name, value) in hosts.Settings)
