@@ -4,6 +4,7 @@
 // the response the controller reads, keeps the prompts it is given, and sends the events a customer
 // makes. Frames: 4-byte big-endian length, then the payload; its own payloads start with a UTF-8 BOM.
 using System.Buffers.Binary;
+using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
@@ -25,11 +26,13 @@ public sealed class Terminal : IDisposable
     private readonly SslStream ssl;
     private readonly object writeLock = new();
 
-    public Terminal(int port, int terminalId = 1, string manufacturer = "Stand-in Terminal")
+    /// <summary>localAddress: the loopback address it connects from, for a second terminal of another IP.</summary>
+    public Terminal(int port, int terminalId = 1, string manufacturer = "Stand-in Terminal", string localAddress = "127.0.0.1")
     {
         TerminalId = terminalId;
         Manufacturer = manufacturer;
-        client = new TcpClient("127.0.0.1", port);
+        client = new TcpClient(new IPEndPoint(IPAddress.Parse(localAddress), 0));
+        client.Connect("127.0.0.1", port);
         ssl = new SslStream(client.GetStream(), false, (_, _, _, _) => true);
         ssl.AuthenticateAsClient(new SslClientAuthenticationOptions { TargetHost = "localhost", EnabledSslProtocols = SslProtocols.Tls12 });
         new Thread(Listen) { IsBackground = true }.Start();

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using System.Xml.Linq;
 using FuelDirectOleBridge;
 using PaymentTerminal;
@@ -19,6 +20,7 @@ namespace SOLRENIX.Tests;
 public sealed class ReaderSite : IDisposable
 {
     public readonly int PosPort = Controller.FreePort();
+    public readonly int ReaderPort = Controller.FreePort();
     public readonly Terminal Terminal;
     public readonly FuelDirectApplication Fd;
     private readonly Controller controller;
@@ -27,7 +29,6 @@ public sealed class ReaderSite : IDisposable
 
     public ReaderSite()
     {
-        int readerPort = Controller.FreePort();
         using (var rsa = RSA.Create(2048))
         using (var certificate = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
             .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
@@ -41,11 +42,11 @@ public sealed class ReaderSite : IDisposable
             """);
         Program.GRM = null;
         controller = new Controller(
-            $"<READERCHANNEL><ChannelID>1</ChannelID><Protocol>CONEXXUS</Protocol><CommType>Ethernet</CommType><Port>{readerPort}</Port>" +
+            $"<READERCHANNEL><ChannelID>1</ChannelID><Protocol>CONEXXUS</Protocol><CommType>Ethernet</CommType><Port>{ReaderPort}</Port>" +
             $"<Certificate>{Path.Combine(folder, "server.pfx")}</Certificate><CertificatePassword>test-password</CertificatePassword></READERCHANNEL>",
             $"<POS><Protocol>FuelDirectSocketSerial</Protocol><CommType>Ethernet</CommType><Port>{PosPort}</Port></POS>");
         Controller.Until(() => Program.GRM != null);
-        Terminal = new Terminal(readerPort);
+        Terminal = new Terminal(ReaderPort);
         Controller.Until(() => Program.GRM.channels[0].ReaderDevices.Count == 1 && !Program.GRM.channels[0].ReaderDevices[0].isStartingUp, 60000);
         foreach (var (name, value) in new[] { ("HOST", "127.0.0.1"), ("PORT", PosPort.ToString()), ("TIMEOUT_MS", "10000") })
             Environment.SetEnvironmentVariable("SOLRENIX_OLE_BRIDGE_" + name, value);
@@ -75,7 +76,7 @@ public sealed class ReaderSite : IDisposable
 
 /// <summary>
 /// The four jobs of the card readers, each through SOLRENIX's own Main with the payment terminal
-/// stand-in and the FD reader verbs, then split frames, barcodes and the verbs' error paths.
+/// stand-in and the FD reader verbs, then split frames, barcodes, a terminal that closes and the verbs' error paths.
 /// </summary>
 public class ReaderTests : IClassFixture<ReaderSite>
 {
@@ -111,10 +112,17 @@ public class ReaderTests : IClassFixture<ReaderSite>
     public void Job2_SwipeKeysAndPinReachTheirQueuesAndTheFdVerbsReadAndClearThem()
     {
         int pins = site.Count("PinBlockEntryCount");
-        site.Terminal.Swipe("%B4111111111111111^TEST/CARD^2512101?", ";4111111111111111=2512101?");
-        site.Terminal.Keys("1234");
-        site.Terminal.Pin("0123456789ABCDEF", "FFFF9876543210E00001");
-        Controller.Until(() => site.Count("PinBlockEntryCount") == pins + 1);
+        TextWriter console = Console.Out;
+        var printed = new StringWriter();
+        Console.SetOut(TextWriter.Synchronized(printed));
+        try
+        {
+            site.Terminal.Swipe("%B4111111111111111^TEST/CARD^2512101?", ";4111111111111111=2512101?");
+            site.Terminal.Keys("1234");
+            site.Terminal.Pin("0123456789ABCDEF", "FFFF9876543210E00001");
+            Controller.Until(() => site.Count("PinBlockEntryCount") == pins + 1);
+        }
+        finally { Console.SetOut(console); }
         Assert.Equal(1, site.Count("TrackEntryCount"));
         Assert.Equal(1, site.Count("KeyEntryCount"));
 
@@ -125,6 +133,11 @@ public class ReaderTests : IClassFixture<ReaderSite>
         Assert.Equal("Count=0\r\n", site.Fd.CardQue);
         Assert.Equal("Count=0\r\n", site.Fd.KeyQue);
         PINBlockDataQueueEntryMatches(Program.GRM.pinQueue.Last());
+        // the console shows what came in as the log does, tracks and PIN block masked
+        Assert.Contains("TrackData=\"***\"", printed.ToString());
+        Assert.Contains("PINBlock=\"***\"", printed.ToString());
+        Assert.DoesNotContain("4111111111111111", printed.ToString());
+        Assert.DoesNotContain(Convert.ToHexString(Encoding.ASCII.GetBytes("4111111111111111")), printed.ToString());
     }
 
     private static void PINBlockDataQueueEntryMatches(SOLRENIX.Models.Readers.PINBlockDataQueueEntry pin)
@@ -150,6 +163,11 @@ public class ReaderTests : IClassFixture<ReaderSite>
 
         site.Fd.BeeperControl = "ReaderPosition=1\nData=300";
         site.WaitForCommand("BeepCommand", c => (string)c.Attribute("ontime") == "300");
+
+        // function keys enabled before any is set fail; the beep before them still goes out
+        site.Fd.BeeperControl = "ReaderPosition=1\nData=250";
+        site.Fd.KeyEntryType = "ReaderPosition=1\nKeyEntryType=3";
+        site.WaitForCommand("BeepCommand", c => (string)c.Attribute("ontime") == "250");
     }
 
     [Fact]
@@ -190,6 +208,22 @@ public class ReaderTests : IClassFixture<ReaderSite>
         site.Terminal.Scan("4006381333931", "EAN_13");
         Controller.Until(() => site.Count("BarcodeEntryCount") == barcodes + 1);
         Assert.Equal(("4006381333931", BarcodeType.EAN_13), (Program.GRM.barcodeQueue.Last().BarcodeData, Program.GRM.barcodeQueue.Last().BarcodeType));
+    }
+
+    [Fact]
+    public void TerminalThatClosesEndsItsConnection()
+    {
+        // a second terminal, from another address so that the site's terminal keeps its reader
+        string log = Path.Combine(AppContext.BaseDirectory, "Logs", "conexxus-127.0.0.2_0.log");
+        long start = File.Exists(log) ? new FileInfo(log).Length : 0;
+        using (var second = new Terminal(site.ReaderPort, 2, localAddress: "127.0.0.2"))
+            Controller.Until(() => second.Commands("GetDeviceManufacturerCommand").Any());
+        Controller.Until(() =>
+        {
+            using var stream = new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            stream.Seek(start, SeekOrigin.Begin);
+            return new StreamReader(stream).ReadToEnd().Contains("Client connection closed.");
+        });
     }
 
     [Fact]

@@ -63,6 +63,7 @@ public class ReaderChannel
 		catch (Exception ex)
 		{
 			AlteRel.Utils.LogMsg("ReaderChannel-initReaderSide", rc.logfile, ex);
+			rc = null;
 		}
 
 		AlteRel.Utils.LogThreadDeletion(threadName);

@@ -38,7 +38,7 @@ namespace SOLRENIX.ReaderSides
 
         private const int MaxFailuresBeforeBlock = 2;
 
-        private static readonly Dictionary<string, DateTime> tempBlockedIPs = new();
+        private static readonly ConcurrentDictionary<string, DateTime> tempBlockedIPs = new();
         private static readonly Dictionary<string, int> ipFailureCount = new();
 
         private static X509Certificate? serverCertificate { get; set; } = null;
@@ -348,28 +348,34 @@ namespace SOLRENIX.ReaderSides
                     Utils.LogAndPrintMsg($"Authentication Failed ({clientIPAddress}:{clientPort})", logForClient);
 
                     // Track failures for this IP
-                    if (!ipFailureCount.ContainsKey(clientIPAddress))
-                        ipFailureCount[clientIPAddress] = 1;
-                    else
-                        ipFailureCount[clientIPAddress]++;
-
-                    // If this IP has failed MaxFailuresBeforeBlock times, block for BlockDurationSeconds
-                    if (ipFailureCount[clientIPAddress] >= MaxFailuresBeforeBlock)
+                    lock (ipFailureCount)
                     {
-                        tempBlockedIPs[clientIPAddress] = DateTime.Now.AddSeconds(BlockDurationSeconds);
-                        Utils.LogMsg(
-                            $"Temporarily blocking {clientIPAddress} for {BlockDurationSeconds} seconds due to repeated authentication failures.",
-                            logForClient, null, 0, null, true, true, 25, General.version);
-                        // reset count so it doesn't block forever after expiry
-                        ipFailureCount[clientIPAddress] = 0;
+                        if (!ipFailureCount.ContainsKey(clientIPAddress))
+                            ipFailureCount[clientIPAddress] = 1;
+                        else
+                            ipFailureCount[clientIPAddress]++;
+
+                        // If this IP has failed MaxFailuresBeforeBlock times, block for BlockDurationSeconds
+                        if (ipFailureCount[clientIPAddress] >= MaxFailuresBeforeBlock)
+                        {
+                            tempBlockedIPs[clientIPAddress] = DateTime.Now.AddSeconds(BlockDurationSeconds);
+                            Utils.LogMsg(
+                                $"Temporarily blocking {clientIPAddress} for {BlockDurationSeconds} seconds due to repeated authentication failures.",
+                                logForClient, null, 0, null, true, true, 25, General.version);
+                            // reset count so it doesn't block forever after expiry
+                            ipFailureCount[clientIPAddress] = 0;
+                        }
                     }
                     return;
                 }
 
                 // If successful, clear any failure history for this IP
-                if (ipFailureCount.ContainsKey(clientIPAddress))
+                lock (ipFailureCount)
                 {
-                    ipFailureCount.Remove(clientIPAddress);
+                    if (ipFailureCount.ContainsKey(clientIPAddress))
+                    {
+                        ipFailureCount.Remove(clientIPAddress);
+                    }
                 }
                 // --- End Flood Protection Logic ---
 
@@ -586,33 +592,39 @@ namespace SOLRENIX.ReaderSides
                     Utils.LogAndPrintMsg($"Authentication Failed ({clientIPAddress}:{clientPort})", logForClient);
 
                     // a. Track failures for this IP
-                    if (!ipFailureCount.ContainsKey(clientIPAddress))
+                    lock (ipFailureCount)
                     {
-                        ipFailureCount[clientIPAddress] = 1;
-                    }
-                    else
-                    {
-                        ipFailureCount[clientIPAddress]++;
-                    }
+                        if (!ipFailureCount.ContainsKey(clientIPAddress))
+                        {
+                            ipFailureCount[clientIPAddress] = 1;
+                        }
+                        else
+                        {
+                            ipFailureCount[clientIPAddress]++;
+                        }
 
-                    // b. If this IP has failed MaxFailuresBeforeBlock times, block for duration
-                    if (ipFailureCount[clientIPAddress] >= MaxFailuresBeforeBlock)
-                    {
-                        tempBlockedIPs[clientIPAddress] = DateTime.Now.AddSeconds(BlockDurationSeconds);
-                        Utils.LogMsg(
-                            $"Temporarily blocking {clientIPAddress} for {BlockDurationSeconds} seconds due to repeated authentication failures.",
-                            logForClient);
+                        // b. If this IP has failed MaxFailuresBeforeBlock times, block for duration
+                        if (ipFailureCount[clientIPAddress] >= MaxFailuresBeforeBlock)
+                        {
+                            tempBlockedIPs[clientIPAddress] = DateTime.Now.AddSeconds(BlockDurationSeconds);
+                            Utils.LogMsg(
+                                $"Temporarily blocking {clientIPAddress} for {BlockDurationSeconds} seconds due to repeated authentication failures.",
+                                logForClient);
 
-                        // Reset the count so the IP can reconnect after the block expires
-                        ipFailureCount[clientIPAddress] = 0;
+                            // Reset the count so the IP can reconnect after the block expires
+                            ipFailureCount[clientIPAddress] = 0;
+                        }
                     }
                     return;
                 }
 
                 // If successful, clear any failure history for this IP
-                if (ipFailureCount.ContainsKey(clientIPAddress))
+                lock (ipFailureCount)
                 {
-                    ipFailureCount.Remove(clientIPAddress);
+                    if (ipFailureCount.ContainsKey(clientIPAddress))
+                    {
+                        ipFailureCount.Remove(clientIPAddress);
+                    }
                 }
                 // --- End Flood Protection Logic ---
 
@@ -800,8 +812,11 @@ namespace SOLRENIX.ReaderSides
                         try
                         {
                             bytesRead = sslStream.Read(buffer, 0, buffer.Length);
+                            // a read of nothing is the peer closing the connection, unlike the read timeout below
+                            if (bytesRead == 0)
+                                throw new IOException("Connection closed by peer", new SocketException((int)SocketError.ConnectionReset));
                         }
-                        catch
+                        catch (IOException ex) when (ex.InnerException is SocketException { SocketErrorCode: SocketError.TimedOut })
                         {
                             bytesRead = 0;
                         }
@@ -826,7 +841,7 @@ namespace SOLRENIX.ReaderSides
 
                 return GetSingleMessages(messageBuffer);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not IOException)
             {
                 Utils.LogMsg("ReceiveMessageAsync", reader.logfile, ex, 0, null, true, true, 25, General.version);
                 return new Queue<string>();
@@ -839,7 +854,6 @@ namespace SOLRENIX.ReaderSides
             try
             {
                 string HexEncoding = Utils.ByteArrayToHexString(message);
-                Console.WriteLine("MB-> " + HexEncoding);
                 while (HexEncoding.Length > 0)
                 {
                     int pLen = Convert.ToInt32(HexEncoding.Substring(0, 8), 16);
@@ -852,6 +866,7 @@ namespace SOLRENIX.ReaderSides
                     HexEncoding = HexEncoding.Substring(c);
 
                     string response = Utils.HexStringToCharString(strMessage2);
+                    Console.WriteLine("MB-> " + MaskSensitiveData(response));
                     messages.Enqueue(response);
                 }
             }
@@ -1322,6 +1337,7 @@ namespace SOLRENIX.ReaderSides
                                                                                 default:
                                                                                     {
                                                                                         failReason = EMVTransactionFailReasonEnum.Unknown;
+                                                                                        reader.s.Increase();
                                                                                         p = rEmv.PromptList.Find(m => m.PromptText == "Please Try Again")!;
                                                                                         if (p != null)
                                                                                         {
@@ -2450,6 +2466,9 @@ namespace SOLRENIX.ReaderSides
             catch (Exception ex)
             {
                 Utils.LogMsg("ProcessReceivedMessages", reader.logfile, ex, 0, null, true, true, 25, General.version);
+                // the rest of the batch still goes through
+                foreach (var next in ProcessReceivedMessages(inbox, reader))
+                    outbox.Enqueue(next);
             }
             return outbox;
         }
@@ -3228,15 +3247,15 @@ namespace SOLRENIX.ReaderSides
 
         private Queue<string> PollCommandQue(ReaderDevice reader)
         {
+            Queue<string> xmlOut = new();
             try
             {
                 string buf = "";
-                Queue<string> xmlOut = new();
                 var L = reader;
                 foreach (var fx in L.logicalReaders!)
                 {
                     var r = reader.logicalReaders!.Find(f => f.readerId == fx.readerId)!;
-                    GeneralReaderCommand? pendingcmd = null;
+                    List<GeneralReaderCommand> pendingcmds = new();
 
                     if (r != null) //if the specific reader is not yet established, the ENTIRE message q for the system on this given ip is blocked
                     {
@@ -3270,7 +3289,7 @@ namespace SOLRENIX.ReaderSides
                                             {
                                                 //wait for card removal before trying to send a new prompt, we need to do this
                                                 //or the message will just get lost as it is in flight
-                                                pendingcmd = c;
+                                                pendingcmds.Add(c);
                                                 break;
                                             }
                                             else
@@ -3297,7 +3316,7 @@ namespace SOLRENIX.ReaderSides
 
                                             //this is a bit of a hack... we lost track of prompts after device disconnect and reconnect because we use "sent" as a way to ensure we only send new ones
                                             // in this repull we test to see which prompts to send by ensuring the array in our local software matches the reader state exactly.
-                                            pendingcmd = c;
+                                            pendingcmds.Add(c);
                                         }
 
                                         break;
@@ -3555,16 +3574,17 @@ namespace SOLRENIX.ReaderSides
                             }
                         }
 
-                        if (pendingcmd != null)
+                        foreach (var pendingcmd in pendingcmds)
                             r.Commands.Enqueue(pendingcmd);
                     }
                 }
 
                 return xmlOut;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                Queue<string> xmlOut = new();
+                // the failing command is dropped; what was built goes out, the commands still queued go on the next pass
+                Utils.LogMsg("PollCommandQue", reader.logfile, ex, 0, null, true, true, 25, General.version);
                 return xmlOut;
             }
         }
