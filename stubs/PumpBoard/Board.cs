@@ -23,6 +23,8 @@ public class Pump
     public readonly decimal[] Prices = new decimal[10];
     public readonly decimal[] AmountTotals = new decimal[10];
     public readonly decimal[] VolumeTotals = new decimal[10];
+    /// <summary>Requests received, counted by command letter.</summary>
+    public readonly int[] Requests = new int[128];
 }
 
 public class Board
@@ -153,6 +155,7 @@ public class Board
         string data = null;
         Change(id, p =>
         {
+            p.Requests[msg[0]]++;
             switch (msg[0])
             {
                 case 'I':

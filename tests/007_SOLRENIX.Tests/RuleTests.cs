@@ -111,7 +111,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void VolumePresetIsSentAsAnAmountAtTheCashPrice()
+    public void AuthorisationGoesOutOnceAtThePricesOfItsPaymentMethodAndAVolumePresetAsItsAmount()
     {
         var board = new Board(0, new[] { 1 });
         using (new Controller(Controller.Channel(1, "Mechanical", board.Port, 1)))
@@ -129,6 +129,31 @@ public class RuleTests
             Assert.True(gdm.Authorize(1, MOPType.Cash, null, 2m, null, 1, null));
             Controller.Until(() => board.StateOf(1) == 'A');
             Assert.Equal(3.00m, board.Pumps[1].Limit);
+            // the authorisation of the lifted hose is sent once
+            int polls = board.Pumps[1].Requests['I'];
+            Controller.Until(() => board.Pumps[1].Requests['I'] > polls + 20);
+            Assert.Equal(1, board.Pumps[1].Requests['A']);
+            board.HangUp(1);
+            Controller.Until(() => !d.OffHook && !d.Authorization_Enabled);
+
+            // a price changed while an authorisation waits for the lift reaches the pump before it
+            Assert.True(gdm.Authorize(1, MOPType.Cash, null, null, null, null, null));
+            Controller.Until(() => d.Authorization_Enabled);
+            gdm.SetPrice('2', 1.4m, 1, 0);
+            board.Lift(1, 1);
+            Controller.Until(() => board.StateOf(1) == 'A');
+            Assert.Equal(1.4m, board.Pumps[1].Prices[1]);
+            board.HangUp(1);
+            Controller.Until(() => !d.OffHook && !d.Authorization_Enabled);
+
+            // a credit authorisation at a cash tier runs at the credit price
+            gdm.SetPrice('2', 1.6m, 0, 0);
+            board.Lift(1, 1);
+            Controller.Until(() => d.OffHook);
+            Assert.True(gdm.Authorize(1, MOPType.Credit, null, null, null, null, null));
+            Controller.Until(() => board.StateOf(1) == 'A');
+            Assert.Equal(1.6m, board.Pumps[1].Prices[1]);
+            Assert.Equal(1.6m, gdm.GetSalePrice(1));
         }
         board.Stop();
     }

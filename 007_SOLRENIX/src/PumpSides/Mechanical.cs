@@ -343,10 +343,9 @@ namespace SOLRENIX.PumpSides
                     return;
                 }
 
-                // The step acts when authorisation and the armed state differ for a
-                // no-specific-hose request with no unpaid sale pending, or whenever the requested
-                // hose is the lifted one.
-                if (((d.Authorization_Enabled != d.Armed) && !d.SaleReadyFromDispenser && (d.Authorization_Hose == 0)) || (d.Authorization_Hose == d.SaleHose))
+                // The step acts when authorisation and the armed state differ with no unpaid sale
+                // pending, for a no-specific-hose request or one for the lifted hose.
+                if ((d.Authorization_Enabled != d.Armed) && !d.SaleReadyFromDispenser && ((d.Authorization_Hose == 0) || (d.Authorization_Hose == d.SaleHose)))
                 {
                     actionsPerformed = true;
                     if (d.Authorization_Enabled)
@@ -370,7 +369,9 @@ namespace SOLRENIX.PumpSides
                             }
                         }
 
-                        // automatically send changed prices when we authorize
+                        // automatically send changed prices when we authorize, and every price
+                        // when the method of payment changes
+                        if (d.SaleMOP != (d.Authorization_MOPType ?? MOPType.Credit)) d.hoses.ForEach(h => h.sendPrices = true);
                         if (dh.sendPrices)
                         {
                             // The method of payment is fixed before prices are sent, because
@@ -590,8 +591,8 @@ namespace SOLRENIX.PumpSides
                     d.hoses.RemoveAll(dh => dh.hoseId != 1);
                 }
 
-                // can't send prices while a transaction is in progress
-                if ( d.Authorization_Enabled || d.Armed || d.FuelFlowing || d.LoggedOn == false)
+                // can't send prices while a transaction is in progress (pump armed or flowing)
+                if (d.Armed || d.FuelFlowing || d.LoggedOn == false)
                 {
                     return;
                 }
