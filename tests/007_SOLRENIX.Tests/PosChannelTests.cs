@@ -104,6 +104,9 @@ public class PosChannelTests
             board.Lift(1, 1);
             Controller.Until(() => gdm.getDispenser(1).OffHook);
             Assert.Equal(PamFrame("@03001001101"), pos.Send(PamFrame("@03001")));
+            // price-change delay: option 1 sets it (here on), option 2 reports it
+            Assert.Equal(PamFrame("@120011"), pos.Send(PamFrame("@1200111")));
+            Assert.Equal(PamFrame("@1200121"), pos.Send(PamFrame("@120012")));
             Assert.Equal(ACK, pos.Send(PamFrame("S0101")));
             Controller.Until(() => board.StateOf(1) == 'A' && pos.Send(PamFrame("B01")) == PamFrame("B019"));
             Assert.Equal(ACK, pos.Send(PamFrame("E01")));

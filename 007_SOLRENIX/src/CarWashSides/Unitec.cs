@@ -72,7 +72,12 @@ namespace SOLRENIX.CarWashSides
                     return false;
                 }
 
-                LoadPrices();
+                if (!LoadPrices())
+                {
+                    carWash.Log("UNITEC price request failed");
+                    return false;
+                }
+
                 carWash.Log("UNITEC DETECTED model=" + carWash.DetectedModel
                     + " configured=" + configuredModel
                     + " programs=" + programCount.ToString()

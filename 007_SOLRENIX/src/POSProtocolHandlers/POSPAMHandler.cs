@@ -911,7 +911,7 @@ namespace SOLRENIX.POSProtocolHandlers
                         
                         // One out-of-range option rejects the whole request with "@082" before the
                         // manager is called.
-                        if(mop < 0 || mop > 6 || all < 0 || all > 2 || cash < 1 || cash > 2 || radio < 1 || radio > 3 || speaker < 1 || speaker > 2 || multiHose < 1 || multiHose > 2)
+                        if(mop < 0 || mop > 6 || all < 0 || all > 1 || cash < 1 || cash > 2 || radio < 1 || radio > 3 || speaker < 1 || speaker > 2 || multiHose < 1 || multiHose > 2)
                         {
                             return "@082";
                         }
@@ -1143,7 +1143,7 @@ namespace SOLRENIX.POSProtocolHandlers
                         return "@122";
                     }
 
-                    if (!setPriceChangeDelay)
+                    if (setPriceChangeDelay)
                     {
                         bool setEnablePriceChangeDelay = false;
 
