@@ -15,14 +15,16 @@ public sealed class Site : IDisposable
 {
     private readonly List<Process> processes = new();
     private readonly Controller controller;
+    private readonly int consolePort;
+    private Process console;
     public readonly FuelDirectApplication Fd;
 
     public Site()
     {
         Process socat = Start("socat", "-d -d pty,raw,echo=0 pty,raw,echo=0");
         string[] ptys = { Pty(socat), Pty(socat) };
-        int port = Controller.FreePort(), fdPort = Controller.FreePort();
-        Start("dotnet", $"VR350Console.dll --tcp {port}").StandardOutput.ReadLine();
+        int port = consolePort = Controller.FreePort(), fdPort = Controller.FreePort();
+        (console = Start("dotnet", $"VR350Console.dll --tcp {port}")).StandardOutput.ReadLine();
         Start("dotnet", $"VR350Console.dll --serial {ptys[1]} --tank 3,900,15000,0,15").StandardOutput.ReadLine();
         controller = new Controller(
             $"<ATG><Protocol>VR350</Protocol><CommType>Ethernet</CommType><IPAddress>127.0.0.1</IPAddress><Port>{port}</Port><TANKS><tank ID=\"1\"/><tank ID=\"2\"/></TANKS></ATG>",
@@ -51,6 +53,16 @@ public sealed class Site : IDisposable
 
     public ATGTank Tank(int atg, int id) => Program.ATGs[atg].getATGTank(id)!;
 
+    /// <summary>Ends the TCP console, which drops its link, and starts it again on its port.</summary>
+    public Process RestartTcpConsole()
+    {
+        console.Kill();
+        console.WaitForExit();
+        processes.Remove(console);
+        (console = Start("dotnet", $"VR350Console.dll --tcp {consolePort}")).StandardOutput.ReadLine();
+        return console;
+    }
+
     public void Dispose()
     {
         Fd.Dispose();
@@ -66,7 +78,7 @@ public class AtgTests : IClassFixture<Site>
     public AtgTests(Site site) => this.site = site;
 
     [Fact]
-    public void Job1_TcpConsoleIsReadIntoTheTanks()
+    public void Job1_TcpConsoleIsReadIntoTheTanksAndAskedAgainAfterItsLinkDrops()
     {
         // CSLD is the last request of a pass: once it is read, every report of the pass is in.
         Controller.Until(() => Program.ATGs.Count == 2 && site.Tank(0, 2).clsdresult != null, 180000);
@@ -80,6 +92,11 @@ public class AtgTests : IClassFixture<Site>
         Assert.Equal(AlarmTypes.TankLowProductAlarm, Assert.Single(low.alarms).alarm);
         Assert.Equal(7.5m, Assert.Single(low.leakTestHistoryReports).percentageOfFullVolume);
         Assert.Equal((TankProfiles.Linear, CLSDResultStatus.Pass), (low.profile.Value, low.clsdresult.Value));
+
+        // the console comes back on its port: the ATG connects again and its next request reaches it
+        Process console = site.RestartTcpConsole();
+        Task<string> asked = Task.Run(() => console.StandardOutput.ReadLine());
+        Assert.True(asked.Wait(180000) && asked.Result.StartsWith("<- "));
     }
 
     [Fact]

@@ -520,9 +520,10 @@ namespace SOLRENIX.AtgSides
         /// <returns></returns>
         public async Task<bool> GetTankDeliveryReports()
         {
-            try
+            bool allRead = true;
+            foreach (ATGTank tank in ATG.tanks)
             {
-                foreach (ATGTank tank in ATG.tanks)
+                try
                 {
                     // Delivery reports are requested one tank at a time, using the tank id padded
                     // to two digits. For example, tank 3 sends "i20203".
@@ -699,17 +700,18 @@ namespace SOLRENIX.AtgSides
                         Utils.LogMsg("I-> " + JsonConvert.SerializeObject(tank.deliveries, Formatting.Indented), ATG.logfile, null, 0, null, true, true, 25, "");
                     }
                     // Runs after every tank, even when its reply was rejected. A site with N tanks
-                    // spends at least 2 × N seconds in this method.
+                    // spends about 2 × N seconds in this method.
                     await Task.Delay(2000); // Wait 2 seconds between tanks
                 }
+                catch (Exception ex)
+                {
+                    // A reply that cannot be parsed fails only its own tank.
+                    Utils.LogMsg("VR350-GetTankDeliveryReport", ATG.logfile, ex, 0, null, true, true, 25, General.version);
+                    allRead = false;
+                }
+            }
 
-                return true;
-            }
-            catch (Exception ex)
-            {
-                Utils.LogMsg("VR350-GetTankDeliveryReport", ATG.logfile, ex, 0, null, true, true, 25, General.version);
-                return false;
-            }
+            return allRead;
         }
 
         /// <summary>

@@ -92,7 +92,7 @@ namespace SOLRENIX.Models
 							foreach (XmlNode tankNode in node.ChildNodes)
 							{
 								ATGTank atgtank = new ATGTank(tankNode, this);
-								if (atgtank != null)
+								if (atgtank.Id != 0)
 									tanks.Add(atgtank);
 							}
 							break;
@@ -163,6 +163,7 @@ namespace SOLRENIX.Models
 								PortName = port,
 								BaudRate = baud.GetValueOrDefault(),
 								DataBits = dataBits.GetValueOrDefault(),
+								Parity = Enum.TryParse<Parity>(parity, true, out var pa) ? pa : Parity.None,
 								StopBits =
 									stopBits == 1 ? StopBits.One :
 									stopBits == 1.5M ? StopBits.OnePointFive :
@@ -181,6 +182,7 @@ namespace SOLRENIX.Models
 						System.Net.IPAddress ip = System.Net.IPAddress.Parse(ipAddress);
 						System.Net.IPEndPoint ep = new System.Net.IPEndPoint(ip, AlteRel.Utils.ParseInt(port));
 
+						socket?.Dispose();
 						socket = new Socket(
 							System.Net.Sockets.AddressFamily.InterNetwork,
 							System.Net.Sockets.SocketType.Stream,
@@ -244,8 +246,8 @@ namespace SOLRENIX.Models
 						if (!socket.Connected)
 						{
 							channelInitialized = false;
-							socket = null;
-							return string.Empty;
+							if (!await ConnectATGComm())
+								return string.Empty;
 						}
 
 						byte[] messageBytes = Encoding.UTF8.GetBytes(message);
