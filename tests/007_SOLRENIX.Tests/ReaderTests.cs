@@ -164,10 +164,13 @@ public class ReaderTests : IClassFixture<ReaderSite>
         site.Fd.BeeperControl = "ReaderPosition=1\nData=300";
         site.WaitForCommand("BeepCommand", c => (string)c.Attribute("ontime") == "300");
 
-        // function keys enabled before any is set fail; the beep before them still goes out
-        site.Fd.BeeperControl = "ReaderPosition=1\nData=250";
+        // function keys enabled before any is set go out with none, and the prompt put off for its new text still follows
+        site.Fd.DisplayData = "ReaderPosition=1\nData=Pump two ready";
         site.Fd.KeyEntryType = "ReaderPosition=1\nKeyEntryType=3";
-        site.WaitForCommand("BeepCommand", c => (string)c.Attribute("ontime") == "250");
+        site.WaitForCommand("EnableFunctionKeysCommand", c => !c.Elements().Any());
+        prompt = site.WaitForCommand("SetPromptDetailsCommand", c => c.Elements().Any(p => (string)p.Attribute("Template") == "Pump two ready"));
+        id = (string)prompt.Elements().Single().Attribute("ID");
+        site.WaitForCommand("DisplayPromptCommand", c => (string)c.Attribute("PromptID") == id);
     }
 
     [Fact]

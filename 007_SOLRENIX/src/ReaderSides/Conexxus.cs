@@ -3248,14 +3248,16 @@ namespace SOLRENIX.ReaderSides
         private Queue<string> PollCommandQue(ReaderDevice reader)
         {
             Queue<string> xmlOut = new();
+            Reader r = null!;
+            List<GeneralReaderCommand> pendingcmds = new();
             try
             {
                 string buf = "";
                 var L = reader;
                 foreach (var fx in L.logicalReaders!)
                 {
-                    var r = reader.logicalReaders!.Find(f => f.readerId == fx.readerId)!;
-                    List<GeneralReaderCommand> pendingcmds = new();
+                    r = reader.logicalReaders!.Find(f => f.readerId == fx.readerId)!;
+                    pendingcmds = new();
 
                     if (r != null) //if the specific reader is not yet established, the ENTIRE message q for the system on this given ip is blocked
                     {
@@ -3583,8 +3585,10 @@ namespace SOLRENIX.ReaderSides
             }
             catch (Exception ex)
             {
-                // the failing command is dropped; what was built goes out, the commands still queued go on the next pass
+                // the failing command is dropped; what was built goes out, the commands put off and those still queued go on the next pass
                 Utils.LogMsg("PollCommandQue", reader.logfile, ex, 0, null, true, true, 25, General.version);
+                foreach (var pendingcmd in pendingcmds)
+                    r.Commands.Enqueue(pendingcmd);
                 return xmlOut;
             }
         }
@@ -3600,7 +3604,7 @@ namespace SOLRENIX.ReaderSides
         private List<object> GetFunctionkeys(Reader r)
         {
             List<object> SKL = new();
-            for (int i = 0; i < r.SoftKeyStrings.Length; i++)
+            for (int i = 0; i < (r.SoftKeyStrings?.Length ?? 0); i++)
             {
                 string? t = r.SoftKeyStrings[i];
                 if (t != null)
