@@ -3257,7 +3257,6 @@ namespace SOLRENIX.ReaderSides
                 foreach (var fx in L.logicalReaders!)
                 {
                     r = reader.logicalReaders!.Find(f => f.readerId == fx.readerId)!;
-                    pendingcmds = new();
 
                     if (r != null) //if the specific reader is not yet established, the ENTIRE message q for the system on this given ip is blocked
                     {
@@ -3578,6 +3577,7 @@ namespace SOLRENIX.ReaderSides
 
                         foreach (var pendingcmd in pendingcmds)
                             r.Commands.Enqueue(pendingcmd);
+                        pendingcmds = new();
                     }
                 }
 
