@@ -381,12 +381,12 @@ public sealed class FuelDirectApplication : IFuelDirectApplication, IDisposable
     {
         // A line with no "=" or one starting with "=" (index 0) is passed through trimmed, since
         // it has no key to rename.
-        var parts = line.IndexOf('=');
-        if (parts <= 0)
+        var separator = line.IndexOf('=');
+        if (separator <= 0)
             return line.Trim();
-        var key = line.Substring(0, parts).Trim();
+        var key = line.Substring(0, separator).Trim();
         // Only the first "=" splits key from value, so "Data=a=b" keeps "a=b" as the value.
-        var value = line.Substring(parts + 1).Trim();
+        var value = line.Substring(separator + 1).Trim();
         var normalized = NormalizeDispenserKey(key);
         // Every alias that maps to FuelingPosition gets its value padded, e.g. "pump no=7" becomes
         // "FuelingPosition=07".
