@@ -96,8 +96,8 @@ public partial class MainWindow : Window
 
     private void RefreshStatus()
     {
-        var desktopRuntimeX64Installed = RuntimeDetector.IsWindowsDesktopRuntimeInstalled(10, "x64");
-        var desktopRuntimeX86Installed = RuntimeDetector.IsWindowsDesktopRuntimeInstalled(10, "x86");
+        var desktopRuntimeX64Installed = RuntimeDetector.IsWindowsDesktopRuntimeInstalled(InstallPaths.RequiredRuntimeMajor, "x64");
+        var desktopRuntimeX86Installed = RuntimeDetector.IsWindowsDesktopRuntimeInstalled(InstallPaths.RequiredRuntimeMajor, "x86");
         // Both checks read the folder as currently typed. Editing the text box by hand does not
         // refresh them until another action calls RefreshStatus.
         var existingInstall = engine.ExistingInstallFound(InstallDirectoryTextBox.Text);
