@@ -505,14 +505,14 @@ public partial class MainWindow : Window
             // counter. For example, "Copying FD2GUI (12/40)" becomes title "Installing FD2GUI" and
             // detail "Copying files 12/40.".
             var suffix = message["Copying ".Length..];
-            var fileIndex = suffix.LastIndexOf(" (", StringComparison.Ordinal);
-            // A fileIndex of 0 means the suffix starts with " (" and has no name before it. That
+            var counterStart = suffix.LastIndexOf(" (", StringComparison.Ordinal);
+            // A counterStart of 0 means the suffix starts with " (" and has no name before it. That
             // case falls through to the plain form below, like a message with no counter at all.
-            if (fileIndex > 0)
+            if (counterStart > 0)
             {
-                var name = suffix[..fileIndex];
-                var file = suffix[(fileIndex + 2)..].TrimEnd(')');
-                return ($"Installing {name}", $"Copying files {file}.");
+                var name = suffix[..counterStart];
+                var counter = suffix[(counterStart + 2)..].TrimEnd(')');
+                return ($"Installing {name}", $"Copying files {counter}.");
             }
 
             return ($"Installing {suffix}", "Preparing files.");
