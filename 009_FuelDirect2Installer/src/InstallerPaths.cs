@@ -169,21 +169,21 @@ public static class InstallPaths
             return extractedDirectory;
         }
 
-        var normalDirectory = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        var applicationDirectory = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
 
-        if (ContainsPackageFolders(normalDirectory))
+        if (ContainsPackageFolders(applicationDirectory))
         {
-            return normalDirectory;
+            return applicationDirectory;
         }
 
-        var parentDirectory = Directory.GetParent(normalDirectory);
+        var parentDirectory = Directory.GetParent(applicationDirectory);
 
         if (parentDirectory is not null && ContainsPackageFolders(parentDirectory.FullName))
         {
             return parentDirectory.FullName;
         }
 
-        return normalDirectory;
+        return applicationDirectory;
     }
 
     private static bool ContainsPackageFolders(string directory)
