@@ -64,13 +64,13 @@ namespace AlteRel
                 {
                     return string.Empty;
                 }
-                List<string> liststrengths = new List<string>();
+                List<string> columnTypes = new List<string>();
                 string output = "update `" + tablename + "` set ";
                 for (int f = 0; f < input.ItemArray.Length; f++)
                 {
-                    liststrengths.Add(input[f].GetType().ToString());
+                    columnTypes.Add(input[f].GetType().ToString());
                 }
-                var fw = 0;
+                var columnIndex = 0;
                 foreach (DataColumn dc in input.Table.Columns)
                 {
                     List<string> ignoreit=new List<string>();
@@ -80,40 +80,39 @@ namespace AlteRel
                     }
                     if (ignoreit.Count == 0)
                     {
-                        if (liststrengths[fw].Contains("String"))
+                        if (columnTypes[columnIndex].Contains("String"))
                         {
                             if (passwordcolumns!=null && passwordcolumns.Contains(dc.ColumnName))
                             {
-                                string tex = input[fw].ToString() ?? string.Empty;
-                                output += $"{dc.ColumnName}='{PasswordHasher.HashPassword(tex)}',";
+                                output += $"{dc.ColumnName}='{PasswordHasher.HashPassword(input[columnIndex].ToString() ?? string.Empty)}',";
                             }
                             else
                             {
-                                output += $"{dc.ColumnName}='{input[fw]}',";
+                                output += $"{dc.ColumnName}='{input[columnIndex]}',";
                             }
                         }
-                        else if (liststrengths[fw].Contains("DBNull"))
+                        else if (columnTypes[columnIndex].Contains("DBNull"))
                         {
                             output += $"{dc.ColumnName}=null,";
                         }
-                        else if (liststrengths[fw].Contains("DateTime"))
+                        else if (columnTypes[columnIndex].Contains("DateTime"))
                         {
-                            output += $"{dc.ColumnName}='{DataUtils.FMySQLDateTime(Utils.ParseDateTime(input[fw]))}',";
+                            output += $"{dc.ColumnName}='{DataUtils.FMySQLDateTime(Utils.ParseDateTime(input[columnIndex]))}',";
                         }
-                        else if (liststrengths[fw].Contains("Byte[]"))
+                        else if (columnTypes[columnIndex].Contains("Byte[]"))
                         {
-                            if (input[fw] is byte[] someBytes)
+                            if (input[columnIndex] is byte[] someBytes)
                             {
                                 
                             }
                         }
                         else
                         {
-                            output += FormattableString.Invariant($"{dc.ColumnName}={input[fw]},");
+                            output += FormattableString.Invariant($"{dc.ColumnName}={input[columnIndex]},");
                         }
                     }
 
-                    fw++;
+                    columnIndex++;
                 }
                 output = output.Substring(0, output.Length - 1);
                 if (whereclause != null)
@@ -136,13 +135,13 @@ namespace AlteRel
                 {
                     return string.Empty;
                 }
-                List<string> Liststrengths = new List<string>();
+                List<string> columnTypes = new List<string>();
                 string output = "insert into `" + tablename + "` set ";
                 for (int f = 0; f < input.ItemArray.Length; f++)
                 {
-                    Liststrengths.Add(input[f].GetType().ToString());
+                    columnTypes.Add(input[f].GetType().ToString());
                 }
-                var fw = 0;
+                var columnIndex = 0;
                 foreach (DataColumn dc in input.Table.Columns)
                 {
                     List<string> ignoreit=new List<string>();
@@ -154,42 +153,41 @@ namespace AlteRel
                     {
                         if(specificcolumns!=null && !specificcolumns.Contains(dc.ColumnName, StringComparer.OrdinalIgnoreCase))
                         {
-                            fw++;
+                            columnIndex++;
                             continue; // if specifics are in there and itm isn't present, just skip it
                         }
-                        if (Liststrengths[fw].Contains("String"))
+                        if (columnTypes[columnIndex].Contains("String"))
                         {
                             if (passwordcolumns != null && passwordcolumns.Contains(dc.ColumnName))
                             {
-                                string tex = input[fw].ToString() ?? string.Empty;
-                                output += $"`{dc.ColumnName}`='{PasswordHasher.HashPassword(tex)}',";
+                                output += $"`{dc.ColumnName}`='{PasswordHasher.HashPassword(input[columnIndex].ToString() ?? string.Empty)}',";
                             }
                             else
                             {
-                                output += $"`{dc.ColumnName}`='{input[fw]}',";
+                                output += $"`{dc.ColumnName}`='{input[columnIndex]}',";
                             }
                         }
-                        else if (Liststrengths[fw].Contains("DBNull"))
+                        else if (columnTypes[columnIndex].Contains("DBNull"))
                         {
                             output += $"`{dc.ColumnName}`=null,";
                         }
-                        else if (Liststrengths[fw].Contains("DateTime"))
+                        else if (columnTypes[columnIndex].Contains("DateTime"))
                         {
-                            output += $"`{dc.ColumnName}`='{DataUtils.FMySQLDateTime(Utils.ParseDateTime(input[fw]))}',";
+                            output += $"`{dc.ColumnName}`='{DataUtils.FMySQLDateTime(Utils.ParseDateTime(input[columnIndex]))}',";
                         }
-                        else if (Liststrengths[fw].Contains("Byte[]"))
+                        else if (columnTypes[columnIndex].Contains("Byte[]"))
                         {
-                            if (input[fw] is byte[] someBytes)
+                            if (input[columnIndex] is byte[] someBytes)
                             {
                                 
                             }
                         }
                         else
                         {
-                            output += FormattableString.Invariant($"`{dc.ColumnName}`={input[fw]},");
+                            output += FormattableString.Invariant($"`{dc.ColumnName}`={input[columnIndex]},");
                         }
                     }
-                    fw++;
+                    columnIndex++;
                 }
                 output = output.Substring(0, output.Length - 1);
                 return output;
@@ -289,8 +287,7 @@ namespace AlteRel
                 if (sql.Length > 0)
                 {
                     int index = sql.IndexOf(" set ", StringComparison.Ordinal);
-                    var dupstr = sql + " ON DUPLICATE KEY UPDATE " + sql.Substring(index+5).Trim();
-                    return dupstr;
+                    return sql + " ON DUPLICATE KEY UPDATE " + sql.Substring(index+5).Trim();
                 }
             }
             catch
