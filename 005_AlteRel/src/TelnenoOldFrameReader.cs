@@ -3,9 +3,9 @@ namespace AlteRel
     public sealed class TelnenoOldFrameReader
     {
         public int SyncCount = 0;
-        public int GetTotalCount = 0;
+        public int TotalCountBytesRead = 0;
         public int TotalCountToRecv = 0;
-        public int GetDataCount = 0;
+        public int DataCountBytesRead = 0;
         public int DataCount = 0;
 
         public bool TryConsume(byte unescapedByte, TelnenoCipher cipher, out byte plaintext)
@@ -19,22 +19,22 @@ namespace AlteRel
                 return false;
             }
 
-            if (GetTotalCount < 2)
+            if (TotalCountBytesRead < 2)
             {
-                if (GetTotalCount == 0) TotalCountToRecv = unescapedByte << 8;
+                if (TotalCountBytesRead == 0) TotalCountToRecv = unescapedByte << 8;
                 else TotalCountToRecv |= unescapedByte;
-                GetTotalCount++;
+                TotalCountBytesRead++;
                 return false;
             }
 
-            if (GetDataCount < 2)
+            if (DataCountBytesRead < 2)
             {
                 byte d = cipher.DecryptByte(unescapedByte);
-                if (GetDataCount == 0) DataCount = d << 8;
+                if (DataCountBytesRead == 0) DataCount = d << 8;
                 else DataCount |= d;
-                GetDataCount++;
+                DataCountBytesRead++;
                 TotalCountToRecv--;
-                if (GetDataCount == 2 && DataCount == 0 && TotalCountToRecv == 0) Reset();
+                if (DataCountBytesRead == 2 && DataCount == 0 && TotalCountToRecv == 0) Reset();
                 return false;
             }
 
@@ -55,9 +55,9 @@ namespace AlteRel
         public void Reset()
         {
             SyncCount = 0;
-            GetTotalCount = 0;
+            TotalCountBytesRead = 0;
             TotalCountToRecv = 0;
-            GetDataCount = 0;
+            DataCountBytesRead = 0;
             DataCount = 0;
         }
     }

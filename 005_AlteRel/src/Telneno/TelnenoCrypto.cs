@@ -132,9 +132,9 @@ namespace AlteRel.Telneno
         /// </summary>
         public static byte[] GenerateRandom16()
         {
-            byte[] numArray = new byte[16];
-            RandomNumberGenerator.Fill(numArray);
-            return numArray;
+            byte[] seed = new byte[16];
+            RandomNumberGenerator.Fill(seed);
+            return seed;
         }
     }
 }

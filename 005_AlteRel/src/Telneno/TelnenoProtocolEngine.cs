@@ -83,8 +83,7 @@ namespace AlteRel.Telneno
 
                 case TelnenoMode.V3_Encrypted:
                 case TelnenoMode.V3_Encrypted2:
-                    byte b = cipher.DecryptByte(unescaped);
-                    EmitByte(b);
+                    EmitByte(cipher.DecryptByte(unescaped));
                     break;
 
                 // Before a mode is primed, bytes pass through unchanged.
