@@ -74,7 +74,7 @@ namespace AlteRel
             }
             catch (Exception ex)
             {
-                Utils.LogMsg($"{nameof(VerifyPassword)}", logfile, ex, 0, null, true, true, 25);
+                Utils.LogMsg($"{nameof(VerifyPassword)}", logfile, ex, 0, null, true, true, LogLevel.INFO);
                 return false;
             }
         }
