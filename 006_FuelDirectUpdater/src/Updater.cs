@@ -51,7 +51,7 @@ namespace FuelDirectUpdater
             {
                 using (StreamReader reader = new StreamReader(DirPath + Path.DirectorySeparatorChar + "CurrentVersion.json"))
                 {
-                    dynamic item = JsonConvert.DeserializeObject<dynamic>(reader.ReadToEnd().ToString());
+                    dynamic item = JsonConvert.DeserializeObject<dynamic>(reader.ReadToEnd());
                     if (item != null)
                     {
                         try
@@ -79,8 +79,7 @@ namespace FuelDirectUpdater
                 }
 
                 string query = "SELECT version, sha2 FROM releasedversions WHERE software = 36 ORDER BY id DESC LIMIT 1";
-                DataTable dataTable = new DataTable();
-                dataTable = await DataAccess.FillDataTable(query, General.UpdateConnectionString, DBTypes.MySQL);
+                DataTable dataTable = await DataAccess.FillDataTable(query, General.UpdateConnectionString, DBTypes.MySQL);
                 if (dataTable != null)
                 {
                     // If more than one row comes back, the last one wins; the query limits it to a
@@ -128,9 +127,9 @@ namespace FuelDirectUpdater
 
 
             }
-            catch (Exception r)
+            catch (Exception ex)
             {
-                Console.Write(r.Message);
+                Console.Write(ex.Message);
             }
         }
 
@@ -182,17 +181,17 @@ namespace FuelDirectUpdater
                     
                     using (AutoResetEvent waiter = new AutoResetEvent(false))
                     {
-                        string downloadURl = UpdateUrl + latestversion + "/SOLRENIX.zip";
+                        string downloadUrl = UpdateUrl + latestversion + "/SOLRENIX.zip";
                         client.DownloadProgressChanged += (s, e) => client_DownloadProgressChanged(s, e);
                         client.DownloadFileCompleted += (s, e) => client_DownloadFileCompleted(s, e);
 
-                        await client.DownloadFileTaskAsync(new Uri(downloadURl), localPath);
+                        await client.DownloadFileTaskAsync(new Uri(downloadUrl), localPath);
                     }
                 }
             }
-            catch (Exception y)
+            catch (Exception ex)
             {
-                Console.Write(y.Message);
+                Console.Write(ex.Message);
             }
         }
 
@@ -200,16 +199,16 @@ namespace FuelDirectUpdater
         {
             try
             {
-                double bytesIn = double.Parse(e.BytesReceived.ToString());
-                double totalBytes = double.Parse(e.TotalBytesToReceive.ToString());
+                double bytesIn = e.BytesReceived;
+                double totalBytes = e.TotalBytesToReceive;
                 // If the server sends no length, the total is -1 and the percentage comes out
                 // negative.
                 double percentage = bytesIn / totalBytes * 100;
                 Console.Write("\r Downloaded " + e.BytesReceived.ToString() + " of " + e.TotalBytesToReceive.ToString() + " - " + Math.Round(percentage, 2).ToString() + "%");
             }
-            catch (Exception h)
+            catch (Exception ex)
             {
-                Console.Write(h.Message);
+                Console.Write(ex.Message);
             }
         }
 
@@ -227,7 +226,7 @@ namespace FuelDirectUpdater
                 Console.WriteLine("Validating Files...");
                 // The file is only extracted and installed when its hash matches the value in the
                 // database.
-                if (Utils.FileCheckSumSHA2(UpdateDirPath + Path.DirectorySeparatorChar + "Update" + latestversion + ".zip").ToString() == checksum)
+                if (Utils.FileCheckSumSHA2(UpdateDirPath + Path.DirectorySeparatorChar + "Update" + latestversion + ".zip") == checksum)
                 {
                     ZipFile.ExtractToDirectory(UpdateDirPath + Path.DirectorySeparatorChar + "Update" + latestversion + ".zip", UpdateDirPath);
                     Utils.LogMsg("FuelDirect2 v. " + latestversion + " download successful.", LOGFILE, null);
@@ -254,9 +253,9 @@ namespace FuelDirectUpdater
                         }
                         Directory.CreateDirectory(OLDDirPath);
                     }
-                    catch (Exception ae0)
+                    catch (Exception ex)
                     {
-                        Utils.LogMsg("Deleting .OLD", LOGFILE, ae0);
+                        Utils.LogMsg("Deleting .OLD", LOGFILE, ex);
                         return;
                     }
 
@@ -296,9 +295,9 @@ namespace FuelDirectUpdater
 
 
             }
-            catch (Exception y)
+            catch (Exception ex)
             {
-                Console.Write(y.Message);
+                Console.Write(ex.Message);
             }
         }
 
