@@ -1,7 +1,7 @@
 using FD2Configuration.Core;
 using System.Collections.Generic;
 
-namespace FD2Configuration.Protocols.Dispensers
+namespace FD2Configuration.Protocols.Dispenser
 {
     public sealed class AMP : IDispenserProtocol
     {

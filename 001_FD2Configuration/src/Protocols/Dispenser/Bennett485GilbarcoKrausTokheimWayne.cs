@@ -1,6 +1,6 @@
 using FD2Configuration.Core;
 
-namespace FD2Configuration.Protocols.Dispensers;
+namespace FD2Configuration.Protocols.Dispenser;
 
 public sealed class Bennett485 : IDispenserProtocol
 {
