@@ -82,8 +82,8 @@ public sealed class XmlConfigStore
             }
 
             // Positions are kept under the channel id, as Load stores them.
-            var positionIndex = int.Parse(ExtractChannelId(tab));
-            if (dispenserPositions.TryGetValue(positionIndex, out var table))
+            var channelId = int.Parse(ExtractChannelId(tab));
+            if (dispenserPositions.TryGetValue(channelId, out var table))
             {
                 foreach (DataRow posRow in table.Rows)
                 {
@@ -131,8 +131,8 @@ public sealed class XmlConfigStore
 
             var settings = new XElement("ReaderSettings", new XAttribute("Brand", protocol));
             // Positions are kept under the channel id, as Load stores them.
-            var positionIndex = int.Parse(ExtractChannelId(tab));
-            if (readerPositions.TryGetValue(positionIndex, out var table))
+            var channelId = int.Parse(ExtractChannelId(tab));
+            if (readerPositions.TryGetValue(channelId, out var table))
             {
                 foreach (DataRow posRow in table.Rows)
                 {
@@ -192,12 +192,12 @@ public sealed class XmlConfigStore
         var root = document.Root ?? throw new InvalidOperationException("Invalid configuration file.");
 
         posGrid.Rows.Clear();
-        foreach (var prn in root.Elements("POS"))
+        foreach (var posNode in root.Elements("POS"))
         {
             var idx = posGrid.Rows.Add();
             var row = posGrid.Rows[idx];
-            var commType = prn.Element("CommType")?.Value ?? "Ethernet";
-            var portValue = prn.Element("Port")?.Value ?? "9200";
+            var commType = posNode.Element("CommType")?.Value ?? "Ethernet";
+            var portValue = posNode.Element("Port")?.Value ?? "9200";
 
             row.Cells["CommType"].Value = commType;
             if (string.Equals(commType, "Serial", StringComparison.OrdinalIgnoreCase))
@@ -216,10 +216,10 @@ public sealed class XmlConfigStore
                 GridFactory.ReplaceCell(row, "Port", new DataGridViewTextBoxCell { Value = string.IsNullOrWhiteSpace(portValue) ? "9200" : portValue });
             }
 
-            row.Cells["Protocol"].Value = prn.Element("Protocol")?.Value ?? "PCC";
-            row.Cells["VolumeDP"].Value = prn.Element("VolumeDP")?.Value ?? "3";
-            row.Cells["DollarDP"].Value = prn.Element("DollarDP")?.Value ?? "2";
-            row.Cells["PPUDP"].Value = prn.Element("PPUDP")?.Value ?? "3";
+            row.Cells["Protocol"].Value = posNode.Element("Protocol")?.Value ?? "PCC";
+            row.Cells["VolumeDP"].Value = posNode.Element("VolumeDP")?.Value ?? "3";
+            row.Cells["DollarDP"].Value = posNode.Element("DollarDP")?.Value ?? "2";
+            row.Cells["PPUDP"].Value = posNode.Element("PPUDP")?.Value ?? "3";
 
             var map = RowToDictionary(posGrid, idx);
             if (ProtocolRegistry.TryGetPos(map["Protocol"], out var pos))
@@ -297,12 +297,12 @@ public sealed class XmlConfigStore
 
                 foreach (var dispenser in pumpSettings.Elements("Dispenser"))
                 {
-                    var map = positionTable.NewRow();
-                    map["DispNo"] = dispenser.Attribute("No")?.Value ?? "1";
-                    map["Protocol"] = protocol;
-                    map["VolumeDP"] = dispenser.Element("VolumeDP")?.Value ?? "3";
-                    map["DollarDP"] = dispenser.Element("DollarDP")?.Value ?? "2";
-                    map["PPUDP"] = dispenser.Element("PPUDP")?.Value ?? "3";
+                    var positionRow = positionTable.NewRow();
+                    positionRow["DispNo"] = dispenser.Attribute("No")?.Value ?? "1";
+                    positionRow["Protocol"] = protocol;
+                    positionRow["VolumeDP"] = dispenser.Element("VolumeDP")?.Value ?? "3";
+                    positionRow["DollarDP"] = dispenser.Element("DollarDP")?.Value ?? "2";
+                    positionRow["PPUDP"] = dispenser.Element("PPUDP")?.Value ?? "3";
 
                     if (ProtocolRegistry.TryGetDispenser(protocol, out var dispenserImpl))
                     {
@@ -311,12 +311,12 @@ public sealed class XmlConfigStore
                             var xml = dispenser.Element(field.Name);
                             if (xml != null)
                             {
-                                map[field.Name] = xml.Value;
+                                positionRow[field.Name] = xml.Value;
                             }
                         }
                     }
 
-                    positionTable.Rows.Add(map);
+                    positionTable.Rows.Add(positionRow);
                 }
 
                 dispenserPositions[channelId] = positionTable;
@@ -361,9 +361,9 @@ public sealed class XmlConfigStore
 
                 foreach (var readerNode in settings.Elements("Reader"))
                 {
-                    var map = positionTable.NewRow();
-                    map["ReaderNo"] = readerNode.Attribute("No")?.Value ?? "1";
-                    map["Protocol"] = protocol;
+                    var readerRow = positionTable.NewRow();
+                    readerRow["ReaderNo"] = readerNode.Attribute("No")?.Value ?? "1";
+                    readerRow["Protocol"] = protocol;
 
                     if (ProtocolRegistry.TryGetReader(protocol, out var reader))
                     {
@@ -372,12 +372,12 @@ public sealed class XmlConfigStore
                             var xml = readerNode.Element(field.Name);
                             if (xml != null)
                             {
-                                map[field.Name] = xml.Value;
+                                readerRow[field.Name] = xml.Value;
                             }
                         }
                     }
 
-                    positionTable.Rows.Add(map);
+                    positionTable.Rows.Add(readerRow);
                 }
 
                 readerPositions[channelId] = positionTable;
