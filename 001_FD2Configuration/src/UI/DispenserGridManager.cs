@@ -50,8 +50,7 @@ namespace FD2Configuration.UI
                 row.Cells["CommType"].Value = "Ethernet";
             if (string.IsNullOrWhiteSpace(row.Cells["Protocol"]?.Value?.ToString()))
                 row.Cells["Protocol"].Value = protocolKey;
-            var ipVal = row.Cells["IPAddress"]?.Value?.ToString();
-            if (string.IsNullOrWhiteSpace(ipVal))
+            if (string.IsNullOrWhiteSpace(row.Cells["IPAddress"]?.Value?.ToString()))
                 row.Cells["IPAddress"].Value = Defaults.IpForDispenserProtocol(protocolKey);
             if (string.IsNullOrWhiteSpace(row.Cells["VolumeDP"]?.Value?.ToString()))
                 row.Cells["VolumeDP"].Value = "3";

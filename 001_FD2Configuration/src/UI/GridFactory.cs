@@ -31,14 +31,13 @@ namespace FD2Configuration.UI
                     }
                     else
                     {
-                        var c = new DataGridViewComboBoxColumn
+                        return new DataGridViewComboBoxColumn
                         {
                             Name = f.Name,
                             HeaderText = f.Label,
                             DataSource = f.Options?.ToArray() ?? [],
                             FlatStyle = FlatStyle.Flat
                         };
-                        return c;
                     }
 
                 default:
@@ -61,7 +60,7 @@ namespace FD2Configuration.UI
                     // Prefer Pairs (value/label). Fall back to Options (values only) if no pairs.
                     if (field.Pairs != null && field.Pairs.Count > 0)
                     {
-                        var c = new DataGridViewComboBoxColumn
+                        return new DataGridViewComboBoxColumn
                         {
                             Name = field.Name,
                             HeaderText = field.Label,
@@ -71,12 +70,11 @@ namespace FD2Configuration.UI
                             ValueMember = "Value",  // <-- returns *value*, not the label
                             FlatStyle = FlatStyle.Flat
                         };
-                        return c;
                     }
                     else
                     {
                         var options = field.Options?.ToArray() ?? [];
-                        var c = new DataGridViewComboBoxColumn
+                        return new DataGridViewComboBoxColumn
                         {
                             Name = field.Name,
                             HeaderText = field.Label,
@@ -84,12 +82,11 @@ namespace FD2Configuration.UI
                             DataSource = options,
                             FlatStyle = FlatStyle.Flat
                         };
-                        return c;
                     }
 
                 case FieldKind.Check:
                     // Map checkbox to 1/0
-                    var chk = new DataGridViewCheckBoxColumn
+                    return new DataGridViewCheckBoxColumn
                     {
                         Name = field.Name,
                         HeaderText = field.Name,
@@ -99,7 +96,6 @@ namespace FD2Configuration.UI
                         ThreeState = false,
                         CellTemplate = new TextCheckBoxCell()
                     };
-                    return chk;
                 
                 default:
                     return new DataGridViewTextBoxColumn
