@@ -32,7 +32,7 @@ public sealed class XmlConfigStore
             var pos = new XElement(
                 "POS",
                 new XElement("CommType", Cell(row, "CommType", "Ethernet")),
-                new XElement("Port", Cell(row, "Port", "9200")),
+                new XElement("Port", Cell(row, "Port", Defaults.PosPort)),
                 new XElement("Protocol", Cell(row, "Protocol", "PCC")),
                 new XElement("VolumeDP", Cell(row, "VolumeDP", "3")),
                 new XElement("DollarDP", Cell(row, "DollarDP", "2")),
@@ -127,7 +127,7 @@ public sealed class XmlConfigStore
                 new XElement("ChannelID", ExtractChannelId(tab)),
                 new XElement("Protocol", protocol),
                 new XElement("CommType", commType),
-                new XElement("Port", Cell(row, "Port", "9700")));
+                new XElement("Port", Cell(row, "Port", Defaults.ReaderPort)));
 
             var settings = new XElement("ReaderSettings", new XAttribute("Brand", protocol));
             // Positions are kept under the channel id, as Load stores them.
@@ -197,7 +197,7 @@ public sealed class XmlConfigStore
             var idx = posGrid.Rows.Add();
             var row = posGrid.Rows[idx];
             var commType = posNode.Element("CommType")?.Value ?? "Ethernet";
-            var portValue = posNode.Element("Port")?.Value ?? "9200";
+            var portValue = posNode.Element("Port")?.Value ?? Defaults.PosPort;
 
             row.Cells["CommType"].Value = commType;
             if (string.Equals(commType, "Serial", StringComparison.OrdinalIgnoreCase))
@@ -213,7 +213,7 @@ public sealed class XmlConfigStore
             }
             else
             {
-                GridFactory.ReplaceCell(row, "Port", new DataGridViewTextBoxCell { Value = string.IsNullOrWhiteSpace(portValue) ? "9200" : portValue });
+                GridFactory.ReplaceCell(row, "Port", new DataGridViewTextBoxCell { Value = string.IsNullOrWhiteSpace(portValue) ? Defaults.PosPort : portValue });
             }
 
             row.Cells["Protocol"].Value = posNode.Element("Protocol")?.Value ?? "PCC";

@@ -172,7 +172,7 @@ namespace FD2Configuration.UI
             {
                 // A typed TCP port is kept; a COM port or a blank goes back to 9200.
                 var current = row.Cells["Port"]?.Value?.ToString();
-                GridFactory.ReplaceCell(row, "Port", new DataGridViewTextBoxCell { Value = int.TryParse(current, out _) ? current : "9200" });
+                GridFactory.ReplaceCell(row, "Port", new DataGridViewTextBoxCell { Value = int.TryParse(current, out _) ? current : Defaults.PosPort });
             }
             else
             {

@@ -47,7 +47,7 @@ namespace FD2Configuration.UI
                 grid.Rows.Add();
 
             grid.Rows[0].Cells["CommType"].Value = "Ethernet";
-            grid.Rows[0].Cells["Port"].Value = "9700";
+            grid.Rows[0].Cells["Port"].Value = Defaults.ReaderPort;
             grid.Rows[0].Cells["Protocol"].Value = initialKey;
 
             return grid;

@@ -12,7 +12,7 @@ namespace FD2Configuration.Protocols.Pos
             values["VolumeDP"] = "3";
             values["DollarDP"] = "2";
             values["PPUDP"] = "3";
-            if (string.IsNullOrWhiteSpace(values.GetOrEmpty("Port"))) values["Port"] = "9200";
+            if (string.IsNullOrWhiteSpace(values.GetOrEmpty("Port"))) values["Port"] = Defaults.PosPort;
         }
     }
 }

@@ -13,7 +13,7 @@ namespace FD2Configuration.Protocols.Pos
             if (string.IsNullOrWhiteSpace(values.GetOrEmpty("VolumeDP"))) values["VolumeDP"] = "3";
             if (string.IsNullOrWhiteSpace(values.GetOrEmpty("DollarDP"))) values["DollarDP"] = "2";
             if (string.IsNullOrWhiteSpace(values.GetOrEmpty("PPUDP"))) values["PPUDP"] = "3";
-            if (string.IsNullOrWhiteSpace(values.GetOrEmpty("Port"))) values["Port"] = "9200";
+            if (string.IsNullOrWhiteSpace(values.GetOrEmpty("Port"))) values["Port"] = Defaults.PosPort;
         }
     }
 }

@@ -10,12 +10,12 @@ namespace FD2Configuration.Protocols.Reader
         public IEnumerable<FieldDefinition> ReaderFields()
         {
             yield return new FieldDefinition("MODEL", "Model", FieldKind.Combo, new[] { "WAYNE", "BENNETT" }, "WAYNE", 110);
-            yield return new FieldDefinition("Port", "Port", FieldKind.Text, "9700", 120);
+            yield return new FieldDefinition("Port", "Port", FieldKind.Text, Defaults.ReaderPort, 120);
             yield return new FieldDefinition("QUICKCHIP", "QUICKCHIP", FieldKind.Combo, new[] { "YES", "NO" }, "YES", 130);
         }
         public void ApplyDefaults(IDictionary<string, string> values)
         {
-            if (string.IsNullOrWhiteSpace(values.GetOrEmpty("Port"))) values["Port"] = "9700";
+            if (string.IsNullOrWhiteSpace(values.GetOrEmpty("Port"))) values["Port"] = Defaults.ReaderPort;
             if (string.IsNullOrWhiteSpace(values.GetOrEmpty("QUICKCHIP"))) values["QUICKCHIP"] = "YES";
         }
     }
