@@ -1,4 +1,4 @@
-// One test per job of the configuration tool, each through the main window as a user drives it:
+// One test per task of the configuration tool, each through the main window as a user drives it:
 // buttons, menu items, cell edits and the positions dialog, then the file the controller reads.
 using System;
 using System.Diagnostics;
@@ -14,7 +14,7 @@ using static FD2Configuration.Tests.Ui;
 
 namespace FD2Configuration.Tests
 {
-    public class JobTests
+    public class MainFormTests
     {
         private static string TempFile() => Path.Combine(Path.GetTempPath(), "fd2cfg-" + Guid.NewGuid().ToString("N") + ".xml");
 
