@@ -118,7 +118,7 @@ namespace FDSharpGUI {
                 case DeviceType.POS: SelectPOSProtocol(brand); break;
                 case DeviceType.CARWASH: SelectCarwashBrand(brand); break;
                 case DeviceType.ATG: SelectATGBrand(brand); break;
-                case DeviceType.PRICESIGN: SelectPrisesignBrand(brand); break;
+                case DeviceType.PRICESIGN: SelectPriceSignBrand(brand); break;
             }
         }
 

@@ -383,7 +383,7 @@ namespace FDSharpGUI {
                 populatingConfigs = false;
             }
         }
-        private void SelectPrisesignBrand(int brand)
+        private void SelectPriceSignBrand(int brand)
         {
             CurrentBrand = brand;
             PricesignBrands _brand = (PricesignBrands)CurrentBrand;
