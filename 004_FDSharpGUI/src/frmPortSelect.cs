@@ -20,14 +20,14 @@ namespace FDSharpGUI {
         {
             CurrentBrand = brand;
 
-            DispenserBrands b = (DispenserBrands)CurrentBrand;
+            DispenserBrands dispenserBrand = (DispenserBrands)CurrentBrand;
 
             populatingConfigs = true;
             selectedDeviceID = -1;
 
             try
             {
-                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(DispenserBrandStrings[b]);
+                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(DispenserBrandStrings[dispenserBrand]);
             }
             catch (Exception) { SelectNoBrand();                return;            }
 
@@ -41,7 +41,7 @@ namespace FDSharpGUI {
                 cbDeviceID.Items.Insert(i + 1, i + 1);
 
             //Show the options for the selected brand
-            switch (b)
+            switch (dispenserBrand)
             {
                 case DispenserBrands.GILBARCO:
             
@@ -177,7 +177,7 @@ namespace FDSharpGUI {
         {
             CurrentBrand = brand;
 
-            ReaderBrands r = (ReaderBrands)CurrentBrand;
+            ReaderBrands readerBrand = (ReaderBrands)CurrentBrand;
 
             populatingConfigs = true;
             selectedDeviceID = -1;
@@ -190,7 +190,7 @@ namespace FDSharpGUI {
                 cbDeviceID.Items.Insert(i + 1, i + 1);
 
             try {
-                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(ReaderBrandStrings[r]);
+                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(ReaderBrandStrings[readerBrand]);
             }
             catch (Exception) {
                 SelectNonDispenserChannel();
@@ -198,7 +198,7 @@ namespace FDSharpGUI {
                 return;
             }
 
-            switch (r)
+            switch (readerBrand)
             {
                 case ReaderBrands.GENERIC:
                     break;
@@ -234,14 +234,14 @@ namespace FDSharpGUI {
         {
             CurrentBrand = protocol;
 
-            POSProtocols p = (POSProtocols)CurrentBrand;
+            POSProtocols posProtocol = (POSProtocols)CurrentBrand;
 
             populatingConfigs = true;
             selectedDeviceID = -1;
 
             SelectNonDispenserChannel();
 
-            bool show = p != POSProtocols.NO_BRAND;
+            bool show = posProtocol != POSProtocols.NO_BRAND;
             lblComType.Visible = show;
             cbComType.Visible = show;
             lblPort.Visible = show;
@@ -263,7 +263,7 @@ namespace FDSharpGUI {
           
             try
             {
-                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(POSProtocolStrings[p]);
+                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(POSProtocolStrings[posProtocol]);
             }
             catch (Exception)
             {
@@ -281,7 +281,7 @@ namespace FDSharpGUI {
         {
             CurrentBrand = brand;
 
-            CarwashBrands cwb = (CarwashBrands)CurrentBrand;
+            CarwashBrands carwashBrand = (CarwashBrands)CurrentBrand;
 
             populatingConfigs = true;
             selectedDeviceID = -1;
@@ -289,7 +289,7 @@ namespace FDSharpGUI {
             SelectNonDispenserChannel();
 
 
-            bool show = cwb != CarwashBrands.NO_BRAND;
+            bool show = carwashBrand != CarwashBrands.NO_BRAND;
 
             lblPort.Visible = show;
             cbPort.Visible = show;
@@ -300,7 +300,7 @@ namespace FDSharpGUI {
             
             try
             {
-                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(CarwashBrandStrings[cwb]);
+                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(CarwashBrandStrings[carwashBrand]);
             }
             catch (Exception) {
                 SelectNonDispenserChannel();
@@ -308,15 +308,15 @@ namespace FDSharpGUI {
                 return;
             }
 
-            switch (cwb)
+            switch (carwashBrand)
             {
                 case CarwashBrands.UNITEC:
                     
                     lblComType.Visible = true;
                     cbComType.Visible = true;
-                    string[] _models = new string[] { "Default", "POS4000", "CE3000", "CE4000" , "ENTERLINK" };
+                    string[] unitecModels = new string[] { "Default", "POS4000", "CE3000", "CE4000" , "ENTERLINK" };
                     cbComType.Items.Clear();
-                    foreach (string m in _models)
+                    foreach (string m in unitecModels)
                         cbComType.Items.Add(m);
                     try
                     {
@@ -332,9 +332,9 @@ namespace FDSharpGUI {
 
                     lblComType.Visible = true;
                     cbComType.Visible = true;
-                    string[] _models2 = new string[] { "Default", "EXACTA", "HAMILTON"};
+                    string[] rykoModels = new string[] { "Default", "EXACTA", "HAMILTON"};
                     cbComType.Items.Clear();
-                    foreach (string m in _models2)
+                    foreach (string m in rykoModels)
                         cbComType.Items.Add(m);
                     try {
                         CarwashChannel cwc = CarwashChannels[(selectedChannel - 1)];
@@ -357,14 +357,14 @@ namespace FDSharpGUI {
             CurrentBrand = brand;
 
             //Set to ATGBrands
-            ATGBrands _brand = (ATGBrands)CurrentBrand;
+            ATGBrands atgBrand = (ATGBrands)CurrentBrand;
 
             populatingConfigs = true;
             selectedDeviceID = -1;
 
             SelectNonDispenserChannel();
 
-            bool show = _brand != ATGBrands.NO_BRAND;
+            bool show = atgBrand != ATGBrands.NO_BRAND;
             lblPort.Visible = show;
             cbPort.Visible = show;
             lblIPAdr.Visible = show;
@@ -375,7 +375,7 @@ namespace FDSharpGUI {
             
             try
             {
-                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(ATGBrandStrings[_brand]);
+                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(ATGBrandStrings[atgBrand]);
             }
             catch (Exception)
             {
@@ -386,14 +386,14 @@ namespace FDSharpGUI {
         private void SelectPriceSignBrand(int brand)
         {
             CurrentBrand = brand;
-            PricesignBrands _brand = (PricesignBrands)CurrentBrand;
+            PricesignBrands priceSignBrand = (PricesignBrands)CurrentBrand;
 
             populatingConfigs = true;
             selectedDeviceID = -1;
 
             SelectNonDispenserChannel();
 
-            bool show = _brand != PricesignBrands.NO_BRAND;
+            bool show = priceSignBrand != PricesignBrands.NO_BRAND;
             lblPort.Visible = show;
             cbPort.Visible = show;
             lblComType.Visible = false;
@@ -403,7 +403,7 @@ namespace FDSharpGUI {
             
             try
             {
-                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(PriceSignBrandStrings[_brand]);
+                cbBrand.SelectedIndex = cbBrand.Items.IndexOf(PriceSignBrandStrings[priceSignBrand]);
             }
             catch (Exception)
             {
