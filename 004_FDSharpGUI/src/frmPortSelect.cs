@@ -320,8 +320,7 @@ namespace FDSharpGUI {
                         cbComType.Items.Add(m);
                     try
                     {
-                        CarwashChannel cwc = CarwashChannels[(selectedChannel - 1)];
-                        cbComType.SelectedIndex = cbComType.Items.IndexOf(cwc.Model);
+                        cbComType.SelectedIndex = cbComType.Items.IndexOf(CarwashChannels[(selectedChannel - 1)].Model);
                     }
                     catch (Exception)
                     {
@@ -337,8 +336,7 @@ namespace FDSharpGUI {
                     foreach (string m in rykoModels)
                         cbComType.Items.Add(m);
                     try {
-                        CarwashChannel cwc = CarwashChannels[(selectedChannel - 1)];
-                        cbComType.SelectedIndex = cbComType.Items.IndexOf(cwc.Model);
+                        cbComType.SelectedIndex = cbComType.Items.IndexOf(CarwashChannels[(selectedChannel - 1)].Model);
                     }
                     catch (Exception)
                     {
