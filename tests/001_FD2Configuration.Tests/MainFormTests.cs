@@ -1,4 +1,4 @@
-// One test per task of the configuration tool, each through the main window as a user drives it:
+// Each test drives one thing the configuration tool does through the main window, as a user would:
 // buttons, menu items, cell edits and the positions dialog, then the file the controller reads.
 using System;
 using System.Diagnostics;
