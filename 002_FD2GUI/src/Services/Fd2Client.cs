@@ -84,9 +84,7 @@ namespace FD2GUI.Services
                 // bytes; requests go out as ASCII and replies are decoded as UTF-8.
                 var inBuf = new byte[8096];
                 var read = await stream.ReadAsync(inBuf, 0, inBuf.Length, ct).ConfigureAwait(false);
-                string recv = Encoding.UTF8.GetString(inBuf, 0, read);
-
-                return recv;
+                return Encoding.UTF8.GetString(inBuf, 0, read);
             }
             catch 
             {

@@ -97,8 +97,7 @@ namespace FD2GUI.Services
                     {
                         var pos = targets[i];
 
-                        var cmd = $"GETSINGELPOSITIONSTATUS|{pos}";
-                        var detail = await client.SendAsync(cmd, ct).ConfigureAwait(false);
+                        var detail = await client.SendAsync($"GETSINGELPOSITIONSTATUS|{pos}", ct).ConfigureAwait(false);
                         if (detail != null)
                         {
                             // An empty reply yields a single empty token, not an empty array.
@@ -146,8 +145,7 @@ namespace FD2GUI.Services
                 
                 for (var i = 0; i < positions.Length; i++)
                 {
-                    var pos = positions[i];
-                    detailHandler?.Invoke(pos, Array.Empty<string>());
+                    detailHandler?.Invoke(positions[i], Array.Empty<string>());
                 }
             });
         }

@@ -151,8 +151,7 @@ namespace FD2GUI.ViewModels
 
             if (string.IsNullOrWhiteSpace(path))
             {
-                var sp = owner.StorageProvider;
-                path = await ExecutablePicker.PickFd2Async(sp, "Select SOLRENIX executable or .app");
+                path = await ExecutablePicker.PickFd2Async(owner.StorageProvider, "Select SOLRENIX executable or .app");
                 if (string.IsNullOrWhiteSpace(path))
                 { 
                     StatusText = "SOLRENIX path not set"; 
@@ -187,8 +186,7 @@ namespace FD2GUI.ViewModels
             var path = settings.Current.ConfigToolPath;
             if (string.IsNullOrWhiteSpace(path))
             {
-                var sp = owner.StorageProvider;
-                path = await ExecutablePicker.PickFd2Async(sp, "Select Config Tool executable or .app");
+                path = await ExecutablePicker.PickFd2Async(owner.StorageProvider, "Select Config Tool executable or .app");
                 if (string.IsNullOrWhiteSpace(path)) 
                 { 
                     StatusText = "Config Tool path not set"; 

@@ -60,9 +60,8 @@ namespace FD2GUI.Views
             // Takes the number from the tile's displayed Content, not its Tag.
             int pos = Convert.ToInt32(b.Content);
 
-            var w = new PositionInfoWindow(pos, VM);
             // Awaits until the details window closes.
-            await w.ShowDialog(this);
+            await new PositionInfoWindow(pos, VM).ShowDialog(this);
         }
 
     }
