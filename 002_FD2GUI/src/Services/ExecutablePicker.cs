@@ -14,7 +14,7 @@ namespace FD2GUI.Services
 {
     public static class ExecutablePicker
     {
-        public static async Task<string> PickFd2Async(IStorageProvider storage, string title)
+        public static async Task<string> PickExecutableAsync(IStorageProvider storage, string title)
         {
             if (IsMac())
             {

@@ -151,7 +151,7 @@ namespace FD2GUI.ViewModels
 
             if (string.IsNullOrWhiteSpace(path))
             {
-                path = await ExecutablePicker.PickFd2Async(owner.StorageProvider, "Select SOLRENIX executable or .app");
+                path = await ExecutablePicker.PickExecutableAsync(owner.StorageProvider, "Select SOLRENIX executable or .app");
                 if (string.IsNullOrWhiteSpace(path))
                 { 
                     StatusText = "SOLRENIX path not set"; 
@@ -186,7 +186,7 @@ namespace FD2GUI.ViewModels
             var path = settings.Current.ConfigToolPath;
             if (string.IsNullOrWhiteSpace(path))
             {
-                path = await ExecutablePicker.PickFd2Async(owner.StorageProvider, "Select Config Tool executable or .app");
+                path = await ExecutablePicker.PickExecutableAsync(owner.StorageProvider, "Select Config Tool executable or .app");
                 if (string.IsNullOrWhiteSpace(path)) 
                 { 
                     StatusText = "Config Tool path not set"; 
