@@ -1,7 +1,7 @@
 /*
- * Drives one TCP socket, held in field s, from the window's buttons. Open creates and connects the
+ * Drives one TCP socket, held in field socket, from the window's buttons. Open creates and connects the
  * socket. The three send handlers write ASCII bytes to it and read one reply, and Close
- * disconnects it. The send handlers act only when s is non-null. They send the text raw, or framed
+ * disconnects it. The send handlers act only when socket is non-null. They send the text raw, or framed
  * as 0x02, text, 0x03 plus a check byte that Utils computes. Each send waits 200 ms, then does one
  * blocking Receive of up to 8192 bytes, decoded as UTF-8 into blkResponse; a peer that sends
  * nothing for 5 s makes it throw. Every exception is caught and passed to Utils.LogMsg with the
@@ -42,7 +42,7 @@ namespace TestSendCommandSocket.Views
 		/// <summary>
 		/// Null until the first Open click; each Open closes it and replaces it with a new socket.
 		/// </summary>
-		Socket? s = null;
+		Socket? socket = null;
 
         /// <summary>
         /// A relative path, so it resolves against the process's working directory.
@@ -53,19 +53,19 @@ namespace TestSendCommandSocket.Views
 		{
 			try
 			{
-                if (s != null)
+                if (socket != null)
                 {
                     // Disconnect(false) means this socket object cannot be reconnected, which is
                     // why Open always builds a new one.
-                    s.Disconnect(false);
-                    s.Close();
+                    socket.Disconnect(false);
+                    socket.Close();
                     ShowConnected(false);
                 }
 
             }
 			catch (Exception ex)
 			{
-                s?.Close();
+                socket?.Close();
                 Utils.LogMsg("btnCloseSocket_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
 
             }
@@ -76,13 +76,13 @@ namespace TestSendCommandSocket.Views
 			try
 			{
 				// The socket is created before the address and port are parsed, so a parse or
-				// Connect failure still leaves s pointing at this unconnected socket.
-				s?.Close();
-				s = new Socket(AddressFamily.InterNetwork, 
+				// Connect failure still leaves socket pointing at this unconnected socket.
+				socket?.Close();
+				socket = new Socket(AddressFamily.InterNetwork, 
                     SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 };
                 IPAddress ipAddress = IPAddress.Parse(String.IsNullOrEmpty(txtIPAddress.Text)?string.Empty: txtIPAddress.Text);   
                 IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, int.Parse(String.IsNullOrEmpty(txtTCPPort.Text)?string.Empty:txtTCPPort.Text));
-				s.Connect(ipEndPoint);
+				socket.Connect(ipEndPoint);
                 ShowConnected(true);
 
             }
@@ -98,15 +98,15 @@ namespace TestSendCommandSocket.Views
 		{
 			try
 			{
-                if (s != null &&  txtMessageToSend.Text != null)
+                if (socket != null &&  txtMessageToSend.Text != null)
                 {
                     byte[] msg = Encoding.ASCII.GetBytes(txtMessageToSend.Text);
-                    int bytesSent = s.Send(msg);
+                    int bytesSent = socket.Send(msg);
                     // The pause lets more of the reply arrive before the single Receive. Any bytes
                     // beyond that one read, or beyond 8192, are not shown.
                     Thread.Sleep(200);
                         byte[] bytes = new byte[8192];
-                        int bytesRec = s.Receive(bytes);
+                        int bytesRec = socket.Receive(bytes);
                         char[] chars = new char[bytesRec];
                         Decoder d = Encoding.UTF8.GetDecoder();
                         int charLen = d.GetChars(bytes, 0, bytesRec, chars, 0);
@@ -138,7 +138,7 @@ namespace TestSendCommandSocket.Views
 		{
 			try
 			{
-                if (s != null &&  txtMessageToSend.Text != null)
+                if (socket != null &&  txtMessageToSend.Text != null)
                 {
                     // add header, trailer and check digit to message
                     string bytes = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
@@ -151,10 +151,10 @@ namespace TestSendCommandSocket.Views
                     bytes = bytes + Convert.ToChar(cd).ToString();  
 
                     byte[] msg = Encoding.ASCII.GetBytes(bytes);
-                    int bytesSent = s.Send(msg);
+                    int bytesSent = socket.Send(msg);
                     Thread.Sleep(200);
                         byte[] bytesReceived = new byte[8192];
-                        int bytesRec = s.Receive(bytesReceived);
+                        int bytesRec = socket.Receive(bytesReceived);
                         char[] chars = new char[bytesRec];
                         Decoder d = Encoding.UTF8.GetDecoder();
                         int charLen = d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
@@ -175,7 +175,7 @@ namespace TestSendCommandSocket.Views
 		{
 			try
 			{
-                if (s != null && txtMessageToSend.Text != null)
+                if (socket != null && txtMessageToSend.Text != null)
                 {
                     // add header, trailer and check digit to message
                     string bytes = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
@@ -187,10 +187,10 @@ namespace TestSendCommandSocket.Views
                     bytes = bytes + Convert.ToChar(cd).ToString();
 
                     byte[] msg = Encoding.ASCII.GetBytes(bytes);
-                    int bytesSent = s.Send(msg);
+                    int bytesSent = socket.Send(msg);
                     Thread.Sleep(200);
                         byte[] bytesReceived = new byte[8192];
-                        int bytesRec = s.Receive(bytesReceived);
+                        int bytesRec = socket.Receive(bytesReceived);
                         char[] chars = new char[bytesRec];
                         Decoder d = Encoding.UTF8.GetDecoder();
                         int charLen = d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
