@@ -100,8 +100,7 @@ namespace TestSendCommandSocket.Views
 			{
                 if (socket != null &&  txtMessageToSend.Text != null)
                 {
-                    byte[] msg = Encoding.ASCII.GetBytes(txtMessageToSend.Text);
-                    int bytesSent = socket.Send(msg);
+                    socket.Send(Encoding.ASCII.GetBytes(txtMessageToSend.Text));
                     // The pause lets more of the reply arrive before the single Receive. Any bytes
                     // beyond that one read, or beyond 8192, are not shown.
                     Thread.Sleep(200);
@@ -109,9 +108,8 @@ namespace TestSendCommandSocket.Views
                         int bytesRec = socket.Receive(bytes);
                         char[] chars = new char[bytesRec];
                         Decoder d = Encoding.UTF8.GetDecoder();
-                        int charLen = d.GetChars(bytes, 0, bytesRec, chars, 0);
-                        string outmsg = new string(chars);
-                        blkResponse.Text = outmsg;
+                        d.GetChars(bytes, 0, bytesRec, chars, 0);
+                        blkResponse.Text = new string(chars);
                 }
 
 			}
@@ -141,26 +139,23 @@ namespace TestSendCommandSocket.Views
                 if (socket != null &&  txtMessageToSend.Text != null)
                 {
                     // add header, trailer and check digit to message
-                    string bytes = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
-                    System.Text.ASCIIEncoding AE = new System.Text.ASCIIEncoding();
+                    string frame = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
                     // The LRC covers the text and the trailing 0x03 but not the leading 0x02. For
                     // "AB", the bytes checked are 'A', 'B', 0x03.
-                    byte[] barray = AE.GetBytes(bytes.Substring(1)); // skip starting 0x02 byte
-                    byte cd = Utils.calculateLRC(barray);   
+                    byte[] checkedBytes = Encoding.ASCII.GetBytes(frame.Substring(1)); // skip starting 0x02 byte
+                    byte lrc = Utils.calculateLRC(checkedBytes);   
                     // Encoding.ASCII on the next line turns any check byte above 0x7F into '?'.
-                    bytes = bytes + Convert.ToChar(cd).ToString();  
+                    frame = frame + Convert.ToChar(lrc).ToString();  
 
-                    byte[] msg = Encoding.ASCII.GetBytes(bytes);
-                    int bytesSent = socket.Send(msg);
+                    socket.Send(Encoding.ASCII.GetBytes(frame));
                     Thread.Sleep(200);
                         byte[] bytesReceived = new byte[8192];
                         int bytesRec = socket.Receive(bytesReceived);
                         char[] chars = new char[bytesRec];
                         Decoder d = Encoding.UTF8.GetDecoder();
-                        int charLen = d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
-                        string outmsg = new string(chars);
+                        d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
                         // The reply goes through Utils.ExtractControlChars before it is displayed.
-                        blkResponse.Text = Utils.ExtractControlChars(outmsg);
+                        blkResponse.Text = Utils.ExtractControlChars(new string(chars));
 
                 }
 
@@ -178,24 +173,21 @@ namespace TestSendCommandSocket.Views
                 if (socket != null && txtMessageToSend.Text != null)
                 {
                     // add header, trailer and check digit to message
-                    string bytes = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
-                    System.Text.ASCIIEncoding AE = new System.Text.ASCIIEncoding();
+                    string frame = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
                     // Unlike the PAM/PIB handler, this check digit is computed over the whole
                     // frame, including the leading 0x02.
-                    byte[] barray = AE.GetBytes(bytes);
-                    byte cd = Utils.calculateCheckDigit(barray);
-                    bytes = bytes + Convert.ToChar(cd).ToString();
+                    byte[] checkedBytes = Encoding.ASCII.GetBytes(frame);
+                    byte checkDigit = Utils.calculateCheckDigit(checkedBytes);
+                    frame = frame + Convert.ToChar(checkDigit).ToString();
 
-                    byte[] msg = Encoding.ASCII.GetBytes(bytes);
-                    int bytesSent = socket.Send(msg);
+                    socket.Send(Encoding.ASCII.GetBytes(frame));
                     Thread.Sleep(200);
                         byte[] bytesReceived = new byte[8192];
                         int bytesRec = socket.Receive(bytesReceived);
                         char[] chars = new char[bytesRec];
                         Decoder d = Encoding.UTF8.GetDecoder();
-                        int charLen = d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
-                        string outmsg = new string(chars);
-                        blkResponse.Text = Utils.ExtractControlChars(outmsg);
+                        d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
+                        blkResponse.Text = Utils.ExtractControlChars(new string(chars));
 
                 }
 
