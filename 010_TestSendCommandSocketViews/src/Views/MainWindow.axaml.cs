@@ -66,7 +66,7 @@ namespace TestSendCommandSocket.Views
 			catch (Exception ex)
 			{
                 socket?.Close();
-                Utils.LogMsg("btnCloseSocket_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnCloseSocket_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
 
             }
         }
@@ -89,7 +89,7 @@ namespace TestSendCommandSocket.Views
 			catch (Exception ex)
 			{
                 ShowConnected(false);
-                Utils.LogMsg("btnOpenSocket_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnOpenSocket_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
 
             }
         }
@@ -115,7 +115,7 @@ namespace TestSendCommandSocket.Views
 			}
 			catch (Exception ex)
 			{
-                Utils.LogMsg("btnSendMessage_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnSendMessage_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
             }
         }
 
@@ -127,7 +127,7 @@ namespace TestSendCommandSocket.Views
             }
 			catch (Exception ex)
 			{
-                Utils.LogMsg("btnResetResponse_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnResetResponse_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
             }
         }
 
@@ -162,7 +162,7 @@ namespace TestSendCommandSocket.Views
             }
 			catch (Exception ex)
 			{
-                Utils.LogMsg("btnPAMPIBSend_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnPAMPIBSend_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
 
             }
         }
@@ -194,7 +194,7 @@ namespace TestSendCommandSocket.Views
             }
 			catch (Exception ex)
 			{
-                Utils.LogMsg("btnPCCSend_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnPCCSend_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
 
             }
         }
