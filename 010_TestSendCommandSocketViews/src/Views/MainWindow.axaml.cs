@@ -210,7 +210,7 @@ namespace TestSendCommandSocket.Views
 		private void ShowConnected(bool connected)
 		{
             // Only visibility changes; the label's text is fixed in the layout.
-            lblConnected.IsVisible = (connected);
+            lblConnected.IsVisible = connected;
 		}
 
 	}
