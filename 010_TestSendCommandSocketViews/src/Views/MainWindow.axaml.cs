@@ -1,7 +1,7 @@
 /*
- * Drives one TCP socket, held in field s, from the window's buttons. Open creates and connects the
+ * Drives one TCP socket, held in field socket, from the window's buttons. Open creates and connects the
  * socket. The three send handlers write ASCII bytes to it and read one reply, and Close
- * disconnects it. The send handlers act only when s is non-null. They send the text raw, or framed
+ * disconnects it. The send handlers act only when socket is non-null. They send the text raw, or framed
  * as 0x02, text, 0x03 plus a check byte that Utils computes. Each send waits 200 ms, then does one
  * blocking Receive of up to 8192 bytes, decoded as UTF-8 into blkResponse; a peer that sends
  * nothing for 5 s makes it throw. Every exception is caught and passed to Utils.LogMsg with the
@@ -42,7 +42,7 @@ namespace TestSendCommandSocket.Views
 		/// <summary>
 		/// Null until the first Open click; each Open closes it and replaces it with a new socket.
 		/// </summary>
-		Socket? s = null;
+		Socket? socket = null;
 
         /// <summary>
         /// A relative path, so it resolves against the process's working directory.
@@ -53,20 +53,20 @@ namespace TestSendCommandSocket.Views
 		{
 			try
 			{
-                if (s != null)
+                if (socket != null)
                 {
                     // Disconnect(false) means this socket object cannot be reconnected, which is
                     // why Open always builds a new one.
-                    s.Disconnect(false);
-                    s.Close();
+                    socket.Disconnect(false);
+                    socket.Close();
                     ShowConnected(false);
                 }
 
             }
 			catch (Exception ex)
 			{
-                s?.Close();
-                Utils.LogMsg("btnCloseSocket_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                socket?.Close();
+                Utils.LogMsg("btnCloseSocket_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
 
             }
         }
@@ -76,20 +76,20 @@ namespace TestSendCommandSocket.Views
 			try
 			{
 				// The socket is created before the address and port are parsed, so a parse or
-				// Connect failure still leaves s pointing at this unconnected socket.
-				s?.Close();
-				s = new Socket(AddressFamily.InterNetwork, 
+				// Connect failure still leaves socket pointing at this unconnected socket.
+				socket?.Close();
+				socket = new Socket(AddressFamily.InterNetwork, 
                     SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = 5000 };
                 IPAddress ipAddress = IPAddress.Parse(String.IsNullOrEmpty(txtIPAddress.Text)?string.Empty: txtIPAddress.Text);   
                 IPEndPoint ipEndPoint = new IPEndPoint(ipAddress, int.Parse(String.IsNullOrEmpty(txtTCPPort.Text)?string.Empty:txtTCPPort.Text));
-				s.Connect(ipEndPoint);
+				socket.Connect(ipEndPoint);
                 ShowConnected(true);
 
             }
 			catch (Exception ex)
 			{
                 ShowConnected(false);
-                Utils.LogMsg("btnOpenSocket_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnOpenSocket_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
 
             }
         }
@@ -98,26 +98,24 @@ namespace TestSendCommandSocket.Views
 		{
 			try
 			{
-                if (s != null &&  txtMessageToSend.Text != null)
+                if (socket != null &&  txtMessageToSend.Text != null)
                 {
-                    byte[] msg = Encoding.ASCII.GetBytes(txtMessageToSend.Text);
-                    int bytesSent = s.Send(msg);
+                    socket.Send(Encoding.ASCII.GetBytes(txtMessageToSend.Text));
                     // The pause lets more of the reply arrive before the single Receive. Any bytes
                     // beyond that one read, or beyond 8192, are not shown.
                     Thread.Sleep(200);
                         byte[] bytes = new byte[8192];
-                        int bytesRec = s.Receive(bytes);
+                        int bytesRec = socket.Receive(bytes);
                         char[] chars = new char[bytesRec];
                         Decoder d = Encoding.UTF8.GetDecoder();
-                        int charLen = d.GetChars(bytes, 0, bytesRec, chars, 0);
-                        string outmsg = new string(chars);
-                        blkResponse.Text = outmsg;
+                        d.GetChars(bytes, 0, bytesRec, chars, 0);
+                        blkResponse.Text = new string(chars);
                 }
 
 			}
 			catch (Exception ex)
 			{
-                Utils.LogMsg("btnSendMessage_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnSendMessage_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
             }
         }
 
@@ -129,7 +127,7 @@ namespace TestSendCommandSocket.Views
             }
 			catch (Exception ex)
 			{
-                Utils.LogMsg("btnResetResponse_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnResetResponse_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
             }
         }
 
@@ -138,36 +136,33 @@ namespace TestSendCommandSocket.Views
 		{
 			try
 			{
-                if (s != null &&  txtMessageToSend.Text != null)
+                if (socket != null &&  txtMessageToSend.Text != null)
                 {
                     // add header, trailer and check digit to message
-                    string bytes = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
-                    System.Text.ASCIIEncoding AE = new System.Text.ASCIIEncoding();
+                    string frame = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
                     // The LRC covers the text and the trailing 0x03 but not the leading 0x02. For
                     // "AB", the bytes checked are 'A', 'B', 0x03.
-                    byte[] barray = AE.GetBytes(bytes.Substring(1)); // skip starting 0x02 byte
-                    byte cd = Utils.calculateLRC(barray);   
+                    byte[] checkedBytes = Encoding.ASCII.GetBytes(frame.Substring(1)); // skip starting 0x02 byte
+                    byte lrc = Utils.calculateLRC(checkedBytes);   
                     // Encoding.ASCII on the next line turns any check byte above 0x7F into '?'.
-                    bytes = bytes + Convert.ToChar(cd).ToString();  
+                    frame = frame + Convert.ToChar(lrc).ToString();  
 
-                    byte[] msg = Encoding.ASCII.GetBytes(bytes);
-                    int bytesSent = s.Send(msg);
+                    socket.Send(Encoding.ASCII.GetBytes(frame));
                     Thread.Sleep(200);
                         byte[] bytesReceived = new byte[8192];
-                        int bytesRec = s.Receive(bytesReceived);
+                        int bytesRec = socket.Receive(bytesReceived);
                         char[] chars = new char[bytesRec];
                         Decoder d = Encoding.UTF8.GetDecoder();
-                        int charLen = d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
-                        string outmsg = new string(chars);
+                        d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
                         // The reply goes through Utils.ExtractControlChars before it is displayed.
-                        blkResponse.Text = Utils.ExtractControlChars(outmsg);
+                        blkResponse.Text = Utils.ExtractControlChars(new string(chars));
 
                 }
 
             }
 			catch (Exception ex)
 			{
-                Utils.LogMsg("btnPAMPIBSend_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnPAMPIBSend_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
 
             }
         }
@@ -175,34 +170,31 @@ namespace TestSendCommandSocket.Views
 		{
 			try
 			{
-                if (s != null && txtMessageToSend.Text != null)
+                if (socket != null && txtMessageToSend.Text != null)
                 {
                     // add header, trailer and check digit to message
-                    string bytes = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
-                    System.Text.ASCIIEncoding AE = new System.Text.ASCIIEncoding();
+                    string frame = Convert.ToChar(0x02).ToString() + txtMessageToSend.Text + Convert.ToChar(0x03).ToString();
                     // Unlike the PAM/PIB handler, this check digit is computed over the whole
                     // frame, including the leading 0x02.
-                    byte[] barray = AE.GetBytes(bytes);
-                    byte cd = Utils.calculateCheckDigit(barray);
-                    bytes = bytes + Convert.ToChar(cd).ToString();
+                    byte[] checkedBytes = Encoding.ASCII.GetBytes(frame);
+                    byte checkDigit = Utils.calculateCheckDigit(checkedBytes);
+                    frame = frame + Convert.ToChar(checkDigit).ToString();
 
-                    byte[] msg = Encoding.ASCII.GetBytes(bytes);
-                    int bytesSent = s.Send(msg);
+                    socket.Send(Encoding.ASCII.GetBytes(frame));
                     Thread.Sleep(200);
                         byte[] bytesReceived = new byte[8192];
-                        int bytesRec = s.Receive(bytesReceived);
+                        int bytesRec = socket.Receive(bytesReceived);
                         char[] chars = new char[bytesRec];
                         Decoder d = Encoding.UTF8.GetDecoder();
-                        int charLen = d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
-                        string outmsg = new string(chars);
-                        blkResponse.Text = Utils.ExtractControlChars(outmsg);
+                        d.GetChars(bytesReceived, 0, bytesRec, chars, 0);
+                        blkResponse.Text = Utils.ExtractControlChars(new string(chars));
 
                 }
 
             }
 			catch (Exception ex)
 			{
-                Utils.LogMsg("btnPCCSend_Click", logfile, ex, 0, DateTime.Now, true, true, 10);
+                Utils.LogMsg("btnPCCSend_Click", logfile, ex, 0, DateTime.Now, true, true, LogLevel.DEBUG);
 
             }
         }
@@ -218,7 +210,7 @@ namespace TestSendCommandSocket.Views
 		private void ShowConnected(bool connected)
 		{
             // Only visibility changes; the label's text is fixed in the layout.
-            lblConnected.IsVisible = (connected);
+            lblConnected.IsVisible = connected;
 		}
 
 	}
