@@ -1,5 +1,5 @@
 /*
- * The protocol radios' numeric Tags. MainWindow also tests the literals 1 (PCC) and 5 (FD).
+ * The protocol radios' numeric Tags, which MainWindow keeps as an int and compares with these values.
  */
 namespace FD2TestUtility;
 

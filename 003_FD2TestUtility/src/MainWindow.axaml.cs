@@ -160,7 +160,7 @@ public partial class MainWindow : Window
         }
 
         // The version query runs whether or not the connect above succeeded.
-        if (protocol == 1)
+        if (protocol == (int)CommunicationProtocol.PCC)
             GlobalSysVersion_Click(sender, e);
     }
 
@@ -312,7 +312,7 @@ public partial class MainWindow : Window
     {
         // For dispenser 3 the FD path sends "STOP\r\nFuelingPosition=03\r\n", and the other
         // protocols send "C03".
-        if (protocol == 5) // FD
+        if (protocol == (int)CommunicationProtocol.FD)
         {
             string cfText = "STOP" + "\r\n" + "FuelingPosition=" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + "\r\n";
             string resp = fdService.SendRawCfText(cfText);
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
 
     private void SendSaleInfo(int dispenserId)
     {
-        if (protocol == 5) // FD
+        if (protocol == (int)CommunicationProtocol.FD)
         {
             string cfText = "SALEINFO" + "\r\n" + "FuelingPosition=" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + "\r\n";
             string resp = fdService.SendRawCfText(cfText);
@@ -346,7 +346,7 @@ public partial class MainWindow : Window
 
     private void SendGetTotals(int dispenserId)
     {
-        if (protocol == 5) // FD
+        if (protocol == (int)CommunicationProtocol.FD)
         {
             string cfText = "GETTOTALS" + "\r\n" + "FuelingPosition=" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + "\r\n";
             string resp = fdService.SendRawCfText(cfText);
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
 
     private void SendAuthorizeFillup(int dispenserId)
     {
-        if (protocol == 5) // FD
+        if (protocol == (int)CommunicationProtocol.FD)
         {
             // Sends fill-up authorization with MOP=F and a Limit of 999999 as separate CRLF lines.
             string cfText = "AUTHORIZE" + "\r\n" + "FuelingPosition=" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + "\r\n" + "MOP=F" + "\r\n" + "Limit=999999" + "\r\n";
@@ -384,7 +384,7 @@ public partial class MainWindow : Window
 
     private void SendDeauthorize(int dispenserId)
     {
-        if (protocol == 5) // FD
+        if (protocol == (int)CommunicationProtocol.FD)
         {
             string cfText = "DEAUTHORIZE" + "\r\n" + "FuelingPosition=" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + "\r\n";
             string resp = fdService.SendRawCfText(cfText);
@@ -398,7 +398,7 @@ public partial class MainWindow : Window
 
     private void SendResume(int dispenserId)
     {
-        if (protocol == 5) // FD
+        if (protocol == (int)CommunicationProtocol.FD)
         {
             string cfText = "RESUME" + "\r\n" + "FuelingPosition=" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + "\r\n";
             string resp = fdService.SendRawCfText(cfText);
@@ -419,7 +419,7 @@ public partial class MainWindow : Window
         // Hose 0 is sent as hose 1.
         int hoseNumber = hose == 0 ? 1 : hose;
 
-        if (protocol == 5) // FD: pricing command via PCC-like text
+        if (protocol == (int)CommunicationProtocol.FD) // pricing command via PCC-like text
         {
             // Both prices are zero-padded to six digits, so dispenser 3, hose 2, credit 1234 and
             // cash 1200 give "J032W001234001200". A value above 999999 would print more digits and
