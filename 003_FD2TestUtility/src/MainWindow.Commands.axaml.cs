@@ -294,7 +294,7 @@ private int GetPriceDecimals()
         // On other protocols the payload is B, then the string form of SelectedValue, then C, so
         // the dispenser part is whatever that value renders to rather than a zero-padded number.
         string payload = "B" + DispenserCombo.SelectedValue + "C";
-        string response = SendPccAndShow(payload);
+        SendPccAndShow(payload);
     }
 
 
@@ -412,9 +412,9 @@ private int GetPriceDecimals()
             }
 
             // The raw reply goes to pccService.GetPccVersion, and the parsed result is stored in
-            // protocolV. The FD branch returns earlier and leaves protocolV unchanged.
+            // pccVersion. The FD branch returns earlier and leaves pccVersion unchanged.
             string resp = SendPccAndShow("K", true);
-            protocolV = Utils.ParseDecimal(pccService.GetPccVersion(resp));
+            pccVersion = Utils.ParseDecimal(pccService.GetPccVersion(resp));
         }
 
 
@@ -575,12 +575,12 @@ private int GetPriceDecimals()
             decimal amount = result.AmountOrVolume;
 
             // Amounts are scaled by 100 and volumes by 1000 before being written as whole numbers.
-            int decA = 2;
-            int decV = 3;
+            int amountDecimals = 2;
+            int volumeDecimals = 3;
 
-            string moptChar;
-            if (result.Tier == 1) moptChar = "0";
-            else if (result.Tier == 2) moptChar = "1";
+            string modeChar;
+            if (result.Tier == 1) modeChar = "0";
+            else if (result.Tier == 2) modeChar = "1";
             else return;
 
             // Hose 0 is sent unless a single-hose lock is chosen.
@@ -603,15 +603,15 @@ private int GetPriceDecimals()
                 // A fill-up sends 999999 in the amount field and zeros for volume, whatever amount
                 // was entered. For example, dispenser 7, hose 0, plain fill-up gives
                 // A0704999999000000.
-                string hmode = "4";
-                if (result.PresetType == AuthorizePresetType.FillupCash) hmode = "5";
-                else if (result.PresetType == AuthorizePresetType.FillupCredit) hmode = "6";
+                string fillupMode = "4";
+                if (result.PresetType == AuthorizePresetType.FillupCash) fillupMode = "5";
+                else if (result.PresetType == AuthorizePresetType.FillupCredit) fillupMode = "6";
 
                 string payloadFill =
                     "A" +
                     dispenserId.ToString("00", CultureInfo.InvariantCulture) +
                     hoseDigit +
-                    hmode +
+                    fillupMode +
                     "999999" +
                     "000000";
 
@@ -626,11 +626,11 @@ private int GetPriceDecimals()
             {
                 // A volume preset keeps the tier and moves the mode up by two: mode 0 becomes 2
                 // and mode 1 becomes 3.
-                moptChar = (moptChar == "0") ? "2" : "3";
+                modeChar = (modeChar == "0") ? "2" : "3";
 
                 // The cast truncates rather than rounds: 12.3456 times 1000 is 12345.6, which is
                 // sent as 012345.
-                int scaledVol = (int)(amount * (decimal)Math.Pow(10, decV));
+                int scaledVol = (int)(amount * (decimal)Math.Pow(10, volumeDecimals));
                 if (scaledVol < 0) scaledVol = 0;
                 if (scaledVol > 999999) scaledVol = 999999;
 
@@ -640,7 +640,7 @@ private int GetPriceDecimals()
             {
                 // For example, an amount of 25.50 times 100 is 2550, written as 002550 with the
                 // volume field left at zeros.
-                int scaledAmt = (int)(amount * (decimal)Math.Pow(10, decA));
+                int scaledAmt = (int)(amount * (decimal)Math.Pow(10, amountDecimals));
                 if (scaledAmt < 0) scaledAmt = 0;
                 if (scaledAmt > 999999) scaledAmt = 999999;
 
@@ -651,7 +651,7 @@ private int GetPriceDecimals()
                 "A" +
                 dispenserId.ToString("00", CultureInfo.InvariantCulture) +
                 hoseDigit +
-                moptChar +
+                modeChar +
                 amountStr +
                 volumeStr;
 

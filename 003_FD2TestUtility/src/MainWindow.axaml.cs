@@ -39,7 +39,7 @@ public partial class MainWindow : Window
     /// Chooses the sale info format in SendSaleInfo: below 8.0 the short B form is used, otherwise
     /// the extended !B form.
     /// </summary>
-    private decimal protocolV;
+    private decimal pccVersion;
     private PccFramedService pccService;
     private TransportHelper transport;
     private FdCfTextService fdService;
@@ -213,14 +213,14 @@ public partial class MainWindow : Window
         }
 
         string host = IpTextBox.Text?.Trim() ?? "127.0.0.1";
-        int port2 = ParseIntSafe(PortTextBox.Text, 9200);
+        int tcpPort = ParseIntSafe(PortTextBox.Text, 9200);
         Socket? sock = null;
         try
         {
             // Resolution runs inside the try, so DNS failures are reported through ShowTxRx and
             // make this method return false.
             IPAddress addr = ResolveHost(host);
-            var ep = new IPEndPoint(addr, port2);
+            var ep = new IPEndPoint(addr, tcpPort);
             sock = new Socket(addr.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             // Disables Nagle buffering so short commands go out at once instead of waiting to be
             // combined.
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
             mainSocket = sock;
             isConnected = true;
             ConnectedLabel.IsVisible = true;
-            ShowTxRx("Connected " + host + ":" + port2.ToString(CultureInfo.InvariantCulture), "[ok]");
+            ShowTxRx("Connected " + host + ":" + tcpPort.ToString(CultureInfo.InvariantCulture), "[ok]");
             return true;
         }
         catch (Exception ex)
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
             if (sock != mainSocket) sock?.Close();
             isConnected = false;
             ConnectedLabel.IsVisible = false;
-            ShowTxRx("connect " + host + ":" + port2.ToString(CultureInfo.InvariantCulture), ex.Message);
+            ShowTxRx("connect " + host + ":" + tcpPort.ToString(CultureInfo.InvariantCulture), ex.Message);
             return false;
         }
     }
@@ -337,7 +337,7 @@ public partial class MainWindow : Window
         string command;
         // For dispenser 3 this gives "B03R" below version 8.0, or "!B0003ESHMVPL$" with a
         // four-digit id otherwise.
-        if (protocolV < 8.0m)
+        if (pccVersion < 8.0m)
             command = "B" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + "R";
         else
             command = "!B" + dispenserId.ToString("0000", CultureInfo.InvariantCulture) + "ESHMVPL$";
@@ -431,7 +431,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        string command2 = "J" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + hoseNumber.ToString(CultureInfo.InvariantCulture) + "W" + creditUnits.ToString("000000", CultureInfo.InvariantCulture) + cashUnits.ToString("000000", CultureInfo.InvariantCulture);
-        SendPccAndShow(command2, false);
+        string pccCommand = "J" + dispenserId.ToString("00", CultureInfo.InvariantCulture) + hoseNumber.ToString(CultureInfo.InvariantCulture) + "W" + creditUnits.ToString("000000", CultureInfo.InvariantCulture) + cashUnits.ToString("000000", CultureInfo.InvariantCulture);
+        SendPccAndShow(pccCommand, false);
     }
 }
