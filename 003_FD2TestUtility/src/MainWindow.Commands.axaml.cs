@@ -69,7 +69,6 @@ namespace FD2TestUtility
                 return;
             }
 
-            // Existing PCC behavior stays unchanged
             for (int h = 1; h <= maxHose; h++)
             {
                 int creditPrice = pccService.BuildCreditPriceForHose(h);
@@ -559,7 +558,6 @@ private int GetPriceDecimals()
                 return;
             }
 
-            // Existing behavior stays unchanged for non-multi hose
             SendPccAuthorizeSimple(id, result);
         }
 
@@ -571,7 +569,6 @@ private int GetPriceDecimals()
         /// </summary>
         private void SendPccAuthorizeSimple(int dispenserId, AuthorizeWindowResult result)
         {
-            // Existing old path kept intact
             decimal amount = result.AmountOrVolume;
 
             // Amounts are scaled by 100 and volumes by 1000 before being written as whole numbers.
@@ -784,9 +781,7 @@ private int GetPriceDecimals()
 
 
         /// <summary>
-        /// Uses new socket back-end
-        /// Current support
-        /// FD
+        /// Sends the dialog's authorization as FD text blocks.
         /// </summary>
         private void HandleFdAuthorize(AuthorizeWindowResult result)
         {
@@ -882,7 +877,7 @@ private int GetPriceDecimals()
 
 
         /// <summary>
-        /// old connection processing
+        /// Sends a PCC frame over the main connection and shows the exchange.
         /// </summary>
         private string SendPccAndShow(string payload, bool getRaw = false)
         {
