@@ -71,8 +71,7 @@ namespace FD2TestUtility.Services
             // connect.
             if (socket == null || !IsSocketAlive(socket))
             {
-                var ok = connectSocket(true);
-                if (!ok) return "Error=CONNECT_FAILED\r\nCode=9000\r\nMessage=Socket not connected\r\n";
+                if (!connectSocket(true)) return "Error=CONNECT_FAILED\r\nCode=9000\r\nMessage=Socket not connected\r\n";
                 socket = getSocket();
             }
 
@@ -84,8 +83,7 @@ namespace FD2TestUtility.Services
             {
                 // A failed send gets one reconnect and a second send; an exception from that
                 // second send is not caught here.
-                var ok = connectSocket(true);
-                if (!ok) return "Error=CONNECT_FAILED\r\nCode=9001\r\nMessage=Reconnect failed\r\n";
+                if (!connectSocket(true)) return "Error=CONNECT_FAILED\r\nCode=9001\r\nMessage=Reconnect failed\r\n";
                 socket = getSocket();
                 socket!.Send(outBuf, 0, outBuf.Length, SocketFlags.None);
             }
@@ -105,11 +103,11 @@ namespace FD2TestUtility.Services
 
             while (sw.ElapsedMilliseconds < overallTimeoutMs)
             {
-                bool dataReady = false;
+                bool peerClosed = false;
                 // Readable with nothing available means the peer closed the connection, so reading
                 // stops; a Poll failure is treated the same way.
-                try { dataReady = socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0; } catch { dataReady = true; }
-                if (dataReady)
+                try { peerClosed = socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0; } catch { peerClosed = true; }
+                if (peerClosed)
                     break;
 
                 int avail = 0;
@@ -204,8 +202,8 @@ namespace FD2TestUtility.Services
             {
                 // Alive means Connected and not in the readable-but-empty state that signals a
                 // closed peer; any exception counts as dead.
-                var ready = (socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0);
-                return socket.Connected && !ready;
+                var peerClosed = (socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0);
+                return socket.Connected && !peerClosed;
             }
             catch { return false; }
         }
