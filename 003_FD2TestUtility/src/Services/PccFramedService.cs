@@ -90,9 +90,9 @@ namespace FD2TestUtility.Services
             }
             else
             {
-                var hoseTwo = hose.ToString("000", CultureInfo.InvariantCulture);
-                var hoseOne = hose.ToString(CultureInfo.InvariantCulture);
-                ret = hoseTwo + hoseOne + hoseOne + "2";
+                var paddedHose = hose.ToString("000", CultureInfo.InvariantCulture);
+                var hoseText = hose.ToString(CultureInfo.InvariantCulture);
+                ret = paddedHose + hoseText + hoseText + "2";
             }
             return int.Parse(ret, CultureInfo.InvariantCulture);
         }
@@ -110,9 +110,9 @@ namespace FD2TestUtility.Services
             }
             else
             {
-                var hoseTwo = hose.ToString("000", CultureInfo.InvariantCulture);
-                var hoseOne = hose.ToString(CultureInfo.InvariantCulture);
-                ret = hoseTwo + hoseOne + hoseOne + "1";
+                var paddedHose = hose.ToString("000", CultureInfo.InvariantCulture);
+                var hoseText = hose.ToString(CultureInfo.InvariantCulture);
+                ret = paddedHose + hoseText + hoseText + "1";
             }
             return int.Parse(ret, CultureInfo.InvariantCulture);
         }
@@ -248,8 +248,7 @@ namespace FD2TestUtility.Services
             var socket = getSocket();
             if (socket == null || !socket.Connected)
             {
-                var ok = connectSocket(true);
-                if (!ok) return string.Empty;
+                if (!connectSocket(true)) return string.Empty;
                 socket = getSocket();
                 if (socket == null) return string.Empty;
             }
