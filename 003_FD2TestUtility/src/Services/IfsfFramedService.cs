@@ -52,14 +52,14 @@ namespace FD2TestUtility.Services
             // characters gives 0000001A; the type is four hex digits, so type 1 is 0001.
             string byteCount = message.Length.ToString("X8");
             string encType = encryptionType.ToString("X4");
-            string nameAndPW = Utils.MD5(message + getPassphrase());
+            string digest = Utils.MD5(message + getPassphrase());
             string msg = Utils.CharStringToHexString(message);
 
             string hex = byteCount + encType;
             // The digest is computed for every type, but only type 1 places it between the header
             // and the body.
             if (encryptionType == 1)
-                hex += nameAndPW;
+                hex += digest;
             hex += msg;
 
             return Utils.ConvertHexStringToByteArray(hex);
@@ -71,18 +71,18 @@ namespace FD2TestUtility.Services
             try
             {
                 var hexString = Utils.ByteArrayToHexString(message);
-                var messageCount = 0;
+                var previousLength = 0;
                 // Each pass consumes one envelope; the loop ends when nothing is left or a pass
                 // leaves the length unchanged, and a short or malformed tail throws into the empty
                 // catch, so messages already queued are still returned.
-                while (hexString.Length > 0 && messageCount != hexString.Length)
+                while (hexString.Length > 0 && previousLength != hexString.Length)
                 {
-                    messageCount = hexString.Length;
+                    previousLength = hexString.Length;
                     // minimal parse: first 8 hex chars give length N, then header is 12 hex chars + 32 hex if type 1
                     var length = Convert.ToInt32(hexString.Substring(0, 8), 16);
                     var encType = Convert.ToInt16(hexString.Substring(8, 4), 16);
                     int offset = 12; // 8+4 hex chars
-                    if (encType == (short)1)
+                    if (encType == 1)
                         offset += 32; // the checksum string (hex)
 
                     // The length counts bytes, so the body spans twice as many hex characters;
@@ -92,8 +92,7 @@ namespace FD2TestUtility.Services
                     offset += length * 2;
                     hexString = hexString.Substring(offset);
 
-                    var str = Utils.HexStringToCharString(messageData);
-                    queue.Enqueue(str);
+                    queue.Enqueue(Utils.HexStringToCharString(messageData));
                 }
             }
             catch
