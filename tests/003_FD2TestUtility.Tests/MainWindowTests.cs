@@ -1,5 +1,5 @@
 /*
- * One test per job of the POS test tool, each driving the real MainWindow (and its dialogs)
+ * One test per feature of the POS test tool, each driving the real MainWindow (and its dialogs)
  * through its own click handlers against PosPeer on 127.0.0.1 or a socat pty, or against SOLRENIX
  * started in this process.
  */
@@ -15,7 +15,7 @@ using Xunit;
 
 namespace FD2TestUtility.Tests;
 
-public class MainWindowJobTests
+public class MainWindowTests
 {
     private static T C<T>(Window w, string name) where T : Control => w.FindControl<T>(name)!;
 
