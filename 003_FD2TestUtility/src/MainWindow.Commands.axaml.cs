@@ -55,7 +55,7 @@ namespace FD2TestUtility
                     int creditPrice = pccService.BuildCreditPriceForHose(h);
                     int cashPrice = pccService.BuildCashPriceForHose(h);
 
-                    string cf =
+                    string command =
                         "J" +
                         dispenserId.ToString("00", CultureInfo.InvariantCulture) +
                         h.ToString(CultureInfo.InvariantCulture) +
@@ -63,8 +63,8 @@ namespace FD2TestUtility
                         creditPrice.ToString("000000", CultureInfo.InvariantCulture) +
                         cashPrice.ToString("000000", CultureInfo.InvariantCulture);
 
-                    string fdResp = fdService.SendPccLike(cf);
-                    ShowTxRx(cf, fdResp);
+                    string fdResp = fdService.SendPccLike(command);
+                    ShowTxRx(command, fdResp);
                 }
                 return;
             }
@@ -116,7 +116,7 @@ namespace FD2TestUtility
             // send it.
             if (protocol == (int)CommunicationProtocol.FD)
             {
-                string cf =
+                string command =
                     "J" +
                     dispenserId.ToString("00", CultureInfo.InvariantCulture) +
                     hose.ToString(CultureInfo.InvariantCulture) +
@@ -124,8 +124,8 @@ namespace FD2TestUtility
                     creditStr +
                     cashStr;
 
-                string fdResp = fdService.SendPccLike(cf);
-                ShowTxRx(cf, fdResp);
+                string fdResp = fdService.SendPccLike(command);
+                ShowTxRx(command, fdResp);
                 return;
             }
 
