@@ -905,7 +905,7 @@ namespace SOLRENIX.PumpSides
                 return;
             }
 
-            AlteRel.Utils.LogMsg(msg, channel.logfile, ex, spacesbelow, DateTime.Now, true, true, 25, General.version);
+            AlteRel.Utils.LogMsg(msg, channel.logfile, ex, spacesbelow, DateTime.Now, true, true, LogLevel.INFO, General.version);
         }
     }
 }

@@ -144,7 +144,7 @@ namespace SOLRENIX.PumpSides
             {
                 if (channel.logfile != null)
                 {
-                    AlteRel.Utils.LogMsg("NuovoPignone-ExecutePendingCommands", channel.logfile, ex, 0, DateTime.Now, true, true, 25, General.version);
+                    AlteRel.Utils.LogMsg("NuovoPignone-ExecutePendingCommands", channel.logfile, ex, 0, DateTime.Now, true, true, LogLevel.INFO, General.version);
                 }
             }
         }
@@ -168,7 +168,7 @@ namespace SOLRENIX.PumpSides
             {
                 if (channel.logfile != null)
                 {
-                    AlteRel.Utils.LogMsg("NuovoPignone-CheckEndOfTransaction", channel.logfile, ex, 0, DateTime.Now, true, true, 25, General.version);
+                    AlteRel.Utils.LogMsg("NuovoPignone-CheckEndOfTransaction", channel.logfile, ex, 0, DateTime.Now, true, true, LogLevel.INFO, General.version);
                 }
             }
         }
@@ -207,7 +207,7 @@ namespace SOLRENIX.PumpSides
             {
                 if (channel.logfile != null)
                 {
-                    AlteRel.Utils.LogMsg("NuovoPignone-CheckStopStatus", channel.logfile, ex, 0, DateTime.Now, true, true, 25, General.version);
+                    AlteRel.Utils.LogMsg("NuovoPignone-CheckStopStatus", channel.logfile, ex, 0, DateTime.Now, true, true, LogLevel.INFO, General.version);
                 }
             }
         }
@@ -240,7 +240,7 @@ namespace SOLRENIX.PumpSides
             {
                 if (channel.logfile != null)
                 {
-                    AlteRel.Utils.LogMsg("NuovoPignone-CheckDriveAway", channel.logfile, ex, 0, DateTime.Now, true, true, 25, General.version);
+                    AlteRel.Utils.LogMsg("NuovoPignone-CheckDriveAway", channel.logfile, ex, 0, DateTime.Now, true, true, LogLevel.INFO, General.version);
                 }
             }
         }
@@ -260,7 +260,7 @@ namespace SOLRENIX.PumpSides
             {
                 if (channel.logfile != null)
                 {
-                    AlteRel.Utils.LogMsg("NuovoPignone-CheckAuthStatus", channel.logfile, ex, 0, DateTime.Now, true, true, 25, General.version);
+                    AlteRel.Utils.LogMsg("NuovoPignone-CheckAuthStatus", channel.logfile, ex, 0, DateTime.Now, true, true, LogLevel.INFO, General.version);
                 }
             }
         }
@@ -292,7 +292,7 @@ namespace SOLRENIX.PumpSides
             {
                 if (channel.logfile != null)
                 {
-                    AlteRel.Utils.LogMsg("NuovoPignone-SendPrices", channel.logfile, ex, 0, DateTime.Now, true, true, 25, General.version);
+                    AlteRel.Utils.LogMsg("NuovoPignone-SendPrices", channel.logfile, ex, 0, DateTime.Now, true, true, LogLevel.INFO, General.version);
                 }
             }
         }
@@ -314,7 +314,7 @@ namespace SOLRENIX.PumpSides
             {
                 if (channel.logfile != null)
                 {
-                    AlteRel.Utils.LogMsg("NuovoPignone-GetTotals", channel.logfile, ex, 0, DateTime.Now, true, true, 25, General.version);
+                    AlteRel.Utils.LogMsg("NuovoPignone-GetTotals", channel.logfile, ex, 0, DateTime.Now, true, true, LogLevel.INFO, General.version);
                 }
             }
         }

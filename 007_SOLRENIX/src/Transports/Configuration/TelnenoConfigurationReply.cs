@@ -22,13 +22,13 @@ internal static class TelnenoConfigurationReply
 
 		if (reply == HongYangNonEncryptedAck)
 		{
-			mode = 6;
+			mode = (byte)TelnenoMode.NonEncrypted;
 			return true;
 		}
 
 		if (reply == HongYangEncrypted2Ack)
 		{
-			mode = 38;
+			mode = (byte)TelnenoMode.Encrypted2;
 			return true;
 		}
 
