@@ -81,7 +81,7 @@ namespace SOLRENIX.POSProtocolHandlers
                                 returnText = HandleMHL(cleanedMessage);
                                 break;
                             case "12":
-                                returnText = SetorGetPriceChangeDelay(cleanedMessage);
+                                returnText = SetOrGetPriceChangeDelay(cleanedMessage);
                                 break;
                             case "03":
                                 returnText = HandleCustomerActionStatus(cleanedMessage);
@@ -226,7 +226,7 @@ namespace SOLRENIX.POSProtocolHandlers
                         
                         // Hundredths become currency units: "01250" gives 12.50 and "00000" gives
                         // 0.
-                        decimal? preset = ((decimal)AlteRel.Utils.ParseInt(cleanedMessage.Substring(8, 5))) / 100.0M;
+                        decimal? preset = AlteRel.Utils.ParseInt(cleanedMessage.Substring(8, 5)) / 100.0M;
 
                         // A non-zero preset below 0.10 is refused, for example "00005" giving
                         // 0.05. A zero preset passes on to Authorize.
@@ -330,7 +330,7 @@ namespace SOLRENIX.POSProtocolHandlers
                             return returnText;
                         }
 
-                        amount = ((decimal)AlteRel.Utils.ParseInt(cleanedMessage.Substring(5, 4))) * (decimal)Math.Pow(10, (double)pricedecimalplaces);
+                        amount = AlteRel.Utils.ParseInt(cleanedMessage.Substring(5, 4)) * (decimal)Math.Pow(10, (double)pricedecimalplaces);
 
                         MOPType mopTypeDiscount = MOPType.Credit;
 
@@ -365,8 +365,8 @@ namespace SOLRENIX.POSProtocolHandlers
                             return returnText;
                         }
 
-                        amount = ((decimal)AlteRel.Utils.ParseInt(cleanedMessage.Substring(5, 4))) * (decimal)Math.Pow(10, (double)pricedecimalplaces2);
-                        decimal volume = ((decimal)AlteRel.Utils.ParseInt(cleanedMessage.Substring(9, 5))) * (decimal)Math.Pow(10, 2);
+                        amount = AlteRel.Utils.ParseInt(cleanedMessage.Substring(5, 4)) * (decimal)Math.Pow(10, (double)pricedecimalplaces2);
+                        decimal volume = AlteRel.Utils.ParseInt(cleanedMessage.Substring(9, 5)) * (decimal)Math.Pow(10, 2);
 
                         MOPType mopType2 = MOPType.Credit;
 
@@ -467,7 +467,7 @@ namespace SOLRENIX.POSProtocolHandlers
                             // The price is four digits at 7-10 read with three decimals, so "2599"
                             // becomes 2.599. level is still 0 here, because only the 'F' branch
                             // assigns it.
-                            price = (decimal)AlteRel.Utils.ParseInt(cleanedMessage.Substring(7, 4)) / (decimal)Math.Pow(10, (double)priceSetDecimalPlaces);
+                            price = AlteRel.Utils.ParseInt(cleanedMessage.Substring(7, 4)) / (decimal)Math.Pow(10, (double)priceSetDecimalPlaces);
                             if (Program.GDM != null && Program.GDM.SetPrice(fuelGrade, price, mopid, level))
                             {
                                 returnText = Convert.ToString(Convert.ToChar(6));
@@ -522,15 +522,15 @@ namespace SOLRENIX.POSProtocolHandlers
                                 returnText += Program.GDM.GetDispensedProduct(dispenserid);
                                 returnText += Program.GDM.GetDispenserMop(dispenserid);
 
-                                int amountScaled = (int)(Program.GDM.GetSaleVolume(dispenserid) * (decimal)Math.Pow(10, 3));
-                                returnText += amountScaled.ToString("00000000");
+                                int scaled = (int)(Program.GDM.GetSaleVolume(dispenserid) * (decimal)Math.Pow(10, 3));
+                                returnText += scaled.ToString("00000000");
 
-                                amountScaled = (int)(Program.GDM.GetSaleAmount(dispenserid) * (decimal)Math.Pow(10, 3));
-                                returnText += amountScaled.ToString("00000000");
+                                scaled = (int)(Program.GDM.GetSaleAmount(dispenserid) * (decimal)Math.Pow(10, 3));
+                                returnText += scaled.ToString("00000000");
                                 returnText += "0"; //Sale Type
 
-                                amountScaled = (int)(Program.GDM.GetSalePrice(dispenserid) * (decimal)Math.Pow(10, 3));
-                                returnText += amountScaled.ToString("0000");
+                                scaled = (int)(Program.GDM.GetSalePrice(dispenserid) * (decimal)Math.Pow(10, 3));
+                                returnText += scaled.ToString("0000");
                                 returnText += "0"; //Price Tier
                             }
                             else
@@ -539,8 +539,8 @@ namespace SOLRENIX.POSProtocolHandlers
                                 // fields, followed by the amount as eight digits and six zeros.
                                 returnText += "0000000000";
 
-                                int amountScaled = (int)(Program.GDM.GetSaleAmount(dispenserid) * (decimal)Math.Pow(10, 3));
-                                returnText += amountScaled.ToString("00000000");
+                                int scaled = (int)(Program.GDM.GetSaleAmount(dispenserid) * (decimal)Math.Pow(10, 3));
+                                returnText += scaled.ToString("00000000");
                                 returnText += "000000"; //Sale Type & Price Tier
                             }
                         }
@@ -559,47 +559,47 @@ namespace SOLRENIX.POSProtocolHandlers
                         int key = AlteRel.Utils.ParseInt(cleanedMessage.Substring(4, 1));
 
                         returnText = cleanedMessage;
-                        Dispenser disp2 = Program.GDM.getDispenser(dispenserid);
+                        Dispenser totalsDispenser = Program.GDM.getDispenser(dispenserid);
 
-                        if (disp2 != null)
+                        if (totalsDispenser != null)
                         {
-                            DispenserHose hose2 = disp2.getHoseByAssignedFuelGrade(fuelGrade);
+                            DispenserHose gradeHose = totalsDispenser.getHoseByAssignedFuelGrade(fuelGrade);
 
-                            if(hose2 == null)
+                            if(gradeHose == null)
                             {
                                 returnText = Convert.ToString(Convert.ToChar(21));
                                 return returnText;
                             }
 
-                            decimal scalinga = hose2.volumeTotal;
-                            decimal scalingb = hose2.cashTotal + hose2.creditTotal;
+                            decimal volumeTotal = gradeHose.volumeTotal;
+                            decimal amountTotal = gradeHose.cashTotal + gradeHose.creditTotal;
 
                             // Key 0 sums the cash and credit totals, 1 takes cash only and 2 takes
                             // credit only; any other key keeps the summed default.
                             switch (key)
                             {
                                 case 0:
-                                    scalingb = hose2.cashTotal + hose2.creditTotal;
+                                    amountTotal = gradeHose.cashTotal + gradeHose.creditTotal;
                                     break;
                                 case 1:
-                                    scalingb = hose2.cashTotal;
+                                    amountTotal = gradeHose.cashTotal;
                                     break;
                                 case 2:
-                                    scalingb = hose2.creditTotal;
+                                    amountTotal = gradeHose.creditTotal;
                                     break;
                             }
 
-                            decimal scalingPrice = hose2.cashPrice;
+                            decimal scalingPrice = gradeHose.cashPrice;
 
                             // Key 2 reports the credit price; key 0, key 1 and any other key
                             // report the cash price.
                             switch (key)
                             {
                                 case 1:
-                                    scalingPrice = hose2.cashPrice;
+                                    scalingPrice = gradeHose.cashPrice;
                                     break;
                                 case 2:
-                                    scalingPrice = hose2.creditPrice;
+                                    scalingPrice = gradeHose.creditPrice;
                                     break;
                             }
 
@@ -607,10 +607,10 @@ namespace SOLRENIX.POSProtocolHandlers
                             // unset) and rounded. For example, volume 1234.5678 with 3 places
                             // becomes 1234568, sent as "0001234568". The single "0" between amount
                             // and price is a fixed field.
-                            returnText += ScalePer(scalinga, disp2.volumeDecimalPlaces ?? 3).ToString("0000000000");
-                            returnText += ScalePer(scalingb, disp2.amountDecimalPlaces ?? 2).ToString("0000000000");
+                            returnText += ScalePer(volumeTotal, totalsDispenser.volumeDecimalPlaces ?? 3).ToString("0000000000");
+                            returnText += ScalePer(amountTotal, totalsDispenser.amountDecimalPlaces ?? 2).ToString("0000000000");
                             returnText += "0";
-                            returnText += ScalePer(scalingPrice, disp2.priceDecimalPlaces ?? 3).ToString("0000");
+                            returnText += ScalePer(scalingPrice, totalsDispenser.priceDecimalPlaces ?? 3).ToString("0000");
                         }
 
                         break;
@@ -899,15 +899,15 @@ namespace SOLRENIX.POSProtocolHandlers
                          * multi-hose (1-2)
                          */
 
-                        int mop = ((int)message[6]) - 48;
+                        int mop = message[6] - 48;
                         // Each option is one character turned into a digit by subtracting 48, the
                         // code of '0'. So '3' gives 3, and any non-digit falls outside every range
                         // below.
-                        int all = ((int)message[7]) - 48;
-                        int cash = ((int)message[8]) - 48;
-                        int radio = ((int)message[9]) - 48;
-                        int speaker = ((int)message[10]) - 48;
-                        int multiHose = ((int)message[11]) - 48;
+                        int all = message[7] - 48;
+                        int cash = message[8] - 48;
+                        int radio = message[9] - 48;
+                        int speaker = message[10] - 48;
+                        int multiHose = message[11] - 48;
                         
                         // One out-of-range option rejects the whole request with "@082" before the
                         // manager is called.
@@ -935,8 +935,7 @@ namespace SOLRENIX.POSProtocolHandlers
                         {
                             try
                             {
-                                int amt = AlteRel.Utils.ParseInt(message.Substring(pos, 4));
-                                amount[amounts] = amt;
+                                amount[amounts] = AlteRel.Utils.ParseInt(message.Substring(pos, 4));
                             }
                             catch (Exception ex)
                             {
@@ -1120,7 +1119,7 @@ namespace SOLRENIX.POSProtocolHandlers
             }
         }
 
-        private static string SetorGetPriceChangeDelay(string message)
+        private static string SetOrGetPriceChangeDelay(string message)
         {
             try
             {
@@ -1166,10 +1165,9 @@ namespace SOLRENIX.POSProtocolHandlers
                         {
                             for (int i = 0; i < 16; i++)
                             {
-                                int _tempDispId = i + 1;
-                                Dispenser tempDispenser = Program.GDM.getDispenser(_tempDispId);
-                                if (tempDispenser != null)
-                                    tempDispenser.isPriceDelayEnabled = setEnablePriceChangeDelay;
+                                Dispenser disp = Program.GDM.getDispenser(i + 1);
+                                if (disp != null)
+                                    disp.isPriceDelayEnabled = setEnablePriceChangeDelay;
                             }
                         }
                         else
@@ -1190,12 +1188,12 @@ namespace SOLRENIX.POSProtocolHandlers
                         {
                             for (int i = 0; i < 16; i++)
                             {
-                                bool _tmpDispEnabled = false;
+                                bool delayEnabled = false;
                                 Dispenser disp = Program.GDM.getDispenser(i + 1);
                                 if (disp != null && disp.isPriceDelayEnabled)
-                                    _tmpDispEnabled = true;
+                                    delayEnabled = true;
 
-                                if (_tmpDispEnabled)
+                                if (delayEnabled)
                                 {
                                     retVal += "1";
                                 }
@@ -1214,12 +1212,12 @@ namespace SOLRENIX.POSProtocolHandlers
                         }
                         else
                         {
-                            bool _tmpDispEnabled = false;
+                            bool delayEnabled = false;
                             Dispenser disp = Program.GDM.getDispenser(dispid);
                             if (disp != null && disp.isPriceDelayEnabled)
-                                _tmpDispEnabled = true;
+                                delayEnabled = true;
 
-                            if (_tmpDispEnabled)
+                            if (delayEnabled)
                             {
                                 retVal += "1";
                             }
@@ -1271,11 +1269,10 @@ namespace SOLRENIX.POSProtocolHandlers
                     if(Program.GDM != null)
                     {
                         int dispid = AlteRel.Utils.ParseInt(message.Substring(4, 2));
-                        _ = message[6];
-                        int moptemp = ((int)message[7]) - 48;
+                        int mopDigit = message[7] - 48;
                         MOPType mop = MOPType.Cash;
 
-                        if (moptemp != 1)
+                        if (mopDigit != 1)
                         {
                             mop = MOPType.Credit;
                         }
