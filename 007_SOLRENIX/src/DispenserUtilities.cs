@@ -56,13 +56,11 @@ namespace SOLRENIX
 
         public static int getTargetChannelId(int dispenserId)//target the correct channel object based on the requested dispenser id
         {
-            var channelId = (dispenserId - 1) / 16 + 1;
-            return channelId;
+            return (dispenserId - 1) / 16 + 1;
         }
         public static int getChannelDispenserId(int dispenserId) //target the correct dispenser id based on the requested dispenser id
         {
-            var channelDispenserId = (dispenserId - 1) % 16 + 1;
-            return channelDispenserId;
+            return (dispenserId - 1) % 16 + 1;
         }
 
         public static Dispenser getDispenser(List<DispenserChannel> channels, int dispenserId) //Получает диспенсер
@@ -77,8 +75,7 @@ namespace SOLRENIX
                     var target = channels.Find(dc => dc.channelId == targetchannel); //find the channel object based on the channel id
                     if (target != null) //if the channel object is found  try to find the dispenser object based on the dispenser id
                     {
-                        var targetdispenser = target.dispensers.Find(d => d.dispenserId == channelDispenserId); //find the dispenser object based on the dispenser id
-                        return targetdispenser;
+                        return target.dispensers.Find(d => d.dispenserId == channelDispenserId); //find the dispenser object based on the dispenser id
                     }
                 }
 

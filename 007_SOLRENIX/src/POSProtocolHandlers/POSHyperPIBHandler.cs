@@ -50,7 +50,7 @@ namespace SOLRENIX.POSProtocolHandlers
                     case 'E': response = HandlePumpStopDeauthorize(core); break;  // Pump Stop/Deauthorize
                     
                     // 2. Grade Mapping and Blending
-                    case 'e': response = HandleBlendRatiosGrades69(core); break;  // Read/Write Blend Ratios (Grades 6-9)
+                    case 'e': response = HandleBlendRatiosGrades6To9(core); break;  // Read/Write Blend Ratios (Grades 6-9)
                     case 'F': response = HandleGradeMapping(core); break;        // Read All Grade Mappings
                     case 'f': response = HandlePreCutOff(core); break;          // Read/Write Pre-Cutoff Volume
                     
@@ -353,7 +353,7 @@ namespace SOLRENIX.POSProtocolHandlers
             catch { return Nak.ToString(); }
         }
 
-        private static string HandleBlendRatiosGrades69(string message)
+        private static string HandleBlendRatiosGrades6To9(string message)
         {
             if (Program.GDM == null) return Nak.ToString();
             try

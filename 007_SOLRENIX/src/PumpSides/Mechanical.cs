@@ -608,18 +608,18 @@ namespace SOLRENIX.PumpSides
 
                         actionsPerformed = true;
                         //send prices to dispenser
-                        decimal price_f;
+                        decimal price;
                         if (d.SaleMOP == MOPType.Cash)
                         {
-                            price_f = dh.cashPrice;
+                            price = dh.cashPrice;
                         }
                         else
                         {
-                            price_f = dh.creditPrice;
+                            price = dh.creditPrice;
                         }
 
                         bool isHybrid = d.MechanicalVersion[0] == HYBRID_MULTI_PUMP_BOARD_TEST;
-                        string message = BuildPriceRequest(dh.hoseId, price_f, isHybrid);
+                        string message = BuildPriceRequest(dh.hoseId, price, isHybrid);
 
                         string status = sendMessage(message, out bool pricesAck, out string cmd, d);
                         if (!pricesAck)
@@ -674,8 +674,7 @@ namespace SOLRENIX.PumpSides
 
                         // The reply holds the credit total in hundredths at positions 2-11 and the
                         // volume total in thousandths at positions 12-21.
-                        string t_message = "T" + dh.hoseId.ToString();
-                        string status = sendMessage(t_message, out bool totalsAck, out string cmd, d);
+                        string status = sendMessage("T" + dh.hoseId.ToString(), out bool totalsAck, out string cmd, d);
                         if (!totalsAck)
                         {
                             WriteLog("Mechanical - Get Totals failed");
@@ -884,8 +883,7 @@ namespace SOLRENIX.PumpSides
             }
             // Two's-complement checksum: adding it to the byte sum gives 0 modulo 256. For
             // example, a sum of 0x1A3 gives 0x5D.
-            uint checksum = (0x100 - sum) & 0xFF;
-            return checksum;
+            return (0x100 - sum) & 0xFF;
         }
 
         private static List<byte> GetCommandAsBytes(string command)
