@@ -13,7 +13,7 @@ namespace SOLRENIX.Tests;
 public class JobTests
 {
     [Fact]
-    public void Job1_StartsFromConfigPollsEveryPositionAndStopsOnCtrlC()
+    public void StartsFromConfigPollsEveryPositionAndStopsOnCtrlC()
     {
         var board = new Board(0, new[] { 1, 2 });
         int guiPort = Controller.FreePort();
@@ -40,7 +40,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job2_MechanicalReadsTheBoardCarriesCommandsAndFollowsASale()
+    public void MechanicalReadsTheBoardCarriesCommandsAndFollowsASale()
     {
         var board = new Board(0, new[] { 1 });
         board.Pumps[1].AmountTotals[1] = 1234.56m;
@@ -92,7 +92,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job3_NuovoPignoneSideRunsItsLoopOnItsChannel()
+    public void NuovoPignoneSideRunsItsLoopOnItsChannel()
     {
         var board = new Board(0, new[] { 1 });
         using (new Controller(Controller.Channel(1, "NuovoPignone", board.Port, 1, 2)))
@@ -107,7 +107,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job4_GuiPortAnswersBothRequestsFromTheLiveStates()
+    public void GuiPortAnswersBothRequestsFromTheLiveStates()
     {
         var board = new Board(0, new[] { 1, 2 });
         var board2 = new Board(0, new[] { 1 });

@@ -74,7 +74,7 @@ public class PosChannelTests
     }
 
     [Fact]
-    public void Job1_Pam5000DrivesThePumpsThrough010Envelopes()
+    public void Pam5000DrivesThePumpsThrough010Envelopes()
     {
         var board = new Board(0, new[] { 1, 2 });
         board.Pumps[1].AmountTotals[1] = 1234.56m;
@@ -136,7 +136,7 @@ public class PosChannelTests
     }
 
     [Fact]
-    public void Job2_WayneHyperPibPricesStatusSaleTotalsAndControl()
+    public void WayneHyperPibPricesStatusSaleTotalsAndControl()
     {
         var board = new Board(0, new[] { 1, 3 });
         board.Pumps[1].AmountTotals[1] = 1234.56m;
@@ -167,7 +167,7 @@ public class PosChannelTests
     }
 
     [Fact]
-    public void Job3_PccAnswersEvery003Request()
+    public void PccAnswersEvery003Request()
     {
         var board = new Board(0, new[] { 1 });
         board.Pumps[1].AmountTotals[1] = 1234.56m;
@@ -267,7 +267,7 @@ public class PosChannelTests
     }
 
     [Fact]
-    public void Job4_SerialPosLinkCarriesTheSameFrames()
+    public void SerialPosLinkCarriesTheSameFrames()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
         var socat = Process.Start("socat", $"pty,raw,echo=0,link={dir}/pos pty,raw,echo=0,link={dir}/till");
