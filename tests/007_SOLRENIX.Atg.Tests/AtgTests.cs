@@ -78,7 +78,7 @@ public class AtgTests : IClassFixture<Site>
     public AtgTests(Site site) => this.site = site;
 
     [Fact]
-    public void Job1_TcpConsoleIsReadIntoTheTanksAndAskedAgainAfterItsLinkDrops()
+    public void TcpConsoleIsReadIntoTheTanksAndAskedAgainAfterItsLinkDrops()
     {
         // CSLD is the last request of a pass: once it is read, every report of the pass is in.
         Controller.Until(() => Program.ATGs.Count == 2 && site.Tank(0, 2).clsdresult != null, 180000);
@@ -100,7 +100,7 @@ public class AtgTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void Job2_SerialConsoleIsReadIntoTheTanks()
+    public void SerialConsoleIsReadIntoTheTanks()
     {
         Controller.Until(() => Program.ATGs.Count == 2 && site.Tank(1, 3).clsdresult != null, 180000);
         ATGTank tank = site.Tank(1, 3);
@@ -112,7 +112,7 @@ public class AtgTests : IClassFixture<Site>
     }
 
     [Fact]
-    public void Job3_TheBridgeReadsTheTankReportAndItsStatus()
+    public void TheBridgeReadsTheTankReportAndItsStatus()
     {
         Controller.Until(() => Program.ATGs.Count == 2 && Program.ATGs.All(a => a.tanks.All(t => t.lastpoll != null)), 60000);
         Assert.Equal("Status=READY\r\nTanks=3\r\n", site.Fd.TankMonitorReportStatus);

@@ -75,7 +75,7 @@ public sealed class ReaderSite : IDisposable
 }
 
 /// <summary>
-/// The four jobs of the card readers, each through SOLRENIX's own Main with the payment terminal
+/// The four card-reader flows, each through SOLRENIX's own Main with the payment terminal
 /// stand-in and the FD reader verbs, then split frames, barcodes, a terminal that closes and the verbs' error paths.
 /// </summary>
 public class ReaderTests : IClassFixture<ReaderSite>
@@ -85,7 +85,7 @@ public class ReaderTests : IClassFixture<ReaderSite>
     public ReaderTests(ReaderSite site) => this.site = site;
 
     [Fact]
-    public void Job1_TerminalConnectsOverTlsAndCompletesStartUpWithPromptsAndEmvData()
+    public void TerminalConnectsOverTlsAndCompletesStartUpWithPromptsAndEmvData()
     {
         Terminal t = site.Terminal;
         foreach (string step in new[] { "EFTGetSupportedTerminalIDCommand", "GetDeviceManufacturerCommand", "DeleteAllPromptsCommand",
@@ -109,7 +109,7 @@ public class ReaderTests : IClassFixture<ReaderSite>
     }
 
     [Fact]
-    public void Job2_SwipeKeysAndPinReachTheirQueuesAndTheFdVerbsReadAndClearThem()
+    public void SwipeKeysAndPinReachTheirQueuesAndTheFdVerbsReadAndClearThem()
     {
         int pins = site.Count("PinBlockEntryCount");
         TextWriter console = Console.Out;
@@ -146,7 +146,7 @@ public class ReaderTests : IClassFixture<ReaderSite>
     }
 
     [Fact]
-    public void Job3_DisplayKeyEntryPrintAndBeepFromThePosReachTheTerminal()
+    public void DisplayKeyEntryPrintAndBeepFromThePosReachTheTerminal()
     {
         site.Fd.DisplayData = "ReaderPosition=1\nData=Lift nozzle";
         XElement prompt = site.WaitForCommand("SetPromptDetailsCommand", c => c.Elements().Any(p => (string)p.Attribute("Template") == "Lift nozzle"));
@@ -174,7 +174,7 @@ public class ReaderTests : IClassFixture<ReaderSite>
     }
 
     [Fact]
-    public void Job4_ChipFlowAtrApplicationOnlineRequestAndResultEachReachTheirQueue()
+    public void ChipFlowAtrApplicationOnlineRequestAndResultEachReachTheirQueue()
     {
         int selected = site.Count("EMVAppSelectedCount"), online = site.Count("EMVOnlineApprRequestCount"), results = site.Count("EMVTransactionResultCount");
         site.Terminal.InsertChip("3B6800000073C84013009000");
