@@ -97,7 +97,7 @@ public class ReaderTests : IClassFixture<ReaderSite>
         Assert.Equal("VISA CREDIT", (string)t.Commands("DownloadApplicationCommand").Single().Attribute("Name"));
         Assert.Contains(t.Commands("DisplayPromptCommand"), c => (string)c.Attribute("PromptID") == "1");
         Reader r = Program.GRM.GetReader(1);
-        Assert.True(r.EMVVPublicKeys.Single().DataSent && r.EMVAPPPApplications.Single().DataSent);
+        Assert.True(r.EMVPublicKeys.Single().DataSent && r.EMVApplications.Single().DataSent);
 
         string info = site.Fd.ReaderInformation("1");
         Assert.Contains("Exists=1\r\nLoggedOn=1\r\n", info);

@@ -59,11 +59,11 @@ namespace SOLRENIX.Models
 		public bool DEBUG_CARD_OPEN_CHECK { get; set; } = true; //Flag to indicate if debug card open checks are enabled
 		public bool DEBUG_CHIP_DEACTIVATE_CHECK { get; set; } = true; //Flag to indicate if debug chip deactivate checks are enabled
 
-		public bool EMVAPPP_Required { get; set; } = false; // Flag to indicate if EMV application is required
+		public bool EMVApplicationsRequired { get; set; } = false; // Flag to indicate if EMV application is required
 
-		public List<EMVApplications> EMVAPPPApplications { get; set; } = new List<EMVApplications>();// List of available EMV applications
+		public List<EMVApplications> EMVApplications { get; set; } = new List<EMVApplications>();// List of available EMV applications
 
-		public List<Readers.EMVPublicKeys> EMVVPublicKeys { get; set; } = new List<Readers.EMVPublicKeys>(); // List of EMV public keys
+		public List<Readers.EMVPublicKeys> EMVPublicKeys { get; set; } = new List<Readers.EMVPublicKeys>(); // List of EMV public keys
 		public List<Readers.RemoteAIDFilter> RemoteAIDFilter { get; set; } = new List<Readers.RemoteAIDFilter>(); // List of remote AID filters
 
 		public List<Readers.SupportedKeyHierarchies> hierarchies { get; set; } = new List<Readers.SupportedKeyHierarchies>(); // List of supported keys
@@ -72,7 +72,7 @@ namespace SOLRENIX.Models
 		public bool BootMessageSent { get; set; } = false; // Flag to indicate if the boot message has been sent to the POS system
 		public bool BootMessagePrep { get; set; } = false; // Flag to indicate if the boot message has been prepared
 		public bool GetHierarchies { get; set; } = true; // Flag to indicate if supported hierarchies and keys has been retrieved
-		public bool StartupPropmtCheck { get; set; } = true; // Flag to indicate if the startup prompts have been retrieved
+		public bool StartupPromptCheck { get; set; } = true; // Flag to indicate if the startup prompts have been retrieved
 		public bool PendingRemoveCard { get; set; } = false; // Flag to indicate if the reader is waiting for the card to be removed
 		public bool EMVCOMPLETE { get; set; } = false; // Flag to indicate if the reader has completed the EMV process
 		public bool AppsCleared { get; set; } = false; // Flag to indicate if the applications have been cleared

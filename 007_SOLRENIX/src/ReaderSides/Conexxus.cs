@@ -955,7 +955,7 @@ namespace SOLRENIX.ReaderSides
 
                                                                     if (rOpStat.OperationalState == "EmvApplicationNotLoaded")
                                                                     {
-                                                                        rOpStat.EMVAPPP_Required = true;
+                                                                        rOpStat.EMVApplicationsRequired = true;
                                                                         reader.EMV_Pending = true;
                                                                     }
                                                                 }
@@ -1943,7 +1943,7 @@ namespace SOLRENIX.ReaderSides
                                                                         else if (node3.Name == "GetPromptListResponse")
                                                                         {
                                                                             reader.waitOnResponse = false;
-                                                                            rDevice.StartupPropmtCheck = false;
+                                                                            rDevice.StartupPromptCheck = false;
 
                                                                             foreach (XmlNode node4 in node3.ChildNodes!)
                                                                             {
@@ -2219,7 +2219,7 @@ namespace SOLRENIX.ReaderSides
                                                                                     if (node3.Attributes!["SequenceNumber"] != null)
                                                                                     {
                                                                                         rxsq = Convert.ToInt16(node3.Attributes["SequenceNumber"]!.Value);
-                                                                                        var key = rDevice.EMVVPublicKeys.Find(e => e.sequence == rxsq);
+                                                                                        var key = rDevice.EMVPublicKeys.Find(e => e.sequence == rxsq);
 
                                                                                         if (node3.Attributes["Success"]!.Value == "true")
                                                                                         {
@@ -2233,11 +2233,11 @@ namespace SOLRENIX.ReaderSides
                                                                                     if (node3.Attributes!["SequenceNumber"] != null)
                                                                                     {
                                                                                         rxsq = Convert.ToInt16(node3.Attributes["SequenceNumber"]!.Value);
-                                                                                        var key = rDevice.EMVAPPPApplications.Find(e => e.sequence == rxsq);
+                                                                                        var app = rDevice.EMVApplications.Find(e => e.sequence == rxsq);
 
                                                                                         if (node3.Attributes["Success"]!.Value == "true")
                                                                                         {
-                                                                                            key!.DataSent = true;
+                                                                                            app!.DataSent = true;
                                                                                         }
                                                                                     }
                                                                                     break;
@@ -2538,7 +2538,7 @@ namespace SOLRENIX.ReaderSides
                 {
                     foreach (var lr in reader.logicalReaders!)
                     {
-                        if (lr.StartupPropmtCheck == true)
+                        if (lr.StartupPromptCheck == true)
                         {
                             Thread.Sleep(200);
                             r.waitOnResponse = true;
@@ -2889,7 +2889,7 @@ namespace SOLRENIX.ReaderSides
                 {
                     foreach (var lr in reader.logicalReaders!)
                     {
-                        foreach (var vk in lr.EMVVPublicKeys)
+                        foreach (var vk in lr.EMVPublicKeys)
                         {
                             if (vk.DataSent == false && vk.waitForResponse == false)
                             {
@@ -2899,7 +2899,7 @@ namespace SOLRENIX.ReaderSides
                                 var lrpropki = r.logicalReaders!.Find(f => f.readerId == lr.readerId)!;
 
                                 //sometimes blank entries are created in this list for each cycle thru.  Might just step thru them, they should be null, so flag in the search if found and not null
-                                var pke = lrpropki.EMVVPublicKeys.Find(ef => ef.Rid == vk.Rid)!;
+                                var pke = lrpropki.EMVPublicKeys.Find(ef => ef.Rid == vk.Rid)!;
 
                                 List<object> keydetails = new();
                                 foreach (var nextvk in pke.Keys)
@@ -2933,7 +2933,7 @@ namespace SOLRENIX.ReaderSides
                 {
                     foreach (var lr in reader.logicalReaders!)
                     {
-                        foreach (var apl in lr.EMVAPPPApplications)
+                        foreach (var apl in lr.EMVApplications)
                         {
                             if (apl.DataSent == false && apl.waitForResponse == false)
                             {
@@ -2941,7 +2941,7 @@ namespace SOLRENIX.ReaderSides
                                 r.s.Increase();
 
                                 var lrpropa = r.logicalReaders.Find(f => f.readerId == lr.readerId)!;
-                                var apx = lrpropa.EMVAPPPApplications.Find(ef => ef.ID == apl.ID)!;
+                                var apx = lrpropa.EMVApplications.Find(ef => ef.ID == apl.ID)!;
 
                                 var tmpx = new
                                 {
@@ -3010,7 +3010,7 @@ namespace SOLRENIX.ReaderSides
                         {
                             if (!lr.EMVCOMPLETE)
                             {
-                                bool found = lr.EMVAPPPApplications.Any(e => e.DataSent == false);
+                                bool found = lr.EMVApplications.Any(e => e.DataSent == false);
                                 if (found)
                                 {
                                     return xmlOut;//returns emptyxml
@@ -3158,7 +3158,7 @@ namespace SOLRENIX.ReaderSides
                             a.Keys.Add(d);
                         }
 
-                        r.EMVVPublicKeys.Add(a);
+                        r.EMVPublicKeys.Add(a);
                     }
 
                     int aidIndex = 1;
@@ -3187,7 +3187,7 @@ namespace SOLRENIX.ReaderSides
 
                         a.ApprovalAmount = reader.presetAmount.ToString().PadLeft(12, '0');
 
-                        r.EMVAPPPApplications.Add(a);
+                        r.EMVApplications.Add(a);
                         aidIndex++;
                     }
 
@@ -3562,10 +3562,10 @@ namespace SOLRENIX.ReaderSides
                                 case GeneralReaderCommand.CommandType.sendemvdata:
                                     {
                                         //this is basically a bypass on the startup build process to process these immediately
-                                        var apps = r.EMVAPPPApplications;
+                                        var apps = r.EMVApplications;
                                         foreach (var app in apps)
                                         {
-                                            var x = r.EMVAPPPApplications.Find(a => a.ID == app.ID);
+                                            var x = r.EMVApplications.Find(a => a.ID == app.ID);
                                             x!.DataSent = false;
                                         }
 
