@@ -622,7 +622,7 @@ public static class ConexxusCommands
     /// Builds the keypad status query. In the message it uses the shared GetStatusCommand name
     /// under EFTKeypadCommand.
     /// </summary>
-    public static string BuildGetKeypadStatusStatusCommand(int terminal, int seq)
+    public static string BuildGetKeypadStatusCommand(int terminal, int seq)
     {
         try {
             var eFTDevice = new {
@@ -700,9 +700,7 @@ public static class ConexxusCommands
                     },
                 }
             };
-            var s = eFTDevice.XMLFromObject();
-
-            return s;
+            return (eFTDevice.XMLFromObject());
         } catch {
             return string.Empty;
         }
@@ -1608,11 +1606,11 @@ public static class ConexxusCommands
         
         // Membership uses the comparer of whatever set the caller passed. There is no try block,
         // so a null reader, filter or set throws straight to the caller.
-        foreach (var AID in r.RemoteAIDFilter) {
-            if (allowedAIDs.Contains(AID.AID)) {
+        foreach (var filter in r.RemoteAIDFilter) {
+            if (allowedAIDs.Contains(filter.AID)) {
                 var appCommand = new {
-                    AID = AID.AID,
-                    SoftkeyLabel = AID.SoftkeyLabel
+                    AID = filter.AID,
+                    SoftkeyLabel = filter.SoftkeyLabel
                 };
                 AIDList.Add(appCommand);
             }

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Security;
 using System.Text;
 
-namespace SOLRENIX
+namespace SOLRENIX.ReaderSides
 {
     /// <summary>
     /// Writes the object trees of the ConexxusCommands builders as XML: the one member of the
