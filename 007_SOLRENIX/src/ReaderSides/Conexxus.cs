@@ -21,7 +21,7 @@ namespace SOLRENIX.ReaderSides
     {
         private const string logfile = "conexxus-reader.log";
         private string EMVpublickeysFile;
-        private string Prompts;
+        private string PromptsFile;
 
         // Retry constants for connection establishment (bind/listen/accept)
         private const int MaxConnectionRetries = 3;
@@ -62,7 +62,7 @@ namespace SOLRENIX.ReaderSides
             this.channel = channel;
             _clientCts = new();
             keeplistening = true;
-            Prompts = Path.Combine(Program.JSON_DIRECTORY_NAME, "prompts.json");
+            PromptsFile = Path.Combine(Program.JSON_DIRECTORY_NAME, "prompts.json");
             EMVpublickeysFile = Path.Combine(Program.JSON_DIRECTORY_NAME, "emvpublickeys.json");
             StartServer(channel.certificateFile);
         }
@@ -858,14 +858,12 @@ namespace SOLRENIX.ReaderSides
                 {
                     int pLen = Convert.ToInt32(HexEncoding.Substring(0, 8), 16);
                     int c = 8;
-                    ASCIIEncoding encoding = new();
-                    string strMessage = string.Empty;
-                    string strMessage2 = HexEncoding.Substring(c, pLen * 2);
+                    string hexPayload = HexEncoding.Substring(c, pLen * 2);
 
                     c = c + pLen * 2;
                     HexEncoding = HexEncoding.Substring(c);
 
-                    string response = Utils.HexStringToCharString(strMessage2);
+                    string response = Utils.HexStringToCharString(hexPayload);
                     Console.WriteLine("MB-> " + MaskSensitiveData(response));
                     messages.Enqueue(response);
                 }
@@ -970,11 +968,11 @@ namespace SOLRENIX.ReaderSides
                                                         {
                                                             if (termId != 0)
                                                             {
-                                                                Reader? rTerMSt = reader.GetReader(termId);
+                                                                Reader? rTermState = reader.GetReader(termId);
 
-                                                                if (rTerMSt != null)
+                                                                if (rTermState != null)
                                                                 {
-                                                                    rTerMSt.TerminalState = node2.Attributes["TerminalState"]!.Value;
+                                                                    rTermState.TerminalState = node2.Attributes["TerminalState"]!.Value;
                                                                 }
                                                             }
                                                         }
@@ -1121,7 +1119,6 @@ namespace SOLRENIX.ReaderSides
                                                                     }
                                                                     else if (node3.Name == "CardPositionChanged")
                                                                     {
-                                                                        var OldPos = rChipCard.EMVPosition;
                                                                         if (node3.Attributes!["CardPosition"] != null)
                                                                         {
                                                                             rChipCard.EMVPosition = node3.Attributes["CardPosition"]!.Value;
@@ -1233,7 +1230,6 @@ namespace SOLRENIX.ReaderSides
                                                                         string reasonCode = "Unknown";
                                                                         EMVTransactionFailReasonEnum failReason = EMVTransactionFailReasonEnum.Unknown;
 
-                                                                        string rslt = "DENIED";
                                                                         if (node3.Attributes!["TransactionCompletionStatus"] != null)
                                                                         {
                                                                             switch (node3.Attributes["TransactionCompletionStatus"]!.Value.ToUpper())
@@ -1633,21 +1629,21 @@ namespace SOLRENIX.ReaderSides
                                                     {
                                                         if (termId != 0)
                                                         {
-                                                            Reader? rKeyPad = reader.GetReader(termId);
+                                                            Reader? rBarcode = reader.GetReader(termId);
 
-                                                            if (rKeyPad != null)
+                                                            if (rBarcode != null)
                                                             {
                                                                 foreach (XmlNode node3 in node2.ChildNodes!)
                                                                 {
                                                                     if (node3.Name == "BarcodeData")
                                                                     {
-                                                                        BarcodeEntry k = new BarcodeEntry();
-                                                                        k.DeviceNumber = rKeyPad.readerId;
-                                                                        if (node3.Attributes!["Barcode"] != null) { k.BarcodeData = node3.Attributes["Barcode"]!.Value; }
-                                                                        if (node3.Attributes!["Symbology"] != null) { k.BarcodeType = GetBarcodeSymbologyEnum(node3.Attributes["Symbology"]!.Value); }
-                                                                        if (k.BarcodeData is not null && k.BarcodeData.Length > 0)
+                                                                        BarcodeEntry barcode = new BarcodeEntry();
+                                                                        barcode.DeviceNumber = rBarcode.readerId;
+                                                                        if (node3.Attributes!["Barcode"] != null) { barcode.BarcodeData = node3.Attributes["Barcode"]!.Value; }
+                                                                        if (node3.Attributes!["Symbology"] != null) { barcode.BarcodeType = GetBarcodeSymbologyEnum(node3.Attributes["Symbology"]!.Value); }
+                                                                        if (barcode.BarcodeData is not null && barcode.BarcodeData.Length > 0)
                                                                         {
-                                                                            Program.GRM.BarcodeEnqueue(k);
+                                                                            Program.GRM.BarcodeEnqueue(barcode);
                                                                         }
                                                                     }
                                                                 }
@@ -1691,7 +1687,6 @@ namespace SOLRENIX.ReaderSides
                                                     {
                                                         //unknown, just ignore for now
                                                         //some messages cannot be mapped to an enum
-                                                        var a = true;
                                                         break;
                                                     }
                                                     #endregion
@@ -2069,7 +2064,6 @@ namespace SOLRENIX.ReaderSides
                                                                         }
                                                                         else
                                                                         {
-                                                                            var bx = true;
                                                                             //unknown, just ignore for now
                                                                         }
                                                                     }
@@ -2081,7 +2075,6 @@ namespace SOLRENIX.ReaderSides
                                                                     {
                                                                         if (node3.Name == "MagStripeData")
                                                                         {
-                                                                            string newdt = node.InnerText;
                                                                         }
                                                                         else if (node3.Name == "GetStatusResponse")
                                                                         {
@@ -2454,7 +2447,6 @@ namespace SOLRENIX.ReaderSides
                                     }
                                 default:
                                     {
-                                        var cx = true;
                                         //unknown, just ignore for now
                                         break;
                                     }
@@ -2800,7 +2792,7 @@ namespace SOLRENIX.ReaderSides
                             Thread.Sleep(200);
                             r.waitOnResponse = true;
                             r.s.Increase();
-                            buf = ConexxusCommands.BuildGetKeypadStatusStatusCommand(lr.readerId, r.s.CurValue);
+                            buf = ConexxusCommands.BuildGetKeypadStatusCommand(lr.readerId, r.s.CurValue);
                             xmlOut.Enqueue(buf);
                         }
                     }
@@ -2904,7 +2896,7 @@ namespace SOLRENIX.ReaderSides
                                 List<object> keydetails = new();
                                 foreach (var nextvk in pke.Keys)
                                 {
-                                    var tmpx = new
+                                    var keyDefinition = new
                                     {
                                         SignAlgorithm = nextvk.SignAlgorithm,
                                         Exponent = nextvk.Exponent,
@@ -2913,7 +2905,7 @@ namespace SOLRENIX.ReaderSides
                                         HashAlgorithm = nextvk.HashAlgorithm,
                                         HashValue = nextvk.HashValue,
                                     };
-                                    keydetails.Add(tmpx);
+                                    keydetails.Add(keyDefinition);
                                 }
 
                                 buf = ConexxusCommands.BuildDownloadApplicationPublicKeysCommand(lr.readerId, r.s.CurValue, keydetails, vk.Rid!);
@@ -2941,9 +2933,9 @@ namespace SOLRENIX.ReaderSides
                                 r.s.Increase();
 
                                 var lrpropa = r.logicalReaders.Find(f => f.readerId == lr.readerId)!;
-                                var apx = lrpropa.EMVApplications.Find(ef => ef.ID == apl.ID)!;
+                                var application = lrpropa.EMVApplications.Find(ef => ef.ID == apl.ID)!;
 
-                                var tmpx = new
+                                var downloadApplication = new
                                 {
                                     Name = apl.Name,
                                     Rid = apl.Rid,
@@ -2965,9 +2957,9 @@ namespace SOLRENIX.ReaderSides
                                     emvIndex = r.s.CurValue
                                 };
 
-                                buf = ConexxusCommands.BuildDownloadApplicationCommand(lr.readerId, r.s.CurValue, tmpx);
-                                apx.sequence = r.s.CurValue;
-                                apx.waitForResponse = true;
+                                buf = ConexxusCommands.BuildDownloadApplicationCommand(lr.readerId, r.s.CurValue, downloadApplication);
+                                application.sequence = r.s.CurValue;
+                                application.waitForResponse = true;
                                 xmlOut.Enqueue(buf);
                             }
                         }
@@ -3126,15 +3118,13 @@ namespace SOLRENIX.ReaderSides
         {
             if (reader.logicalFound == true)
             {
-                List<object> xmlOut = new();
                 string jsonkeyout = string.Empty;
 
                 if (File.Exists(EMVpublickeysFile))
                 {
                     jsonkeyout = File.ReadAllText(EMVpublickeysFile);
                 }
-                var L = reader;
-                foreach (var lr in L.logicalReaders!)
+                foreach (var lr in reader.logicalReaders!)
                 {
                     var json = JObject.Parse(jsonkeyout);
 
@@ -3215,15 +3205,13 @@ namespace SOLRENIX.ReaderSides
         {
             if (reader.logicalFound == true)
             {
-                List<object> xmlOut = new();
                 string jsonkeyout = string.Empty;
 
-                if (File.Exists(Prompts))
+                if (File.Exists(PromptsFile))
                 {
-                    jsonkeyout = File.ReadAllText(Prompts);
+                    jsonkeyout = File.ReadAllText(PromptsFile);
                 }
-                var L = reader;
-                foreach (var lr in L.logicalReaders!)
+                foreach (var lr in reader.logicalReaders!)
                 {
                     var json = JObject.Parse(jsonkeyout);
                     foreach (var preptdPrompt in json["Prompts"]!)
@@ -3253,8 +3241,7 @@ namespace SOLRENIX.ReaderSides
             try
             {
                 string buf = "";
-                var L = reader;
-                foreach (var fx in L.logicalReaders!)
+                foreach (var fx in reader.logicalReaders!)
                 {
                     r = reader.logicalReaders!.Find(f => f.readerId == fx.readerId)!;
 
@@ -3269,10 +3256,8 @@ namespace SOLRENIX.ReaderSides
                             {
                                 case GeneralReaderCommand.CommandType.beepercontrol:
                                     {
-                                        int tot_ms = c.settings.beepCnt;
-                                        int rdn = r.readerId;
                                         reader.s.Increase();
-                                        xmlOut.Enqueue(ConexxusCommands.BuildBeepCommand(rdn, reader.s.CurValue, tot_ms, 500, 1));
+                                        xmlOut.Enqueue(ConexxusCommands.BuildBeepCommand(r.readerId, reader.s.CurValue, c.settings.beepCnt, 500, 1));
                                         break;
                                     }
 
@@ -3332,7 +3317,6 @@ namespace SOLRENIX.ReaderSides
                                             case (int)KeypadEntryType.NumericWithProtection:
                                             case (int)KeypadEntryType.SecureNumeric:
                                                 {
-                                                    bool KeyEntry_echo = c.settings.keyEntry_echo == 1;
                                                     int KeyEntry_securePromptID = c.settings.keyEntry_securePromptID;
                                                     int KeyEntry_spMin = c.settings.keyEntry_spMin;
                                                     int KeyEntry_spMax = c.settings.keyEntry_spMax;
@@ -3358,7 +3342,7 @@ namespace SOLRENIX.ReaderSides
 
                                             case (int)KeypadEntryType.EnableFunctionKeys:  //FunctionKeysCnt
                                                 {
-                                                    var skl = GetFunctionkeys(r);
+                                                    var skl = GetFunctionKeys(r);
                                                     reader.s.Increase();
                                                     xmlOut.Enqueue(ConexxusCommands.BuildEnableFunctionKeysCommand(reader_, reader.s.CurValue, skl, false, (int)TerminalTimeoutSetting.MEDIUM, false));
                                                     break;
@@ -3370,9 +3354,8 @@ namespace SOLRENIX.ReaderSides
 
                                 case GeneralReaderCommand.CommandType.printoutput:
                                     {
-                                        int readerIdx = r.readerId;
                                         var prnOut = c.settings.printBuffer;
-                                        var prnJob = (char)c.settings.printJob;
+                                        var prnJob = c.settings.printJob;
 
                                         r.PrintBody = c.settings.printBuffer;
 
@@ -3445,7 +3428,7 @@ namespace SOLRENIX.ReaderSides
                                                     }
                                                 case SoftKeyAction.ON_USENEW:
                                                     {
-                                                        var SKL = GetFunctionkeys(r);
+                                                        var SKL = GetFunctionKeys(r);
                                                         reader.s.Increase();
                                                         xmlOut.Enqueue(ConexxusCommands.BuildEnableFunctionKeysCommand(r.readerId, reader.s.CurValue, SKL, false, (int)TerminalTimeoutSetting.MEDIUM, false));
                                                         break;
@@ -3493,7 +3476,6 @@ namespace SOLRENIX.ReaderSides
 
                                 case GeneralReaderCommand.CommandType.preloaddisplaymessage:
                                     {
-                                        var a = true;
                                         break;
                                     }
 
@@ -3541,8 +3523,6 @@ namespace SOLRENIX.ReaderSides
                                 case GeneralReaderCommand.CommandType.pinprompt:
                                     {
                                         int PPreaderIdx = r.readerId;
-                                        int PPKeyEntry_type = c.settings.keyEntry_type;
-                                        bool PPKeyEntry_echo = c.settings.keyEntry_echo == 1;
                                         int PPKeyEntry_spMin = c.settings.keyEntry_spMin;
                                         int PPKeyEntry_spMax = c.settings.keyEntry_spMax;
                                         bool PPKeyEntry_Encrypt = c.settings.keyEntry_Encrypt;
@@ -3601,7 +3581,7 @@ namespace SOLRENIX.ReaderSides
         {
         }
 
-        private List<object> GetFunctionkeys(Reader r)
+        private List<object> GetFunctionKeys(Reader r)
         {
             List<object> SKL = new();
             for (int i = 0; i < (r.SoftKeyStrings?.Length ?? 0); i++)
@@ -3744,8 +3724,7 @@ namespace SOLRENIX.ReaderSides
         private char GetSoftKeyMapped(char softKeyID)
         {
             //'0' - '9' translates to 'a' - 'j'.
-            char s = (char)('a' + (softKeyID - '0' - 1));
-            return s;
+            return (char)('a' + (softKeyID - '0' - 1));
         }
     }
 }
