@@ -298,27 +298,27 @@ namespace SOLRENIX.AtgSides
                         int numberOfAlarmHistoryReports = Utils.ParseInt(input.Substring(0, 2));
                         input = input.Substring(2);
 
-                        List<ATGAlarm> alarmHistorys = new List<ATGAlarm>();
+                        List<ATGAlarm> alarms = new List<ATGAlarm>();
                         for (int i = 0; i < numberOfAlarmHistoryReports; i++)
                         {
                             DateTime? testDate = ConvertToDateTime(input.Substring(0, 10));
                             input = input.Substring(10);
 
-                            AlarmTypes getAlarm = (AlarmTypes)Utils.HexStringToInt(input.Substring(0, 4));
+                            AlarmTypes alarmType = (AlarmTypes)Utils.HexStringToInt(input.Substring(0, 4));
                             input = input.Substring(4);
 
                             ATGAlarm alarmHistory = new ATGAlarm();
                             alarmHistory.TankId = tankid;
-                            alarmHistory.alarm = getAlarm;
+                            alarmHistory.alarm = alarmType;
                             alarmHistory.alarmTime = testDate;
-                            alarmHistorys.Add(alarmHistory);
+                            alarms.Add(alarmHistory);
 
                         }
 
                         ATGTank? tank = ATG.getATGTank(tankid);
                         if (tank != null)
                         {
-                            tank.alarms = alarmHistorys;
+                            tank.alarms = alarms;
                         }
                     }
 

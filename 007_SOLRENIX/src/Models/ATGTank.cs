@@ -34,10 +34,10 @@ namespace SOLRENIX.Models
 		public List<ATGLeakTestHistoryReport> leakTestHistoryReports { get; set; }    // Array of leak test history reports		
 
 		[JsonConverter(typeof(StringEnumConverter))]
-		public TankProfiles? profile { get; set; } // Tank profile (e.g., regular, premium)
+		public TankProfiles? profile { get; set; } // Tank profile (e.g., one point, linear)
 
 		[JsonConverter(typeof(StringEnumConverter))]
-		public CLSDResultStatus? clsdresult { get; set; } // Closed Loop Stage Delivery result status (e.g., current, pass, fail)
+		public CLSDResultStatus? clsdresult { get; set; } // Continuous statistical leak detection (CSLD) result status (e.g., current, pass, fail)
 
 		[JsonConverter(typeof(StringEnumConverter))]
 		public TankAlarmStatus? alarmStatus { get; set; }
