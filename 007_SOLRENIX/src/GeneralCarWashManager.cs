@@ -59,8 +59,7 @@ namespace SOLRENIX
             try
             {
                 // Find returns null when no site has this ID; callers treat null as "not found".
-                var carWash = carWashes.Find(c => c.ID == id);
-                return carWash;
+                return carWashes.Find(c => c.ID == id);
             }
             catch
             {

@@ -464,10 +464,10 @@ namespace SOLRENIX.CarWashSides
                 "Number of washes", "Console sales value", "Console void value", "Console tax value",
                 "Console tax-void value", "Coin-box purchase value", "Coin-box overpayment value"
             };
-            foreach (string label2 in totals)
+            foreach (string totalLabel in totals)
             {
                 long value = ParseLong(response.Body.AsSpan(offset, 10));
-                report.AppendLine(label2 + "=" + value.ToString());
+                report.AppendLine(totalLabel + "=" + value.ToString());
                 offset += 10;
             }
             report.AppendLine();
