@@ -30,8 +30,7 @@ public class ReaderDevice
     {
         try
         {
-            var reader = logicalReaders.Find(r => r.readerId == readerId);
-            return reader;
+            return logicalReaders.Find(r => r.readerId == readerId);
         }
         catch (Exception)
         {
