@@ -591,7 +591,7 @@ namespace SOLRENIX.ReaderSides
                 {
                     Utils.LogAndPrintMsg($"Authentication Failed ({clientIPAddress}:{clientPort})", logForClient);
 
-                    // a. Track failures for this IP
+                    // Track failures for this IP
                     lock (ipFailureCount)
                     {
                         if (!ipFailureCount.ContainsKey(clientIPAddress))
@@ -603,7 +603,7 @@ namespace SOLRENIX.ReaderSides
                             ipFailureCount[clientIPAddress]++;
                         }
 
-                        // b. If this IP has failed MaxFailuresBeforeBlock times, block for duration
+                        // If this IP has failed MaxFailuresBeforeBlock times, block for duration
                         if (ipFailureCount[clientIPAddress] >= MaxFailuresBeforeBlock)
                         {
                             tempBlockedIPs[clientIPAddress] = DateTime.Now.AddSeconds(BlockDurationSeconds);
@@ -1175,11 +1175,11 @@ namespace SOLRENIX.ReaderSides
                                                                             }
                                                                         }
 
-                                                                        EMVDataQueueEntry ir = new();
-                                                                        ir.TerminalID = rEmv.readerId;
-                                                                        ir.EMVTags = AppTags;
-                                                                        ir.AtrData = rEmv.EMV_AtrData;
-                                                                        Program.GRM.EMVAppSelectionEnqueue(ir);
+                                                                        EMVDataQueueEntry emvEntry = new();
+                                                                        emvEntry.TerminalID = rEmv.readerId;
+                                                                        emvEntry.EMVTags = AppTags;
+                                                                        emvEntry.AtrData = rEmv.EMV_AtrData;
+                                                                        Program.GRM.EMVAppSelectionEnqueue(emvEntry);
                                                                         reader.s.Increase();
 
                                                                         //bennett software has a function to set amounts, its probably cleaner to use that
@@ -1212,11 +1212,11 @@ namespace SOLRENIX.ReaderSides
                                                                             }
                                                                         }
 
-                                                                        EMVDataQueueEntry ir = new();
-                                                                        ir.TerminalID = rEmv.readerId;
-                                                                        ir.EMVTags = AppTags;
-                                                                        ir.AtrData = rEmv.EMV_AtrData;
-                                                                        Program.GRM.EMVOnlineApprovalRequestEnqueue(ir);
+                                                                        EMVDataQueueEntry emvEntry = new();
+                                                                        emvEntry.TerminalID = rEmv.readerId;
+                                                                        emvEntry.EMVTags = AppTags;
+                                                                        emvEntry.AtrData = rEmv.EMV_AtrData;
+                                                                        Program.GRM.EMVOnlineApprovalRequestEnqueue(emvEntry);
                                                                         try
                                                                         {
                                                                             CommonLogging.ReaderOnlineApproval(rEmv.readerId, rEmv.AskedForPIN);
@@ -1413,14 +1413,14 @@ namespace SOLRENIX.ReaderSides
                                                                             }
                                                                         }
 
-                                                                        EMVDataQueueEntry ir = new();
-                                                                        ir.TerminalID = rEmv.readerId;
-                                                                        ir.EMVTags = tlv;
-                                                                        ir.AtrData = rEmv.EMV_AtrData;
-                                                                        ir.Approval = approval;
-                                                                        ir.FailReason = failReason;
-                                                                        ir.AskedForPIN = rEmv.AskedForPIN;
-                                                                        Program.GRM.EMVTransactionResultEnqueue(ir);
+                                                                        EMVDataQueueEntry emvEntry = new();
+                                                                        emvEntry.TerminalID = rEmv.readerId;
+                                                                        emvEntry.EMVTags = tlv;
+                                                                        emvEntry.AtrData = rEmv.EMV_AtrData;
+                                                                        emvEntry.Approval = approval;
+                                                                        emvEntry.FailReason = failReason;
+                                                                        emvEntry.AskedForPIN = rEmv.AskedForPIN;
+                                                                        Program.GRM.EMVTransactionResultEnqueue(emvEntry);
                                                                         reader.s.Increase();
                                                                         outbox.Enqueue(ConexxusCommands.BuildCloseChipReaderCommand(rEmv.readerId, reader.s.CurValue));
 
