@@ -579,39 +579,39 @@ namespace SOLRENIX.AtgSides
 
                             for (int i = 0; i < numberOfDeliveries; i++)
                             {
-                                int year0 = 2000 + Utils.ParseInt(input.Substring(0, 2));
+                                int startYear = 2000 + Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                int month0 = Utils.ParseInt(input.Substring(0, 2));
+                                int startMonth = Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                int day0 = Utils.ParseInt(input.Substring(0, 2));
+                                int startDay = Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                int hour0 = Utils.ParseInt(input.Substring(0, 2));
+                                int startHour = Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                int minute0 = Utils.ParseInt(input.Substring(0, 2));
+                                int startMinute = Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                DateTime startingTime0 = new DateTime(year0, month0, day0, hour0, minute0, 0);
+                                DateTime deliveryStart = new DateTime(startYear, startMonth, startDay, startHour, startMinute, 0);
 
-                                int year1 = 2000 + Utils.ParseInt(input.Substring(0, 2));
+                                int endYear = 2000 + Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                int month1 = Utils.ParseInt(input.Substring(0, 2));
+                                int endMonth = Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                int day1 = Utils.ParseInt(input.Substring(0, 2));
+                                int endDay = Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                int hour1 = Utils.ParseInt(input.Substring(0, 2));
+                                int endHour = Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                int minute1 = Utils.ParseInt(input.Substring(0, 2));
+                                int endMinute = Utils.ParseInt(input.Substring(0, 2));
                                 input = input.Substring(2);
 
-                                DateTime endingTime0 = new DateTime(year1, month1, day1, hour1, minute1, 0);
+                                DateTime deliveryEnd = new DateTime(endYear, endMonth, endDay, endHour, endMinute, 0);
 
                                 int numberOfVolumeReports = Utils.HexStringToInt(input.Substring(0, 2));
                                 input = input.Substring(2);
@@ -672,8 +672,8 @@ namespace SOLRENIX.AtgSides
 
                                 ATGTankDelivery delivery = new()
                                 {
-                                    startingTime = startingTime0,
-                                    endingTime = endingTime0,
+                                    startingTime = deliveryStart,
+                                    endingTime = deliveryEnd,
                                     TankId = tankid,
                                     ProductCode = productCode,
                                     startingVolume = startingVolume,
