@@ -36,7 +36,7 @@ namespace SOLRENIX
 
         public class Settings
         {
-            public int beepCnt;
+            public int beepDurationMs;
             public string displayString;
             public int keyEntry_type;
             public int keyEntry_echo;

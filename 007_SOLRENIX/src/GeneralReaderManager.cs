@@ -190,7 +190,7 @@ namespace SOLRENIX
                     break;
                 case "BEEPERCONTROL":
                     c = new GeneralReaderCommand(CommandType.beepercontrol);
-                    c.settings.beepCnt = Number(data.GetValueOrDefault("Data", "500"));
+                    c.settings.beepDurationMs = Number(data.GetValueOrDefault("Data", "500"));
                     break;
                 default:
                     throw new ArgumentException("Unknown reader verb " + verb);

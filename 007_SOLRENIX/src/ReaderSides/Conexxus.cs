@@ -286,8 +286,7 @@ namespace SOLRENIX.ReaderSides
             if (client.Client.RemoteEndPoint is IPEndPoint iPEndPoint)
             {
                 clientIPAddress = iPEndPoint.Address.ToString();
-                int portInt = iPEndPoint.Port;
-                clientPort = portInt.ToString();
+                clientPort = iPEndPoint.Port.ToString();
             }
 
             string logForClient = $"conexxus-{clientIPAddress.Replace(':', '_')}.log";
@@ -553,8 +552,7 @@ namespace SOLRENIX.ReaderSides
             if (ep != null)
             {
                 clientIPAddress = ep.Address.ToString();
-                int portInt = ep.Port;
-                clientPort = portInt.ToString();
+                clientPort = ep.Port.ToString();
             }
 
             using (client)
@@ -779,12 +777,12 @@ namespace SOLRENIX.ReaderSides
         {
             try
             {
-                string buildMessage = string.Empty;
+                string frameHex = string.Empty;
                 string messageLength = message.Length.ToString("X8");
                 string hexMessage = Utils.CharStringToHexString(message);
-                buildMessage = messageLength + hexMessage;
+                frameHex = messageLength + hexMessage;
 
-                return Utils.ConvertHexStringToByteArray(buildMessage);
+                return Utils.ConvertHexStringToByteArray(frameHex);
             }
             catch (Exception ex)
             {
@@ -3257,7 +3255,7 @@ namespace SOLRENIX.ReaderSides
                                 case GeneralReaderCommand.CommandType.beepercontrol:
                                     {
                                         reader.s.Increase();
-                                        xmlOut.Enqueue(ConexxusCommands.BuildBeepCommand(r.readerId, reader.s.CurValue, c.settings.beepCnt, 500, 1));
+                                        xmlOut.Enqueue(ConexxusCommands.BuildBeepCommand(r.readerId, reader.s.CurValue, c.settings.beepDurationMs, 500, 1));
                                         break;
                                     }
 
