@@ -21,7 +21,7 @@ namespace SOLRENIX.ReaderSides
     {
         private const string logfile = "conexxus-reader.log";
         private string EMVpublickeysFile;
-        private string Prompts;
+        private string PromptsFile;
 
         // Retry constants for connection establishment (bind/listen/accept)
         private const int MaxConnectionRetries = 3;
@@ -62,7 +62,7 @@ namespace SOLRENIX.ReaderSides
             this.channel = channel;
             _clientCts = new();
             keeplistening = true;
-            Prompts = Path.Combine(Program.JSON_DIRECTORY_NAME, "prompts.json");
+            PromptsFile = Path.Combine(Program.JSON_DIRECTORY_NAME, "prompts.json");
             EMVpublickeysFile = Path.Combine(Program.JSON_DIRECTORY_NAME, "emvpublickeys.json");
             StartServer(channel.certificateFile);
         }
@@ -286,8 +286,7 @@ namespace SOLRENIX.ReaderSides
             if (client.Client.RemoteEndPoint is IPEndPoint iPEndPoint)
             {
                 clientIPAddress = iPEndPoint.Address.ToString();
-                int portInt = iPEndPoint.Port;
-                clientPort = portInt.ToString();
+                clientPort = iPEndPoint.Port.ToString();
             }
 
             string logForClient = $"conexxus-{clientIPAddress.Replace(':', '_')}.log";
@@ -553,8 +552,7 @@ namespace SOLRENIX.ReaderSides
             if (ep != null)
             {
                 clientIPAddress = ep.Address.ToString();
-                int portInt = ep.Port;
-                clientPort = portInt.ToString();
+                clientPort = ep.Port.ToString();
             }
 
             using (client)
@@ -591,7 +589,7 @@ namespace SOLRENIX.ReaderSides
                 {
                     Utils.LogAndPrintMsg($"Authentication Failed ({clientIPAddress}:{clientPort})", logForClient);
 
-                    // a. Track failures for this IP
+                    // Track failures for this IP
                     lock (ipFailureCount)
                     {
                         if (!ipFailureCount.ContainsKey(clientIPAddress))
@@ -603,7 +601,7 @@ namespace SOLRENIX.ReaderSides
                             ipFailureCount[clientIPAddress]++;
                         }
 
-                        // b. If this IP has failed MaxFailuresBeforeBlock times, block for duration
+                        // If this IP has failed MaxFailuresBeforeBlock times, block for duration
                         if (ipFailureCount[clientIPAddress] >= MaxFailuresBeforeBlock)
                         {
                             tempBlockedIPs[clientIPAddress] = DateTime.Now.AddSeconds(BlockDurationSeconds);
@@ -779,12 +777,12 @@ namespace SOLRENIX.ReaderSides
         {
             try
             {
-                string buildMessage = string.Empty;
+                string frameHex = string.Empty;
                 string messageLength = message.Length.ToString("X8");
                 string hexMessage = Utils.CharStringToHexString(message);
-                buildMessage = messageLength + hexMessage;
+                frameHex = messageLength + hexMessage;
 
-                return Utils.ConvertHexStringToByteArray(buildMessage);
+                return Utils.ConvertHexStringToByteArray(frameHex);
             }
             catch (Exception ex)
             {
@@ -858,14 +856,12 @@ namespace SOLRENIX.ReaderSides
                 {
                     int pLen = Convert.ToInt32(HexEncoding.Substring(0, 8), 16);
                     int c = 8;
-                    ASCIIEncoding encoding = new();
-                    string strMessage = string.Empty;
-                    string strMessage2 = HexEncoding.Substring(c, pLen * 2);
+                    string hexPayload = HexEncoding.Substring(c, pLen * 2);
 
                     c = c + pLen * 2;
                     HexEncoding = HexEncoding.Substring(c);
 
-                    string response = Utils.HexStringToCharString(strMessage2);
+                    string response = Utils.HexStringToCharString(hexPayload);
                     Console.WriteLine("MB-> " + MaskSensitiveData(response));
                     messages.Enqueue(response);
                 }
@@ -955,7 +951,7 @@ namespace SOLRENIX.ReaderSides
 
                                                                     if (rOpStat.OperationalState == "EmvApplicationNotLoaded")
                                                                     {
-                                                                        rOpStat.EMVAPPP_Required = true;
+                                                                        rOpStat.EMVApplicationsRequired = true;
                                                                         reader.EMV_Pending = true;
                                                                     }
                                                                 }
@@ -970,11 +966,11 @@ namespace SOLRENIX.ReaderSides
                                                         {
                                                             if (termId != 0)
                                                             {
-                                                                Reader? rTerMSt = reader.GetReader(termId);
+                                                                Reader? rTermState = reader.GetReader(termId);
 
-                                                                if (rTerMSt != null)
+                                                                if (rTermState != null)
                                                                 {
-                                                                    rTerMSt.TerminalState = node2.Attributes["TerminalState"]!.Value;
+                                                                    rTermState.TerminalState = node2.Attributes["TerminalState"]!.Value;
                                                                 }
                                                             }
                                                         }
@@ -1121,7 +1117,6 @@ namespace SOLRENIX.ReaderSides
                                                                     }
                                                                     else if (node3.Name == "CardPositionChanged")
                                                                     {
-                                                                        var OldPos = rChipCard.EMVPosition;
                                                                         if (node3.Attributes!["CardPosition"] != null)
                                                                         {
                                                                             rChipCard.EMVPosition = node3.Attributes["CardPosition"]!.Value;
@@ -1178,11 +1173,11 @@ namespace SOLRENIX.ReaderSides
                                                                             }
                                                                         }
 
-                                                                        EMVDataQueueEntry ir = new();
-                                                                        ir.TerminalID = rEmv.readerId;
-                                                                        ir.EMVTags = AppTags;
-                                                                        ir.AtrData = rEmv.EMV_AtrData;
-                                                                        Program.GRM.EMVAppSelectionEnqueue(ir);
+                                                                        EMVDataQueueEntry emvEntry = new();
+                                                                        emvEntry.TerminalID = rEmv.readerId;
+                                                                        emvEntry.EMVTags = AppTags;
+                                                                        emvEntry.AtrData = rEmv.EMV_AtrData;
+                                                                        Program.GRM.EMVAppSelectionEnqueue(emvEntry);
                                                                         reader.s.Increase();
 
                                                                         //bennett software has a function to set amounts, its probably cleaner to use that
@@ -1215,11 +1210,11 @@ namespace SOLRENIX.ReaderSides
                                                                             }
                                                                         }
 
-                                                                        EMVDataQueueEntry ir = new();
-                                                                        ir.TerminalID = rEmv.readerId;
-                                                                        ir.EMVTags = AppTags;
-                                                                        ir.AtrData = rEmv.EMV_AtrData;
-                                                                        Program.GRM.EMVOnlineApprovalRequestEnqueue(ir);
+                                                                        EMVDataQueueEntry emvEntry = new();
+                                                                        emvEntry.TerminalID = rEmv.readerId;
+                                                                        emvEntry.EMVTags = AppTags;
+                                                                        emvEntry.AtrData = rEmv.EMV_AtrData;
+                                                                        Program.GRM.EMVOnlineApprovalRequestEnqueue(emvEntry);
                                                                         try
                                                                         {
                                                                             CommonLogging.ReaderOnlineApproval(rEmv.readerId, rEmv.AskedForPIN);
@@ -1233,7 +1228,6 @@ namespace SOLRENIX.ReaderSides
                                                                         string reasonCode = "Unknown";
                                                                         EMVTransactionFailReasonEnum failReason = EMVTransactionFailReasonEnum.Unknown;
 
-                                                                        string rslt = "DENIED";
                                                                         if (node3.Attributes!["TransactionCompletionStatus"] != null)
                                                                         {
                                                                             switch (node3.Attributes["TransactionCompletionStatus"]!.Value.ToUpper())
@@ -1417,14 +1411,14 @@ namespace SOLRENIX.ReaderSides
                                                                             }
                                                                         }
 
-                                                                        EMVDataQueueEntry ir = new();
-                                                                        ir.TerminalID = rEmv.readerId;
-                                                                        ir.EMVTags = tlv;
-                                                                        ir.AtrData = rEmv.EMV_AtrData;
-                                                                        ir.Approval = approval;
-                                                                        ir.FailReason = failReason;
-                                                                        ir.AskedForPIN = rEmv.AskedForPIN;
-                                                                        Program.GRM.EMVTransactionResultEnqueue(ir);
+                                                                        EMVDataQueueEntry emvEntry = new();
+                                                                        emvEntry.TerminalID = rEmv.readerId;
+                                                                        emvEntry.EMVTags = tlv;
+                                                                        emvEntry.AtrData = rEmv.EMV_AtrData;
+                                                                        emvEntry.Approval = approval;
+                                                                        emvEntry.FailReason = failReason;
+                                                                        emvEntry.AskedForPIN = rEmv.AskedForPIN;
+                                                                        Program.GRM.EMVTransactionResultEnqueue(emvEntry);
                                                                         reader.s.Increase();
                                                                         outbox.Enqueue(ConexxusCommands.BuildCloseChipReaderCommand(rEmv.readerId, reader.s.CurValue));
 
@@ -1633,21 +1627,21 @@ namespace SOLRENIX.ReaderSides
                                                     {
                                                         if (termId != 0)
                                                         {
-                                                            Reader? rKeyPad = reader.GetReader(termId);
+                                                            Reader? rBarcode = reader.GetReader(termId);
 
-                                                            if (rKeyPad != null)
+                                                            if (rBarcode != null)
                                                             {
                                                                 foreach (XmlNode node3 in node2.ChildNodes!)
                                                                 {
                                                                     if (node3.Name == "BarcodeData")
                                                                     {
-                                                                        BarcodeEntry k = new BarcodeEntry();
-                                                                        k.DeviceNumber = rKeyPad.readerId;
-                                                                        if (node3.Attributes!["Barcode"] != null) { k.BarcodeData = node3.Attributes["Barcode"]!.Value; }
-                                                                        if (node3.Attributes!["Symbology"] != null) { k.BarcodeType = GetBarcodeSymbologyEnum(node3.Attributes["Symbology"]!.Value); }
-                                                                        if (k.BarcodeData is not null && k.BarcodeData.Length > 0)
+                                                                        BarcodeEntry barcode = new BarcodeEntry();
+                                                                        barcode.DeviceNumber = rBarcode.readerId;
+                                                                        if (node3.Attributes!["Barcode"] != null) { barcode.BarcodeData = node3.Attributes["Barcode"]!.Value; }
+                                                                        if (node3.Attributes!["Symbology"] != null) { barcode.BarcodeType = GetBarcodeSymbologyEnum(node3.Attributes["Symbology"]!.Value); }
+                                                                        if (barcode.BarcodeData is not null && barcode.BarcodeData.Length > 0)
                                                                         {
-                                                                            Program.GRM.BarcodeEnqueue(k);
+                                                                            Program.GRM.BarcodeEnqueue(barcode);
                                                                         }
                                                                     }
                                                                 }
@@ -1691,7 +1685,6 @@ namespace SOLRENIX.ReaderSides
                                                     {
                                                         //unknown, just ignore for now
                                                         //some messages cannot be mapped to an enum
-                                                        var a = true;
                                                         break;
                                                     }
                                                     #endregion
@@ -1943,7 +1936,7 @@ namespace SOLRENIX.ReaderSides
                                                                         else if (node3.Name == "GetPromptListResponse")
                                                                         {
                                                                             reader.waitOnResponse = false;
-                                                                            rDevice.StartupPropmtCheck = false;
+                                                                            rDevice.StartupPromptCheck = false;
 
                                                                             foreach (XmlNode node4 in node3.ChildNodes!)
                                                                             {
@@ -2069,7 +2062,6 @@ namespace SOLRENIX.ReaderSides
                                                                         }
                                                                         else
                                                                         {
-                                                                            var bx = true;
                                                                             //unknown, just ignore for now
                                                                         }
                                                                     }
@@ -2081,7 +2073,6 @@ namespace SOLRENIX.ReaderSides
                                                                     {
                                                                         if (node3.Name == "MagStripeData")
                                                                         {
-                                                                            string newdt = node.InnerText;
                                                                         }
                                                                         else if (node3.Name == "GetStatusResponse")
                                                                         {
@@ -2219,7 +2210,7 @@ namespace SOLRENIX.ReaderSides
                                                                                     if (node3.Attributes!["SequenceNumber"] != null)
                                                                                     {
                                                                                         rxsq = Convert.ToInt16(node3.Attributes["SequenceNumber"]!.Value);
-                                                                                        var key = rDevice.EMVVPublicKeys.Find(e => e.sequence == rxsq);
+                                                                                        var key = rDevice.EMVPublicKeys.Find(e => e.sequence == rxsq);
 
                                                                                         if (node3.Attributes["Success"]!.Value == "true")
                                                                                         {
@@ -2233,11 +2224,11 @@ namespace SOLRENIX.ReaderSides
                                                                                     if (node3.Attributes!["SequenceNumber"] != null)
                                                                                     {
                                                                                         rxsq = Convert.ToInt16(node3.Attributes["SequenceNumber"]!.Value);
-                                                                                        var key = rDevice.EMVAPPPApplications.Find(e => e.sequence == rxsq);
+                                                                                        var app = rDevice.EMVApplications.Find(e => e.sequence == rxsq);
 
                                                                                         if (node3.Attributes["Success"]!.Value == "true")
                                                                                         {
-                                                                                            key!.DataSent = true;
+                                                                                            app!.DataSent = true;
                                                                                         }
                                                                                     }
                                                                                     break;
@@ -2454,7 +2445,6 @@ namespace SOLRENIX.ReaderSides
                                     }
                                 default:
                                     {
-                                        var cx = true;
                                         //unknown, just ignore for now
                                         break;
                                     }
@@ -2538,7 +2528,7 @@ namespace SOLRENIX.ReaderSides
                 {
                     foreach (var lr in reader.logicalReaders!)
                     {
-                        if (lr.StartupPropmtCheck == true)
+                        if (lr.StartupPromptCheck == true)
                         {
                             Thread.Sleep(200);
                             r.waitOnResponse = true;
@@ -2800,7 +2790,7 @@ namespace SOLRENIX.ReaderSides
                             Thread.Sleep(200);
                             r.waitOnResponse = true;
                             r.s.Increase();
-                            buf = ConexxusCommands.BuildGetKeypadStatusStatusCommand(lr.readerId, r.s.CurValue);
+                            buf = ConexxusCommands.BuildGetKeypadStatusCommand(lr.readerId, r.s.CurValue);
                             xmlOut.Enqueue(buf);
                         }
                     }
@@ -2889,7 +2879,7 @@ namespace SOLRENIX.ReaderSides
                 {
                     foreach (var lr in reader.logicalReaders!)
                     {
-                        foreach (var vk in lr.EMVVPublicKeys)
+                        foreach (var vk in lr.EMVPublicKeys)
                         {
                             if (vk.DataSent == false && vk.waitForResponse == false)
                             {
@@ -2899,12 +2889,12 @@ namespace SOLRENIX.ReaderSides
                                 var lrpropki = r.logicalReaders!.Find(f => f.readerId == lr.readerId)!;
 
                                 //sometimes blank entries are created in this list for each cycle thru.  Might just step thru them, they should be null, so flag in the search if found and not null
-                                var pke = lrpropki.EMVVPublicKeys.Find(ef => ef.Rid == vk.Rid)!;
+                                var pke = lrpropki.EMVPublicKeys.Find(ef => ef.Rid == vk.Rid)!;
 
                                 List<object> keydetails = new();
                                 foreach (var nextvk in pke.Keys)
                                 {
-                                    var tmpx = new
+                                    var keyDefinition = new
                                     {
                                         SignAlgorithm = nextvk.SignAlgorithm,
                                         Exponent = nextvk.Exponent,
@@ -2913,7 +2903,7 @@ namespace SOLRENIX.ReaderSides
                                         HashAlgorithm = nextvk.HashAlgorithm,
                                         HashValue = nextvk.HashValue,
                                     };
-                                    keydetails.Add(tmpx);
+                                    keydetails.Add(keyDefinition);
                                 }
 
                                 buf = ConexxusCommands.BuildDownloadApplicationPublicKeysCommand(lr.readerId, r.s.CurValue, keydetails, vk.Rid!);
@@ -2933,7 +2923,7 @@ namespace SOLRENIX.ReaderSides
                 {
                     foreach (var lr in reader.logicalReaders!)
                     {
-                        foreach (var apl in lr.EMVAPPPApplications)
+                        foreach (var apl in lr.EMVApplications)
                         {
                             if (apl.DataSent == false && apl.waitForResponse == false)
                             {
@@ -2941,9 +2931,9 @@ namespace SOLRENIX.ReaderSides
                                 r.s.Increase();
 
                                 var lrpropa = r.logicalReaders.Find(f => f.readerId == lr.readerId)!;
-                                var apx = lrpropa.EMVAPPPApplications.Find(ef => ef.ID == apl.ID)!;
+                                var application = lrpropa.EMVApplications.Find(ef => ef.ID == apl.ID)!;
 
-                                var tmpx = new
+                                var downloadApplication = new
                                 {
                                     Name = apl.Name,
                                     Rid = apl.Rid,
@@ -2965,9 +2955,9 @@ namespace SOLRENIX.ReaderSides
                                     emvIndex = r.s.CurValue
                                 };
 
-                                buf = ConexxusCommands.BuildDownloadApplicationCommand(lr.readerId, r.s.CurValue, tmpx);
-                                apx.sequence = r.s.CurValue;
-                                apx.waitForResponse = true;
+                                buf = ConexxusCommands.BuildDownloadApplicationCommand(lr.readerId, r.s.CurValue, downloadApplication);
+                                application.sequence = r.s.CurValue;
+                                application.waitForResponse = true;
                                 xmlOut.Enqueue(buf);
                             }
                         }
@@ -3010,7 +3000,7 @@ namespace SOLRENIX.ReaderSides
                         {
                             if (!lr.EMVCOMPLETE)
                             {
-                                bool found = lr.EMVAPPPApplications.Any(e => e.DataSent == false);
+                                bool found = lr.EMVApplications.Any(e => e.DataSent == false);
                                 if (found)
                                 {
                                     return xmlOut;//returns emptyxml
@@ -3126,15 +3116,13 @@ namespace SOLRENIX.ReaderSides
         {
             if (reader.logicalFound == true)
             {
-                List<object> xmlOut = new();
                 string jsonkeyout = string.Empty;
 
                 if (File.Exists(EMVpublickeysFile))
                 {
                     jsonkeyout = File.ReadAllText(EMVpublickeysFile);
                 }
-                var L = reader;
-                foreach (var lr in L.logicalReaders!)
+                foreach (var lr in reader.logicalReaders!)
                 {
                     var json = JObject.Parse(jsonkeyout);
 
@@ -3158,7 +3146,7 @@ namespace SOLRENIX.ReaderSides
                             a.Keys.Add(d);
                         }
 
-                        r.EMVVPublicKeys.Add(a);
+                        r.EMVPublicKeys.Add(a);
                     }
 
                     int aidIndex = 1;
@@ -3187,7 +3175,7 @@ namespace SOLRENIX.ReaderSides
 
                         a.ApprovalAmount = reader.presetAmount.ToString().PadLeft(12, '0');
 
-                        r.EMVAPPPApplications.Add(a);
+                        r.EMVApplications.Add(a);
                         aidIndex++;
                     }
 
@@ -3215,15 +3203,13 @@ namespace SOLRENIX.ReaderSides
         {
             if (reader.logicalFound == true)
             {
-                List<object> xmlOut = new();
                 string jsonkeyout = string.Empty;
 
-                if (File.Exists(Prompts))
+                if (File.Exists(PromptsFile))
                 {
-                    jsonkeyout = File.ReadAllText(Prompts);
+                    jsonkeyout = File.ReadAllText(PromptsFile);
                 }
-                var L = reader;
-                foreach (var lr in L.logicalReaders!)
+                foreach (var lr in reader.logicalReaders!)
                 {
                     var json = JObject.Parse(jsonkeyout);
                     foreach (var preptdPrompt in json["Prompts"]!)
@@ -3253,8 +3239,7 @@ namespace SOLRENIX.ReaderSides
             try
             {
                 string buf = "";
-                var L = reader;
-                foreach (var fx in L.logicalReaders!)
+                foreach (var fx in reader.logicalReaders!)
                 {
                     r = reader.logicalReaders!.Find(f => f.readerId == fx.readerId)!;
 
@@ -3269,10 +3254,8 @@ namespace SOLRENIX.ReaderSides
                             {
                                 case GeneralReaderCommand.CommandType.beepercontrol:
                                     {
-                                        int tot_ms = c.settings.beepCnt;
-                                        int rdn = r.readerId;
                                         reader.s.Increase();
-                                        xmlOut.Enqueue(ConexxusCommands.BuildBeepCommand(rdn, reader.s.CurValue, tot_ms, 500, 1));
+                                        xmlOut.Enqueue(ConexxusCommands.BuildBeepCommand(r.readerId, reader.s.CurValue, c.settings.beepDurationMs, 500, 1));
                                         break;
                                     }
 
@@ -3332,7 +3315,6 @@ namespace SOLRENIX.ReaderSides
                                             case (int)KeypadEntryType.NumericWithProtection:
                                             case (int)KeypadEntryType.SecureNumeric:
                                                 {
-                                                    bool KeyEntry_echo = c.settings.keyEntry_echo == 1;
                                                     int KeyEntry_securePromptID = c.settings.keyEntry_securePromptID;
                                                     int KeyEntry_spMin = c.settings.keyEntry_spMin;
                                                     int KeyEntry_spMax = c.settings.keyEntry_spMax;
@@ -3358,7 +3340,7 @@ namespace SOLRENIX.ReaderSides
 
                                             case (int)KeypadEntryType.EnableFunctionKeys:  //FunctionKeysCnt
                                                 {
-                                                    var skl = GetFunctionkeys(r);
+                                                    var skl = GetFunctionKeys(r);
                                                     reader.s.Increase();
                                                     xmlOut.Enqueue(ConexxusCommands.BuildEnableFunctionKeysCommand(reader_, reader.s.CurValue, skl, false, (int)TerminalTimeoutSetting.MEDIUM, false));
                                                     break;
@@ -3370,9 +3352,8 @@ namespace SOLRENIX.ReaderSides
 
                                 case GeneralReaderCommand.CommandType.printoutput:
                                     {
-                                        int readerIdx = r.readerId;
                                         var prnOut = c.settings.printBuffer;
-                                        var prnJob = (char)c.settings.printJob;
+                                        var prnJob = c.settings.printJob;
 
                                         r.PrintBody = c.settings.printBuffer;
 
@@ -3445,7 +3426,7 @@ namespace SOLRENIX.ReaderSides
                                                     }
                                                 case SoftKeyAction.ON_USENEW:
                                                     {
-                                                        var SKL = GetFunctionkeys(r);
+                                                        var SKL = GetFunctionKeys(r);
                                                         reader.s.Increase();
                                                         xmlOut.Enqueue(ConexxusCommands.BuildEnableFunctionKeysCommand(r.readerId, reader.s.CurValue, SKL, false, (int)TerminalTimeoutSetting.MEDIUM, false));
                                                         break;
@@ -3493,7 +3474,6 @@ namespace SOLRENIX.ReaderSides
 
                                 case GeneralReaderCommand.CommandType.preloaddisplaymessage:
                                     {
-                                        var a = true;
                                         break;
                                     }
 
@@ -3541,8 +3521,6 @@ namespace SOLRENIX.ReaderSides
                                 case GeneralReaderCommand.CommandType.pinprompt:
                                     {
                                         int PPreaderIdx = r.readerId;
-                                        int PPKeyEntry_type = c.settings.keyEntry_type;
-                                        bool PPKeyEntry_echo = c.settings.keyEntry_echo == 1;
                                         int PPKeyEntry_spMin = c.settings.keyEntry_spMin;
                                         int PPKeyEntry_spMax = c.settings.keyEntry_spMax;
                                         bool PPKeyEntry_Encrypt = c.settings.keyEntry_Encrypt;
@@ -3562,10 +3540,10 @@ namespace SOLRENIX.ReaderSides
                                 case GeneralReaderCommand.CommandType.sendemvdata:
                                     {
                                         //this is basically a bypass on the startup build process to process these immediately
-                                        var apps = r.EMVAPPPApplications;
+                                        var apps = r.EMVApplications;
                                         foreach (var app in apps)
                                         {
-                                            var x = r.EMVAPPPApplications.Find(a => a.ID == app.ID);
+                                            var x = r.EMVApplications.Find(a => a.ID == app.ID);
                                             x!.DataSent = false;
                                         }
 
@@ -3601,7 +3579,7 @@ namespace SOLRENIX.ReaderSides
         {
         }
 
-        private List<object> GetFunctionkeys(Reader r)
+        private List<object> GetFunctionKeys(Reader r)
         {
             List<object> SKL = new();
             for (int i = 0; i < (r.SoftKeyStrings?.Length ?? 0); i++)
@@ -3744,8 +3722,7 @@ namespace SOLRENIX.ReaderSides
         private char GetSoftKeyMapped(char softKeyID)
         {
             //'0' - '9' translates to 'a' - 'j'.
-            char s = (char)('a' + (softKeyID - '0' - 1));
-            return s;
+            return (char)('a' + (softKeyID - '0' - 1));
         }
     }
 }
