@@ -9,12 +9,12 @@ namespace FuelDirectUpdater.Tests;
 /// SOLRENIX.txt, PIE_Data, and a running process named SOLRENIX) at a terminal made by script(1),
 /// in its own PID namespace, against the MariaDB and HTTP server of <see cref="UpdateHosts"/>.
 /// </summary>
-public class UpdaterJobTests : IClassFixture<UpdateHosts>
+public class UpdaterTests : IClassFixture<UpdateHosts>
 {
     readonly UpdateHosts hosts;
     readonly string app;
 
-    public UpdaterJobTests(UpdateHosts hosts)
+    public UpdaterTests(UpdateHosts hosts)
     {
         this.hosts = hosts;
         app = Path.Combine(hosts.Root, "app-" + Guid.NewGuid().ToString("N"));

@@ -8,9 +8,10 @@ using SOLRENIX.Models;
 namespace SOLRENIX.Tests;
 
 /// <summary>
-/// The four jobs of 007's start, each through SOLRENIX's own Main against the pump board stand-in.
+/// The controller from its start: config, pump sides and GUI port, each through SOLRENIX's own Main
+/// against the pump board stand-in.
 /// </summary>
-public class JobTests
+public class StartAndPumpSideTests
 {
     [Fact]
     public void StartsFromConfigPollsEveryPositionAndStopsOnCtrlC()
